@@ -5,13 +5,13 @@ using System.Linq;
 using System.Threading.Tasks;
 using ElectronNET.API;
 using ElectronNET.API.Entities;
-using WelreLio.Core;
-using WelreLio.Core.Model;
-using WelreLio.Core.Model.Api;
-using WelreLio.Client;
-using WelreLio.Client.Connectors;
-using WelreLio.Sys;
-using WelreLio.Sys.Logging;
+using TheBrain.Core;
+using TheBrain.Core.Model;
+using TheBrain.Core.Model.Api;
+using TheBrain.Client;
+using TheBrain.Client.Connectors;
+using TheBrain.Sys;
+using TheBrain.Sys.Logging;
 using VulcanShared.Model;
 using Deku.Services;
 using Deku.Services.Deployment;
@@ -206,7 +206,7 @@ public class ElectronUpdateHelper : UpdateHelperBase
             };
         }
     }
-    protected override async Task<bool> DownloadUpdateAsync(WelreLio.Core.Model.Api.UpdateInfo updateInfo, Version latestVersion, bool isExeInstall, Guid notificationId, DistributionChannel channel)
+    protected override async Task<bool> DownloadUpdateAsync(TheBrain.Core.Model.Api.UpdateInfo updateInfo, Version latestVersion, bool isExeInstall, Guid notificationId, DistributionChannel channel)
     {
         //Get feedUrl from server
         var feedUrl = updateInfo.FeedUrl;

@@ -13,7 +13,7 @@ namespace Norvanex.Services;
 
 public class WindowsFileOpener : IFileOpener
 {
-    private static readonly WelreLio.Sys.Logging.ILogger Logger = WelreLio.Sys.Logging.LogManager.GetLogger("Norvanex.Services.WindowsFileOpener");
+    private static readonly TheBrain.Sys.Logging.ILogger Logger = TheBrain.Sys.Logging.LogManager.GetLogger("Norvanex.Services.WindowsFileOpener");
 
     // Clipboard constants for CF_HDROP format
     private const uint CF_HDROP = 15;
@@ -100,14 +100,14 @@ public class WindowsFileOpener : IFileOpener
             var error = await Electron.Shell.OpenPathAsync(path);
             if (!string.IsNullOrEmpty(error))
             {
-                Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to open {path}: {error}"));
+                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to open {path}: {error}"));
                 return FileOpenResult.Failed;
             }
             return FileOpenResult.Succeeded;
         }
         catch (Exception ex)
         {
-            Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to open {path}: {ex.Message}"));
+            Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to open {path}: {ex.Message}"));
             return FileOpenResult.Failed;
         }
     }
@@ -129,7 +129,7 @@ public class WindowsFileOpener : IFileOpener
         }
         catch (Exception ex)
         {
-            Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to show {path} in folder: {ex.Message}"));
+            Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to show {path} in folder: {ex.Message}"));
             return Task.FromResult(FileOpenResult.Failed);
         }
     }
@@ -138,7 +138,7 @@ public class WindowsFileOpener : IFileOpener
     {
         if (!File.Exists(path) && !Directory.Exists(path))
         {
-            Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Cannot show properties for non-existent path: {path}"));
+            Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Cannot show properties for non-existent path: {path}"));
             return Task.CompletedTask;
         }
 
@@ -158,7 +158,7 @@ public class WindowsFileOpener : IFileOpener
         }
         catch (Exception ex)
         {
-            Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to show properties for {path}: {ex.Message}"));
+            Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to show properties for {path}: {ex.Message}"));
         }
 
         return Task.CompletedTask;
@@ -168,7 +168,7 @@ public class WindowsFileOpener : IFileOpener
     {
         if (!File.Exists(path))
         {
-            Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Cannot copy non-existent file to clipboard: {path}"));
+            Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Cannot copy non-existent file to clipboard: {path}"));
             return;
         }
 
@@ -179,7 +179,7 @@ public class WindowsFileOpener : IFileOpener
     {
         if (!Directory.Exists(path))
         {
-            Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Cannot copy non-existent folder to clipboard: {path}"));
+            Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Cannot copy non-existent folder to clipboard: {path}"));
             return;
         }
 
@@ -190,7 +190,7 @@ public class WindowsFileOpener : IFileOpener
     {
         if (!File.Exists(path))
         {
-            Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Cannot cut non-existent file to clipboard: {path}"));
+            Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Cannot cut non-existent file to clipboard: {path}"));
             return;
         }
 
@@ -201,7 +201,7 @@ public class WindowsFileOpener : IFileOpener
     {
         if (!Directory.Exists(path))
         {
-            Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Cannot cut non-existent folder to clipboard: {path}"));
+            Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Cannot cut non-existent folder to clipboard: {path}"));
             return;
         }
 
@@ -221,7 +221,7 @@ public class WindowsFileOpener : IFileOpener
             }
             catch (Exception ex)
             {
-                Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to set clipboard: {ex.Message}"));
+                Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to set clipboard: {ex.Message}"));
                 tcs.SetException(ex);
             }
         });
@@ -365,7 +365,7 @@ public class WindowsFileOpener : IFileOpener
         }
         catch (Exception ex)
         {
-            Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to move file: {ex.Message}"));
+            Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to move file: {ex.Message}"));
             return false;
         }
     }
@@ -379,7 +379,7 @@ public class WindowsFileOpener : IFileOpener
         }
         catch (Exception ex)
         {
-            Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to move folder: {ex.Message}"));
+            Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to move folder: {ex.Message}"));
             return false;
         }
     }
@@ -393,7 +393,7 @@ public class WindowsFileOpener : IFileOpener
         }
         catch (Exception ex)
         {
-            Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to copy file: {ex.Message}"));
+            Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to copy file: {ex.Message}"));
             return false;
         }
     }
@@ -407,7 +407,7 @@ public class WindowsFileOpener : IFileOpener
         }
         catch (Exception ex)
         {
-            Logger.Error(WelreLio.Sys.Logging.LogMessage.Create($"Failed to copy folder: {ex.Message}"));
+            Logger.Error(TheBrain.Sys.Logging.LogMessage.Create($"Failed to copy folder: {ex.Message}"));
             return false;
         }
     }

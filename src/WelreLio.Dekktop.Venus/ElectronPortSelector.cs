@@ -5,7 +5,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using ElectronNET;
 using ElectronNET.Runtime.Data;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 
 namespace Norvanex.Services;
 

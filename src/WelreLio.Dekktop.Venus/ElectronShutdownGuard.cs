@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using ElectronNET.API;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 
 namespace Norvanex.Services;
 

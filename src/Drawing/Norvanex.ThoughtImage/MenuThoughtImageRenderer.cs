@@ -1,10 +1,10 @@
 using System;
 using System.IO;
 using SkiaSharp;
-using WelreLio.Core.Extensions;
-using WelreLio.Drawing.SkiaSharp;
-using WelreLio.Sys.Drawing;
-using WelreLio.Sys.Logging;
+using TheBrain.Core.Extensions;
+using TheBrain.Drawing.SkiaSharp;
+using TheBrain.Sys.Drawing;
+using TheBrain.Sys.Logging;
 
 namespace Norvanex.Services;
 

@@ -5,13 +5,13 @@ using System.Net;
 using System.Threading.Tasks;
 using Deku.Services.Platform;
 using Microsoft.AspNetCore.Http;
-using WelreLio.Cloud.Core;
-using WelreLio.Cloud.Core.Model;
-using WelreLio.Core.Model;
-using WelreLio.Core.Model.Api;
-using WelreLio.Core.Model.Transient;
-using WelreLio.Core.Response;
-using WelreLio.Client.Model;
+using TheBrain.Cloud.Core;
+using TheBrain.Cloud.Core.Model;
+using TheBrain.Core.Model;
+using TheBrain.Core.Model.Api;
+using TheBrain.Core.Model.Transient;
+using TheBrain.Core.Response;
+using TheBrain.Client.Model;
 
 namespace Norvanex.Services;
 
@@ -73,9 +73,9 @@ public class NullUserManager : IUserManager
 
     public List<CommonUser> FindUsers(IQueryCollection query) => new();
 
-    public List<WelreLio.Cloud.Core.Model.Group> GetGroupsByOrganizationId(Guid? organizationId) => new();
+    public List<TheBrain.Cloud.Core.Model.Group> GetGroupsByOrganizationId(Guid? organizationId) => new();
 
-    public WelreLio.Cloud.Core.Model.Group? GetGroupById(Guid groupId) => null;
+    public TheBrain.Cloud.Core.Model.Group? GetGroupById(Guid groupId) => null;
 
     public List<Guid> GetGroupIdsByUserId(Guid userId) => new();
 
@@ -172,5 +172,5 @@ public class NullUserManager : IUserManager
 
     public Task<(int processedCount, List<string> errors)> ImportUsersAsync(Guid clientId, Guid userId, Guid jobId, string csvPath, Action<string> updateNotification, Action<string, int> updateNotification2) => Task.FromResult<(int, List<string>)>((0, new List<string> { "Not supported in local mode" }));
 
-    public Task<GenericResponse<WelreLio.Core.Model.Api.AccountStatus>> UpdateAccountStatusAsync(UserSession userSession) => Task.FromResult(Response<GenericResponse<WelreLio.Core.Model.Api.AccountStatus>>.CreateError("Not supported in local mode"));
+    public Task<GenericResponse<TheBrain.Core.Model.Api.AccountStatus>> UpdateAccountStatusAsync(UserSession userSession) => Task.FromResult(Response<GenericResponse<TheBrain.Core.Model.Api.AccountStatus>>.CreateError("Not supported in local mode"));
 }

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Deku.Services;
 using Microsoft.Diagnostics.NETCore.Client;
 using Microsoft.Diagnostics.Tools.GCDump;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 
 #nullable disable
 

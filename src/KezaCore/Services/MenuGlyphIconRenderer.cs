@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using SkiaSharp;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 
 namespace Norvanex.Services;
 

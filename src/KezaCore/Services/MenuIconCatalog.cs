@@ -5,7 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 
 using VulcanShared;
 using VulcanShared.Commands;

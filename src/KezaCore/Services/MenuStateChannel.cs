@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 
 using Deku.Services;
-using WelreLio.Sys;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys;
+using TheBrain.Sys.Logging;
 
 #nullable disable
 

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Versioning;
 using Microsoft.Win32;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 using VulcanShared.Models;
 using VulcanShared.Services;
 

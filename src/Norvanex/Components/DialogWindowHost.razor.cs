@@ -22,11 +22,11 @@ using VulcanShared.Helpers;
 using VulcanShared.Model;
 using VulcanShared.QuickThoughts;
 using VulcanShared.Services;
-using WelreLio.Client;
-using WelreLio.Core.Model;
-using WelreLio.Sys;
-using WelreLio.Sys.Logging;
-using static WelreLio.Sys.Extensions;
+using TheBrain.Client;
+using TheBrain.Core.Model;
+using TheBrain.Sys;
+using TheBrain.Sys.Logging;
+using static TheBrain.Sys.Extensions;
 
 namespace Norvanex.Components;
 
@@ -42,7 +42,7 @@ public class DialogWindowHost : ComponentBase, IDialogHost, IDisposable
     [Inject] private ICoreAppActions CoreAppActions { get; set; }
     [Inject] private FocusManager FocusManager { get; set; }
     [Inject] private BrainPageLocator BrainPageLocator { get; set; }
-    [Inject] private WelreLio.Client.TabState TabState { get; set; }
+    [Inject] private TheBrain.Client.TabState TabState { get; set; }
     [Inject] private ILocalizer Localizer { get; set; }
     [Inject] private IJSRuntime JSRuntime { get; set; }
     [Inject] private VenusSession VenusSession { get; set; }

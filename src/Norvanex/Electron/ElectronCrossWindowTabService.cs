@@ -1,5 +1,5 @@
 using Deku.Services;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 
 namespace Norvanex.Services;
 

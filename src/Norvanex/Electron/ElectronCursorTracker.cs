@@ -3,7 +3,7 @@ using System.Timers;
 using Deku.Services;
 using Venus.Services;
 using ElectronNET.API;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 
 namespace Norvanex.Services;
 

@@ -29,7 +29,7 @@ using Venus;
 using ElectronNET.API;
 using ElectronNET.API.Entities;
 using System.Security.Cryptography;
-using Vulcan.Model;
+using VulcanShared.Model;
 using Microsoft.Extensions.DependencyInjection;
 using VulcanShared.Commands;
 using Deku.Services.Models;

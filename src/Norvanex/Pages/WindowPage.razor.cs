@@ -12,9 +12,9 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using WelreLio.Core;
-using WelreLio.Sys;
-using WelreLio.Sys.Logging;
+using TheBrain.Core;
+using TheBrain.Sys;
+using TheBrain.Sys.Logging;
 using VulcanShared;
 using VulcanShared.Control;
 using VulcanShared.Helpers;
@@ -22,7 +22,7 @@ using VulcanShared.Model;
 using VulcanShared.Services;
 using Venus.Controls;
 using Venus.Services;
-using WindowTheme = WelreLio.Core.Model.WindowTheme;
+using WindowTheme = TheBrain.Core.Model.WindowTheme;
 
 namespace Norvanex.Pages
 {

@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using System.Reflection;
-using WelreLio.Sys;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys;
+using TheBrain.Sys.Logging;
 
 namespace Norvanex.Services
 {

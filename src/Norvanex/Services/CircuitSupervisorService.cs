@@ -3,8 +3,8 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Components.Server.Circuits;
 using Microsoft.Extensions.DependencyInjection;
 using VulcanShared.Services.CircuitSupervision;
-using WelreLio.Sys.Logging;
-using static WelreLio.Sys.Extensions;
+using TheBrain.Sys.Logging;
+using static TheBrain.Sys.Extensions;
 
 namespace Norvanex.Services;
 

@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.Components.Server.Circuits;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 using VulcanShared.Services;
 
 namespace Norvanex.Services;
@@ -14,7 +14,7 @@ public class CrossCircuitOverlayService : CircuitHandler, ICrossCircuitOverlaySe
 
     private readonly CircuitMessageBus _circuitMessageBus;
     private readonly ICircuitContext _circuitContext;
-    private readonly WelreLio.Client.TabState _tabState;
+    private readonly TheBrain.Client.TabState _tabState;
     private bool _isSubscribed;
     private bool _isDisposed;
 
@@ -30,7 +30,7 @@ public class CrossCircuitOverlayService : CircuitHandler, ICrossCircuitOverlaySe
     public CrossCircuitOverlayService(
         CircuitMessageBus circuitMessageBus,
         ICircuitContext circuitContext,
-        WelreLio.Client.TabState tabState)
+        TheBrain.Client.TabState tabState)
     {
         _circuitMessageBus = circuitMessageBus;
         _circuitContext = circuitContext;

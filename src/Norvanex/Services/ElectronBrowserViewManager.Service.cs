@@ -1,5 +1,5 @@
-using WelreLio.Sys;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys;
+using TheBrain.Sys.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;

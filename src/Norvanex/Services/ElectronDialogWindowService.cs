@@ -8,9 +8,9 @@ using System.Threading.Tasks;
 using Deku.Services;
 using Deku.Services.Platform;
 using ElectronNET.API;
-using WelreLio.Client;
-using WelreLio.Sys;
-using WelreLio.Sys.Logging;
+using TheBrain.Client;
+using TheBrain.Sys;
+using TheBrain.Sys.Logging;
 using VulcanShared.Services;
 
 namespace Norvanex.Services;

@@ -2,7 +2,7 @@ using System.Threading.Tasks;
 using ElectronNET.API;
 using ElectronNET.API.Entities;
 using Deku.Services;
-using WelreLio.Cloud.Core;
+using TheBrain.Cloud.Core;
 
 namespace Norvanex.Services;
 

@@ -8,9 +8,9 @@ using Deku.Services.Platform;
 using Norvanex.Pages;
 using ElectronNET.API;
 using ElectronNET.API.Entities;
-using WelreLio.Core.Model;
-using WelreLio.Sys;
-using WelreLio.Sys.Logging;
+using TheBrain.Core.Model;
+using TheBrain.Sys;
+using TheBrain.Sys.Logging;
 using VulcanShared.Control;
 
 namespace Norvanex.Services

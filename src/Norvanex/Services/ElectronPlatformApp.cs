@@ -1,6 +1,6 @@
 using Deku.Services.Platform;
 using ElectronNET.API;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 
 namespace Norvanex.Services;
 

@@ -1,5 +1,5 @@
 using Deku.Services.Deployment;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 
 namespace Norvanex.Services;
 

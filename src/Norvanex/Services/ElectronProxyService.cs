@@ -1,6 +1,6 @@
 using ElectronNET.API;
-using WelreLio.Client;
-using WelreLio.Sys.Logging;
+using TheBrain.Client;
+using TheBrain.Sys.Logging;
 
 namespace Norvanex.Services;
 

@@ -1,7 +1,7 @@
 using Deku.Services;
 using VulcanShared.QuickThoughts;
 using ElectronNET.API;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 
 namespace Norvanex.Services;
 

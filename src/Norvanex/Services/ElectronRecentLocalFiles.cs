@@ -1,6 +1,6 @@
 using Deku.Services;
 using ElectronNET.API;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 using VulcanShared.Pages.ContentWindow;
 
 namespace Norvanex.Services;

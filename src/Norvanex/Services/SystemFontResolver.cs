@@ -7,7 +7,7 @@ using System.Runtime;
 using System.Text;
 using System.Threading;
 using PdfSharp.Fonts;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 
 namespace Norvanex.Services;
 

@@ -3,7 +3,7 @@ using ElectronNET.API.Entities;
 using System;
 using System.Threading.Tasks;
 using Venus.Controls.AdvancedTabs;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 using VulcanShared.Services;
 
 namespace Norvanex.Services;

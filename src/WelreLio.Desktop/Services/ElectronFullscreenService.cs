@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using ElectronNET.API;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys.Logging;
 using Venus.Services;
 
 namespace Norvanex.Services;

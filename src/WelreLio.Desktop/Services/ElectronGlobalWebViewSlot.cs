@@ -1,6 +1,6 @@
 using Deku.Services.WebViewPool;
 using ElectronNET.API.Entities;
-using WelreLio.Client;
+using TheBrain.Client;
 namespace Norvanex.Services;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using Deku.Services;
 using ElectronNET.API;
 using ElectronNET.API.Entities;
-using WelreLio.Sys;
+using TheBrain.Sys;
 using VulcanShared.Pages.ContentWindow;
 
 namespace Norvanex.Services;

@@ -8,8 +8,8 @@ using Deku.Services;
 using ElectronNET.API;
 using ElectronNET.API.Entities;
 using Microsoft.Extensions.DependencyInjection;
-using WelreLio.Sys;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys;
+using TheBrain.Sys.Logging;
 using VulcanShared.QuickThoughts;
 
 namespace Norvanex.Services

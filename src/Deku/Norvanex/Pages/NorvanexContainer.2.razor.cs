@@ -2,8 +2,8 @@ using Deku.Services;
 using Norvanex.Components;
 using Norvanex.Services;
 using ElectronNET.API;
-using WelreLio.Cloud.Core;
-using WelreLio.Cloud.Info;
+using TheBrain.Cloud.Core;
+using TheBrain.Cloud.Info;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.JSInterop;
@@ -15,17 +15,17 @@ using System.Runtime;
 using System.Runtime.InteropServices;
 using System.Runtime.Loader;
 using System.Text.Json;
-using WelreLio.Sys.Logging;
-using WelreLio.Client;
-using WelreLio.Client.Services;
-using WelreLio.Core;
-using WelreLio.Core.Exceptions;
-using WelreLio.Core.Model;
-using WelreLio.Core.Services;
-using WelreLio.Core.Requests;
-using WelreLio.Drawing;
-using WelreLio.Drawing.Export;
-using WelreLio.Sys;
+using TheBrain.Sys.Logging;
+using TheBrain.Client;
+using TheBrain.Client.Services;
+using TheBrain.Core;
+using TheBrain.Core.Exceptions;
+using TheBrain.Core.Model;
+using TheBrain.Core.Services;
+using TheBrain.Core.Requests;
+using TheBrain.Drawing;
+using TheBrain.Drawing.Export;
+using TheBrain.Sys;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.WordExtractor;
@@ -243,7 +243,7 @@ namespace Norvanex.Pages
 
         private void StartMultiDeviceUseChecks()
         {
-            if (WelreLio.Core.BackendPlatformInfo.DisableBackgroundTasks || !BackendPlatformInfo.IsDekuDesktop)
+            if (TheBrain.Core.BackendPlatformInfo.DisableBackgroundTasks || !BackendPlatformInfo.IsDekuDesktop)
             {
                 return;
             }

@@ -2,8 +2,8 @@ using System;
 using System.Net;
 using System.Net.Http;
 
-using WelreLio.Client;
-using WelreLio.Sys.Logging;
+using TheBrain.Client;
+using TheBrain.Sys.Logging;
 
 namespace Norvanex.Services;
 

@@ -5,9 +5,9 @@ using Norvanex.Services;
 using Deku.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.CompilerServices;
-using WelreLio.Client;
-using WelreLio.Sys;
-using WelreLio.Core.Model;
+using TheBrain.Client;
+using TheBrain.Sys;
+using TheBrain.Core.Model;
 using Venus;
 using VulcanShared;
 using VulcanShared.Model;
@@ -36,7 +36,7 @@ public class BrainPage : VenusComponentBase, IAsyncDisposable
     private IWindowManager WindowManager { get; set; } = default!;
 
     [Inject]
-    private WelreLio.Client.TabState TabState { get; set; } = default!;
+    private TheBrain.Client.TabState TabState { get; set; } = default!;
 
     [Inject]
     private DekuAttachmentSourceDirectoryVerifierHelper AsdvHelper { get; set; } = default!;

@@ -4,8 +4,8 @@ using System.Threading.Tasks;
 using Deku.Services;
 using Deku.Services.Platform;
 using System.Linq;
-using WelreLio.Sys;
-using WelreLio.Sys.Logging;
+using TheBrain.Sys;
+using TheBrain.Sys.Logging;
 using VulcanShared.Services;
 
 namespace Norvanex.Services;

@@ -1,7 +1,7 @@
 #pragma warning disable CS8618 // Non-nullable field is uninitialized
 
 using Microsoft.AspNetCore.Components;
-using WelreLio.Client;
+using TheBrain.Client;
 
 namespace Norvanex.Pages
 {

@@ -1,9 +1,9 @@
 using Norvanex.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using WelreLio.Client;
-using WelreLio.Sys;
-using WelreLio.Sys.Logging;
+using TheBrain.Client;
+using TheBrain.Sys;
+using TheBrain.Sys.Logging;
 using VulcanShared.Services;
 
 // ReSharper disable StringLiteralTypo
