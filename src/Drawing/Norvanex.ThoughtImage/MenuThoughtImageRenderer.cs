@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using SkiaSharp;
-using TheBrain.Core.Extensions;
-using TheBrain.Drawing.SkiaSharp;
-using TheBrain.Sys.Drawing;
 using TheBrain.Sys.Logging;
 
 namespace Norvanex.Services;
@@ -28,7 +25,7 @@ public static class MenuThoughtImageRenderer
     /// </summary>
     /// <param name="logicalHeight">Logical pixel height of the row the
     /// image will be drawn into.</param>
-    public static (string Path, string Hash)? Render(string filePath, string name,
+    public static (string ImagePath, string Signature)? Render(string filePath, string name,
         (byte r, byte g, byte b, byte a) bg, (byte r, byte g, byte b, byte a) fg,
         int kind, bool isActive, byte[]? iconBytes = null, int indentLevel = 0,
         int logicalHeight = 22)
@@ -53,10 +50,64 @@ public static class MenuThoughtImageRenderer
         }
     }
 
+    /// <summary>Renders a normal thought's pill without an icon (the icon is rendered apart).</summary>
+    public static (string ImagePath, string Signature)? RenderThought(string filePath, string name,
+        (byte r, byte g, byte b, byte a) bg, (byte r, byte g, byte b, byte a) fg,
+        bool isActive, int indentLevel = 0, int logicalHeight = 22)
+        => Render(filePath, name, bg, fg, KindNormal, isActive, null, indentLevel, logicalHeight);
+
+    /// <summary>
+    /// Scales a thought icon to a square menu icon (16 px, or the row's 22 px when not a
+    /// thumbnail) plus its @2x file: clipped to a circle unless rectangular, and laid over
+    /// the background colour unless transparency is kept. Null when the bytes are no bitmap.
+    /// </summary>
+    public static (string ImagePath, string Signature)? ScaleThoughtIcon(string filePath, byte[] iconBytes,
+        (byte r, byte g, byte b, byte a) bg, bool transparency, bool rectangular = false, bool thumbnail = true)
+    {
+        try
+        {
+            using var icon = SKImage.FromEncodedData(iconBytes);
+            if (icon == null) return null;
+            byte[] Draw(int scale)
+            {
+                int size = (thumbnail ? 16 : 22) * scale;
+                using var bitmap = new SKBitmap(size, size, SKColorType.Rgba8888, SKAlphaType.Premul);
+                using var canvas = new SKCanvas(bitmap);
+                canvas.Clear(SKColors.Transparent);
+                using var clip = new SKPath();
+                clip.AddCircle(size / 2f, size / 2f, size / 2f);
+                if (!rectangular) canvas.ClipPath(clip, antialias: true);
+                if (!transparency) canvas.Clear(new SKColor(bg.r, bg.g, bg.b, bg.a == 0 ? (byte)255 : bg.a));
+                canvas.DrawImage(icon, new SKRect(0, 0, size, size), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
+                using var image = SKImage.FromBitmap(bitmap);
+                using var data = image.Encode(SKEncodedImageFormat.Png, 100);
+                return data.ToArray();
+            }
+            var png = Draw(1);
+            File.WriteAllBytes(filePath, png);
+            File.WriteAllBytes(ToRetinaPath(filePath), Draw(2));
+            return (filePath, HashBytes(png));
+        }
+        catch (Exception e)
+        {
+            logger.Error(LogMessage.Create($"Failed to scale menu thought icon '{filePath}': {e.Message}"));
+            return null;
+        }
+    }
+
+    /// <summary>Whether the bytes are an SVG document; its hash is the bytes' hash, else empty.</summary>
+    public static bool IsSvg(byte[] bytes, out string hash)
+    {
+        var head = System.Text.Encoding.UTF8.GetString(bytes, 0, Math.Min(bytes.Length, 512));
+        var isSvg = head.Contains("<svg", StringComparison.OrdinalIgnoreCase);
+        hash = isSvg ? HashBytes(bytes) : string.Empty;
+        return isSvg;
+    }
+
     /// <summary>
     /// Renders a menu image for a link-type thought: a horizontal line running behind a rounded box holding the name.
     /// </summary>
-    public static (string Path, string Hash)? RenderLinkType(string filePath, string name,
+    public static (string ImagePath, string Signature)? RenderLinkType(string filePath, string name,
         (byte r, byte g, byte b, byte a) lineColor,
         (byte r, byte g, byte b, byte a) boxBg,
         (byte r, byte g, byte b, byte a) text,

@@ -32,6 +32,10 @@ public class DynamicMenuItem
    public string IconPath { get; set; }
 
    public string Signature { get; set; }
+
+   public string RenderedImagePath { get; set; }
+
+   public string RenderedSignature { get; set; }
 }
 
 public class MenuRegistration
