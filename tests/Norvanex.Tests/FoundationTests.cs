@@ -1,0 +1,53 @@
+using Norvanex.Services;
+using TheBrain.Sys.Logging;
+using Venus;
+using Xunit;
+
+namespace Norvanex.Tests;
+
+public class FoundationTests
+{
+    [Fact]
+    public void RendererErrorsAndStallsAreWrittenToTheLog()
+    {
+        var directory = Path.Combine(Path.GetTempPath(), "norvanex-log-" + Guid.NewGuid());
+        LogManager.SetLogOutputDirectory(directory);
+
+        RendererErrorLog.LogJsError("""{"type":"error","message":"boom","location":"/window","repeats":3,"source":"app.js","lineno":7,"colno":2}""");
+        RendererStallLog.LogRendererStall("""{"message":"Renderer stalled 5s","lines":["at a"],"suppressed":2}""");
+        RendererErrorLog.LogJsError("not json");
+        NLog.LogManager.Flush();
+
+        var text = File.ReadAllText(Path.Combine(directory, "Norvanex.log"));
+        Assert.Contains("Renderer error: boom (repeated 3x since last report)", text);
+        Assert.Contains("source=app.js:7:2", text);
+        Assert.Contains("Renderer stalled 5s\n  at a", text.Replace("\r", ""));
+        Assert.Contains("(2 earlier stall(s) not reported: rate limit)", text);
+        Assert.Contains("Renderer error (unparsed): not json", text);
+    }
+
+    [Fact]
+    public void AcceleratorsTakeElectronsModifierOrderAndKeyNames()
+    {
+        var binding = new KeyboardInputBinding(new KeyboardKey(ConsoleKey.OemComma), KeyboardModifiers.Shift | KeyboardModifiers.Command);
+        Assert.Equal("Command+Shift+,", ElectronAcceleratorConverter.ToAccelerator(binding));
+
+        var unknown = new KeyboardInputBinding(new KeyboardKey(ConsoleKey.Sleep), KeyboardModifiers.Control);
+        var first = ElectronAcceleratorConverter.GetFirstAccelerator([unknown, new(new KeyboardKey(ConsoleKey.F5))]);
+        Assert.Equal("F5", first);
+        Assert.Null(ElectronAcceleratorConverter.GetFirstAccelerator([unknown]));
+    }
+
+    [Fact]
+    public void OklchConvertsToAndFromRgb()
+    {
+        var (l, c, h) = OklchColorUtils.RgbToOklch(255, 0, 0);
+        Assert.Equal(0.628, l, 3);
+        Assert.Equal(0.258, c, 3);
+        Assert.Equal(29.23, h, 1);
+        Assert.Equal((255, 0, 0), OklchColorUtils.OklchToRgb(l, c, h));
+        Assert.Equal((255, 255, 255), OklchColorUtils.OklchToRgb(1, 0, 0));
+        Assert.True(OklchColorUtils.IsDark(20, 20, 30));
+        Assert.False(OklchColorUtils.IsDark(240, 240, 240));
+    }
+}
