@@ -1,0 +1,10 @@
+using TheBrain.Client.Model;
+
+namespace TheBrain.Client;
+
+/// <summary>The client side of the app's logic: accounts, brains and their server connections.</summary>
+public interface IClientLogic
+{
+    /// <summary>The accounts signed in on this machine.</summary>
+    IReadOnlyList<Account> SignedInAccounts { get; }
+}

@@ -1,0 +1,6 @@
+namespace Venus;
+
+/// <summary>Finds the strings files that a localizer reads.</summary>
+public interface ILocalizerHelper
+{
+}

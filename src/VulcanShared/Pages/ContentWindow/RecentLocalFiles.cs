@@ -1,0 +1,22 @@
+namespace VulcanShared.Pages.ContentWindow;
+
+/// <summary>List rules of the recent local files, shared by the in-app and the native Open Recent menus.</summary>
+public static class RecentLocalFiles
+{
+    public const int MaxCount = 10;
+
+    public static List<string> WithFirst(List<string> paths, string path)
+        => new[] { path }.Concat(Without(paths, path)).Take(MaxCount).ToList();
+
+    public static List<string> Without(List<string> paths, string path)
+        => paths.Where(p => !string.Equals(p, path, StringComparison.Ordinal)).ToList();
+
+    /// <summary>File names, with the parent folder added where two entries share a name.</summary>
+    public static List<string> Labels(IReadOnlyList<string> paths)
+    {
+        var names = paths.Select(Path.GetFileName).ToList();
+        return paths.Select((path, i) => names.Count(n => n == names[i]) > 1
+            ? $"{names[i]} — {Path.GetFileName(Path.GetDirectoryName(path))}"
+            : names[i] ?? path).ToList();
+    }
+}
