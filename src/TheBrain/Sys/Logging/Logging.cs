@@ -25,6 +25,9 @@ public sealed class LogMessage
 
     public static LogMessage Create(string text, Exception? exception) => new(text, exception);
 
+    public static LogMessage Create(string format, params object?[] args) =>
+        new(string.Format(format, args), args.OfType<Exception>().FirstOrDefault());
+
     public LogMessage WithMenuAttr(string name, object? value)
     {
         _attributes.Add(new(name, value));

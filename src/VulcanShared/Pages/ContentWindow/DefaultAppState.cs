@@ -1,0 +1,10 @@
+namespace VulcanShared.Pages.ContentWindow;
+
+public enum DefaultAppState
+{
+    Undetermined,
+    NotInstalled,
+    NotDefault,
+    OtherProgram,
+    ThuleDisplaying
+}

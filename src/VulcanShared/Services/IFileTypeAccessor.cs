@@ -1,0 +1,8 @@
+using VulcanShared.Models;
+
+namespace VulcanShared.Services;
+
+public interface IFileTypeAccessor
+{
+    List<FileTypeInfo> GetKnownFileTypes();
+}
