@@ -51,3 +51,55 @@ public class FoundationTests
         Assert.False(OklchColorUtils.IsDark(240, 240, 240));
     }
 }
+
+public class StartupFoundationTests
+{
+    [Fact]
+    public void ADevelopmentRunKeepsItsDataApart()
+    {
+        Assert.True(DevelopmentIsolation.IsDevelopmentRun);
+        Assert.True(DevelopmentIsolation.IsIsolated);
+        Assert.Equal("WelreLio Dev", DevelopmentIsolation.AppName);
+        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "WelreLioDev");
+        Assert.Equal(Path.Combine(root, "AppData"), DevelopmentIsolation.ApplicationDataDirectory);
+        Assert.Equal(Path.Combine(root, "Brains"), DevelopmentIsolation.BrainDataDirectory);
+    }
+
+    [Fact]
+    public void APortInUseIsSkipped()
+    {
+        // A development run prefers the build's web port plus ten (8001 + 10); it steps by two past a taken port.
+        using var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 8011);
+        taken.Start();
+        ElectronPortSelector.SeedWebPort();
+        Assert.NotEqual(8011, ElectronNET.ElectronNetRuntime.AspNetWebPort);
+        Assert.True(ElectronNET.ElectronNetRuntime.AspNetWebPort > 8011);
+        Assert.True(ElectronNET.ElectronNetRuntime.AspNetWebPort % 2 == 1);
+
+        ElectronPortSelector.SeedSocketPortForDotnetFirstLaunch();
+        Assert.NotNull(ElectronNET.ElectronNetRuntime.ElectronSocketPort);
+        Assert.NotEqual(ElectronNET.ElectronNetRuntime.AspNetWebPort, ElectronNET.ElectronNetRuntime.ElectronSocketPort);
+    }
+
+    [Fact]
+    public void SharedPathsBecomeLinksFilesAndFolderCounts()
+    {
+        var folder = Directory.CreateTempSubdirectory("norvanex-share").FullName;
+        var link = Path.Combine(folder, "Example.url");
+        File.WriteAllText(link, "[InternetShortcut]\nURL=https://example.org/page\n");
+        var file = Path.Combine(folder, "notes.txt");
+        File.WriteAllText(file, "text");
+
+        QuickCaptureShares.AddPaths([link, file, folder, Path.Combine(folder, "missing.txt")]);
+
+        var content = Assert.Single(QuickCaptureShares.TakeContent()!);
+        Assert.Equal("https://example.org/page", Assert.Single(content.Links).Url);
+        var (files, folders) = QuickCaptureShares.TakeFiles();
+        Assert.Equal([file], files);
+        Assert.Equal(1, folders);
+        Assert.Empty(QuickCaptureShares.TakeFiles().Item1);
+        QuickCaptureShares.Done([content.Id]);
+        Assert.Null(QuickCaptureShares.TakeContent());
+        Assert.False(QuickCaptureShares.ImportMailbox()); // no share mailbox on this system, nor in a development run
+    }
+}
