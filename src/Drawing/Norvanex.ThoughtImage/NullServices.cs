@@ -12,6 +12,7 @@ using TheBrain.Core.Model.Api;
 using TheBrain.Core.Model.Transient;
 using TheBrain.Core.Response;
 using TheBrain.Client.Model;
+using Endpoint = TheBrain.Cloud.Core.Endpoint;
 
 namespace Norvanex.Services;
 
