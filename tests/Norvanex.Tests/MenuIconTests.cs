@@ -30,7 +30,7 @@ public class MenuIconTests
     public void IconNamesResolveByFontFamilyAndRotationOrNotAtAll()
     {
         Assert.NotNull(MenuIconCatalog.GetIconPathForIconName("fa-brands evernote"));
-        Assert.Null(MenuIconCatalog.GetIconPathForIconName("fak brain-logo")); // no custom-icons kit font: no icon
+        Assert.Null(MenuIconCatalog.GetIconPathForIconName("fak dragon")); // no custom-icons.ttf: kit icons show none
         Assert.Null(MenuIconCatalog.GetIconPathForCommand("No.Such.Command"));
         Assert.Null(MenuIconCatalog.GetIconPathForIconName("no-such-icon"));
 
