@@ -1,0 +1,159 @@
+using System.Reflection;
+using Norvanex.Services;
+using VulcanShared.Services.CircuitSupervision;
+using Xunit;
+
+namespace Norvanex.Tests;
+
+/// <summary>Collects log lines in memory, across reconfigurations of NLog.</summary>
+internal static class LogCapture
+{
+    private static readonly NLog.Targets.MemoryTarget Target = new("backend-tests") { Layout = "${logger} ${message}" };
+
+    static LogCapture()
+    {
+        TheBrain.Sys.Logging.LogManager.GetLogger("Norvanex.Tests");
+        NLog.LogManager.ConfigurationChanged += (_, e) => Attach(e.ActivatedConfiguration);
+        Attach(NLog.LogManager.Configuration);
+    }
+
+    private static void Attach(NLog.Config.LoggingConfiguration? config)
+    {
+        if (config == null || config.FindTargetByName("backend-tests") != null) return;
+        config.AddRuleForAllLevels(Target);
+        NLog.LogManager.ReconfigExistingLoggers();
+    }
+
+    public static void Begin() { } // runs the static constructor, which attaches the target
+
+    public static async Task<bool> WaitForAsync(string text, int timeoutMs = 5000)
+    {
+        for (var waited = 0; waited < timeoutMs; waited += 50)
+        {
+            lock (Target) { if (Target.Logs.ToArray().Any(l => l.Contains(text))) return true; }
+            await Task.Delay(50);
+        }
+        return false;
+    }
+}
+
+public class BackendTests
+{
+    private static readonly DateTime T0 = new(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+
+    [Fact]
+    public async Task MemoryStatsAreLoggedPeriodicallyAndACaptureReportsItCouldNotRun()
+    {
+        using var service = new MemoryDiagnosticsService();
+        LogCapture.Begin();
+        service.StartPeriodicStatsLogging();
+        var timer = (Timer)typeof(MemoryDiagnosticsService).GetField("_statsTimer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service)!;
+        timer.Change(0, Timeout.Infinite); // the 10 minute period, brought forward
+        Assert.True(await LogCapture.WaitForAsync("Memory stats (periodic): working set"));
+
+        Assert.Null(await service.CaptureGCDumpAsync(Path.Combine(Path.GetTempPath(), "gcdump-" + Guid.NewGuid())));
+        Assert.True(await LogCapture.WaitForAsync("GCDump capture failed"));
+        Assert.False(service.IsCapturing);
+    }
+
+    private static CircuitSupervisorCore CoreWithDownCircuit(SupervisedCircuitKind kind, bool slotOnScreen = true)
+    {
+        var core = new CircuitSupervisorCore();
+        core.OnCircuitOpened("c1", "http://127.0.0.1/window", kind, 3, 7, T0);
+        core.OnConnectionUp("c1", T0);
+        core.OnConnectionDown("c1", "http://127.0.0.1/window", T0, slotOnScreen);
+        return core;
+    }
+
+    [Fact]
+    public void SupervisorRecoversADownCircuitAfterGraceThenTerminatesItOutOfStrikes()
+    {
+        var core = CoreWithDownCircuit(SupervisedCircuitKind.MainWindow);
+        Assert.Empty(core.Sweep(T0.AddSeconds(59)));
+        var t = T0.AddSeconds(60);
+        for (var strike = 1; strike <= CircuitSupervisorCore.MaxStrikes; strike++, t += CircuitSupervisorCore.RecoveryTimeout)
+        {
+            Assert.Equal(SupervisorActionType.ReloadWindow, Assert.Single(core.Sweep(t)).Type);
+        }
+        Assert.Equal(SupervisorActionType.TerminateCircuit, Assert.Single(core.Sweep(t)).Type);
+        Assert.Equal(0, core.DisconnectedCount);
+    }
+
+    [Fact]
+    public void SupervisorReconnectClearsStrikesAndLightweightWithoutReloadIsTerminated()
+    {
+        var core = CoreWithDownCircuit(SupervisedCircuitKind.PoolView);
+        Assert.Equal(SupervisorActionType.ReloadViewSmart, Assert.Single(core.Sweep(T0.AddSeconds(60))).Type);
+        core.OnConnectionUp("c1", T0.AddSeconds(70));
+        Assert.Empty(core.Sweep(T0.AddMinutes(10)));
+
+        var lightweight = CoreWithDownCircuit(SupervisedCircuitKind.Lightweight);
+        Assert.Equal(SupervisorActionType.TerminateCircuit, Assert.Single(lightweight.Sweep(T0.AddSeconds(60))).Type);
+        var dialog = CoreWithDownCircuit(SupervisedCircuitKind.Lightweight);
+        dialog.MarkReloadableWindow("c1");
+        Assert.Equal(SupervisorActionType.ReloadWindow, Assert.Single(dialog.Sweep(T0.AddSeconds(60))).Type);
+    }
+
+    [Fact]
+    public void SupervisorWaitsForAHiddenPoolSlotToBeShown()
+    {
+        var core = CoreWithDownCircuit(SupervisedCircuitKind.PoolView, slotOnScreen: false);
+        Assert.Empty(core.Sweep(T0.AddMinutes(5)));
+        core.OnViewShown(7, T0.AddMinutes(5));
+        Assert.Equal(SupervisorActionType.ReloadViewSmart, Assert.Single(core.Sweep(T0.AddMinutes(5))).Type);
+    }
+
+    [Fact]
+    public void SupervisorFailedDispatchAndGoneViews()
+    {
+        var core = CoreWithDownCircuit(SupervisedCircuitKind.MainWindow);
+        core.Sweep(T0.AddSeconds(60));
+        core.OnRecoveryDispatchFailed("c1", T0.AddSeconds(61));
+        Assert.Empty(core.Sweep(T0.AddSeconds(90)));
+        Assert.Equal(SupervisorActionType.TerminateCircuit, Assert.Single(core.Sweep(T0.AddSeconds(91))).Type);
+
+        var connected = CoreWithDownCircuit(SupervisedCircuitKind.PoolView);
+        connected.OnViewGone("c1", T0.AddSeconds(60));
+        Assert.Empty(connected.Sweep(T0.AddHours(1)));
+
+        var neverConnected = new CircuitSupervisorCore();
+        neverConnected.OnCircuitOpened("c2", "u", SupervisedCircuitKind.Unknown, -1, -1, T0);
+        neverConnected.OnConnectionUp("c2", T0);
+        neverConnected.UpdateDescriptor("c2", "u", SupervisedCircuitKind.PoolView, 1, 2);
+        neverConnected.OnConnectionDown("c2", "u", T0, true);
+        neverConnected.OnViewGone("c2", T0);
+        Assert.Equal(SupervisorActionType.TerminateCircuit, Assert.Single(neverConnected.Sweep(T0)).Type);
+    }
+
+    [Fact]
+    public void ClosedLightweightWindowRetiresClosedCircuitsAndTerminatesSurvivors()
+    {
+        var core = CoreWithDownCircuit(SupervisedCircuitKind.Lightweight);
+        core.OnCircuitOpened("c2", "u", SupervisedCircuitKind.Lightweight, 3, -1, T0);
+        core.OnCircuitClosed("c2");
+        var action = Assert.Single(core.OnLightweightWindowClosed(3));
+        Assert.Equal(("c1", SupervisorActionType.TerminateCircuit), (action.CircuitId, action.Type));
+    }
+
+    [Fact]
+    public void PoisonedModuleMapReloadsUntilTheBreakerOpens()
+    {
+        var core = CoreWithDownCircuit(SupervisedCircuitKind.PoolView);
+        var first = core.OnModuleMapPoisoned(SupervisedCircuitKind.PoolView, 3, 7, "u", T0);
+        Assert.True(first.SuppressErrorPage);
+        Assert.Equal(("c1", SupervisorActionType.ReloadViewSmart), (first.Action!.CircuitId, first.Action.Type));
+        var reloadedPage = core.OnModuleMapPoisoned(SupervisedCircuitKind.PoolView, 3, 7, "u", T0.AddSeconds(5));
+        Assert.True(reloadedPage.SuppressErrorPage);
+        Assert.Null(reloadedPage.Action);
+
+        Assert.NotNull(core.OnModuleMapPoisoned(SupervisedCircuitKind.PoolView, 3, 7, "u", T0.AddSeconds(30)).Action);
+        Assert.NotNull(core.OnModuleMapPoisoned(SupervisedCircuitKind.PoolView, 3, 7, "u", T0.AddSeconds(60)).Action);
+        var tripped = core.OnModuleMapPoisoned(SupervisedCircuitKind.PoolView, 3, 7, "u", T0.AddSeconds(90));
+        Assert.False(tripped.SuppressErrorPage);
+        Assert.Null(tripped.Action);
+
+        Assert.True(core.TryClaimPoisonAutoReload(3, T0));
+        Assert.False(core.TryClaimPoisonAutoReload(3, T0.AddSeconds(10)));
+        Assert.True(core.TryClaimPoisonAutoReload(3, T0.AddSeconds(31)));
+    }
+}
