@@ -1,0 +1,8 @@
+namespace Orion.Shared.Middleware;
+
+/// <summary>Where the API keys of the API's users are kept.</summary>
+public interface IOrionClientSettings
+{
+    /// <summary>The user the key belongs to, or null when it is nobody's key.</summary>
+    Guid? FindUserIdByApiKey(string apiKey);
+}
