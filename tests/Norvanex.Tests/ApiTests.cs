@@ -1,0 +1,150 @@
+using System.IO.Compression;
+using System.Net;
+using System.Text.Json;
+using ModelContextProtocol.Client;
+using TheBrain.Client.Model;
+using Xunit;
+
+namespace Norvanex.Tests;
+
+[CollectionDefinition("api")]
+public class ApiCollection : ICollectionFixture<ApiHost>;
+
+[Collection("api")]
+public class ApiTests(ApiHost host)
+{
+    private Task<JsonElement> E2E(HttpMethod method, string path, object? body = null) => host.SendJsonAsync(method, "/api/e2e/" + path, body: body, e2e: true);
+
+    private async Task<(Guid Brain, Guid Thought)> BrainWithThoughtAsync(string name)
+    {
+        var brainId = (await E2E(HttpMethod.Post, "brain", new { name })).GetProperty("brainId").GetGuid();
+        var thoughtId = (await E2E(HttpMethod.Post, $"brain/{brainId}/thought", new { name = name + " idea" })).GetProperty("thoughtId").GetGuid();
+        return (brainId, thoughtId);
+    }
+
+    [Fact]
+    public async Task LocalApiKeyIsCheckedOnEveryApiRequest()
+    {
+        using var noKey = await host.Http.SendAsync(host.Request(HttpMethod.Get, "/api/app/state"));
+        Assert.Equal(HttpStatusCode.Unauthorized, noKey.StatusCode);
+        using var wrongKey = await host.Http.SendAsync(host.Request(HttpMethod.Get, "/api/app/state", "not-a-key"));
+        Assert.Equal(HttpStatusCode.Unauthorized, wrongKey.StatusCode);
+
+        var state = await host.SendJsonAsync(HttpMethod.Get, "/api/v2/app/state", host.LocalUserKey);
+        Assert.False(state.GetProperty("isLoggedIn").GetBoolean());
+
+        // Another user's key is a valid key, but App Control only serves the signed-in (here: local) user.
+        var otherKey = host.Keys.GetApiKey(Guid.NewGuid());
+        using var other = await host.Http.SendAsync(host.Request(HttpMethod.Get, "/api/app/state", otherKey));
+        Assert.Equal(HttpStatusCode.Forbidden, other.StatusCode);
+        Assert.Equal(host.LocalUserKey, host.Keys.GetApiKey(Account.LOCAL_USER_ID));
+
+        using var unknown = await host.Http.SendAsync(host.Request(HttpMethod.Get, "/api/nothing-here", host.LocalUserKey));
+        Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+    }
+
+    [Fact]
+    public async Task SwaggerDocumentsBothVersionsWithoutAKey()
+    {
+        var v1 = await host.SendJsonAsync(HttpMethod.Get, "/api/v1/docs.json");
+        var v2 = await host.SendJsonAsync(HttpMethod.Get, "/api/v2/docs.json");
+        Assert.True(v1.GetProperty("paths").TryGetProperty("/api/app/state", out _));
+        Assert.False(v1.GetProperty("paths").TryGetProperty("/api/v2/app/state", out _));
+        Assert.True(v2.GetProperty("paths").TryGetProperty("/api/v2/app/brain/{brainId}/thought/{thoughtId}/activate", out _));
+        Assert.DoesNotContain(v2.GetProperty("paths").EnumerateObject(), p => p.Name.Contains("e2e") || p.Name.Contains("file-"));
+        Assert.Contains(host.Http.BaseAddress!.Port.ToString(), v2.GetProperty("info").GetProperty("description").GetString());
+        Assert.Contains("swagger", await host.Http.GetStringAsync("/api/index.html"));
+        Assert.Contains("background", await host.Http.GetStringAsync("/api/swagger-ui/SwaggerDark.css"));
+    }
+
+    [Fact]
+    public async Task AppControlOpensBrainsAndActivatesThoughtsOfTheRunningApp()
+    {
+        var key = host.LocalUserKey;
+        var (brainId, thoughtId) = await BrainWithThoughtAsync("Travel");
+        await host.SendJsonAsync(HttpMethod.Post, $"/api/app/brain/{brainId}/open", key);
+        await host.SendJsonAsync(HttpMethod.Post, $"/api/v2/app/brain/{brainId}/thought/{thoughtId}/activate", key);
+
+        var state = await host.SendJsonAsync(HttpMethod.Get, "/api/app/state", key);
+        Assert.Equal(brainId, state.GetProperty("currentBrainId").GetGuid());
+        Assert.Equal("Travel", state.GetProperty("currentBrainName").GetString());
+        Assert.Equal(thoughtId, state.GetProperty("activeThoughtId").GetGuid());
+        Assert.Equal("Travel idea", state.GetProperty("activeThoughtName").GetString());
+        Assert.Contains(state.GetProperty("tabs").EnumerateArray(), t => t.GetProperty("brainId").GetGuid() == brainId && t.GetProperty("isActive").GetBoolean());
+
+        using var missingThought = await host.Http.SendAsync(host.Request(HttpMethod.Post, $"/api/app/brain/{brainId}/thought/{Guid.NewGuid()}/activate", key));
+        Assert.Equal(HttpStatusCode.NotFound, missingThought.StatusCode);
+
+        await host.SendJsonAsync(HttpMethod.Post, $"/api/app/brain/{brainId}/close", key);
+        using var closedAgain = await host.Http.SendAsync(host.Request(HttpMethod.Post, $"/api/app/brain/{brainId}/close", key));
+        Assert.Equal(HttpStatusCode.NotFound, closedAgain.StatusCode);
+    }
+
+    [Fact]
+    public async Task E2EApiKeepsBrainsThoughtsAndNotesBehindItsKey()
+    {
+        using var noKey = await host.Http.SendAsync(host.Request(HttpMethod.Post, "/api/e2e/brain", host.LocalUserKey, new { name = "x" }));
+        Assert.Equal(HttpStatusCode.Forbidden, noKey.StatusCode);
+
+        var (brainId, thoughtId) = await BrainWithThoughtAsync("Garden");
+        Assert.Equal(brainId, host.Windows.LastCreatedBrainId);
+        var child = (await E2E(HttpMethod.Post, $"brain/{brainId}/thought", new { name = "Roses", sourceThoughtId = thoughtId, linkRelation = 1 })).GetProperty("thoughtId").GetGuid();
+        await E2E(HttpMethod.Post, $"brain/{brainId}/thought/{child}/note/append", new { markdown = "Prune in *March*." });
+        await E2E(HttpMethod.Post, $"brain/{brainId}/thought/{child}/note/append", new { markdown = "Feed in May." });
+        Assert.Equal("Prune in *March*.\nFeed in May.", (await E2E(HttpMethod.Get, $"brain/{brainId}/thought/{child}/note")).GetProperty("markdown").GetString());
+
+        var found = (await E2E(HttpMethod.Post, $"brain/{brainId}/search", new { query = "march" })).GetProperty("results");
+        Assert.Equal((child, "Note"), (found[0].GetProperty("sourceId").GetGuid(), found[0].GetProperty("entityType").GetString()));
+        Assert.Equal(2, (await E2E(HttpMethod.Post, $"brain/{brainId}/search", new { query = "garden" })).GetProperty("results").GetArrayLength());
+
+        // A brain archive (the brain's folder, zipped) comes back as a new brain with its thoughts and notes.
+        var archive = Path.Combine(host.Home, "garden.brz");
+        ZipFile.CreateFromDirectory(Path.Combine(host.Home, "Brains", Account.LOCAL_USER_ID.ToString(), brainId.ToString()), archive);
+        var imported = (await E2E(HttpMethod.Post, "import", new { path = archive })).GetProperty("brainId").GetGuid();
+        Assert.NotEqual(brainId, imported);
+        Assert.Equal("Roses", (await E2E(HttpMethod.Post, $"brain/{imported}/search", new { query = "may" })).GetProperty("results")[0].GetProperty("name").GetString());
+
+        await E2E(HttpMethod.Delete, $"brain/{imported}");
+        using var gone = await host.Http.SendAsync(host.Request(HttpMethod.Post, $"/api/e2e/brain/{imported}/search", body: new { query = "may" }, e2e: true));
+        Assert.Equal(HttpStatusCode.BadRequest, gone.StatusCode);
+        using var badThought = await host.Http.SendAsync(host.Request(HttpMethod.Post, $"/api/e2e/brain/{brainId}/thought", body: new { name = "x", sourceThoughtId = Guid.NewGuid() }, e2e: true));
+        Assert.Equal(HttpStatusCode.BadRequest, badThought.StatusCode);
+    }
+
+    [Fact]
+    public async Task PagesAreOnlyForElectronWhileTheApiAnswersAnyClient()
+    {
+        using var browser = await host.Http.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/brains"));
+        Assert.Equal(HttpStatusCode.Forbidden, browser.StatusCode);
+        Assert.Contains("/api", await browser.Content.ReadAsStringAsync());
+
+        var electron = new HttpRequestMessage(HttpMethod.Get, "/brains");
+        electron.Headers.UserAgent.ParseAdd("Mozilla/5.0 Electron/38.0.0");
+        using var page = await host.Http.SendAsync(electron);
+        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+
+        await host.SendJsonAsync(HttpMethod.Get, "/api/app/state", host.LocalUserKey);
+    }
+
+    [Fact]
+    public async Task McpAnswersInitializeAndListsTheAppControlTools()
+    {
+        using var noKey = await host.Http.PostAsync("/mcp", new StringContent("{}"));
+        Assert.Equal(HttpStatusCode.Unauthorized, noKey.StatusCode);
+
+        var transport = new HttpClientTransport(new HttpClientTransportOptions
+        {
+            Endpoint = new Uri(host.Http.BaseAddress!, "/mcp"),
+            AdditionalHeaders = new Dictionary<string, string> { ["Authorization"] = "Bearer " + host.LocalUserKey }
+        });
+        await using var client = await McpClient.CreateAsync(transport);
+        Assert.Equal("TheBrain Local", client.ServerInfo.Name);
+        var tools = await client.ListToolsAsync();
+        Assert.Equal(new[] { "activate_thought", "close_brain_tab", "get_app_state", "open_brain" }, tools.Select(t => t.Name).Order());
+
+        var (brainId, _) = await BrainWithThoughtAsync("Music");
+        await client.CallToolAsync("open_brain", new Dictionary<string, object?> { ["brainId"] = brainId });
+        var state = await client.CallToolAsync("get_app_state");
+        Assert.Contains(brainId.ToString(), JsonSerializer.Serialize(state.Content));
+    }
+}
