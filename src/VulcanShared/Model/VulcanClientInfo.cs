@@ -13,6 +13,8 @@ public class VulcanClientInfo
 
     public Account? Account { get; set; }
 
+    public Guid UserId => Account?.UserId ?? Account.LOCAL_USER_ID;
+
     public bool IsLoggedIn => Account?.UserId is { } userId && userId != Account.LOCAL_USER_ID;
 
     /// <summary>Set when the native menu shows Undo/Redo, so that the page's context menu leaves them out.</summary>
