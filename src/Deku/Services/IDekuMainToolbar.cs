@@ -1,0 +1,7 @@
+namespace Deku.Services;
+
+public interface IDekuMainToolbar
+{
+    void GoBack();
+    void GoForward();
+}
