@@ -28,6 +28,14 @@ public class BrowserWindow
     public event Action? OnClosed;
     public event Action? OnClose;
     public event Action? OnHide;
+    public event Action? OnFocus;
+    public event Action? OnBlur;
+    public event Action? OnMaximize;
+    public event Action? OnUnmaximize;
+    public event Action? OnMinimize;
+    public event Action? OnRestore;
+    public event Action? OnEnterFullScreen;
+    public event Action? OnLeaveFullScreen;
 
     public int Id { get; }
     public WebContents WebContents { get; }
@@ -86,14 +94,20 @@ public class BrowserWindow
     public void Focus()
     {
         if (IsClosed) return;
-        foreach (var other in Electron.WindowManager.BrowserWindows) other.IsFocused = false;
+        if (IsFocused) return;
+        foreach (var other in Electron.WindowManager.BrowserWindows.Where(w => w.IsFocused))
+        {
+            other.IsFocused = false;
+            other.OnBlur?.Invoke();
+        }
         IsFocused = true;
+        OnFocus?.Invoke();
     }
 
-    public void Restore() { IsMinimized = IsMaximized = false; IsVisible = true; }
-    public void Maximize() { IsMaximized = true; IsMinimized = false; IsVisible = true; OnResize?.Invoke(); }
-    public void Unmaximize() { IsMaximized = false; OnResize?.Invoke(); }
-    public void Minimize() { IsMinimized = true; IsFocused = false; }
+    public void Restore() { var was = IsMinimized; IsMinimized = IsMaximized = false; IsVisible = true; if (was) OnRestore?.Invoke(); }
+    public void Maximize() { IsMaximized = true; IsMinimized = false; IsVisible = true; OnResize?.Invoke(); OnMaximize?.Invoke(); }
+    public void Unmaximize() { IsMaximized = false; OnResize?.Invoke(); OnUnmaximize?.Invoke(); }
+    public void Minimize() { IsMinimized = true; if (IsFocused) { IsFocused = false; OnBlur?.Invoke(); } OnMinimize?.Invoke(); }
 
     public void Center()
     {
@@ -113,7 +127,13 @@ public class BrowserWindow
     public void SetSize(int width, int height) => SetBounds(new Rectangle { X = Bounds.X, Y = Bounds.Y, Width = width, Height = height });
     public void SetContentSize(int width, int height) => SetSize(width, height);
     public void SetAlwaysOnTop(bool flag) => IsAlwaysOnTop = flag;
-    public void SetFullScreen(bool flag) { IsFullScreen = flag; OnResize?.Invoke(); }
+    public void SetFullScreen(bool flag)
+    {
+        if (IsFullScreen == flag) return;
+        IsFullScreen = flag;
+        OnResize?.Invoke();
+        (flag ? OnEnterFullScreen : OnLeaveFullScreen)?.Invoke();
+    }
     public void SetResizable(bool resizable) => Resizable = resizable;
     public void SetMinimizable(bool minimizable) => Minimizable = minimizable;
     public void SetMaximizable(bool maximizable) => Maximizable = maximizable;

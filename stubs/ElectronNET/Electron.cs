@@ -14,4 +14,5 @@ public static class Electron
     public static Shell Shell { get; } = new();
     public static Screen Screen { get; } = new();
     public static HostHook HostHook { get; } = new();
+    public static PowerMonitor PowerMonitor { get; } = new();
 }

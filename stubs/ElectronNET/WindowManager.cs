@@ -13,6 +13,9 @@ public class WindowManager
         get { lock (_windows) return _windows.ToList(); }
     }
 
+    /// <summary>Raised when a window is made, as the host tells the app's bridge of each new window.</summary>
+    public event Action<BrowserWindow>? WindowCreated;
+
     public bool IsQuitOnWindowAllClosed { get; set; } = true;
 
     /// <summary>Makes a window; "http://localhost" is the app's own web host, "" loads nothing.</summary>
@@ -20,6 +23,7 @@ public class WindowManager
     {
         var window = new BrowserWindow(Interlocked.Increment(ref _lastId), options);
         lock (_windows) _windows.Add(window);
+        WindowCreated?.Invoke(window);
         if (options.Show) window.Focus();
         if (string.Equals(loadUrl, "http://localhost", StringComparison.OrdinalIgnoreCase))
             loadUrl = $"http://127.0.0.1:{ElectronNetRuntime.AspNetWebPort ?? 80}";

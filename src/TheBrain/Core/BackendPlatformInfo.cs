@@ -1,0 +1,6 @@
+namespace TheBrain.Core;
+
+/// <summary>What the backend runs on: the app's version, the OS and the host.</summary>
+public class BackendPlatformInfo
+{
+}

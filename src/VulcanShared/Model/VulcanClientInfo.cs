@@ -1,0 +1,36 @@
+using TheBrain.Client.Model;
+using Venus;
+
+namespace VulcanShared.Model;
+
+/// <summary>The client's session: its account and the user's keyboard shortcuts (command id to bindings).</summary>
+public class VulcanClientInfo
+{
+    private readonly object _gate = new();
+    private Dictionary<string, List<KeyboardInputBinding>> _inputBindings = new();
+
+    public Guid ClientId { get; } = Guid.NewGuid();
+
+    public Account? Account { get; set; }
+
+    public bool IsLoggedIn => Account?.UserId is { } userId && userId != Account.LOCAL_USER_ID;
+
+    /// <summary>Set when the native menu shows Undo/Redo, so that the page's context menu leaves them out.</summary>
+    public bool NativeMenuOwnsSystemUndoRedo { get; set; }
+
+    public event EventHandler? KeyboardShortcutsChanged;
+
+    public Dictionary<string, List<KeyboardInputBinding>> GetLoadedInputBindings()
+    {
+        lock (_gate)
+            return _inputBindings.ToDictionary(pair => pair.Key, pair => pair.Value.ToList());
+    }
+
+    /// <summary>Takes the user's shortcuts and tells those that show them.</summary>
+    public void LoadInputBindings(Dictionary<string, List<KeyboardInputBinding>> bindings)
+    {
+        lock (_gate)
+            _inputBindings = new(bindings);
+        KeyboardShortcutsChanged?.Invoke(this, EventArgs.Empty);
+    }
+}

@@ -1,0 +1,25 @@
+namespace VulcanShared.Services;
+
+/// <summary>A message between the server app, the host and the circuits (windows, tabs, views).</summary>
+public class CircuitMessage
+{
+    public CircuitMessage(string messageType, string? payload, int circuitId, CircuitMessageSource source)
+    {
+        MessageType = messageType;
+        Payload = payload;
+        CircuitId = circuitId;
+        Source = source;
+    }
+
+    public string MessageType { get; }
+
+    public string? Payload { get; set; }
+
+    /// <summary>The circuit (window) the message is for or from; 0 for all.</summary>
+    public int CircuitId { get; }
+
+    public CircuitMessageSource Source { get; }
+
+    /// <summary>The tab the message is for; null for every tab.</summary>
+    public Guid? TargetTabId { get; set; }
+}
