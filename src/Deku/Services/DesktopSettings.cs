@@ -1,7 +1,10 @@
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using TheBrain.Core;
 using TheBrain.Sys.Logging;
+using VulcanShared.Pages.ContentWindow;
+using VulcanShared.Services;
 
 namespace Deku.Services;
 
@@ -21,6 +24,13 @@ public class DesktopSettings
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WelreLio", "desktop-settings.json"))
     {
     }
+
+    /// <summary>The settings of the app's data directory, the file the client's meta settings are read from.</summary>
+    public DesktopSettings(CoreConfiguration config) : this(FilePath(config))
+    {
+    }
+
+    public static string FilePath(CoreConfiguration config) => Path.Combine(config.ApplicationDataDirectory, "desktop-settings.json");
 
     public DesktopSettings(string path)
     {
@@ -43,6 +53,37 @@ public class DesktopSettings
     public bool QuickCaptureTrayNoticeShown { get => Get(false); set => Set(value); }
     public List<string> LocalFilesRecentFiles { get => Get(new List<string>()); set => Set(value); }
     public string? LocalFilesLastSaveFolder { get => Get<string?>(null); set => Set(value); }
+
+    public Guid LastUserId { get => Get(Guid.Empty); set => Set(value); }
+    public bool RememberQuickThoughtsWindowPlaces { get => Get(true); set => Set(value); }
+    public WindowScreenBounds? QuickThoughtsCaptureWindowBounds { get => Get<WindowScreenBounds?>(null); set => Set(value); }
+    public bool StandaloneContentWindowsWithoutBrainWindow { get => Get(false, WithoutBrainWindowKey); set => Set(value, WithoutBrainWindowKey); }
+    private const string WithoutBrainWindowKey = "standalonecontentwindows.withoutbrainwindow";
+
+    /// <summary>The window and tab layout; it is kept as the last user's layout too, for per-account restore.</summary>
+    public List<PersistentWindowState>? PersistentApplicationState
+    {
+        get => Get<List<PersistentWindowState>?>(null);
+        set
+        {
+            Set(value);
+            if (LastUserId != Guid.Empty)
+                Set(value, nameof(PersistentApplicationState) + "." + LastUserId);
+        }
+    }
+
+    public List<PersistentWindowState>? GetPersistentApplicationState(Guid userId) =>
+        Get<List<PersistentWindowState>?>(null, nameof(PersistentApplicationState) + "." + userId);
+
+    /// <summary>Reads the stored layout through a setting reader, before the services are built.</summary>
+    public static List<PersistentWindowState>? LoadPersistentApplicationStateDirect(Func<string, string?> readSetting)
+    {
+        var json = readSetting(nameof(PersistentApplicationState));
+        return string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<List<PersistentWindowState>>(json);
+    }
+
+    /// <summary>Every change is written at once; nothing waits.</summary>
+    public Task FlushAsync() => Task.CompletedTask;
 
     private T Get<T>(T fallback, [CallerMemberName] string name = "")
     {

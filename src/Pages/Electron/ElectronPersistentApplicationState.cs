@@ -914,7 +914,7 @@ namespace Norvanex.Services
                         else
                         {
                             tab = await tabManager.CreateTabAsync(brain, tabState.ActiveThoughtId,
-                                activate: false, initialize: true, tabState.BrainSettingsOverrides);
+                                activateTab: false, skipAutoIndexOnLoad: false, tabState.BrainSettingsOverrides);
                             ReserveBrainTabNumber(tabState, tab.Id);
                             tabState.ApplyToTabState(tab.TabState);
                         }
@@ -1194,7 +1194,7 @@ namespace Norvanex.Services
                         }
 
                         etm.DoNotPersistApplicationStateOnNextTabCreation = true;
-                        var tab = await tabManager.CreateTabAsync(brain, tabState.ActiveThoughtId, activate: false, initialize: true, tabState.BrainSettingsOverrides);
+                        var tab = await tabManager.CreateTabAsync(brain, tabState.ActiveThoughtId, activateTab: false, skipAutoIndexOnLoad: false, tabState.BrainSettingsOverrides);
                         ReserveBrainTabNumber(tabState, tab.Id);
                         tabState.ApplyToTabState(tab.TabState);
                     }

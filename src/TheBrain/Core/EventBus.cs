@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using TheBrain.Sys.Logging;
+using VulcanShared.Services;
 
 namespace TheBrain.Core;
 
@@ -43,5 +45,27 @@ public class EventBus
                 logger.Error(LogMessage.Create("Account changed handler failed: " + ex));
             }
         }
+    }
+
+    private readonly ConcurrentDictionary<Guid, List<Func<object, UpdatedBrainsListEventArgs, Task>>> _brainsList = new();
+
+    public void SubscribeToUpdatedBrainsList(Guid userId, Func<object, UpdatedBrainsListEventArgs, Task> handler)
+    {
+        var list = _brainsList.GetOrAdd(userId, _ => new());
+        lock (list) list.Add(handler);
+    }
+
+    public void UnsubscribeFromUpdatedBrainsList(Guid userId, Func<object, UpdatedBrainsListEventArgs, Task> handler)
+    {
+        if (_brainsList.TryGetValue(userId, out var list))
+            lock (list) list.Remove(handler);
+    }
+
+    public async Task RaiseUpdatedBrainsListAsync(object sender, UpdatedBrainsListEventArgs args)
+    {
+        if (!_brainsList.TryGetValue(args.UserId, out var list)) return;
+        Func<object, UpdatedBrainsListEventArgs, Task>[] handlers;
+        lock (list) handlers = list.ToArray();
+        foreach (var handler in handlers) await handler(sender, args);
     }
 }

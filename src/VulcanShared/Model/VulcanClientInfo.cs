@@ -13,6 +13,9 @@ public class VulcanClientInfo
 
     public Account? Account { get; set; }
 
+    /// <summary>The signed-in user, or the local user when signed out.</summary>
+    public Guid UserId => Account?.UserId ?? Account.LOCAL_USER_ID;
+
     public bool IsLoggedIn => Account?.UserId is { } userId && userId != Account.LOCAL_USER_ID;
 
     /// <summary>Set when the native menu shows Undo/Redo, so that the page's context menu leaves them out.</summary>

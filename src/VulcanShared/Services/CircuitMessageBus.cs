@@ -9,6 +9,8 @@ public class CircuitMessageBus : ICircuitMessageBus
 
     public event EventHandler<CircuitMessage>? OnMessage;
 
+    public int SubscriberCount => OnMessage?.GetInvocationList().Length ?? 0;
+
     public void Publish(string messageType, string? payload, int circuitId, CircuitMessageSource source)
         => Publish(new CircuitMessage(messageType, payload, circuitId, source));
 

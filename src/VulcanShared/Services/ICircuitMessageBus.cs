@@ -5,6 +5,8 @@ public interface ICircuitMessageBus
 {
     event EventHandler<CircuitMessage>? OnMessage;
 
+    int SubscriberCount { get; }
+
     void Publish(CircuitMessage message);
 
     void Publish(string messageType, string? payload, int circuitId, CircuitMessageSource source);

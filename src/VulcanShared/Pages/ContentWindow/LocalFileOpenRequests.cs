@@ -11,6 +11,22 @@ public static class LocalFileOpenRequests
             _pending.AddRange(paths);
     }
 
+    /// <summary>
+    /// Lets a window close once the local files handed to it are opened, waiting at most the timeout:
+    /// while paths are still waiting to be taken, the window is about to open them.
+    /// </summary>
+    public static async Task LetWindowCloseAsync(int windowId, TimeSpan timeout)
+    {
+        var deadline = DateTime.UtcNow + timeout;
+        while (DateTime.UtcNow < deadline)
+        {
+            lock (_pending)
+                if (_pending.Count == 0)
+                    return;
+            await Task.Delay(50);
+        }
+    }
+
     /// <summary>Takes the waiting paths, oldest first.</summary>
     public static string[] TakeAll()
     {

@@ -28,6 +28,9 @@ public static class StandaloneContentWindows
 
     public static event Action? WindowsChanged;
 
+    /// <summary>Ids of the stored standalone windows being opened again that have not shown yet.</summary>
+    public static HashSet<string> OpenSessions { get; } = new();
+
     public static void Register(int windowId, IStandaloneContentWindow window)
     {
         lock (_windows)

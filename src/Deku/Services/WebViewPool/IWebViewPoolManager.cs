@@ -1,0 +1,7 @@
+namespace Deku.Services.WebViewPool;
+
+/// <summary>The web-view pool of one window.</summary>
+public interface IWebViewPoolManager
+{
+    int Id { get; }
+}
