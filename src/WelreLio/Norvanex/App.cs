@@ -1,5 +1,4 @@
 using Deku.Services.Controls;
-using Norvanex.Model;
 using Microsoft.AspNetCore.Components;
 using System.Reflection;
 using VulcanShared;

@@ -11,7 +11,6 @@ using VulcanShared;
 namespace Norvanex
 {
     using global::Deku.Services.Controls;
-    using global::Norvanex.Model;
     using global::System;
     using global::System.Collections.Generic;
     using global::System.Linq;

@@ -1,0 +1,38 @@
+using Bunit;
+using Deku.Services;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Norvanex.Tests;
+
+/// <summary>The app's router, its pages and the content container, rendered with bUnit.</summary>
+public class PagesTests : BunitContext
+{
+    public PagesTests()
+    {
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(Path.GetTempPath(), "norvanex-pages-home"));
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddSingleton<ChannelSignInGate>();
+        Services.AddScoped<Venus.VenusSession>();
+        Services.AddScoped<Venus.VenusJS>();
+    }
+
+    private IRenderedComponent<App> RenderApp(string route)
+    {
+        Services.GetRequiredService<NavigationManager>().NavigateTo(route);
+        return Render<App>();
+    }
+
+    [Fact]
+    public void UnknownRouteShowsNotFound() =>
+        Assert.Contains("nothing at this address", RenderApp("/no-such-page").Markup);
+
+    [Fact]
+    public void SignInOnlyChannelKeepsTheAppOnTheSignInPage()
+    {
+        Services.GetRequiredService<ChannelSignInGate>().Hold();
+        RenderApp("/brains");
+        Assert.EndsWith("/login", Services.GetRequiredService<NavigationManager>().Uri);
+    }
+}
