@@ -31,7 +31,7 @@ public class PagesTests : BunitContext
     [Fact]
     public void SignInOnlyChannelKeepsTheAppOnTheSignInPage()
     {
-        Services.GetRequiredService<ChannelSignInGate>().Hold();
+        Services.GetRequiredService<ChannelSignInGate>().IsSignInOnly = true;
         RenderApp("/brains");
         Assert.EndsWith("/login", Services.GetRequiredService<NavigationManager>().Uri);
     }

@@ -1,22 +1,29 @@
 namespace Deku.Services;
 
-/// <summary>Holds the app to its sign-in commands while the release channel needs a signed-in account.</summary>
+/// <summary>
+/// Holds a session whose update channel needs a sign-in to "sign-in only": until an account
+/// signs in, only account, help and quit commands run. Released is raised when it opens.
+/// </summary>
 public class ChannelSignInGate
 {
-    private static readonly HashSet<string> SignInCommands = new(StringComparer.OrdinalIgnoreCase) { "Account.SignIn", "Account.CreateAccount", "App.Quit" };
-
-    public bool IsSignInOnly { get; private set; }
+    private bool _isSignInOnly;
 
     public event Action? Released;
 
-    public void Hold() => IsSignInOnly = true;
-
-    public void Release()
+    public bool IsSignInOnly
     {
-        if (!IsSignInOnly) return;
-        IsSignInOnly = false;
-        Released?.Invoke();
+        get => _isSignInOnly;
+        set
+        {
+            var released = _isSignInOnly && !value;
+            _isSignInOnly = value;
+            if (released)
+                Released?.Invoke();
+        }
     }
 
-    public bool IsCommandAllowed(string commandId) => !IsSignInOnly || SignInCommands.Contains(commandId);
+    public bool IsCommandAllowed(string commandId) => !_isSignInOnly
+        || commandId.StartsWith("Account.", StringComparison.Ordinal)
+        || commandId.StartsWith("MainMenu.Help.", StringComparison.Ordinal)
+        || commandId == "MainMenu.File.Exit";
 }
