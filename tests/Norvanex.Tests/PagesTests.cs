@@ -16,6 +16,7 @@ public class PagesTests : BunitContext
         Services.AddSingleton<ChannelSignInGate>();
         Services.AddScoped<Venus.VenusSession>();
         Services.AddScoped<Venus.VenusJS>();
+        Services.AddScoped<Norvanex.Services.ElectronCircuitContext>();
     }
 
     private IRenderedComponent<App> RenderApp(string route)
@@ -34,5 +35,16 @@ public class PagesTests : BunitContext
         Services.GetRequiredService<ChannelSignInGate>().IsSignInOnly = true;
         RenderApp("/brains");
         Assert.EndsWith("/login", Services.GetRequiredService<NavigationManager>().Uri);
+    }
+
+    [Fact]
+    public void LightweightRouteRendersTheRegisteredComponentForItsWindow()
+    {
+        Norvanex.Services.LightweightComponentRegistry.Register<Norvanex.Components.LightweightTestComponent>();
+        var app = RenderApp("/lightweight?windowId=4&component=LightweightTestComponent");
+        Assert.Contains("Lightweight Window Test", app.Markup);
+        var context = Services.GetRequiredService<Norvanex.Services.ElectronCircuitContext>();
+        Assert.True(context.IsLightweight);
+        Assert.Contains("Component 'Nope' not found", RenderApp("/lightweight?windowId=4&component=Nope").Markup);
     }
 }
