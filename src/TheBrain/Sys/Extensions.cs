@@ -6,10 +6,18 @@ public static class Extensions
 {
     private static readonly ILogger logger = LogManager.GetLogger("TheBrain.Sys.Extensions");
 
-    /// <summary>Lets a task run on unawaited, logging its exception under the caller's name.</summary>
-    public static void EnableExceptionLogging(this Task task, string context)
+    /// <summary>Logs a fire-and-forget task's failure instead of leaving it unobserved.</summary>
+    public static async Task EnableExceptionLogging(this Task task, string? context = null)
     {
-        task.ContinueWith(t => logger.Error(LogMessage.Create($"{context} failed: {t.Exception?.GetBaseException()}")),
-            TaskContinuationOptions.OnlyOnFaulted);
+        try
+        {
+            await task;
+        }
+        catch (Exception e)
+        {
+            logger.Error(LogMessage.Create($"Background task failed ({context ?? "no context"}): {e}"));
+        }
     }
+
+    public static Task EnableExceptionLogging(this ValueTask task, string? context = null) => task.AsTask().EnableExceptionLogging(context);
 }
