@@ -28,6 +28,14 @@ public class BrowserWindow
     public event Action? OnClosed;
     public event Action? OnClose;
     public event Action? OnHide;
+    public event Action? OnFocus;
+    public event Action? OnBlur;
+    public event Action? OnMaximize;
+    public event Action? OnUnmaximize;
+    public event Action? OnMinimize;
+    public event Action? OnRestore;
+    public event Action? OnEnterFullScreen;
+    public event Action? OnLeaveFullScreen;
 
     public int Id { get; }
     public WebContents WebContents { get; }
@@ -63,7 +71,7 @@ public class BrowserWindow
     {
         if (!IsVisible) return;
         IsVisible = false;
-        IsFocused = false;
+        Blur();
         OnHide?.Invoke();
     }
 
@@ -78,22 +86,51 @@ public class BrowserWindow
     {
         if (IsClosed) return;
         IsClosed = true;
-        IsVisible = IsFocused = false;
+        IsVisible = false;
+        Blur();
         OnClosed?.Invoke();
         Electron.WindowManager.Remove(this);
     }
 
     public void Focus()
     {
-        if (IsClosed) return;
-        foreach (var other in Electron.WindowManager.BrowserWindows) other.IsFocused = false;
+        if (IsClosed || IsFocused) return;
+        foreach (var other in Electron.WindowManager.BrowserWindows) if (other != this) other.Blur();
         IsFocused = true;
+        OnFocus?.Invoke();
     }
 
-    public void Restore() { IsMinimized = IsMaximized = false; IsVisible = true; }
-    public void Maximize() { IsMaximized = true; IsMinimized = false; IsVisible = true; OnResize?.Invoke(); }
-    public void Unmaximize() { IsMaximized = false; OnResize?.Invoke(); }
-    public void Minimize() { IsMinimized = true; IsFocused = false; }
+    public void Restore()
+    {
+        var wasMinimized = IsMinimized;
+        IsMinimized = false;
+        IsVisible = true;
+        if (wasMinimized) OnRestore?.Invoke();
+    }
+
+    public void Maximize()
+    {
+        if (IsMaximized) return;
+        (IsMaximized, IsMinimized, IsVisible) = (true, false, true);
+        OnMaximize?.Invoke();
+        OnResize?.Invoke();
+    }
+
+    public void Unmaximize()
+    {
+        if (!IsMaximized) return;
+        IsMaximized = false;
+        OnUnmaximize?.Invoke();
+        OnResize?.Invoke();
+    }
+
+    public void Minimize()
+    {
+        if (IsMinimized) return;
+        IsMinimized = true;
+        Blur();
+        OnMinimize?.Invoke();
+    }
 
     public void Center()
     {
@@ -113,7 +150,13 @@ public class BrowserWindow
     public void SetSize(int width, int height) => SetBounds(new Rectangle { X = Bounds.X, Y = Bounds.Y, Width = width, Height = height });
     public void SetContentSize(int width, int height) => SetSize(width, height);
     public void SetAlwaysOnTop(bool flag) => IsAlwaysOnTop = flag;
-    public void SetFullScreen(bool flag) { IsFullScreen = flag; OnResize?.Invoke(); }
+    public void SetFullScreen(bool flag)
+    {
+        if (IsFullScreen == flag) return;
+        IsFullScreen = flag;
+        (flag ? OnEnterFullScreen : OnLeaveFullScreen)?.Invoke();
+        OnResize?.Invoke();
+    }
     public void SetResizable(bool resizable) => Resizable = resizable;
     public void SetMinimizable(bool minimizable) => Minimizable = minimizable;
     public void SetMaximizable(bool maximizable) => Maximizable = maximizable;
@@ -122,6 +165,13 @@ public class BrowserWindow
     public void SetSkipTaskbar(bool skip) => SkipTaskbar = skip;
     public void SetVisibleOnAllWorkspaces(bool visible) => VisibleOnAllWorkspaces = visible;
     public void SetTitle(string title) => Title = title;
+
+    private void Blur()
+    {
+        if (!IsFocused) return;
+        IsFocused = false;
+        OnBlur?.Invoke();
+    }
 
     private void CenterBounds()
     {

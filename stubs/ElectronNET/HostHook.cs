@@ -154,7 +154,7 @@ public class HostHook
                 var displayState = args[1]!.ToString();
                 if (displayState == "Maximized") window.Maximize();
                 else if (displayState == "Minimized") window.Minimize();
-                else window.Restore();
+                else { window.Restore(); window.Unmaximize(); }
                 break;
         }
         return new { Success = true };
