@@ -19,6 +19,7 @@ public class HostHook
         "dragFeedback-start", "dragFeedback-stop", "lightweight-edit",
     ];
 
+    private static readonly ConcurrentDictionary<string, Func<object[], object?>> _handlers = new();
     private readonly ConcurrentDictionary<string, byte[]> _clipboard = new();
     private readonly ConcurrentDictionary<string, WebView> _views = new();
     private readonly ConcurrentDictionary<string, object[]> _lastCalls = new();
@@ -34,10 +35,19 @@ public class HostHook
     /// <summary>The arguments of the last call of each channel.</summary>
     public IReadOnlyDictionary<string, object[]> LastCalls => _lastCalls;
 
+    /// <summary>Lets a test stand in for the Electron-side script of a channel (null removes it).</summary>
+    public static void Handle(string channel, Func<object[], object?>? handler)
+    {
+        if (handler == null) _handlers.TryRemove(channel, out _);
+        else _handlers[channel] = handler;
+    }
+
+    /// <summary>The answer crosses as JSON, as it does from the host; a channel without a host ability gives default.</summary>
     public Task<T> CallAsync<T>(string socketEventName, params object[] arguments)
     {
         _lastCalls[socketEventName] = arguments;
-        var answer = _unanswered.Contains(socketEventName) ? null : Answer(socketEventName, arguments.Select(ToJson).ToArray());
+        var answer = _handlers.TryGetValue(socketEventName, out var handler) ? handler(arguments)
+            : _unanswered.Contains(socketEventName) ? null : Answer(socketEventName, arguments.Select(ToJson).ToArray());
         return Task.FromResult(answer == null ? default! : JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(answer, _jsonOptions), _jsonOptions)!);
     }
 
