@@ -1,3 +1,5 @@
+using Deku.Services;
+using ElectronNET.API;
 using Norvanex.Services;
 using VulcanShared.Pages.ContentWindow;
 using VulcanShared.Services;
@@ -63,5 +65,28 @@ public class DesktopTests
         Assert.Equal(["/tmp/a.brz", "/tmp/b.brz"], queue.TakeAll(3));
         Assert.False(queue.HasPaths(3));
         Assert.Empty(queue.TakeAll(3));
+    }
+
+    [Fact]
+    public void RecentLocalFilesArePersistedNewestFirstAndKeptInStepWithTheOs()
+    {
+        var home = ScratchHome();
+        var settingsPath = Path.Combine(home, "desktop-settings.json");
+        var recent = new ElectronRecentLocalFiles(new DesktopSettings(settingsPath));
+        int changes = 0;
+        recent.Changed += () => changes++;
+
+        recent.Add("/notes/a.md");
+        recent.Add("/notes/b.md");
+        recent.Add("/notes/a.md");
+        Assert.Equal(["/notes/a.md", "/notes/b.md"], recent.Paths);
+        Assert.Equal(["/notes/a.md", "/notes/b.md"], new ElectronRecentLocalFiles(new DesktopSettings(settingsPath)).Paths);
+        Assert.Contains("/notes/b.md", Electron.App.RecentDocuments);
+
+        recent.Remove("/notes/missing.md");
+        Assert.Equal(3, changes);
+        recent.Clear();
+        Assert.Empty(recent.Paths);
+        Assert.Empty(Electron.App.RecentDocuments);
     }
 }
