@@ -1,0 +1,8 @@
+namespace Deku.Services.Platform;
+
+public interface IPlatformWindow
+{
+    Guid Id { get; }
+    event EventHandler? Activated;
+    event EventHandler? Deactivated;
+}
