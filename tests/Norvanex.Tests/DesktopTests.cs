@@ -1,6 +1,7 @@
 using Deku.Services;
 using ElectronNET.API;
 using Norvanex.Services;
+using TheBrain.Cloud.Core;
 using VulcanShared.Pages.ContentWindow;
 using VulcanShared.Services;
 using Xunit;
@@ -88,5 +89,27 @@ public class DesktopTests
         recent.Clear();
         Assert.Empty(recent.Paths);
         Assert.Empty(Electron.App.RecentDocuments);
+    }
+
+    private sealed class NoHttpClients : System.Net.Http.IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => throw new InvalidOperationException("no server is reached");
+    }
+
+    [Fact]
+    public async Task SsoSignInOpensTheBrowserAndFinishesOnTheCallback()
+    {
+        var provider = new ElectronExternalAuthProvider(new CloudConfiguration { ServerUrl = "https://sso.example" }, new NoHttpClients());
+        var signIn = provider.SignInAsync();
+        var opened = Electron.Shell.Requests.Last();
+        Assert.StartsWith("openExternal https://sso.example/sso/start?response_type=code&redirect_uri=brain", opened);
+
+        Deku.Services.ExternalAuthProviderBase.HandleAuthCallback("https://app.example/auth/callback?code=other&state=stale");
+        Assert.Null(await signIn);
+
+        signIn = provider.SignInAsync();
+        var state = Electron.Shell.Requests.Last().Split("state=")[1];
+        Deku.Services.ExternalAuthProviderBase.HandleAuthCallback($"brain://auth0/callback?code=abc&state={state}");
+        Assert.Equal("abc", await signIn);
     }
 }

@@ -4,6 +4,7 @@ using System.Net.Http;
 
 using TheBrain.Client;
 using TheBrain.Sys.Logging;
+using IHttpClientFactory = TheBrain.Client.IHttpClientFactory;
 
 namespace Norvanex.Services;
 
