@@ -4,8 +4,12 @@ namespace VulcanShared.Pages.ContentWindow;
 public interface IRecentLocalFiles
 {
     event Action? Changed;
+
     IReadOnlyList<string> Paths { get; }
+
     void Add(string path);
+
     void Remove(string path);
+
     void Clear();
 }
