@@ -112,4 +112,31 @@ public class DesktopTests
         Deku.Services.ExternalAuthProviderBase.HandleAuthCallback($"brain://auth0/callback?code=abc&state={state}");
         Assert.Equal("abc", await signIn);
     }
+
+    [Fact]
+    public async Task TextImagesAndCustomFormatsRoundTripThroughTheClipboardService()
+    {
+        var clipboard = new ElectronClipboardService(new ElectronNativeClipboard());
+
+        Assert.True(await clipboard.SetTextAsync("a thought"));
+        Assert.Equal("a thought", await clipboard.GetTextAsync());
+        Assert.False(await clipboard.HasImageAsync());
+
+        using var bitmap = new SkiaSharp.SKBitmap(3, 2);
+        bitmap.Erase(SkiaSharp.SKColors.Red);
+        var png = SkiaSharp.SKImage.FromBitmap(bitmap).Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray();
+        Assert.True(await clipboard.SetImageFromBytesAsync(png));
+        Assert.True(await clipboard.HasImageAsync());
+        using var pasted = SkiaSharp.SKBitmap.Decode(await clipboard.GetImageAsync());
+        Assert.Equal((3, 2), (pasted.Width, pasted.Height));
+        Assert.Equal(SkiaSharp.SKColors.Red, pasted.GetPixel(2, 1));
+
+        var thoughts = new byte[300 * 1024];
+        Random.Shared.NextBytes(thoughts);
+        Assert.True(await clipboard.SetAllFormatsAsync("text", "<b>text</b>", "application/x-thebrain-thoughts", thoughts));
+        Assert.True(await clipboard.ContainsFormatAsync("application/x-thebrain-thoughts"));
+        Assert.Equal(thoughts, await clipboard.GetDataAsync("application/x-thebrain-thoughts"));
+        Assert.Equal("text", await clipboard.GetTextAsync());
+        Assert.False(await clipboard.HasFilesAsync());
+    }
 }
