@@ -139,4 +139,18 @@ public class DesktopTests
         Assert.Equal("text", await clipboard.GetTextAsync());
         Assert.False(await clipboard.HasFilesAsync());
     }
+
+    [Fact]
+    public void DevToolsOpenOnlyWithTodaysPasswordForTheEmail()
+    {
+        var access = new DevToolsAccessService();
+        var password = DevToolsAccessService.GeneratePassword("Ann@Example.com");
+        Assert.False(access.TryEnableDevTools("bob@example.com", password));
+        Assert.False(access.IsDevToolsEnabled);
+        Assert.Null(access.TimeRemaining);
+
+        Assert.True(access.TryEnableDevTools("ann@example.com", password.ToUpperInvariant()));
+        Assert.True(access.IsDevToolsEnabled);
+        Assert.StartsWith("7:5", access.TimeRemaining);
+    }
 }
