@@ -1,5 +1,9 @@
 using System.Reflection;
+using Microsoft.AspNetCore.Components.Server.Circuits;
+using Microsoft.Extensions.DependencyInjection;
 using Norvanex.Services;
+using TheBrain.Client;
+using VulcanShared.Services;
 using VulcanShared.Services.CircuitSupervision;
 using Xunit;
 
@@ -54,6 +58,39 @@ public class BackendTests
         Assert.Null(await service.CaptureGCDumpAsync(Path.Combine(Path.GetTempPath(), "gcdump-" + Guid.NewGuid())));
         Assert.True(await LogCapture.WaitForAsync("GCDump capture failed"));
         Assert.False(service.IsCapturing);
+    }
+
+    [Fact]
+    public void AToolbarOverlayRaisedInATabCircuitReachesTheWindowPageAndItsClickComesBack()
+    {
+        // As Program registers them: one bus, and per circuit a context, a tab state and the overlay service.
+        var services = new ServiceCollection();
+        services.AddSingleton<CircuitMessageBus>();
+        services.AddScoped<ElectronCircuitContext>();
+        services.AddScoped<ICircuitContext>(sp => sp.GetRequiredService<ElectronCircuitContext>());
+        services.AddScoped(_ => new TabState(Guid.NewGuid(), Guid.Empty, null));
+        services.AddScoped<CrossCircuitOverlayService>();
+        services.AddScoped<ICrossCircuitOverlayService>(sp => sp.GetRequiredService<CrossCircuitOverlayService>());
+        services.AddScoped<CircuitHandler>(sp => sp.GetRequiredService<CrossCircuitOverlayService>());
+        using var provider = services.BuildServiceProvider();
+        var bus = provider.GetRequiredService<CircuitMessageBus>();
+        var toolbarSaw = new List<string>();
+        bus.OnMessage += (_, m) => { if (m.Source == CircuitMessageSource.WebPage && m.WindowId == 4) toolbarSaw.Add($"{m.MessageType} {m.Payload}"); };
+
+        using var tab = provider.CreateScope();
+        tab.ServiceProvider.GetRequiredService<ElectronCircuitContext>().Initialize(ElectronCircuitType.PoolView, 4, 1);
+        tab.ServiceProvider.GetRequiredService<TabState>().SetIsActiveTabFunc(() => true);
+        var overlays = tab.ServiceProvider.GetRequiredService<ICrossCircuitOverlayService>();
+        var clicked = new List<string>();
+        overlays.OnToolbarOverlayClicked += (_, id) => clicked.Add(id);
+
+        overlays.NotifyOverlayShowing("dialog-1", isDismissible: true);
+        bus.Publish("toolbar-overlay-clicked", "dialog-1", 4, CircuitMessageSource.WindowPage);
+        bus.Publish("toolbar-overlay-clicked", "dialog-9", 5, CircuitMessageSource.WindowPage);
+        overlays.NotifyOverlayHiding("dialog-1");
+
+        Assert.Equal(new[] { "overlay-showing dialog-1|1", "overlay-hiding dialog-1" }, toolbarSaw);
+        Assert.Equal(new[] { "dialog-1" }, clicked);
     }
 
     private static CircuitSupervisorCore CoreWithDownCircuit(SupervisedCircuitKind kind, bool slotOnScreen = true)

@@ -1,29 +1,28 @@
 namespace Deku.Services;
 
-public record PendingWriteFlushResult(bool Completed, int Pending)
-{
-    public override string ToString() => Completed ? "all writes done" : $"{Pending} write(s) pending";
-}
-
-/// <summary>Keeps the writes still under way so an exit or update can wait for them.</summary>
+/// <summary>Writes (saves of notes and settings) still running; closing and quitting wait for them.</summary>
 public class PendingWriteTracker
 {
-    private readonly List<Task> _writes = new();
+    private readonly HashSet<Task> _pending = new();
 
     public static PendingWriteTracker Default { get; } = new();
 
+    /// <summary>Counts the write as pending until it ends.</summary>
     public void Track(Task write)
     {
-        lock (_writes) _writes.Add(write);
-        write.ContinueWith(_ => { lock (_writes) _writes.Remove(write); });
+        lock (_pending) _pending.Add(write);
+        write.ContinueWith(done => { lock (_pending) _pending.Remove(done); }, TaskScheduler.Default);
     }
 
-    public async Task<PendingWriteFlushResult> FlushAndWaitAsync(TimeSpan timeout)
+    /// <summary>Waits for the pending writes, at most the timeout; Completed tells whether all ended.</summary>
+    public async Task<FlushResult> FlushAndWaitAsync(TimeSpan timeout)
     {
-        Task[] writes;
-        lock (_writes) writes = _writes.ToArray();
-        var all = Task.WhenAll(writes);
+        Task[] pending;
+        lock (_pending) pending = _pending.ToArray();
+        var all = Task.WhenAll(pending);
         var completed = await Task.WhenAny(all, Task.Delay(timeout)) == all;
-        return new(completed, writes.Count(w => !w.IsCompleted));
+        lock (_pending) return new FlushResult(completed, pending.Length, _pending.Count);
     }
+
+    public record FlushResult(bool Completed, int Waited, int StillPending);
 }

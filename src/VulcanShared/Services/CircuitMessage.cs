@@ -18,7 +18,13 @@ public class CircuitMessage
     /// <summary>The circuit (window) the message is for or from; 0 for all.</summary>
     public int CircuitId { get; }
 
+    /// <summary>The window the message is for or from (its circuit id).</summary>
+    public int WindowId => CircuitId;
+
     public CircuitMessageSource Source { get; }
+
+    /// <summary>The tab the message comes from, if any.</summary>
+    public Guid? SourceTabId { get; set; }
 
     /// <summary>The tab the message is for; null for every tab.</summary>
     public Guid? TargetTabId { get; set; }

@@ -6,7 +6,6 @@ public enum CircuitMessageSource
     Server,
     ServerApp,
     Host,
-    Global,
     External,
     Deku,
     Window,
@@ -16,6 +15,10 @@ public enum CircuitMessageSource
     ContainerPage,
     ContentView,
     WebPage,
-    Circuit,
     E2E,
+
+    // A tab's overlay service publishes as Global what the window page reads as WebPage; the
+    // window page publishes as WindowPage what a tab's overlay service reads as Circuit.
+    Global = WebPage,
+    Circuit = WindowPage,
 }
