@@ -1,4 +1,7 @@
+using System.Collections;
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using ElectronNET.API;
 using Microsoft.AspNetCore.Components.Server.Circuits;
 using Microsoft.Extensions.DependencyInjection;
 using Norvanex.Services;
@@ -91,6 +94,72 @@ public class BackendTests
 
         Assert.Equal(new[] { "overlay-showing dialog-1|1", "overlay-hiding dialog-1" }, toolbarSaw);
         Assert.Equal(new[] { "dialog-1" }, clicked);
+    }
+
+    /// <summary>A Blazor circuit with the given id, as the framework's own types make it (no live connection).</summary>
+    internal static Circuit MakeCircuit(string id)
+    {
+        var assembly = typeof(Circuit).Assembly;
+        var hostType = assembly.GetType("Microsoft.AspNetCore.Components.Server.Circuits.CircuitHost")!;
+        var idType = assembly.GetType("Microsoft.AspNetCore.Components.Server.Circuits.CircuitId")!;
+        var all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+        var host = RuntimeHelpers.GetUninitializedObject(hostType);
+        hostType.GetField("<CircuitId>k__BackingField", all)!.SetValue(host, Activator.CreateInstance(idType, all, null, new object[] { "secret-" + id, id }, null));
+        return (Circuit)Activator.CreateInstance(typeof(Circuit), all, null, new[] { host }, null)!;
+    }
+
+    [Fact]
+    public async Task EvictionWaitsOutSuspendGivesAResumeGraceThenTerminatesTheStillDisconnected()
+    {
+        var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder();
+        builder.Services.AddServerSideBlazor();
+        await using var app = builder.Build();
+        var provider = app.Services;
+        using var windowEvents = new ElectronWindowEventService();
+        windowEvents.StartListening();
+        using var power = new ElectronPowerMonitorService(windowEvents);
+        power.Start();
+        using var eviction = new CircuitEvictionService(provider, power);
+        eviction.Start();
+        var tracked = (IDictionary)typeof(CircuitEvictionService).GetField("circuits", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(eviction)!;
+        DateTime? Deadline(string id) => (DateTime?)tracked[id]!.GetType().GetField("DisconnectDeadlineUtc")!.GetValue(tracked[id]);
+        void Expire(string id) => tracked[id]!.GetType().GetField("DisconnectDeadlineUtc")!.SetValue(tracked[id], DateTime.UtcNow.AddSeconds(-1));
+        void Sweep() => typeof(CircuitEvictionService).GetMethod("Sweep", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(eviction, null);
+
+        foreach (var id in new[] { "away", "back" })
+        {
+            var circuit = MakeCircuit(id);
+            eviction.OnCircuitOpened(circuit, "http://127.0.0.1/window");
+            eviction.OnConnectionDown(circuit, "http://127.0.0.1/window");
+        }
+        eviction.OnConnectionUp(MakeCircuit("back"));
+        Assert.InRange(Deadline("away")!.Value, DateTime.UtcNow.AddMinutes(9.9), DateTime.UtcNow.AddMinutes(10));
+        Assert.Null(Deadline("back"));
+
+        Electron.PowerMonitor.Emit("suspend");
+        Assert.True(power.IsSuspended);
+        Expire("away");
+        Sweep();
+        Assert.True(tracked.Contains("away"));
+
+        Electron.PowerMonitor.Emit("resume");
+        Assert.False(power.IsSuspended);
+        Assert.InRange(Deadline("away")!.Value, DateTime.UtcNow.AddMinutes(4.9), DateTime.UtcNow.AddMinutes(5));
+        Expire("away");
+        Sweep();
+        Assert.False(tracked.Contains("away"));
+        Assert.True(tracked.Contains("back"));
+        Assert.True(await LogCapture.WaitForAsync("Terminating circuit disconnected past grace: id=away"));
+    }
+
+    [Fact]
+    public void SupervisorHoldsOffOverSleepAndRecoversAfterResumeGrace()
+    {
+        var core = CoreWithDownCircuit(SupervisedCircuitKind.MainWindow);
+        var resumed = T0.AddHours(8); // the deadline passed while the machine slept
+        core.OnResume(resumed);
+        Assert.Empty(core.Sweep(resumed));
+        Assert.Equal(SupervisorActionType.ReloadWindow, Assert.Single(core.Sweep(resumed + CircuitSupervisorCore.Grace)).Type);
     }
 
     private static CircuitSupervisorCore CoreWithDownCircuit(SupervisedCircuitKind kind, bool slotOnScreen = true)
