@@ -1,5 +1,12 @@
+using System.Collections;
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using ElectronNET.API;
+using Microsoft.AspNetCore.Components.Server.Circuits;
+using Microsoft.Extensions.DependencyInjection;
 using Norvanex.Services;
+using TheBrain.Client;
+using VulcanShared.Services;
 using VulcanShared.Services.CircuitSupervision;
 using Xunit;
 
@@ -54,6 +61,105 @@ public class BackendTests
         Assert.Null(await service.CaptureGCDumpAsync(Path.Combine(Path.GetTempPath(), "gcdump-" + Guid.NewGuid())));
         Assert.True(await LogCapture.WaitForAsync("GCDump capture failed"));
         Assert.False(service.IsCapturing);
+    }
+
+    [Fact]
+    public void AToolbarOverlayRaisedInATabCircuitReachesTheWindowPageAndItsClickComesBack()
+    {
+        // As Program registers them: one bus, and per circuit a context, a tab state and the overlay service.
+        var services = new ServiceCollection();
+        services.AddSingleton<CircuitMessageBus>();
+        services.AddScoped<ElectronCircuitContext>();
+        services.AddScoped<ICircuitContext>(sp => sp.GetRequiredService<ElectronCircuitContext>());
+        services.AddScoped(_ => new TabState(Guid.NewGuid(), Guid.Empty, null));
+        services.AddScoped<CrossCircuitOverlayService>();
+        services.AddScoped<ICrossCircuitOverlayService>(sp => sp.GetRequiredService<CrossCircuitOverlayService>());
+        services.AddScoped<CircuitHandler>(sp => sp.GetRequiredService<CrossCircuitOverlayService>());
+        using var provider = services.BuildServiceProvider();
+        var bus = provider.GetRequiredService<CircuitMessageBus>();
+        var toolbarSaw = new List<string>();
+        bus.OnMessage += (_, m) => { if (m.Source == CircuitMessageSource.WebPage && m.WindowId == 4) toolbarSaw.Add($"{m.MessageType} {m.Payload}"); };
+
+        using var tab = provider.CreateScope();
+        tab.ServiceProvider.GetRequiredService<ElectronCircuitContext>().Initialize(ElectronCircuitType.PoolView, 4, 1);
+        tab.ServiceProvider.GetRequiredService<TabState>().SetIsActiveTabFunc(() => true);
+        var overlays = tab.ServiceProvider.GetRequiredService<ICrossCircuitOverlayService>();
+        var clicked = new List<string>();
+        overlays.OnToolbarOverlayClicked += (_, id) => clicked.Add(id);
+
+        overlays.NotifyOverlayShowing("dialog-1", isDismissible: true);
+        bus.Publish("toolbar-overlay-clicked", "dialog-1", 4, CircuitMessageSource.WindowPage);
+        bus.Publish("toolbar-overlay-clicked", "dialog-9", 5, CircuitMessageSource.WindowPage);
+        overlays.NotifyOverlayHiding("dialog-1");
+
+        Assert.Equal(new[] { "overlay-showing dialog-1|1", "overlay-hiding dialog-1" }, toolbarSaw);
+        Assert.Equal(new[] { "dialog-1" }, clicked);
+    }
+
+    /// <summary>A Blazor circuit with the given id, as the framework's own types make it (no live connection).</summary>
+    internal static Circuit MakeCircuit(string id)
+    {
+        var assembly = typeof(Circuit).Assembly;
+        var hostType = assembly.GetType("Microsoft.AspNetCore.Components.Server.Circuits.CircuitHost")!;
+        var idType = assembly.GetType("Microsoft.AspNetCore.Components.Server.Circuits.CircuitId")!;
+        var all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+        var host = RuntimeHelpers.GetUninitializedObject(hostType);
+        hostType.GetField("<CircuitId>k__BackingField", all)!.SetValue(host, Activator.CreateInstance(idType, all, null, new object[] { "secret-" + id, id }, null));
+        return (Circuit)Activator.CreateInstance(typeof(Circuit), all, null, new[] { host }, null)!;
+    }
+
+    [Fact]
+    public async Task EvictionWaitsOutSuspendGivesAResumeGraceThenTerminatesTheStillDisconnected()
+    {
+        var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder();
+        builder.Services.AddServerSideBlazor();
+        await using var app = builder.Build();
+        var provider = app.Services;
+        using var windowEvents = new ElectronWindowEventService();
+        windowEvents.StartListening();
+        using var power = new ElectronPowerMonitorService(windowEvents);
+        power.Start();
+        using var eviction = new CircuitEvictionService(provider, power);
+        eviction.Start();
+        var tracked = (IDictionary)typeof(CircuitEvictionService).GetField("circuits", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(eviction)!;
+        DateTime? Deadline(string id) => (DateTime?)tracked[id]!.GetType().GetField("DisconnectDeadlineUtc")!.GetValue(tracked[id]);
+        void Expire(string id) => tracked[id]!.GetType().GetField("DisconnectDeadlineUtc")!.SetValue(tracked[id], DateTime.UtcNow.AddSeconds(-1));
+        void Sweep() => typeof(CircuitEvictionService).GetMethod("Sweep", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(eviction, null);
+
+        foreach (var id in new[] { "away", "back" })
+        {
+            var circuit = MakeCircuit(id);
+            eviction.OnCircuitOpened(circuit, "http://127.0.0.1/window");
+            eviction.OnConnectionDown(circuit, "http://127.0.0.1/window");
+        }
+        eviction.OnConnectionUp(MakeCircuit("back"));
+        Assert.InRange(Deadline("away")!.Value, DateTime.UtcNow.AddMinutes(9.9), DateTime.UtcNow.AddMinutes(10));
+        Assert.Null(Deadline("back"));
+
+        Electron.PowerMonitor.Emit("suspend");
+        Assert.True(power.IsSuspended);
+        Expire("away");
+        Sweep();
+        Assert.True(tracked.Contains("away"));
+
+        Electron.PowerMonitor.Emit("resume");
+        Assert.False(power.IsSuspended);
+        Assert.InRange(Deadline("away")!.Value, DateTime.UtcNow.AddMinutes(4.9), DateTime.UtcNow.AddMinutes(5));
+        Expire("away");
+        Sweep();
+        Assert.False(tracked.Contains("away"));
+        Assert.True(tracked.Contains("back"));
+        Assert.True(await LogCapture.WaitForAsync("Terminating circuit disconnected past grace: id=away"));
+    }
+
+    [Fact]
+    public void SupervisorHoldsOffOverSleepAndRecoversAfterResumeGrace()
+    {
+        var core = CoreWithDownCircuit(SupervisedCircuitKind.MainWindow);
+        var resumed = T0.AddHours(8); // the deadline passed while the machine slept
+        core.OnResume(resumed);
+        Assert.Empty(core.Sweep(resumed));
+        Assert.Equal(SupervisorActionType.ReloadWindow, Assert.Single(core.Sweep(resumed + CircuitSupervisorCore.Grace)).Type);
     }
 
     private static CircuitSupervisorCore CoreWithDownCircuit(SupervisedCircuitKind kind, bool slotOnScreen = true)
