@@ -7,4 +7,7 @@ public interface IClientLogic
 {
     /// <summary>The accounts signed in on this machine.</summary>
     IReadOnlyList<Account> SignedInAccounts { get; }
+
+    /// <summary>The user's connection to the server.</summary>
+    Task<IServerLogicConnector> GetServerLogicConnectorAsync(Guid userId);
 }

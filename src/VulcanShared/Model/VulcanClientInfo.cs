@@ -20,6 +20,9 @@ public class VulcanClientInfo
 
     public event EventHandler? KeyboardShortcutsChanged;
 
+    /// <summary>The host that links to the user's thoughts name; the local user's brains are on no server.</summary>
+    public Task<string?> GetBrainThoughtLinkRemoteHostAsync() => Task.FromResult<string?>(null);
+
     public Dictionary<string, List<KeyboardInputBinding>> GetLoadedInputBindings()
     {
         lock (_gate)

@@ -1,0 +1,10 @@
+using TheBrain.Core.Response;
+
+namespace TheBrain.Client;
+
+/// <summary>A user's connection to the server side of the app's logic.</summary>
+public interface IServerLogicConnector
+{
+    /// <summary>The address of the web client that links to thoughts open in.</summary>
+    Task<ItemResponse<string>> GetFrontEndBaseUrlAsync();
+}
