@@ -9,11 +9,21 @@ public class CircuitMessageBus : ICircuitMessageBus
 
     public event EventHandler<CircuitMessage>? OnMessage;
 
+    public int SubscriberCount => OnMessage?.GetInvocationList().Length ?? 0;
+
+    /// <summary>Message types that are published too often to log.</summary>
+    public HashSet<string> SuppressedLogMessageTypes { get; } = new();
+
     public void Publish(string messageType, string? payload, int circuitId, CircuitMessageSource source)
         => Publish(new CircuitMessage(messageType, payload, circuitId, source));
 
     public void Publish(CircuitMessage message)
     {
+        if (!SuppressedLogMessageTypes.Contains(message.MessageType))
+        {
+            logger.Debug(LogMessage.Create($"Circuit message '{message.MessageType}' for window {message.WindowId} from {message.Source}"));
+        }
+
         foreach (EventHandler<CircuitMessage> handler in OnMessage?.GetInvocationList() ?? Array.Empty<Delegate>())
         {
             try
