@@ -1,6 +1,7 @@
 using System.Text.Json;
 using TheBrain.Core;
 using TheBrain.Core.Model;
+using Venus;
 
 namespace TheBrain.Client;
 
@@ -69,6 +70,14 @@ public class BrainContext
             }
             return thought.Id;
         }));
+    }
+
+    /// <summary>The brain's settings (settings.json in its folder), else the defaults.</summary>
+    public BrainSettings GetBrainDefaultSettings()
+    {
+        var path = Path.Combine(_directory, "settings.json");
+        lock (BrainStore.WriteLock)
+            return File.Exists(path) ? JsonSerializer.Deserialize<BrainSettings>(File.ReadAllText(path)) ?? new() : new();
     }
 
     private string NotePath(Guid thoughtId) => Path.Combine(_directory, thoughtId.ToString(), "Notes", "Notes.md");
