@@ -13,12 +13,18 @@ public class VulcanClientInfo
 
     public Account? Account { get; set; }
 
+    /// <summary>The signed-in user, or the local user when signed out.</summary>
+    public Guid UserId => Account?.UserId ?? Account.LOCAL_USER_ID;
+
     public bool IsLoggedIn => Account?.UserId is { } userId && userId != Account.LOCAL_USER_ID;
 
     /// <summary>Set when the native menu shows Undo/Redo, so that the page's context menu leaves them out.</summary>
     public bool NativeMenuOwnsSystemUndoRedo { get; set; }
 
     public event EventHandler? KeyboardShortcutsChanged;
+
+    /// <summary>The host that links to the user's thoughts name; the local user's brains are on no server.</summary>
+    public Task<string?> GetBrainThoughtLinkRemoteHostAsync() => Task.FromResult<string?>(null);
 
     public Dictionary<string, List<KeyboardInputBinding>> GetLoadedInputBindings()
     {
