@@ -17,9 +17,11 @@ namespace Norvanex.Tests;
 [Collection("ApplicationMenu")]
 public class MenuTests
 {
-    private sealed class LocalClientLogic : IClientLogic
+    /// <summary>The local user's client logic: no account signed in, nothing else asked of it.</summary>
+    public class LocalClientLogic : System.Reflection.DispatchProxy
     {
-        public IReadOnlyList<Account> SignedInAccounts { get; } = new List<Account>();
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args)
+            => method!.Name == "get_SignedInAccounts" ? new List<Account>() : throw new NotSupportedException(method.Name);
     }
 
     private sealed class NoLocalizerHelper : ILocalizerHelper { }
@@ -36,7 +38,7 @@ public class MenuTests
         services.AddSingleton<ILocalizerHelper, NoLocalizerHelper>();
         services.AddSingleton(new DesktopSettings(Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "desktop-settings.json")));
         services.AddSingleton<IRecentLocalFiles, ElectronRecentLocalFiles>();
-        services.AddSingleton<IClientLogic, LocalClientLogic>();
+        services.AddSingleton(System.Reflection.DispatchProxy.Create<IClientLogic, LocalClientLogic>());
         services.AddSingleton<EventBus>();
         services.AddSingleton<ChannelSignInGate>();
         services.AddSingleton<ElectronMenuService>();
