@@ -18,9 +18,6 @@ public class CircuitMessage
     /// <summary>The window the message is for or from; 0 for all.</summary>
     public int WindowId { get; }
 
-    /// <summary>The window the message is for or from (its circuit id).</summary>
-    public int WindowId => CircuitId;
-
     public CircuitMessageSource Source { get; }
 
     /// <summary>The tab the message comes from, if any.</summary>
@@ -28,6 +25,4 @@ public class CircuitMessage
 
     /// <summary>The tab the message is for; null for every tab.</summary>
     public Guid? TargetTabId { get; set; }
-
-    public Guid? SourceTabId { get; set; }
 }
