@@ -18,7 +18,9 @@ public class BrainProvider
         _brains[(userId, brain.Id)] = brain;
     }
 
-    /// <summary>The brain, or null if the user has no such brain (any more).</summary>
+    /// <summary>The brain, or null if the user has no such brain (any more); with no user (an older layout), any user's.</summary>
     public Task<ExtendedBrainInfo> TryGetBrainAsync(Guid userId, Guid brainId, AccessContext? accessContext = null) =>
-        Task.FromResult(_brains.TryGetValue((userId, brainId), out var brain) ? brain : null);
+        Task.FromResult(userId == Guid.Empty
+            ? _brains.Values.FirstOrDefault(brain => brain.Id == brainId)
+            : _brains.TryGetValue((userId, brainId), out var brain) ? brain : null);
 }

@@ -129,7 +129,7 @@ public sealed class ElectronAccountLayoutHost : IAccountLayoutHost
         var activeTab = windowTabManager.GetActiveTab();
         if (activeTab is null)
         {
-            await windowTabManager.CreateBrainsTabAsync(setCurrentTabAsActiveTab: true);
+            await windowTabManager.CreateBrainsTabAsync(activateTab: true);
         }
         else if (!activeTab.IsBrainsListPageTab)
         {
