@@ -1,6 +1,7 @@
 // Stand-in for ElectronNET.API.HostHook: answers the app's Electron-side scripts (host hooks) from in-memory state.
 // Window, view and placement channels read and change the in-memory windows and views; channels whose work is a
 // renderer's, a printer's or the OS's are not answered (null), as from a host without that ability.
+using System.Collections.Concurrent;
 using System.Text.Json;
 
 namespace ElectronNET.API;
@@ -17,8 +18,16 @@ public class HostView
 
 public class HostHook
 {
-    private static readonly JsonSerializerOptions Options = new() { PropertyNameCaseInsensitive = true };
+    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
+    private static readonly ConcurrentDictionary<string, Func<object[], object?>> _testHandlers = new();
     private readonly Dictionary<string, Func<JsonElement[], object?>> _handlers;
+
+    /// <summary>Lets a test stand in for the Electron-side script of a channel (null removes it).</summary>
+    public static void Handle(string channel, Func<object[], object?>? handler)
+    {
+        if (handler == null) _testHandlers.TryRemove(channel, out _);
+        else _testHandlers[channel] = handler;
+    }
     private readonly List<HostView> _views = new();
     private int _lastViewId;
 
@@ -58,11 +67,12 @@ public class HostHook
 
     public int ToolbarHeight { get; private set; }
 
+    /// <summary>The answer crosses as JSON, as it does from the host; a channel nobody answers gives default.</summary>
     public Task<T> CallAsync<T>(string socketEventName, params object[] arguments)
     {
-        if (!_handlers.TryGetValue(socketEventName, out var handler))
-            return Task.FromResult(default(T)!);
-        var answer = handler(arguments.Select(ToElement).ToArray());
+        var answer = _testHandlers.TryGetValue(socketEventName, out var testHandler) ? testHandler(arguments)
+            : _handlers.TryGetValue(socketEventName, out var handler) ? handler(arguments.Select(ToElement).ToArray())
+            : null;
         return Task.FromResult(answer == null ? default! : JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(answer), Options)!);
     }
 
