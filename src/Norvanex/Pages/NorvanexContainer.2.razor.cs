@@ -262,8 +262,8 @@ namespace Norvanex.Pages
             {
                 _maintenanceMessage = message;
                 _maintenanceProgressValue = 0;
-                _maintenanceProgressMessage = message;
-                _isMaintenanceMode = true;
+                _maintenanceMessage = message;
+                _showMaintenanceMode = true;
             });
             
             _maintenanceProgress = progress;
@@ -281,7 +281,7 @@ namespace Norvanex.Pages
             await InvokeAsync(() =>
             {
                 _maintenanceProgressValue = 100;
-                _maintenanceProgressMessage = message;
+                _maintenanceMessage = message;
             });
 
             await Task.Delay(1500);
@@ -297,7 +297,7 @@ namespace Norvanex.Pages
                 
             await InvokeAsync(() =>
             {
-                _isMaintenanceMode = false;
+                _showMaintenanceMode = false;
             });
         }
 
@@ -305,6 +305,9 @@ namespace Norvanex.Pages
         {
             await WindowManager.CloseAllWindowsAndExitAsync();
         }
+
+        // The window manager reports maintenance progress through the Progress<double> it hands in.
+        Progress<double> MaintenanceProgress => _maintenanceProgress as Progress<double> ?? new Progress<double>();
 
         void OnMaintenanceProgressChanged(object sender, double progress)
         {
@@ -689,182 +692,6 @@ namespace Norvanex.Pages
                 .EnableExceptionLogging("NorvanexContainer.RestoreStandaloneContentWindows");
         }
 
-        async Task SendMenuStateSnapshotAsync()
-        {
-            // Only one push runs at a time. A push requested mid-flight coalesces into a
-            // single rerun after the gate releases.
-            if (Interlocked.CompareExchange(ref _menuSnapshotPushing, 1, 0) != 0)
-            {
-                _menuSnapshotRerunQueued = true;
-                return;
-            }
-
-            try
-            {
-                // Let this container settle before its first pass reaches the native menu.
-                var passAge = Environment.TickCount64 - _containerCreatedTicks;
-                if (passAge < InitialMenuSnapshotDelayMs)
-                    await Task.Delay((int)(InitialMenuSnapshotDelayMs - passAge));
-
-                // Past the fixed settle, wait for the page to signal that its content is
-                // real; the container's age bounds the wait for pages that never notify.
-                if (!_initialPageSettled.Task.IsCompleted)
-                {
-                    var waitMs = MaxInitialMenuSnapshotWaitMs - (int)(Environment.TickCount64 - _containerCreatedTicks);
-                    if (waitMs > 0)
-                        await Task.WhenAny(_initialPageSettled.Task, Task.Delay(waitMs));
-                }
-
-                do
-                {
-                    _menuSnapshotRerunQueued = false;
-                    var pass = Stopwatch.StartNew();
-                    await SendMenuStateSnapshotCoreAsync();
-
-                    if (pass.ElapsedMilliseconds > 500)
-                    {
-                        logger.Debug(LogMessage.Create(
-                            $"Menu snapshot pass took {pass.ElapsedMilliseconds}ms " +
-                            $"({_menuCommandIds?.Count ?? 0} commands, lists {(_lastPassRebuiltLists ? $"rebuilt in {_lastPassListMs}ms" : "cached")}" +
-                            $"{(_lastPassSlowPulls is { } slow ? $", slow pulls: {slow}" : "")})"), 2347);
-                    }
-
-                    // Breathe between passes so input handlers can interleave rather
-                    // than starving behind a burst of requests.
-                    if (_menuSnapshotRerunQueued && !_isDisposed && !_menuPassAbandoned)
-                        await Task.Delay(250);
-                }
-                while (_menuSnapshotRerunQueued && !_isDisposed && !_menuPassAbandoned);
-            }
-            finally
-            {
-                Interlocked.Exchange(ref _menuSnapshotPushing, 0);
-            }
-        }
-
-        async Task SendMenuStateSnapshotCoreAsync()
-        {
-            if (_commandStatusHub == null || _menuCommandIds.Count == 0)
-                return;
-
-            var context = new CommandContext(InteractionManager);
-            var menuCommandStatuses = new Dictionary<string, MenuCommandStatus>();
-            _lastPassRebuiltLists = false;
-            _lastPassSlowPulls = default;
-
-            foreach (var commandId in _menuCommandIds)
-            {
-                // Checkable (toggle) commands always take the fully evaluated
-                // CanExecuteCommand path, even when they are also visibility-gated,
-                // so their checked state stays current.
-                var isVisibilityGated = _menuVisibilityGatedIds != null &&
-                                        _menuVisibilityGatedIds.Contains(commandId) &&
-                                        (_menuCheckableIds == null || !_menuCheckableIds.Contains(commandId));
-
-                // Fast path: visibility-gated commands are hidden in this window right now,
-                // so skip the full (and potentially expensive) CanExecuteCommand check.
-                // Send a sentinel status that forces SetCommandVisible(false) in Desktop.
-                if (isVisibilityGated)
-                {
-                    var checkableGated = _menuCheckableIds != null && _menuCheckableIds.Contains(commandId);
-                    menuCommandStatuses[commandId] = new MenuCommandStatus(
-                        visibilitySentinel: true, isCheckable: checkableGated,
-                        inBrainsListOnly: _commandStatusHub.CommandsThatAreInBrainsListOnly.Contains(commandId),
-                        inTabPageOnly: _commandStatusHub.CommandsThatAreInTabPageOnly.Contains(commandId));
-                    continue;
-                }
-
-                // A command gated on the focused editor surface cannot be visible off the
-                // surface, so the CanExecute pull is skipped while the gate answers false
-                // and the same sentinel is sent.
-                if (_menuEditorFocusGatedIds != null &&
-                    _menuEditorFocusGatedIds.Contains(commandId) &&
-                    InteractionManager.InteractionContext.GetCommandEnabled(commandId) != true)
-                {
-                    var focusGatedCheckable = _menuCheckableIds != null && _menuCheckableIds.Contains(commandId);
-                    menuCommandStatuses[commandId] = new MenuCommandStatus(
-                        visibilitySentinel: true, isCheckable: focusGatedCheckable,
-                        inBrainsListOnly: _commandStatusHub.CommandsThatAreInBrainsListOnly.Contains(commandId),
-                        inTabPageOnly: _commandStatusHub.CommandsThatAreInTabPageOnly.Contains(commandId));
-                    continue;
-                }
-
-                var pullStarted = Environment.TickCount64;
-                var executor = VulcanCommandManager.GetCommandById(InteractionManager, commandId);
-                var isVisible = executor.CanExecuteCommand(context, false);
-                var status = executor.GetCommandStatusNow(false);
-
-                var pullMs = Environment.TickCount64 - pullStarted;
-                if (pullMs > 500 && (_lastPassSlowPulls is not { } worstSoFar || pullMs > worstSoFar.Ms))
-                    _lastPassSlowPulls = (pullMs, commandId);
-
-                menuCommandStatuses[commandId] = new MenuCommandStatus
-                {
-                    Disabled = status.Disabled,
-                    IsHidden = !isVisible || status.IsHidden,
-                    Checked = status.Checked,
-                    IsCheckable = _menuCheckableIds != null && _menuCheckableIds.Contains(commandId),
-                    InBrainsListOnly = _commandStatusHub.CommandsThatAreInBrainsListOnly.Contains(commandId),
-                    InTabPageOnly = _commandStatusHub.CommandsThatAreInTabPageOnly.Contains(commandId),
-                };
-            }
-
-            // Build one dynamic list per registered dynamic-list command ID. Rebuild
-            // only when something marked the lists dirty; otherwise reuse the cache so
-            // ordinary state updates stay on the small incremental path.
-            Dictionary<string, List<DynamicMenuItem>> menuDynamicLists;
-            if (_menuDynamicListIds.Count > 0 && (_menuListsDirty || _menuDynamicListsCache == null))
-            {
-                var rebuildStarted = Environment.TickCount64;
-
-                menuDynamicLists = new Dictionary<string, List<DynamicMenuItem>>();
-                var sharedWindowLists = new Dictionary<string, List<DynamicMenuItem>>();
-
-                foreach (var listId in _menuDynamicListIds)
-                {
-                    List<DynamicMenuItem> items;
-                    if (listId == WindowSwitchCommandLookup.SWITCH_WINDOW_COMMAND_ID)
-                    {
-                        if (!sharedWindowLists.TryGetValue(WindowSwitchCommandLookup.SWITCH_WINDOW_COMMAND_ID, out items!))
-                        {
-                            items = BuildWindowList();
-                            sharedWindowLists[WindowSwitchCommandLookup.SWITCH_WINDOW_COMMAND_ID] = items;
-                        }
-                    }
-                    else
-                    {
-                        items = await BuildDynamicListAsync(listId);
-                    }
-
-                    menuDynamicLists[listId] = items;
-                }
-
-                _menuDynamicListsCache = menuDynamicLists;
-                _menuListsDirty = false;
-                _lastPassRebuiltLists = true;
-                _lastPassListMs = Environment.TickCount64 - rebuildStarted;
-            }
-            else
-            {
-                menuDynamicLists = _menuDynamicListsCache ?? new Dictionary<string, List<DynamicMenuItem>>();
-            }
-
-            var isMenuTab = IsFocusedWindowActiveTab();
-
-            var json = JsonSerializer.Serialize(new MenuStateSnapshot
-            {
-                SourceTabId = TabState.TabId ?? Guid.Empty,
-                SourceWindowId = _windowId,
-                IsMenuTab = isMenuTab,
-                IsDefaultTabSwitchValid = TabState.IsActiveTab,
-                MenuCommandStatuses = menuCommandStatuses,
-                MenuDynamicLists = menuDynamicLists
-            });
-
-            // Broadcast via CircuitMessageBus with container as source
-            CircuitMessageBus.Publish(new CircuitMessage("menu-state-snapshot", json, source: CircuitMessageSource.ContainerPage));
-        }
-
         static void AddOverflowRow(List<DynamicMenuItem> rows, int overflowCount)
         {
             if (overflowCount > 0)
@@ -874,129 +701,6 @@ namespace Norvanex.Pages
                     Label = Localization.GetText("NativeMenu.Item.MoreItems", new[] { overflowCount.ToString("N0") }),
                     Enabled = false
                 });
-        }
-
-        /// <summary>
-        /// Builds dynamic menu items for the given dynamic-list command ID.
-        /// Routes to the appropriate command lookup implementation.
-        /// </summary>
-        async Task<List<DynamicMenuItem>> BuildDynamicListAsync(string listId)
-        {
-            switch (listId)
-            {
-                case WindowSwitchCommandLookup.SWITCH_WINDOW_COMMAND_ID:
-                    return BuildWindowList();
-
-                case BookmarksCommandLookup.DYNAMIC_BOOKMARKS_COMMAND_ID:
-                {
-                    var bookmarks = await new BookmarksCommandLookup().GetCommandLookupItemsAsync(InteractionManager);
-                    var limited = bookmarks.Take(DynamicListMaxItems).ToList();
-                    return limited.Select(b => new DynamicMenuItem
-                    {
-                        Id = b.ThoughtId?.ToString() ?? string.Empty,
-                        Label = b.Name,
-                        // Submenu "back" rows only - tooltips on ordinary rows are noise.
-                        Tooltip = b.FullPathText == "/-/" ? b.ThoughtPath : null
-                    }).ToList();
-                }
-
-                case BrainsListCommandLookup.DYNAMIC_BRAINS_COMMAND_ID:
-                {
-                    var brains = await new BrainsListCommandLookup().GetCommandLookupItemsAsync(
-                        InteractionManager, tabPageBrain: InteractionManager.SelectedRemoteBrain);
-                    var limited = brains.Take(DynamicListMaxItems).ToList();
-
-                    var items = limited.Select(b => new DynamicMenuItem
-                    {
-                        Id = b.TabPageBrainId?.ToString() ?? string.Empty,
-                        Label = b.Name,
-                        GroupId = b.GroupId?.ToString(),
-                        LevelText = b.LevelText,
-                        IsInTrash = b.IsInTrash,
-                        IsAlsoInTrash = b.IsAlsoInTrash,
-                        IsInOtherBrain = b.IsInOtherBrain,
-                        // Submenu "back" rows only - tooltips on ordinary rows are noise.
-                        Tooltip = b.FullPathText == "/-/" ? b.ThoughtPath : null
-                    }).ToList();
-
-                    AddOverflowRow(items, brains.Count - limited.Count);
-
-                    return items;
-                }
-
-                case BrainHistoryNextCommandLookup.DYNAMIC_BRAINHISTORYNEXT_COMMAND_ID:
-                {
-                    var entries = await new BrainHistoryNextCommandLookup().GetCommandLookupItemsAsync(InteractionManager);
-                    var limited = entries.Take(DynamicListMaxItems).ToList();
-                    var items = limited.Select(thought => new DynamicMenuItem
-                    {
-                        Id = thought.Id?.ToString() ?? string.Empty,
-                        Label = thought.Name,
-                        GroupId = thought.ColorId?.ToString(),
-                        LevelText = thought.LevelText,
-                        IsInTrash = thought.IsInTrash,
-                        IsAlsoInTrash = thought.IsAlsoInTrash,
-                        IsInOtherBrain = thought.IsInOtherBrain,
-                        Enabled = !thought.IsInOtherBrain
-                    }).ToList();
-
-                    AddOverflowRow(items, entries.Count - limited.Count);
-
-                    return items;
-                }
-
-                case BrainHistoryPreviousCommandLookup.DYNAMIC_BRAINHISTORYPREVIOUS_COMMAND_ID:
-                {
-                    var entries = await new BrainHistoryPreviousCommandLookup().GetCommandLookupItemsAsync(InteractionManager);
-                    var limited = entries.Take(DynamicListMaxItems).ToList();
-                    var items = limited.Select(thought => new DynamicMenuItem
-                    {
-                        Id = thought.Id?.ToString() ?? string.Empty,
-                        Label = thought.Name,
-                        GroupId = thought.ColorId?.ToString(),
-                        LevelText = thought.LevelText,
-                        IsInTrash = thought.IsInTrash,
-                        IsAlsoInTrash = thought.IsAlsoInTrash,
-                        IsInOtherBrain = thought.IsInOtherBrain,
-                        Enabled = !thought.IsInOtherBrain
-                    }).ToList();
-
-                    AddOverflowRow(items, entries.Count - limited.Count);
-
-                    return items;
-                }
-
-                case ActionRecentsCommandLookup.DYNAMIC_ACTIONRECENTS_COMMAND_ID:
-                {
-                    var items = await new ActionRecentsCommandLookup().GetCommandLookupItemsAsync(InteractionManager);
-                    var limited = items.Take(DynamicListMaxItems).ToList();
-                    return limited.Select(item => new DynamicMenuItem
-                    {
-                        Id = item.Action switch
-                        {
-                            CommandLine commandLine => commandLine.CommandText,
-                            _ => Localizer.GetString($"{item.MenuCommand.Category}.{item.MenuCommand.DisplayText}")
-                        },
-                        Label = item.MenuCommand.ContextualText ?? item.MenuCommand.DisplayText,
-                        Icon = item.MenuCommand.Icon
-                    }).ToList();
-                }
-
-                case CalendarCommandLookup.DYNAMIC_CALENDAR_COMMAND_ID:
-                {
-                    var items = new CalendarCommandLookup().GetCommandLookupItemsAsync(InteractionManager).Result;
-                    var limited = items.Take(DynamicListMaxItems).ToList();
-                    return limited.Select(calItem => new DynamicMenuItem
-                    {
-                        Id = string.Empty,
-                        Label = calItem.MenuCommand.ContextualText ?? calItem.MenuCommand.DisplayText,
-                        Icon = calItem.MenuCommand.Icon
-                    }).ToList();
-                }
-
-                default:
-                    return new List<DynamicMenuItem>();
-            }
         }
 
         /// <summary>
@@ -1068,20 +772,6 @@ namespace Norvanex.Pages
             }
             Walk(root, 0);
             return result;
-        }
-
-        #endregion
-
-        #region Menu State Snapshot Classes
-
-        class MenuStateSnapshot
-        {
-            public Guid SourceTabId { get; set; }
-            public int SourceWindowId { get; set; }
-            public bool IsMenuTab { get; set; }
-            public bool IsDefaultTabSwitchValid { get; set; }
-            public Dictionary<string, MenuCommandStatus> MenuCommandStatuses { get; set; }
-            public Dictionary<string, List<DynamicMenuItem>> MenuDynamicLists { get; set; }
         }
 
         #endregion

@@ -169,7 +169,7 @@ namespace Norvanex.Pages
 
                 if (_windowId == 0)
                 {
-                    await RecoverWindowIdFromJSAsync();
+                    await RecoverWindowIdFromJsAsync();
                 }
 
                 HandleFirstCompleteRenderSetupAsync().EnableExceptionLogging("NorvanexContainer.OnAfterRenderAsync");

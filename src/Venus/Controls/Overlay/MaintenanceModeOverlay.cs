@@ -33,7 +33,7 @@ public class MaintenanceModeOverlay : ComponentBase
         else
         {
             builder.OpenElement(9, "progress");
-            builder.AddAttribute(10, "max", "1");
+            builder.AddAttribute(10, "max", "100");
             builder.AddAttribute(11, "value", ProgressValue.ToString(CultureInfo.InvariantCulture));
             builder.CloseElement();
         }
