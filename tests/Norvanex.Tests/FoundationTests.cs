@@ -82,6 +82,19 @@ public class StartupFoundationTests
     }
 
     [Fact]
+    public async Task AProxySettingIsHandedToTheHost()
+    {
+        var settings = new TheBrain.Client.CoreSettings { UseProxy = true, ProxyAddress = "proxy.local", ProxyPort = "3128", ProxyAuthenticationRequired = true, ProxyUsername = "me", ProxyPassword = "pw" };
+        await ElectronProxyService.ApplyProxyConfigurationAsync(settings);
+        var config = System.Text.Json.JsonDocument.Parse((string)ElectronNET.API.Electron.HostHook.LastCalls["proxy-configure"][0]).RootElement;
+        Assert.Equal("""{"enabled":true,"address":"proxy.local","port":"3128","authenticationRequired":true,"username":"me","password":"pw"}""", config.GetRawText());
+
+        await ElectronProxyService.ApplyProxyConfigurationAsync(new TheBrain.Client.CoreSettings { ProxyAddress = "ignored", ProxyUsername = "me" });
+        config = System.Text.Json.JsonDocument.Parse((string)ElectronNET.API.Electron.HostHook.LastCalls["proxy-configure"][0]).RootElement;
+        Assert.Equal("""{"enabled":false,"address":null,"port":null,"authenticationRequired":false,"username":null,"password":null}""", config.GetRawText());
+    }
+
+    [Fact]
     public void SharedPathsBecomeLinksFilesAndFolderCounts()
     {
         var folder = Directory.CreateTempSubdirectory("norvanex-share").FullName;
