@@ -4,3 +4,4 @@ namespace TheBrain.Core.Serialization { }
 namespace TheBrain.Search { }
 namespace TheBrain.Client.Data.Repositories { }
 namespace Deku.Services.Logging { }
+namespace Deku.Services.Backup { }
