@@ -111,6 +111,7 @@ public class BackendTests
     [Fact]
     public async Task EvictionWaitsOutSuspendGivesAResumeGraceThenTerminatesTheStillDisconnected()
     {
+        LogCapture.Begin();
         var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder();
         builder.Services.AddServerSideBlazor();
         await using var app = builder.Build();

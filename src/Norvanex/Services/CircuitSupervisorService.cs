@@ -434,7 +434,7 @@ public class CircuitSupervisorService : IDisposable
 
     private async Task DrainRendererEvents()
     {
-        var result = await HostHookHelper.CallAsync<SupervisorEventsResult>("supervisor-drainEvents");
+        var result = await HostHookHelper.CallAsync<SupervisorEventsResult>("supervisor-drainEvents", logger);
         var events = result?.Events;
         if (events == null || events.Count == 0)
         {
