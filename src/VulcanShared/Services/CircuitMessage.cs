@@ -22,6 +22,4 @@ public class CircuitMessage
 
     /// <summary>The tab the message is for; null for every tab.</summary>
     public Guid? TargetTabId { get; set; }
-
-    public Guid? SourceTabId { get; set; }
 }
