@@ -96,6 +96,48 @@ public class BackendTests
         Assert.Equal(new[] { "dialog-1" }, clicked);
     }
 
+    private sealed class KeyLocalizer : TheBrain.Sys.ILocalizer
+    {
+        public string this[string id] => id;
+    }
+
+    [Fact]
+    public async Task SleepPausesWebEmbedPollingAndWakingResumesIt()
+    {
+        // As Program joins them: the power monitor's suspend and resume drive the browser view manager.
+        using var windowEvents = new ElectronWindowEventService();
+        windowEvents.StartListening();
+        using var power = new ElectronPowerMonitorService(windowEvents);
+        using var views = new ElectronBrowserViewManager(new KeyLocalizer());
+        power.OnSuspending += () => views.Suspend();
+        power.OnResuming += () => views.Resume();
+        power.Start();
+        var polls = 0;
+        HostHook.Handle("webembed-createBrowserView", _ => new { success = true });
+        HostHook.Handle("webembed-pollNavigationEvents", _ => { Interlocked.Increment(ref polls); return new { success = true }; });
+        try
+        {
+            await views.CreateBrowserViewAsync("https://example.org", 1);
+            await Task.Delay(700);
+            Assert.True(polls > 0);
+
+            Electron.PowerMonitor.Emit("suspend");
+            await Task.Delay(600); // a poll under way ends
+            var asleep = polls;
+            await Task.Delay(1500);
+            Assert.Equal(asleep, polls);
+
+            Electron.PowerMonitor.Emit("resume");
+            await Task.Delay(3200);
+            Assert.True(polls > asleep);
+        }
+        finally
+        {
+            HostHook.Handle("webembed-createBrowserView", null);
+            HostHook.Handle("webembed-pollNavigationEvents", null);
+        }
+    }
+
     /// <summary>A Blazor circuit with the given id, as the framework's own types make it (no live connection).</summary>
     internal static Circuit MakeCircuit(string id)
     {
