@@ -44,15 +44,14 @@ public static class NoteDocumentHelper
     public static string NotesImageRequestPrefix(string resourcePrefix, Guid brainId) =>
         $"{resourcePrefix?.TrimEnd('/')}/notes-image-request/{brainId}/";
 
-    /// <summary>What the renderer shows for each embed of the note: images and (when the brain shows them) videos
-    /// in place, anything else as a link.</summary>
+    /// <summary>What the renderer shows for each embed of the note: an image, or a video (as a link when the
+    /// brain doesn't show video embeds).</summary>
     public static Task<string> GetEmbedPayloadsAsync(BrainContext brainContext, IReadOnlyList<string> sources, Guid thoughtId,
         string imagePrefix, bool showVideoEmbeds) =>
         Task.FromResult(JsonSerializer.Serialize(sources.Distinct().ToDictionary(source => source, source => new
         {
             url = source,
-            kind = source.StartsWith(imagePrefix, StringComparison.Ordinal) || !source.Contains("://") ? "image"
-                : showVideoEmbeds && VideoRx.IsMatch(source) ? "video" : "link"
+            kind = !VideoRx.IsMatch(source) ? "image" : showVideoEmbeds ? "video" : "link"
         })));
 
     /// <summary>Links to thoughts (brain://host/brainId/thoughtId) become addresses a reader of the document can
