@@ -71,7 +71,7 @@ public class BrowserWindow
     {
         if (!IsVisible) return;
         IsVisible = false;
-        IsFocused = false;
+        Blur();
         OnHide?.Invoke();
     }
 
@@ -86,28 +86,51 @@ public class BrowserWindow
     {
         if (IsClosed) return;
         IsClosed = true;
-        IsVisible = IsFocused = false;
+        IsVisible = false;
+        Blur();
         OnClosed?.Invoke();
         Electron.WindowManager.Remove(this);
     }
 
     public void Focus()
     {
-        if (IsClosed) return;
-        if (IsFocused) return;
-        foreach (var other in Electron.WindowManager.BrowserWindows.Where(w => w.IsFocused))
-        {
-            other.IsFocused = false;
-            other.OnBlur?.Invoke();
-        }
+        if (IsClosed || IsFocused) return;
+        foreach (var other in Electron.WindowManager.BrowserWindows) if (other != this) other.Blur();
         IsFocused = true;
         OnFocus?.Invoke();
     }
 
-    public void Restore() { var was = IsMinimized; IsMinimized = IsMaximized = false; IsVisible = true; if (was) OnRestore?.Invoke(); }
-    public void Maximize() { IsMaximized = true; IsMinimized = false; IsVisible = true; OnResize?.Invoke(); OnMaximize?.Invoke(); }
-    public void Unmaximize() { IsMaximized = false; OnResize?.Invoke(); OnUnmaximize?.Invoke(); }
-    public void Minimize() { IsMinimized = true; if (IsFocused) { IsFocused = false; OnBlur?.Invoke(); } OnMinimize?.Invoke(); }
+    public void Restore()
+    {
+        var wasMinimized = IsMinimized;
+        IsMinimized = false;
+        IsVisible = true;
+        if (wasMinimized) OnRestore?.Invoke();
+    }
+
+    public void Maximize()
+    {
+        if (IsMaximized) return;
+        (IsMaximized, IsMinimized, IsVisible) = (true, false, true);
+        OnMaximize?.Invoke();
+        OnResize?.Invoke();
+    }
+
+    public void Unmaximize()
+    {
+        if (!IsMaximized) return;
+        IsMaximized = false;
+        OnUnmaximize?.Invoke();
+        OnResize?.Invoke();
+    }
+
+    public void Minimize()
+    {
+        if (IsMinimized) return;
+        IsMinimized = true;
+        Blur();
+        OnMinimize?.Invoke();
+    }
 
     public void Center()
     {
@@ -131,8 +154,8 @@ public class BrowserWindow
     {
         if (IsFullScreen == flag) return;
         IsFullScreen = flag;
-        OnResize?.Invoke();
         (flag ? OnEnterFullScreen : OnLeaveFullScreen)?.Invoke();
+        OnResize?.Invoke();
     }
     public void SetResizable(bool resizable) => Resizable = resizable;
     public void SetMinimizable(bool minimizable) => Minimizable = minimizable;
@@ -142,6 +165,13 @@ public class BrowserWindow
     public void SetSkipTaskbar(bool skip) => SkipTaskbar = skip;
     public void SetVisibleOnAllWorkspaces(bool visible) => VisibleOnAllWorkspaces = visible;
     public void SetTitle(string title) => Title = title;
+
+    private void Blur()
+    {
+        if (!IsFocused) return;
+        IsFocused = false;
+        OnBlur?.Invoke();
+    }
 
     private void CenterBounds()
     {
