@@ -1,0 +1,221 @@
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using ElectronNET.API;
+using ElectronNET.API.Entities;
+using Norvanex.Services;
+using TheBrain.Client;
+using TheBrain.Core;
+using TheBrain.Core.Response;
+using TheBrain.Sys;
+using VulcanShared.Model;
+using VulcanShared.Pages.BrainView;
+using PdfSharp.Drawing;
+using PdfSharp.Fonts;
+using TheBrain.Drawing.SkiaSharp;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Outline;
+using Venus.Model;
+using VulcanShared.Helpers;
+using Xunit;
+using SharpDocument = PdfSharp.Pdf.PdfDocument;
+
+namespace Norvanex.Tests;
+
+public class PdfExportTests
+{
+    private static readonly string Scratch = Directory.CreateTempSubdirectory("norvanex-pdf-").FullName;
+
+    static PdfExportTests()
+    {
+        Environment.SetEnvironmentVariable("HOME", Scratch);
+        // As Program sets it after Build.
+        GlobalFontSettings.FallbackFontResolver ??= new SystemFontResolver(null);
+    }
+
+    private static readonly ElectronPdfExporter Exporter = new(new GoogleFontFetcher(Path.Combine(Scratch, "fonts")));
+
+    // Stands in for Chromium behind the pdf-export hook: each block's text on its own line, a page per page break.
+    private static int _printings;
+
+    private static object? PrintToPdf(object[] args)
+    {
+        _printings++;
+        var html = File.ReadAllText((string)args[0]);
+        var document = new SharpDocument();
+        foreach (var pageHtml in html.Split("break-before: page"))
+        {
+            var page = document.AddPage();
+            using var gfx = XGraphics.FromPdfPage(page);
+            var y = 60.0;
+            foreach (Match block in Regex.Matches(pageHtml, @"<(h\d|p|li)\b[^>]*>(.*?)</\1>", RegexOptions.Singleline))
+            {
+                gfx.DrawString(Regex.Replace(block.Groups[2].Value, "<[^>]+>", ""), new XFont("DejaVu Sans", 12), XBrushes.Black, 50, y);
+                y += 20;
+            }
+        }
+        var path = Path.Combine(Scratch, $"printed-{Guid.NewGuid():N}.pdf");
+        document.Save(path);
+        return new { success = true, pdfFilePath = path };
+    }
+
+    private static NoteExportOptions Options() => new()
+    {
+        PageSize = "Letter", MarginTop = 0.5, MarginBottom = 0.5, MarginLeft = 0.5, MarginRight = 0.5,
+        PageNumberLocation = PageNumberLocation.BottomCenter, GenerateBookmarks = true,
+        Headings = new() { new HeadingInfo(1, "Intro", "intro"), new HeadingInfo(2, "Details", "details"), new HeadingInfo(2, "Hidden", "hidden") { IncludeInBookmarks = false } }
+    };
+
+    private const string NotesHtml =
+        "<ul><li>" + "{0}" + "</li><li>{1}</li></ul>" +
+        "<h1 id=\"intro\">Intro</h1><p>Hello notes</p><h2 id=\"hidden\">Hidden</h2><div style=\"break-before: page\"></div>" +
+        "<h2 id=\"details\">Details</h2><p>More words</p>";
+
+    private sealed class Reports : IProgress<NoteExportProgress>
+    {
+        public readonly List<NoteExportProgress> All = new();
+        public void Report(NoteExportProgress value) => All.Add(value);
+    }
+
+    private static async Task<BrowserWindow> AnyWindowAsync() =>
+        Electron.WindowManager.BrowserWindows.FirstOrDefault() ?? await Electron.WindowManager.CreateWindowAsync(new BrowserWindowOptions(), "");
+
+    // J53: the user picks a file; the printed pages get bookmarks, page numbers and the contents' page numbers.
+    [Fact]
+    public async Task NotesExportToAPdfWithBookmarksPageNumbersAndContents()
+    {
+        await AnyWindowAsync();
+        var target = Path.Combine(Scratch, "out", "Notes.pdf");
+        Dialog.QueueSaveDialogAnswer(target);
+        HostHook.Handle("pdf-export", PrintToPdf);
+        var reports = new Reports();
+        _printings = 0;
+        var html = string.Format(NotesHtml, NoteDocumentHelper.ContentsEntry("Intro", "intro"), NoteDocumentHelper.ContentsEntry("Details", "details"));
+        try
+        {
+            Assert.Equal(target, await Exporter.ExportAsync(html, "Notes", Options(), reports));
+        }
+        finally
+        {
+            HostHook.Handle("pdf-export", null);
+        }
+
+        Assert.Equal(2, _printings);
+        using var pdf = PdfDocument.Open(target);
+        Assert.Equal(2, pdf.NumberOfPages);
+        var first = pdf.GetPage(1).Text;
+        Assert.Contains("Intro1", first);
+        Assert.Contains("Details2", first);
+        Assert.Contains("Hello notes", first);
+        Assert.Contains("More words", pdf.GetPage(2).Text);
+        Assert.EndsWith("2", pdf.GetPage(2).Text);
+
+        Assert.True(pdf.TryGetBookmarks(out var bookmarks));
+        var intro = Assert.IsType<DocumentBookmarkNode>(Assert.Single(bookmarks.Roots));
+        Assert.Equal(("Intro", 1), (intro.Title, intro.PageNumber));
+        var details = Assert.IsType<DocumentBookmarkNode>(Assert.Single(intro.Children));
+        Assert.Equal(("Details", 2), (details.Title, details.PageNumber));
+
+        Assert.Equal(new NoteExportProgress(NoteExportStage.Starting, 0), reports.All[0]);
+        Assert.Equal(new NoteExportProgress(NoteExportStage.Finalizing, 100), reports.All[^1]);
+        Assert.Equal(reports.All.Select(r => r.Percent).Order(), reports.All.Select(r => r.Percent));
+    }
+
+    // A cancelled save dialog prints nothing; a host that can't print (the stand-in answers null) writes no file.
+    [Fact]
+    public async Task CancelledOrUnprintedExportsWriteNothing()
+    {
+        await AnyWindowAsync();
+        var reports = new Reports();
+        Assert.Null(await Exporter.ExportAsync("<p>x</p>", "Notes", Options(), reports));
+        Assert.Empty(reports.All);
+
+        var target = Path.Combine(Scratch, "never.pdf");
+        Dialog.QueueSaveDialogAnswer(target);
+        Assert.Null(await Exporter.ExportAsync("<p>x</p>", "Notes", Options(), reports));
+        Assert.False(File.Exists(target));
+        Assert.Equal(NoteExportStage.Starting, reports.All[0].Stage);
+    }
+
+    // Stands in for the note renderer page behind the note-html hook: a block per line of the Delta.
+    private static object? RenderNote(object[] args)
+    {
+        var delta = JsonDocument.Parse(File.ReadAllText((string)args[0])).RootElement.GetProperty("delta").GetProperty("ops");
+        var html = new System.Text.StringBuilder();
+        var line = new System.Text.StringBuilder();
+        foreach (var op in delta.EnumerateArray())
+        {
+            var insert = op.GetProperty("insert");
+            op.TryGetProperty("attributes", out var attributes);
+            if (insert.ValueKind == JsonValueKind.Object) { html.Append("<hr>"); continue; }
+            if (insert.GetString() != "\n")
+            {
+                line.Append(attributes.ValueKind == JsonValueKind.Object && attributes.TryGetProperty("link", out var link)
+                    ? $"<a href=\"{link.GetString()}\">{insert.GetString()}</a>" : insert.GetString());
+                continue;
+            }
+            var tag = attributes.ValueKind != JsonValueKind.Object ? "p"
+                : attributes.TryGetProperty("header", out var level) ? "h" + level.GetInt32() : "li";
+            if (line.Length > 0) html.Append($"<{tag}>{line}</{tag}>");
+            line.Clear();
+        }
+        var path = Path.Combine(Scratch, $"note-{Guid.NewGuid():N}.html");
+        File.WriteAllText(path, html.ToString());
+        return new { success = true, htmlFilePath = path };
+    }
+
+    private sealed class OfflineClientLogic : IClientLogic
+    {
+        public IReadOnlyList<TheBrain.Client.Model.Account> SignedInAccounts => Array.Empty<TheBrain.Client.Model.Account>();
+        public Task<IServerLogicConnector> GetServerLogicConnectorAsync(Guid userId) => Task.FromResult<IServerLogicConnector>(new Offline());
+        private sealed class Offline : IServerLogicConnector
+        {
+            public Task<ItemResponse<string>> GetFrontEndBaseUrlAsync() => Task.FromResult(new ItemResponse<string>());
+        }
+    }
+
+    private sealed class Strings : ILocalizer
+    {
+        public string this[string id] => id;
+    }
+
+    // J55: the Help Brain guide's note becomes a PDF with its title, contents page numbers, page breaks and
+    // bookmarks that nest by the chapters' own numbering.
+    [Fact]
+    public async Task HelpGuideNoteBecomesAPdfWithContentsAndBookmarks()
+    {
+        var store = new BrainStore(new CoreConfiguration { BrainDataDirectory = Path.Combine(Scratch, "Brains") });
+        var userId = Guid.NewGuid();
+        var brain = store.TryOpen(await store.CreateBrainAsync(userId, "Help"), userId)!;
+        await brain.AppendToNoteAsync(brain.Brain.HomeThoughtId,
+            "- Getting Started\n- Notes\n\n# 1 Getting Started\nWelcome.\n## Overview\nThe overview.\n---\n# 2 Notes\n## Writing\nWrite things.\n");
+        // The note renderer page is served by the asset server, which Program starts.
+        typeof(AssetServerHost).GetProperty(nameof(AssetServerHost.BaseUrl))!.SetValue(null, "http://localhost:5000");
+        HostHook.Handle("note-html", RenderNote);
+        HostHook.Handle("pdf-export", PrintToPdf);
+        var maker = new HelpBrainGuidePdfMaker(Exporter, new OfflineClientLogic(), new VulcanClientInfo(),
+            new VulcanConfiguration { ResourcePrefix = "http://localhost:5000" }, new Strings());
+        byte[] bytes;
+        try
+        {
+            bytes = await maker.MakeAsync(brain, new HelpBrainFile(brain.Brain.HomeThoughtId, "User Guide"), CancellationToken.None);
+        }
+        finally
+        {
+            HostHook.Handle("note-html", null);
+            HostHook.Handle("pdf-export", null);
+        }
+
+        using var pdf = PdfDocument.Open(bytes);
+        Assert.Equal(2, pdf.NumberOfPages);
+        var first = pdf.GetPage(1).Text;
+        Assert.Contains("User Guide", first);
+        Assert.Contains("Getting Started1", first);
+        Assert.Contains("Notes2", first);
+        Assert.Contains("Write things.", pdf.GetPage(2).Text);
+        Assert.True(pdf.TryGetBookmarks(out var bookmarks));
+        Assert.Equal(new[] { ("User Guide", 1), ("1 Getting Started", 1), ("2 Notes", 2) },
+            bookmarks.Roots.Cast<DocumentBookmarkNode>().Select(b => (b.Title, b.PageNumber)));
+        var writing = Assert.IsType<DocumentBookmarkNode>(Assert.Single(bookmarks.Roots[2].Children));
+        Assert.Equal(("Writing", 2), (writing.Title, writing.PageNumber));
+    }
+}
