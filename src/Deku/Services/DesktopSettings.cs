@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TheBrain.Sys.Logging;
+using VulcanShared.Services;
 
 namespace Deku.Services;
 
@@ -41,6 +42,8 @@ public class DesktopSettings
     public bool QuickCaptureKeepInTray { get => Get(false); set => Set(value); }
     public bool QuickCaptureStartHiddenAtLogin { get => Get(false); set => Set(value); }
     public bool QuickCaptureTrayNoticeShown { get => Get(false); set => Set(value); }
+    public bool RememberQuickThoughtsWindowPlaces { get => Get(true); set => Set(value); }
+    public WindowScreenBounds? QuickThoughtsCaptureWindowBounds { get => Get<WindowScreenBounds?>(null); set => Set(value); }
     public List<string> LocalFilesRecentFiles { get => Get(new List<string>()); set => Set(value); }
     public string? LocalFilesLastSaveFolder { get => Get<string?>(null); set => Set(value); }
 
