@@ -42,6 +42,7 @@ public class HostHook
         else _handlers[channel] = handler;
     }
 
+    /// <summary>The answer crosses as JSON, as it does from the host; a channel without a host ability gives default.</summary>
     public Task<T> CallAsync<T>(string socketEventName, params object[] arguments)
     {
         _lastCalls[socketEventName] = arguments;
@@ -163,7 +164,7 @@ public class HostHook
                 var displayState = args[1]!.ToString();
                 if (displayState == "Maximized") window.Maximize();
                 else if (displayState == "Minimized") window.Minimize();
-                else window.Restore();
+                else { window.Restore(); window.Unmaximize(); }
                 break;
         }
         return new { Success = true };

@@ -13,6 +13,7 @@ public class VulcanClientInfo
 
     public Account? Account { get; set; }
 
+    /// <summary>The signed-in user, or the local user when signed out.</summary>
     public Guid UserId => Account?.UserId ?? Account.LOCAL_USER_ID;
 
     public bool IsLoggedIn => Account?.UserId is { } userId && userId != Account.LOCAL_USER_ID;
