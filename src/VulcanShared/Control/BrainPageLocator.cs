@@ -18,6 +18,12 @@ public class BrainPageLocator
 
     public BrainPage GetByTabId(Guid tabId) => _pages.TryGetValue(tabId, out var page) ? page : null;
 
+    /// <summary>Whether a tab shows the brain.</summary>
+    public bool IsBrainOpen(Guid brainId) => _pages.Values.Any(page => page.BrainId == brainId);
+
+    /// <summary>Whether the current tab shows the brain.</summary>
+    public bool IsBrainActiveTab(Guid brainId) => GetByTabId(CurrentTabId)?.BrainId == brainId;
+
     public Task SaveTabNotesAsync(Guid tabId) => GetByTabId(tabId)?.SaveNotesAsync() ?? Task.CompletedTask;
 
     public Task SaveAllNotesAsync() => Task.WhenAll(_pages.Values.Select(page => page.SaveNotesAsync()));
