@@ -245,6 +245,7 @@ public class WindowsNotificationManagerService : Deku.Services.Platform.INotific
 
     private bool IsApplicationFocused()
     {
+        if (!OperatingSystem.IsWindows()) return false; // registered on every OS; user32 is Windows-only
         var hwnd = GetForegroundWindow();
         if (hwnd == IntPtr.Zero)
         {
