@@ -47,6 +47,7 @@ public class HostHook
             ["window-getNormalBounds"] = a => BoundsOf(WindowId(a[0])),
             ["window-getFocusedId"] = _ => Electron.WindowManager.BrowserWindows.FirstOrDefault(w => w.IsFocused) is { } w
                 ? new { success = true, windowId = w.Id } : new { success = false, windowId = 0 },
+            ["cursor-getPosition"] = _ => Electron.Screen.GetCursorScreenPointAsync().Result is var p ? new { success = true, x = p.X, y = p.Y } : null,
             ["window-holdClose"] = _ => Ok,
             ["window-approveClose"] = _ => Ok,
             ["window-restoreAndFocus"] = a => WithWindow(a[0], w => { w.Restore(); w.Focus(); }),

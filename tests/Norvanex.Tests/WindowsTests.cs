@@ -72,6 +72,8 @@ public sealed class WindowsFixture
         services.AddScoped<ElectronDialogWindowService>();
         services.AddScoped<ElectronCrossWindowTabService>();
         services.AddSingleton<ElectronAccountLayoutHost>();
+        services.AddSingleton<Venus.Services.IFullscreenService, ElectronFullscreenService>();
+        services.AddSingleton<Venus.Services.ICursorTracker, ElectronCursorTracker>();
         Services = services.BuildServiceProvider();
 
         WindowManager = Services.GetRequiredService<ElectronWindowManager>();
@@ -302,6 +304,51 @@ public class WindowsTests(WindowsFixture app)
         Assert.InRange(moved.X, area.X, area.X + area.Width - moved.Width);
         Assert.InRange(moved.Y, area.Y, area.Y + area.Height - moved.Height);
         Assert.Equal((300, 200, 1000, 700), (opened[1].Bounds.X, opened[1].Bounds.Y, opened[1].Bounds.Width, opened[1].Bounds.Height));
+    }
+
+    [Fact]
+    public async Task NativeWindowEventsReachTheAppAndTheFocusedWindowGoesFullScreen()
+    {
+        var tabs = await app.OpenNewWindowAsync(BrainRoute);
+        var window = Electron.WindowManager.BrowserWindows.Single(w => w.Id == tabs.WindowId);
+        var messages = new List<CircuitMessage>();
+        var bus = app.Services.GetRequiredService<CircuitMessageBus>();
+        bus.OnMessage += (_, m) => { lock (messages) messages.Add(m); };
+
+        app.FirstWindow.Focus();
+        window.Focus();
+        Assert.Equal(window.Id, ElectronWindowManager.LastFocusedWindowId);
+        lock (messages)
+            Assert.Contains(messages, m => m.MessageType == "window-focused" && m.WindowId == window.Id && m.TargetTabId == tabs.ActiveTabId);
+
+        window.Maximize();
+        Assert.True(app.Services.GetRequiredService<ElectronWindowControlActionService>().IsMaximized(window.Id));
+
+        app.Services.GetRequiredService<Venus.Services.IFullscreenService>().EnterFullScreen();
+        await WaitForAsync(() => window.IsFullScreen ? window : null);
+        Assert.True(app.Services.GetRequiredService<ElectronWindowStateService>().IsFullscreen(window.Id));
+        window.SetFullScreen(false);
+        Assert.False(app.Services.GetRequiredService<ElectronWindowStateService>().IsFullscreen(window.Id));
+    }
+
+    [Fact]
+    public async Task TheCursorIsTrackedOnTheScreenWhileRequested()
+    {
+        var tabs = await app.OpenNewWindowAsync("/brains");
+        var window = Electron.WindowManager.BrowserWindows.Single(w => w.Id == tabs.WindowId);
+        window.Focus();
+        window.SetBounds(new ElectronNET.API.Entities.Rectangle { X = 0, Y = 0, Width = 400, Height = 300 });
+        var tracker = app.Services.GetRequiredService<Venus.Services.ICursorTracker>();
+        var moved = new TaskCompletionSource<Venus.Services.ICursorTracker.MouseMoveEventArgs>();
+        tracker.OnCursorMove += (_, e) => moved.TrySetResult(e);
+
+        tracker.RequestTracking();
+        var position = await moved.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        tracker.ReleaseTracking();
+
+        var cursor = await Electron.Screen.GetCursorScreenPointAsync();
+        Assert.Equal((cursor.X, cursor.Y), ((int)position.X, (int)position.Y));
+        Assert.True(position.IsOutOfWindow);
     }
 
     private static async Task<T> WaitForAsync<T>(Func<T> find) where T : class

@@ -18,6 +18,22 @@ public class DekuStateManager
 
     public Func<bool> IsBrainBoxDialogShowingFunc { get; set; }
 
+    public bool IsPerformingAppStartupChecks { get; set; }
+
+    private readonly DekuAppState _appState = new();
+
+    /// <summary>What the host last did: syncs and searches.</summary>
+    public DekuAppState GetAppState() => _appState;
+
+    public void SetLastSyncedBrain(Guid brainId, DateTime syncTime)
+    {
+        _appState.LastSyncedBrainId = brainId;
+        _appState.LastSyncTime = syncTime;
+    }
+
+    public void SetLastSearch(string query, Guid brainId, string brainName, int resultCount) =>
+        _appState.LastSearch = (query, brainId, brainName, resultCount);
+
     /// <summary>Marks start-up as done: tabs may now persist the layout.</summary>
     public void CompleteAppInitialization()
     {
@@ -27,4 +43,13 @@ public class DekuStateManager
     }
 
     public void RaiseTabSwitched(object sender, Guid tabId) => TabSwitched?.Invoke(sender, tabId);
+}
+
+/// <summary>The host's record of its last sync and search.</summary>
+public class DekuAppState
+{
+    public bool IsSyncInProgress { get; set; }
+    public Guid? LastSyncedBrainId { get; set; }
+    public DateTime? LastSyncTime { get; set; }
+    public (string Query, Guid BrainId, string BrainName, int ResultCount)? LastSearch { get; set; }
 }
