@@ -1,0 +1,13 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.JSInterop;
+
+namespace Venus.Controls;
+
+/// <summary>Reads page facts through JS: whether the page prefers a dark colour scheme.</summary>
+public class VenusProbe : ComponentBase
+{
+    [Inject] private IJSRuntime JS { get; set; } = null!;
+
+    public async Task<bool> GetIsDarkAsync() =>
+        await JS.InvokeAsync<bool>("eval", "window.matchMedia('(prefers-color-scheme: dark)').matches");
+}
