@@ -6,7 +6,7 @@ using System.Text.Json;
 
 namespace ElectronNET.API;
 
-/// <summary>A web view the host made inside a window: a tab's pooled view.</summary>
+/// <summary>A web view the host made inside a window: a tab's pooled view, or a web embed of a note (EmbedId).</summary>
 public class HostView
 {
     public int Id { get; init; }
@@ -14,6 +14,8 @@ public class HostView
     public int WindowId { get; set; }
     public string? Url { get; set; }
     public bool IsVisible { get; set; }
+    public string? EmbedId { get; init; }
+    public string? ParentTabId { get; init; }
 }
 
 public class HostHook
@@ -47,6 +49,12 @@ public class HostHook
             ["window-getNormalBounds"] = a => BoundsOf(WindowId(a[0])),
             ["window-getFocusedId"] = _ => Electron.WindowManager.BrowserWindows.FirstOrDefault(w => w.IsFocused) is { } w
                 ? new { success = true, windowId = w.Id } : new { success = false, windowId = 0 },
+            ["webembed-createBrowserView"] = a => CreateEmbed(a[0]),
+            ["webembed-navigate"] = a => WithEmbed(a[0], v => v.Url = a[0].GetProperty("url").GetString()),
+            ["webembed-setBounds"] = a => WithEmbed(a[0], _ => { }),
+            ["webembed-destroyBrowserView"] = a => WithEmbed(a[0], v => { lock (_views) _views.Remove(v); }),
+            ["webembed-destroyAllForParentTab"] = a => DestroyEmbedsOf(a[0].GetProperty("parentTabId").GetString()),
+            ["browserView-getUrl"] = a => Embed(a[0].GetString()) is { } v ? new { success = true, url = v.Url } : null,
             ["cursor-getPosition"] = _ => Electron.Screen.GetCursorScreenPointAsync().Result is var p ? new { success = true, x = p.X, y = p.Y } : null,
             ["window-holdClose"] = _ => Ok,
             ["window-approveClose"] = _ => Ok,
@@ -127,10 +135,54 @@ public class HostHook
         return Ok;
     }
 
+    private object CreateEmbed(JsonElement request)
+    {
+        var parent = request.GetProperty("parentTabId");
+        var view = new HostView
+        {
+            Id = Interlocked.Increment(ref _lastViewId),
+            SlotId = -1,
+            EmbedId = request.GetProperty("id").GetString(),
+            ParentTabId = parent.ValueKind == JsonValueKind.String ? parent.GetString() : null,
+            WindowId = request.GetProperty("windowId").GetInt32(),
+            Url = request.GetProperty("url").GetString(),
+            IsVisible = true,
+        };
+        lock (_views) _views.Add(view);
+        return Ok;
+    }
+
+    private HostView? Embed(string? id)
+    {
+        lock (_views) return _views.FirstOrDefault(v => v.EmbedId == id);
+    }
+
+    private object WithEmbed(JsonElement request, Action<HostView> act)
+    {
+        var id = request.GetProperty("id").GetString();
+        var view = Embed(id);
+        if (view == null)
+            return new { success = false, error = $"no web embed {id}" };
+        act(view);
+        return Ok;
+    }
+
+    private object DestroyEmbedsOf(string? parentTabId)
+    {
+        int count;
+        lock (_views) count = _views.RemoveAll(v => v.EmbedId != null && v.ParentTabId == parentTabId);
+        return new { success = true, destroyedCount = count };
+    }
+
     private object DestroyViewsOf(int windowId)
     {
         int count;
-        lock (_views) count = _views.RemoveAll(v => v.WindowId == windowId);
-        return new { success = true, destroyedPooledCount = count, destroyedWebembedCount = 0 };
+        int embeds;
+        lock (_views)
+        {
+            embeds = _views.RemoveAll(v => v.WindowId == windowId && v.EmbedId != null);
+            count = _views.RemoveAll(v => v.WindowId == windowId);
+        }
+        return new { success = true, destroyedPooledCount = count, destroyedWebembedCount = embeds };
     }
 }
