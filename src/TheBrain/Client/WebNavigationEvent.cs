@@ -1,0 +1,9 @@
+namespace TheBrain.Client;
+
+public enum WebNavigationEvent
+{
+    NewPage,
+    Back,
+    Forward,
+    Refresh
+}

@@ -1,0 +1,8 @@
+namespace TheBrain.Sys;
+
+public enum WebNavigationResult
+{
+    Success,
+    Cancel,
+    Failure
+}

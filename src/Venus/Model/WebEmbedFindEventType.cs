@@ -1,0 +1,8 @@
+namespace Venus.Model;
+
+public enum WebEmbedFindEventType
+{
+    FindRequested,
+    FindResultChanged,
+    FindDismissed
+}
