@@ -19,7 +19,7 @@ public class WebEmbedTests
         var tabId = Guid.NewGuid();
 
         var id = await views.CreateBrowserViewAsync("example.org/start", 41, tabId);
-        HostView View() => Electron.HostHook.Views.SingleOrDefault(v => v.EmbedId == id.ToString());
+        WebView View() => Electron.HostHook.Views.GetValueOrDefault(id.ToString());
         Assert.Equal(("https://example.org/start", 41, tabId.ToString()), (View().Url, View().WindowId, View().ParentTabId));
 
         await views.NavigateAsync(id, "https://example.org/next");

@@ -133,7 +133,7 @@ public sealed class WindowsFixture
         return await OpenWindowPageAsync(windowId, route);
     }
 
-    public static IEnumerable<HostView> ViewsOf(int windowId) => Electron.HostHook.Views.Where(v => v.WindowId == windowId);
+    public static IEnumerable<WebView> ViewsOf(int windowId) => Electron.HostHook.Views.Values.Where(v => v.Pooled && v.WindowId == windowId);
 
     private sealed class KeyLocalizer : ILocalizer
     {
@@ -168,8 +168,8 @@ public class WindowsTests(WindowsFixture app)
         Assert.Equal(app.Brain.Name, brainTab.BrainName);
         var views = WindowsFixture.ViewsOf(windowId).ToList();
         Assert.Equal(2, views.Count);
-        var shown = Assert.Single(views, v => v.IsVisible);
-        Assert.Equal(app.Pool.GetSlotForTab(brainTab.Id).BrowserViewId, shown.Id);
+        var shown = Assert.Single(views, v => v.Visible);
+        Assert.Equal(app.Pool.GetSlotForTab(brainTab.Id).BrowserViewId.ToString(), shown.Id);
         Assert.Contains($"windowId={windowId}", shown.Url);
     }
 
@@ -187,9 +187,9 @@ public class WindowsTests(WindowsFixture app)
 
         Assert.DoesNotContain(source.Tabs, t => t.Id == tab.Id);
         Assert.Equal(tab.Id, target.ActiveTabId);
-        var moved = Assert.Single(Electron.HostHook.Views, v => v.Id == view);
+        var moved = Electron.HostHook.Views[view.ToString()];
         Assert.Equal(target.WindowId, moved.WindowId);
-        Assert.True(moved.IsVisible);
+        Assert.True(moved.Visible);
     }
 
     [Fact]
