@@ -54,6 +54,14 @@ public class BrainStore
         return Task.CompletedTask;
     }
 
+    /// <summary>The user's brains, by name.</summary>
+    public List<BrainRecord> ListBrains(Guid userId)
+    {
+        var directory = UserDirectory(userId);
+        if (!Directory.Exists(directory)) return new();
+        return Directory.GetDirectories(directory).Select(BrainContext.Load).OfType<BrainRecord>().OrderBy(b => b.Name).ToList();
+    }
+
     /// <summary>The brain, if the user has it.</summary>
     public BrainContext? TryOpen(Guid brainId, Guid userId)
     {
