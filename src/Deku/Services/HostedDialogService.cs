@@ -1,0 +1,36 @@
+using TheBrain.Sys;
+using Venus.Controls.Dialogs;
+using VulcanShared.Services;
+
+namespace Deku.Services;
+
+/// <summary>Shows dialog contents as hosted dialogs (in windows of their own when the dialog window service takes them) and waits for their result.</summary>
+public class HostedDialogService
+{
+    private readonly IDialogWindowService? _dialogWindows;
+    private readonly List<HostedDialogRequest> _open = new();
+
+    public HostedDialogService(IServiceProvider services) => _dialogWindows = (IDialogWindowService?)services.GetService(typeof(IDialogWindowService));
+
+    /// <summary>The dialogs shown and not yet closed.</summary>
+    public IReadOnlyList<HostedDialogRequest> OpenDialogs { get { lock (_open) return _open.ToList(); } }
+
+    public bool HasOpenModalWindow => OpenDialogs.Count > 0;
+
+    public void BringModalWindowForward() => OpenDialogs.LastOrDefault()?.BringToFront?.Invoke();
+
+    public async Task<object?> ShowAsync<T>(IDictionary<string, object?>? parameters = null, HostedDialogSpec? spec = null)
+    {
+        var request = new HostedDialogRequest(typeof(T), spec ?? new HostedDialogSpec(), parameters);
+        lock (_open) _open.Add(request);
+        try
+        {
+            if (_dialogWindows is { IsEnabled: true }) await _dialogWindows.ShowAsync(request);
+            return await request.Completion;
+        }
+        finally
+        {
+            lock (_open) _open.Remove(request);
+        }
+    }
+}
