@@ -2,9 +2,14 @@ using TheBrain.Core.Model;
 
 namespace Venus;
 
-/// <summary>How a brain draws: its theme colours and link style.</summary>
+/// <summary>A brain's settings: how its notes show, its theme colours and link style.</summary>
 public class BrainSettings
 {
+    public bool ShowVideoEmbedsInNotes { get; set; } = true;
+    public double NotesLineHeight { get; set; } = 1.5;
+    public double NotesLineGap { get; set; } = 0.5;
+    public string? NotesBackgroundColor { get; set; }
+    public string? NotesTextColor { get; set; }
     public BrainColors Colors { get; set; } = new();
     public bool? ShowLinkTransparency { get; set; }
 }

@@ -1,4 +1,7 @@
+using Deku.Services;
+using ElectronNET.API;
 using Norvanex.Services;
+using TheBrain.Cloud.Core;
 using VulcanShared.Pages.ContentWindow;
 using VulcanShared.Services;
 using Xunit;
@@ -63,5 +66,91 @@ public class DesktopTests
         Assert.Equal(["/tmp/a.brz", "/tmp/b.brz"], queue.TakeAll(3));
         Assert.False(queue.HasPaths(3));
         Assert.Empty(queue.TakeAll(3));
+    }
+
+    [Fact]
+    public void RecentLocalFilesArePersistedNewestFirstAndKeptInStepWithTheOs()
+    {
+        var home = ScratchHome();
+        var settingsPath = Path.Combine(home, "desktop-settings.json");
+        var recent = new ElectronRecentLocalFiles(new DesktopSettings(settingsPath));
+        int changes = 0;
+        recent.Changed += () => changes++;
+
+        recent.Add("/notes/a.md");
+        recent.Add("/notes/b.md");
+        recent.Add("/notes/a.md");
+        Assert.Equal(["/notes/a.md", "/notes/b.md"], recent.Paths);
+        Assert.Equal(["/notes/a.md", "/notes/b.md"], new ElectronRecentLocalFiles(new DesktopSettings(settingsPath)).Paths);
+        Assert.Contains("/notes/b.md", Electron.App.RecentDocuments);
+
+        recent.Remove("/notes/missing.md");
+        Assert.Equal(3, changes);
+        recent.Clear();
+        Assert.Empty(recent.Paths);
+        Assert.Empty(Electron.App.RecentDocuments);
+    }
+
+    private sealed class NoHttpClients : System.Net.Http.IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => throw new InvalidOperationException("no server is reached");
+    }
+
+    [Fact]
+    public async Task SsoSignInOpensTheBrowserAndFinishesOnTheCallback()
+    {
+        var provider = new ElectronExternalAuthProvider(new CloudConfiguration { ServerUrl = "https://sso.example" }, new NoHttpClients());
+        var signIn = provider.SignInAsync();
+        var opened = Electron.Shell.Requests.Last();
+        Assert.StartsWith("openExternal https://sso.example/sso/start?response_type=code&redirect_uri=brain", opened);
+
+        Deku.Services.ExternalAuthProviderBase.HandleAuthCallback("https://app.example/auth/callback?code=other&state=stale");
+        Assert.Null(await signIn);
+
+        signIn = provider.SignInAsync();
+        var state = Electron.Shell.Requests.Last().Split("state=")[1];
+        Deku.Services.ExternalAuthProviderBase.HandleAuthCallback($"brain://auth0/callback?code=abc&state={state}");
+        Assert.Equal("abc", await signIn);
+    }
+
+    [Fact]
+    public async Task TextImagesAndCustomFormatsRoundTripThroughTheClipboardService()
+    {
+        var clipboard = new ElectronClipboardService(new ElectronNativeClipboard());
+
+        Assert.True(await clipboard.SetTextAsync("a thought"));
+        Assert.Equal("a thought", await clipboard.GetTextAsync());
+        Assert.False(await clipboard.HasImageAsync());
+
+        using var bitmap = new SkiaSharp.SKBitmap(3, 2);
+        bitmap.Erase(SkiaSharp.SKColors.Red);
+        var png = SkiaSharp.SKImage.FromBitmap(bitmap).Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray();
+        Assert.True(await clipboard.SetImageFromBytesAsync(png));
+        Assert.True(await clipboard.HasImageAsync());
+        using var pasted = SkiaSharp.SKBitmap.Decode(await clipboard.GetImageAsync());
+        Assert.Equal((3, 2), (pasted.Width, pasted.Height));
+        Assert.Equal(SkiaSharp.SKColors.Red, pasted.GetPixel(2, 1));
+
+        var thoughts = new byte[300 * 1024];
+        Random.Shared.NextBytes(thoughts);
+        Assert.True(await clipboard.SetAllFormatsAsync("text", "<b>text</b>", "application/x-thebrain-thoughts", thoughts));
+        Assert.True(await clipboard.ContainsFormatAsync("application/x-thebrain-thoughts"));
+        Assert.Equal(thoughts, await clipboard.GetDataAsync("application/x-thebrain-thoughts"));
+        Assert.Equal("text", await clipboard.GetTextAsync());
+        Assert.False(await clipboard.HasFilesAsync());
+    }
+
+    [Fact]
+    public void DevToolsOpenOnlyWithTodaysPasswordForTheEmail()
+    {
+        var access = new DevToolsAccessService();
+        var password = DevToolsAccessService.GeneratePassword("Ann@Example.com");
+        Assert.False(access.TryEnableDevTools("bob@example.com", password));
+        Assert.False(access.IsDevToolsEnabled);
+        Assert.Null(access.TimeRemaining);
+
+        Assert.True(access.TryEnableDevTools("ann@example.com", password.ToUpperInvariant()));
+        Assert.True(access.IsDevToolsEnabled);
+        Assert.StartsWith("7:5", access.TimeRemaining);
     }
 }
