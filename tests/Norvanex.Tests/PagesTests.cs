@@ -47,4 +47,28 @@ public class PagesTests : BunitContext
         Assert.True(context.IsLightweight);
         Assert.Contains("Component 'Nope' not found", RenderApp("/lightweight?windowId=4&component=Nope").Markup);
     }
+
+    private sealed class NoTabManager : IWindowTabManagerAccessor
+    {
+        public IWindowTabManager WindowTabManager { get; private set; } = null!;
+        public void SetWindowTabManager(IWindowTabManager windowTabManager) => WindowTabManager = windowTabManager;
+    }
+
+    [Fact]
+    public void GraphicsBenchmarkStartsAndStopsItsCanvasModule()
+    {
+        Services.AddSingleton<IWindowTabManagerAccessor, NoTabManager>();
+        var module = JSInterop.SetupModule("./_content/VulcanShared/js/dist/graphicsBenchmark.js");
+        module.Setup<bool>("graphicsBenchmark.initialize", _ => true).SetResult(true);
+        var app = RenderApp("/graphics-benchmark");
+
+        app.WaitForAssertion(() => app.FindAll("button").Single(b => b.TextContent == "Start").Click());
+        var init = module.Invocations["graphicsBenchmark.initialize"].Single();
+        Assert.Equal(new object[] { "benchmark-canvas", "canvas2d", 1000, "fps-display", "renderer-info" }, init.Arguments);
+        Assert.Single(module.Invocations["graphicsBenchmark.start"]);
+
+        app.FindAll("button").Single(b => b.TextContent == "Stop").Click();
+        Assert.Single(module.Invocations["graphicsBenchmark.stop"]);
+        Assert.Contains(app.FindAll("button"), b => b.TextContent == "Start");
+    }
 }

@@ -202,7 +202,7 @@ public class GraphicsBenchmarkPage : VenusComponentBase, IAsyncDisposable
 		// In Electron mode, each page has its own circuit, so we can't call DOM directly
 		var tabManager = WindowTabManagerAccessor.WindowTabManager;
 		if (tabManager != null)
-			await tabManager.NavigateAndUpdateTabsAsync("/", persistWindowTabData: true, focusActiveTab: true, showTabOpeningParams: false);
+			await tabManager.NavigateAndUpdateTabsAsync("/", true, true, false);
 	}
 
 	public async ValueTask DisposeAsync()
