@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TheBrain.Core;
 using TheBrain.Sys.Logging;
+using VulcanShared;
 using VulcanShared.Pages.ContentWindow;
 using VulcanShared.Services;
 
@@ -12,7 +13,7 @@ namespace Deku.Services;
 /// The desktop host's own settings, kept as JSON in desktop-settings.json under the application data directory;
 /// every change is written at once.
 /// </summary>
-public class DesktopSettings
+public class DesktopSettings : IDeviceSettings
 {
     private static readonly ILogger logger = LogManager.GetLogger("Deku.Services.DesktopSettings");
 
@@ -53,6 +54,9 @@ public class DesktopSettings
     public bool QuickCaptureTrayNoticeShown { get => Get(false); set => Set(value); }
     public List<string> LocalFilesRecentFiles { get => Get(new List<string>()); set => Set(value); }
     public string? LocalFilesLastSaveFolder { get => Get<string?>(null); set => Set(value); }
+
+    public int TabPoolSize { get => Get(12); set => Set(value); }
+    public bool AllowOfflineAccess { get => Get(true); set => Set(value); }
 
     public Guid LastUserId { get => Get(Guid.Empty); set => Set(value); }
     public bool RememberQuickThoughtsWindowPlaces { get => Get(true); set => Set(value); }

@@ -4,4 +4,7 @@ namespace TheBrain.Sys;
 public interface ILocalizer
 {
     string this[string id] { get; }
+
+    /// <summary>The string of an id with its {0}... placeholders filled.</summary>
+    string Format(string id, params object[] args) => string.Format(this[id], args);
 }
