@@ -53,6 +53,16 @@ public sealed class ApiHost : IAsyncLifetime
         services.AddSingleton<ICircuitMessageBus>(sp => sp.GetRequiredService<CircuitMessageBus>());
         services.AddSingleton<BrainStore>();
         services.AddSingleton<ShortUseBrainContextCache>();
+        services.AddSingleton<TheBrain.Core.FileSystem.IBrainFilePathResolverFactory, TheBrain.Core.FileSystem.BrainFilePathResolverFactory>();
+        services.AddSingleton<TheBrain.Core.Data.ICoreBlobStore, TheBrain.Core.Data.CoreBlobStore>();
+        services.AddSingleton<TheBrain.Core.FileSystem.FileDownloadManager>();
+        services.AddSingleton<BrainProvider>();
+        services.AddSingleton(new Venus.VenusConfiguration { FaviconCachePath = Path.Combine(Home, "Favicons") });
+        services.AddSingleton<ImageRequestManager>();
+        services.AddSingleton(new VulcanConfiguration());
+        services.AddSingleton<IClientLogic, ClientLogic>();
+        services.AddSingleton<ApplicationFilePathResolver>();
+        services.AddSingleton<LightSyncedBrainAttachmentHelper.Factory>();
         // The windows' tabs: ElectronAppStateManager and the containers are not in the build yet.
         services.AddSingleton<WindowsStandIn>();
         services.AddSingleton<IAppStateManager>(sp => sp.GetRequiredService<WindowsStandIn>());
@@ -123,6 +133,11 @@ public sealed class ApiHost : IAsyncLifetime
         });
         App.MapFallback(context => context.Response.WriteAsync("page")); // stands in for /_Host
         await App.StartAsync();
+        // The asset server finds its controller in the application's assembly: Norvanex under Program, not the test host.
+        Environment.SetEnvironmentVariable("DOTNET_APPLICATIONNAME", typeof(AppController).Assembly.GetName().Name);
+        App.Services.GetRequiredService<VulcanConfiguration>().ResourcePrefix =
+            await AssetServerHost.StartAsync(App.Services, App.Lifetime, App.Services.GetRequiredService<CoreConfiguration>().ApplicationDataDirectory);
+        Environment.SetEnvironmentVariable("DOTNET_APPLICATIONNAME", null);
         Windows = App.Services.GetRequiredService<WindowsStandIn>();
         Http = new HttpClient { BaseAddress = new Uri(App.Urls.First()) };
     }

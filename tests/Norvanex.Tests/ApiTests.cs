@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Net;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Client;
 using TheBrain.Client.Model;
 using Xunit;
@@ -146,5 +147,66 @@ public class ApiTests(ApiHost host)
         await client.CallToolAsync("open_brain", new Dictionary<string, object?> { ["brainId"] = brainId });
         var state = await client.CallToolAsync("get_app_state");
         Assert.Contains(brainId.ToString(), JsonSerializer.Serialize(state.Content));
+    }
+
+    private static HttpRequestMessage FromElectron(string url)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Get, url);
+        request.Headers.UserAgent.ParseAdd("Mozilla/5.0 Electron/38.0.0");
+        return request;
+    }
+
+    [Fact]
+    public async Task FilesAreServedByteForByteByBothHosts()
+    {
+        var services = host.App.Services;
+        var file = Path.Combine(host.Home, "report.log");
+        var bytes = Enumerable.Range(0, 70_000).Select(i => (byte)(i * 7)).ToArray();
+        File.WriteAllBytes(file, bytes);
+        var clientId = services.GetRequiredService<VulcanShared.Model.VulcanClientInfo>().ClientId;
+        var tempId = services.GetRequiredService<TheBrain.Core.FileSystem.FileDownloadManager>()
+            .AddDownloadTarget(clientId, new TheBrain.Core.FileSystem.DownloadTarget(file, null));
+
+        var assetServer = services.GetRequiredService<TheBrain.Client.VulcanConfiguration>().ResourcePrefix;
+        Assert.Equal(new Uri(assetServer).Port.ToString(), File.ReadAllText(Path.Combine(host.Home, ".local/share/TheBrain/System/asset-server-port")));
+        foreach (var baseUrl in new[] { assetServer, host.Http.BaseAddress!.ToString().TrimEnd('/') })
+        {
+            using var shown = await host.Http.SendAsync(FromElectron($"{baseUrl}/file-display/{tempId}"));
+            Assert.Equal(bytes, await shown.Content.ReadAsByteArrayAsync());
+            Assert.Equal("text/plain", shown.Content.Headers.ContentType!.MediaType);
+        }
+        using var download = await host.Http.SendAsync(FromElectron($"{assetServer}/file-download/{tempId}"));
+        Assert.Equal("report.log", download.Content.Headers.ContentDisposition!.FileName);
+        Assert.Equal("*", download.Headers.GetValues("Access-Control-Allow-Origin").Single());
+
+        // Only the file-download controller is on the asset server, and only for Electron.
+        using var browser = await host.Http.GetAsync($"{assetServer}/file-display/{tempId}");
+        Assert.Equal(HttpStatusCode.Forbidden, browser.StatusCode);
+        using var api = await host.Http.SendAsync(FromElectron($"{assetServer}/api/app/state"));
+        Assert.Equal(HttpStatusCode.NotFound, api.StatusCode);
+        using var unknown = await host.Http.SendAsync(FromElectron($"{assetServer}/file-display/{Guid.NewGuid()}"));
+        Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+    }
+
+    [Fact]
+    public async Task IconsComeFromTheirFoldersOnly()
+    {
+        var icons = services().GetRequiredService<TheBrain.Client.ApplicationFilePathResolver>().ResolveCustomIconsDir();
+        Directory.CreateDirectory(Path.Combine(icons, "people"));
+        File.WriteAllText(Path.Combine(icons, "people", "ann.svg"), "<svg/>");
+        File.WriteAllText(Path.Combine(icons, "star.svg"), "<svg></svg>");
+        var baseUrl = host.Http.BaseAddress!.ToString();
+
+        using var inCategory = await host.Http.SendAsync(FromElectron(baseUrl + "custom-icons/people/ann.svg"));
+        Assert.Equal("<svg/>", await inCategory.Content.ReadAsStringAsync());
+        Assert.Equal("image/svg+xml", inCategory.Content.Headers.ContentType!.MediaType);
+        using var root = await host.Http.SendAsync(FromElectron(baseUrl + "custom-icons-root/star.svg"));
+        Assert.Equal(HttpStatusCode.OK, root.StatusCode);
+        using var hidden = await host.Http.SendAsync(FromElectron(baseUrl + "custom-icons/people/.ann.svg"));
+        Assert.Equal(HttpStatusCode.NotFound, hidden.StatusCode);
+        using var notAFavicon = await host.Http.SendAsync(FromElectron(baseUrl + "favicon/star.svg"));
+        Assert.Equal(HttpStatusCode.NotFound, notAFavicon.StatusCode);
+
+        IServiceProvider services() => host.App.Services;
     }
 }

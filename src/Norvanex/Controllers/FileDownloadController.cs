@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
-using MimeTypes;
+using MimeTypeMap = Norvanex.Services.FileMimeTypes;
 using TheBrain.Core;
 using TheBrain.Core.Data;
 using TheBrain.Core.FileSystem;

@@ -71,6 +71,7 @@ public class BrainRecord
     public Guid HomeThoughtId { get; set; }
     public List<Thought> Thoughts { get; set; } = new();
     public List<BrainLink> Links { get; set; } = new();
+    public List<TheBrain.Core.Model.Attachment> Attachments { get; set; } = new();
 }
 
 public record BrainLink(Guid Id, Guid ThoughtIdA, Guid ThoughtIdB, TheBrain.Core.Model.LinkRelation Relation);

@@ -1,0 +1,10 @@
+namespace VulcanShared.Controls;
+
+public enum BrainStatus
+{
+    Local,
+    Remote,
+    Cloud,
+    Hosting,
+    SingleUser
+}
