@@ -39,6 +39,9 @@ public class ApiTests(ApiHost host)
         using var other = await host.Http.SendAsync(host.Request(HttpMethod.Get, "/api/app/state", otherKey));
         Assert.Equal(HttpStatusCode.Forbidden, other.StatusCode);
         Assert.Equal(host.LocalUserKey, host.Keys.GetApiKey(Account.LOCAL_USER_ID));
+        // The keys are kept on this machine: a later run finds them.
+        var later = new Norvanex.Services.LocalOrionClientSettings(host.App.Services.GetRequiredService<TheBrain.Core.CoreConfiguration>());
+        Assert.Equal(Account.LOCAL_USER_ID, later.FindUserIdByApiKey(host.LocalUserKey));
 
         using var unknown = await host.Http.SendAsync(host.Request(HttpMethod.Get, "/api/nothing-here", host.LocalUserKey));
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
@@ -208,5 +211,24 @@ public class ApiTests(ApiHost host)
         Assert.Equal(HttpStatusCode.NotFound, notAFavicon.StatusCode);
 
         IServiceProvider services() => host.App.Services;
+    }
+
+    [Fact]
+    public async Task E2EApiIsOffWithoutItsKeySettingAndUiActionsNeedAWindow()
+    {
+        var context = new Microsoft.AspNetCore.Http.DefaultHttpContext();
+        context.Request.Path = "/api/e2e/state";
+        context.Request.Headers[VulcanShared.Middleware.E2EApiKeyMiddleware.HeaderName] = "anything";
+        var reached = false;
+        var middleware = new VulcanShared.Middleware.E2EApiKeyMiddleware(_ => { reached = true; return Task.CompletedTask; });
+        await middleware.InvokeAsync(context, new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
+        Assert.Equal((404, false), (context.Response.StatusCode, reached));
+
+        var services = host.App.Services;
+        var noWindows = new VulcanShared.Services.E2ETestService(new VulcanShared.Services.CircuitMessageBus(), services.GetRequiredService<TheBrain.Client.BrainStore>(),
+            services.GetRequiredService<VulcanShared.Services.ShortUseBrainContextCache>(), services.GetRequiredService<VulcanShared.Model.VulcanClientInfo>(), host.Windows);
+        var brainId = await noWindows.CreateBrainAsync("Alone");
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => noWindows.OpenBrainAsync(brainId));
+        Assert.Contains("No window", error.Message);
     }
 }
