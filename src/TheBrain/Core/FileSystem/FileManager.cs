@@ -2,6 +2,9 @@ namespace TheBrain.Core.FileSystem;
 
 public static class FileManager
 {
+    /// <summary>When the last download of note images began (their files may still be arriving).</summary>
+    public static DateTime LastImageDownloadStartTime { get; set; }
+
     /// <summary>Clears the read-only attribute of a folder and of everything under it.</summary>
     public static void ClearReadOnlyAttributes(string folder)
     {
