@@ -20,9 +20,6 @@ public class CircuitMessage
 
     public CircuitMessageSource Source { get; }
 
-    /// <summary>The tab the message comes from, if any.</summary>
-    public Guid? SourceTabId { get; set; }
-
     /// <summary>The tab the message is for; null for every tab.</summary>
     public Guid? TargetTabId { get; set; }
 }
