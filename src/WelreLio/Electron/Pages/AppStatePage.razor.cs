@@ -18,7 +18,7 @@ namespace Norvanex.Pages
     {
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
-            __builder.OpenComponent<Norvanex.NorvanexContainer>(0);
+            __builder.OpenComponent<NorvanexContainer>(0);
             __builder.AddAttribute(1, "PageFragment", (Microsoft.AspNetCore.Components.RenderFragment)(__builder2 => {
                 __builder2.OpenComponent<VulcanShared.Pages.PageContainer>(2);
                 __builder2.AddAttribute(3, "PageFragment", (Microsoft.AspNetCore.Components.RenderFragment)(__builder3 => {

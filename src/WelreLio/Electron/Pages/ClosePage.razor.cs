@@ -12,7 +12,7 @@ namespace Norvanex.Pages
     {
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
-            __builder.OpenComponent<Norvanex.NorvanexContainer>(0);
+            __builder.OpenComponent<NorvanexContainer>(0);
             __builder.AddAttribute(1, "PageFragment", (Microsoft.AspNetCore.Components.RenderFragment)(__builder2 => {
                 __builder2.AddMarkupContent(2, "<div class=\"bg-vapp-surface-2 h-screen w-screen\"></div>");
             }));

@@ -18,7 +18,7 @@ namespace Norvanex.Pages
     {
         protected override void BuildRenderTree(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
-            __builder.OpenComponent<Norvanex.NorvanexContainer>(0);
+            __builder.OpenComponent<NorvanexContainer>(0);
             __builder.AddAttribute(1, "PageFragment", (Microsoft.AspNetCore.Components.RenderFragment)(__builder2 => {
                 __builder2.OpenComponent<VulcanShared.Pages.Account.CreateAccountPage>(2);
                 __builder2.CloseComponent();
