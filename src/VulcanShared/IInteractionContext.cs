@@ -8,7 +8,8 @@ namespace VulcanShared;
 /// <summary>What the user works on in a brain page: the action thought, the selections, the note editor and its undo.</summary>
 public interface IInteractionContext
 {
-    event EventHandler? LinkSelectionChanged;
+    event Func<object?, EventArgs, Task>? LinkSelectionChanged;
+    event Func<object?, EventArgs, Task>? SelectionChanged;
     bool ShowNav { get; }
     string? NavigationType { get; }
     Thought? ActionThought { get; }

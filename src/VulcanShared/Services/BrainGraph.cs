@@ -7,7 +7,7 @@ public class BrainGraph
 {
     private readonly Dictionary<Guid, Thought> _thoughts = new();
 
-    public event EventHandler<DataChangedEventArgs>? DataEvicted;
+    public event Func<object?, DataChangedEventArgs, Task>? DataEvicted;
 
     public void Add(Thought thought) { lock (_thoughts) _thoughts[thought.Id] = thought; }
 
@@ -16,11 +16,11 @@ public class BrainGraph
         lock (_thoughts) return ids.Where(_thoughts.ContainsKey).Select(id => _thoughts[id]).ToList();
     }
 
-    public void Evict()
+    public async Task EvictAsync()
     {
         List<Guid> ids;
         lock (_thoughts) { ids = _thoughts.Keys.ToList(); _thoughts.Clear(); }
-        DataEvicted?.Invoke(this, new DataChangedEventArgs(ids));
+        if (DataEvicted != null) await DataEvicted(this, new DataChangedEventArgs(ids));
     }
 }
 
