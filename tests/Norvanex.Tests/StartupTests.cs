@@ -12,7 +12,7 @@ using Xunit;
 namespace Norvanex.Tests;
 
 /// <summary>The backend's start and exit (jobs 4 and 5), with the services joined as Program registers them.</summary>
-public class StartupTests
+public class StartupTests : IDisposable
 {
     private static ServiceProvider Backend(string dataDirectory)
     {
@@ -35,6 +35,16 @@ public class StartupTests
     {
         // The exit sequence's 10 s watchdog would end the test host: count the force exit as started.
         typeof(ElectronShutdownGuard).GetField("_forceExitStarted", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, 1);
+    }
+
+    /// <summary>Leaves the process-wide quit state as it found it, for the tests after these.</summary>
+    public void Dispose()
+    {
+        foreach (var name in new[] { "_isAppQuitting", "_isElectronUnavailable" })
+            typeof(ElectronShutdownGuard).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        foreach (var name in new[] { "QuitRequested", "RelaunchRequested" })
+            Electron.App.GetType().GetProperty(name)!.SetValue(Electron.App, false);
+        Electron.App.GetType().GetProperty("ExitCode")!.SetValue(Electron.App, null);
     }
 
     [Fact]
