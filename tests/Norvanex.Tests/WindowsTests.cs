@@ -101,7 +101,6 @@ public sealed class WindowsFixture
         Pool.Initialize(ElectronWindowManager.BaseUrl);
         OpenWindowPageAsync(FirstWindow.Id, "/brains").GetAwaiter().GetResult();
         checks.PerformStartupChecksAsync().GetAwaiter().GetResult();
-        Services.GetRequiredService<DekuStateManager>().CompleteAppInitialization();
     }
 
     public BrowserWindow FirstWindow { get; }

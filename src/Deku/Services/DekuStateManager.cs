@@ -3,9 +3,11 @@ namespace Deku.Services;
 /// <summary>App-level state of the desktop host: start-up progress, settings and tab switches.</summary>
 public class DekuStateManager
 {
-    public DekuStateManager(DesktopSettings appStateSettings)
+    /// <summary>The app is fully initialized once its start-up checks have completed.</summary>
+    public DekuStateManager(DesktopSettings appStateSettings, StartupChecksService startupChecks)
     {
         AppStateSettings = appStateSettings;
+        startupChecks.ChecksCompleted += (_, _) => CompleteAppInitialization();
     }
 
     public DesktopSettings AppStateSettings { get; }
@@ -35,7 +37,7 @@ public class DekuStateManager
         _appState.LastSearch = (query, brainId, brainName, resultCount);
 
     /// <summary>Marks start-up as done: tabs may now persist the layout.</summary>
-    public void CompleteAppInitialization()
+    private void CompleteAppInitialization()
     {
         if (IsAppFullyInitializedAndReady) return;
         IsAppFullyInitializedAndReady = true;
