@@ -715,7 +715,7 @@ namespace Norvanex
 
             // Complete first window setup (now that window manager has resources)
             // Pass stored persistent state so primary window opens at last saved size/position
-            ElectronWindowManager.CompleteFirstWindowSetup(persistentApplicationState, startupChecksService, storedWindowStates, onQuitRequested: () => startup.ExitApplicationAsync(closeInstanceWindows: true, checkForDirtySaved: false), preConfigure: async () =>
+            ElectronWindowManager.CompleteFirstWindowSetup(persistentApplicationState, startupChecksService, storedWindowStates, onAppExitAsync: () => startup.ExitApplicationAsync(isNormalExit: true, writeMetaData: false), onPostStartupAsync: async () =>
             {
                 // The server addresses are only known once the host has started, so poll briefly
                 // before preConfigure so the first request uses the real port.

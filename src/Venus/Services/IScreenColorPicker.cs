@@ -1,0 +1,6 @@
+namespace Venus.Services;
+
+/// <summary>Picks a color from anywhere on the screen.</summary>
+public interface IScreenColorPicker
+{
+}
