@@ -8,11 +8,16 @@ using TheBrain.Client;
 using TheBrain.Client.KillSwitch;
 using TheBrain.Client.Sync;
 using TheBrain.Client.UpdateChannels;
+using TheBrain.Cloud.Core;
 using TheBrain.Core;
+using TheBrain.Core.Data;
+using TheBrain.Core.FileSystem;
+using TheBrain.Drawing.SkiaSharp;
 using TheBrain.Core.Undo;
 using Venus;
 using Venus.Services;
 using VulcanShared;
+using VulcanShared.Commands;
 using VulcanShared.Control;
 using VulcanShared.Model;
 using VulcanShared.Pages;
@@ -43,6 +48,14 @@ public static class DekuServiceRegistration
         services.AddSingleton<ReminderBackgroundService>();
         services.AddSingleton<UndoRedoManager>();
         services.AddSingleton<ApplicationFilePathResolver>();
+        services.AddSingleton<IClientLogic, ClientLogic>();
+        services.AddSingleton<IBrainFilePathResolverFactory, BrainFilePathResolverFactory>();
+        services.AddSingleton<ICoreBlobStore, CoreBlobStore>();
+        services.AddSingleton<FileDownloadManager>();
+        services.AddSingleton<ImageRequestManager>();
+        services.AddSingleton<LightSyncedBrainAttachmentHelper.Factory>();
+        services.AddSingleton(new VenusConfiguration { FaviconCachePath = Path.Combine(coreConfiguration.ApplicationDataDirectory, "Favicons") });
+        services.AddSingleton(new GoogleFontFetcher(Path.Combine(coreConfiguration.ApplicationDataDirectory, "GoogleFonts")));
         services.AddSingleton<BrainPageLocator>();
         services.AddSingleton<BrainsListPageLocator>();
         services.AddSingleton<PageContainerLocator>();
@@ -53,6 +66,11 @@ public static class DekuServiceRegistration
         services.AddScoped<TabState>();
         services.AddScoped<VenusJS>();
         services.AddScoped<VenusSession>();
+        services.AddScoped<VulcanJS>();
+        services.AddScoped<FocusManager>();
+        services.AddScoped<VulcanCommandManager>();
+        services.AddScoped<BackgroundOverlayEventManager>();
+        services.AddScoped<HostedDialogService>();
 
         // Start-up, sign-in and the cloud server's checks
         services.AddSingleton<StartupChecksService>();
@@ -60,6 +78,8 @@ public static class DekuServiceRegistration
         services.AddSingleton<ChannelSignInGate>();
         services.AddSingleton<KillSwitchClientService>();
         services.AddSingleton<ChannelAccessClientService>();
+        services.AddSingleton(new CloudConfiguration());
+        services.AddSingleton<DekuUserManager>();
 
         // The host's platform services
         var platform = platformServices;
