@@ -62,6 +62,9 @@ public class StartTests
 
         using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateScopes = true });
         using var scope = provider.CreateScope();
+        // A circuit's navigation manager starts at the page's address.
+        ((Microsoft.AspNetCore.Components.Routing.IHostEnvironmentNavigationManager)scope.ServiceProvider
+            .GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>()).Initialize("http://127.0.0.1/", "http://127.0.0.1/window");
         foreach (var type in services.Skip(before).Select(d => d.ServiceType).Distinct())
             Assert.All(scope.ServiceProvider.GetServices(type), Assert.NotNull);
 

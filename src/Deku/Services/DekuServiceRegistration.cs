@@ -1,4 +1,5 @@
 using Deku.Services.Data.Search;
+using Deku.Services.Models;
 using Deku.Services.Platform;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,6 +14,7 @@ using TheBrain.Core;
 using TheBrain.Core.Data;
 using TheBrain.Core.FileSystem;
 using TheBrain.Drawing.SkiaSharp;
+using TheBrain.Sys.FileOperations;
 using TheBrain.Core.Undo;
 using Venus;
 using Venus.Services;
@@ -71,6 +73,7 @@ public static class DekuServiceRegistration
         services.AddScoped<VulcanCommandManager>();
         services.AddScoped<BackgroundOverlayEventManager>();
         services.AddScoped<HostedDialogService>();
+        services.AddScoped<PageHistory>();
 
         // Start-up, sign-in and the cloud server's checks
         services.AddSingleton<StartupChecksService>();
@@ -80,6 +83,10 @@ public static class DekuServiceRegistration
         services.AddSingleton<ChannelAccessClientService>();
         services.AddSingleton(new CloudConfiguration());
         services.AddSingleton<DekuUserManager>();
+        services.AddSingleton<IUserManager, Norvanex.Services.NullUserManager>();
+        services.AddSingleton<DeviceInfoService>();
+        services.AddSingleton<IDependencyResolver, ServiceProviderDependencyResolver>();
+        services.AddSingleton<FileDownloader>();
 
         // The host's platform services
         var platform = platformServices;
