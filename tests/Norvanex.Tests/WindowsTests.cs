@@ -29,14 +29,14 @@ public sealed class WindowsFixture
     public ElectronPersistentApplicationState State { get; }
     public ElectronGlobalWebViewPoolManager Pool { get; }
     public CoreConfiguration Config { get; }
-    public ExtendedBrainInfo Brain { get; } = new() { Id = Guid.NewGuid(), Name = "Physics" };
+    public ExtendedBrainInfo Brain { get; }
 
     public WindowsFixture()
     {
         var home = Path.Combine(Path.GetTempPath(), "norvanex-windows-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("HOME", home);
-        Config = new CoreConfiguration { ApplicationDataDirectory = Path.Combine(home, "data") };
+        Config = new CoreConfiguration { ApplicationDataDirectory = Path.Combine(home, "data"), BrainDataDirectory = Path.Combine(home, "Brains") };
 
         var services = new ServiceCollection();
         services.AddSingleton(Config);
@@ -55,6 +55,7 @@ public sealed class WindowsFixture
         services.AddSingleton<ElectronWindowControlActionService>();
         services.AddSingleton<ElectronWindowEventService>();
         services.AddSingleton<StartupChecksService>();
+        services.AddSingleton<BrainStore>();
         services.AddSingleton<BrainProvider>();
         services.AddSingleton<BrainIconManager>();
         services.AddSingleton(new VulcanClientInfo { Account = new Account { UserId = Guid.NewGuid() } });
@@ -80,7 +81,8 @@ public sealed class WindowsFixture
         State = Services.GetRequiredService<ElectronPersistentApplicationState>();
         Pool = Services.GetRequiredService<ElectronGlobalWebViewPoolManager>();
         var clientInfo = Services.GetRequiredService<VulcanClientInfo>();
-        Services.GetRequiredService<BrainProvider>().AddBrain(clientInfo.UserId, Brain);
+        var brainId = Services.GetRequiredService<BrainStore>().CreateBrainAsync(clientInfo.UserId, "Physics").GetAwaiter().GetResult();
+        Brain = Services.GetRequiredService<BrainProvider>().TryGetBrainAsync(clientInfo.UserId, brainId).GetAwaiter().GetResult();
         Services.GetRequiredService<DesktopSettings>().LastUserId = clientInfo.UserId;
 
         // As Program, after Build and in the Electron ready callback.

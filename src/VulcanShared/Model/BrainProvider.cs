@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using TheBrain.Client;
 using TheBrain.Core;
 using TheBrain.Core.Model;
@@ -8,28 +7,38 @@ namespace VulcanShared.Model;
 /// <summary>Finds the brains a user can open.</summary>
 public class BrainProvider
 {
-    private readonly ConcurrentDictionary<(Guid UserId, Guid BrainId), ExtendedBrainInfo> _brains = new();
     private readonly BrainStore _brainStore;
+    private readonly CoreConfiguration _configuration;
 
-    public BrainProvider(BrainStore brainStore)
+    public BrainProvider(BrainStore brainStore, CoreConfiguration configuration)
     {
         _brainStore = brainStore;
+        _configuration = configuration;
     }
 
-    /// <summary>Makes a brain known to this provider (as the brain store lists it).</summary>
-    public void AddBrain(Guid userId, ExtendedBrainInfo brain)
+    /// <summary>
+    /// The brain as the brain store keeps it, or null if the user has no such brain (any more); with no user
+    /// (a tab saved by an older run), whichever user's brain it is.
+    /// </summary>
+    public Task<ExtendedBrainInfo> TryGetBrainAsync(Guid userId, Guid brainId, AccessContext? accessContext = null)
     {
-        brain.AccessContext ??= new AccessContext();
-        brain.AccessContext.UserId = userId;
-        brain.AccessContext.BrainId = brain.Id;
-        _brains[(userId, brain.Id)] = brain;
+        var owners = userId != Guid.Empty ? new[] { userId }
+            : Directory.Exists(_configuration.BrainDataDirectory)
+                ? Directory.GetDirectories(_configuration.BrainDataDirectory).Select(d => Guid.TryParse(Path.GetFileName(d), out var id) ? id : Guid.Empty)
+                    .Where(id => id != Guid.Empty).ToArray()
+                : Array.Empty<Guid>();
+        foreach (var owner in owners)
+        {
+            if (_brainStore.TryOpen(brainId, owner) is { } context)
+                return Task.FromResult(new ExtendedBrainInfo
+                {
+                    Id = context.BrainId,
+                    Name = context.Brain.Name,
+                    AccessContext = new AccessContext { UserId = owner, BrainId = context.BrainId },
+                });
+        }
+        return Task.FromResult<ExtendedBrainInfo>(null);
     }
-
-    /// <summary>The brain, or null if the user has no such brain (any more); with no user (an older layout), any user's.</summary>
-    public Task<ExtendedBrainInfo> TryGetBrainAsync(Guid userId, Guid brainId, AccessContext? accessContext = null) =>
-        Task.FromResult(userId == Guid.Empty
-            ? _brains.Values.FirstOrDefault(brain => brain.Id == brainId)
-            : _brains.TryGetValue((userId, brainId), out var brain) ? brain : null);
 
     private Task<Attachment?> FindAttachmentAsync(Guid userId, Guid brainId, Func<Attachment, bool> match)
         => Task.FromResult(_brainStore.TryOpen(brainId, userId)?.Brain.Attachments.FirstOrDefault(match));
