@@ -183,7 +183,8 @@ public class ElectronWindowTabManager : IWindowTabManager, IDisposable
     /// location. Without the sync the tab would keep showing the old brain until the user is
     /// later navigated away, because navigation state and tab identity are decoupled.
     /// </summary>
-    public async Task NavigateAndUpdateTabsAsync(string route, bool forceUseCurrentTab, bool activateTab, bool skipAutoIndexOnLoad = false)
+    public async Task NavigateAndUpdateTabsAsync(string route, bool forceUseCurrentTab = false, bool activateTab = true, bool skipAutoIndexOnLoad = false,
+        bool skipBrainsListRebuild = false, bool pushState = false, bool notifyLocationChanged = false)
     {
         route = BrainTabHelper.ExtractTargetRoute(route);
 
@@ -922,12 +923,12 @@ public class ElectronWindowTabManager : IWindowTabManager, IDisposable
             await ActivateTabAsync(tabToActivate);
     }
 
-    public async Task RemoveTabAsync(Guid brainTabId, bool activateNewTabOnRemoval = true)
+    public async Task RemoveTabAsync(Guid brainTabId, bool activateNewTabOnRemoval = true, bool notifyCloudServer = false)
     {
-        await RemoveTabAsync(brainTabId, activateNewTabOnRemoval, activateNewTabOnRemoval);
+        await RemoveTabAsync(brainTabId, activateNewTabOnRemoval, recordForReopen: activateNewTabOnRemoval);
     }
 
-    private async Task RemoveTabAsync(Guid brainTabId, bool activateNewTabOnRemoval, bool recordForReopen)
+    private async Task RemoveTabAsync(Guid brainTabId, bool activateNewTabOnRemoval, bool recordForReopen, bool notifyCloudServer = false)
     {
         var tab = _tabs.OfType<ElectronBrainTab>().FirstOrDefault(t => t.Id == brainTabId);
         if (tab == null)

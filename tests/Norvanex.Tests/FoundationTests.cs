@@ -60,7 +60,9 @@ public class StartupFoundationTests
         Assert.True(DevelopmentIsolation.IsDevelopmentRun);
         Assert.True(DevelopmentIsolation.IsIsolated);
         Assert.Equal("WelreLio Dev", DevelopmentIsolation.AppName);
-        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "WelreLioDev");
+        // The profile is read once, at the first use; other tests' fixtures change HOME afterwards.
+        var root = DevelopmentIsolation.RootDirectory;
+        Assert.Equal("WelreLioDev", Path.GetFileName(root));
         Assert.Equal(Path.Combine(root, "AppData"), DevelopmentIsolation.ApplicationDataDirectory);
         Assert.Equal(Path.Combine(root, "Brains"), DevelopmentIsolation.BrainDataDirectory);
     }

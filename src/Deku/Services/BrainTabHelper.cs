@@ -34,6 +34,10 @@ public static class BrainTabHelper
             ? GetRouteForTab(tab.BrainId, tab.TabState.ActiveThoughtId, tab.UserId, electronTab.IsRemoteBrain, tab.IsBrainBox, electronTab.CustomRoute, tab.TabState.FocusedId)
             : GetRouteForTab(tab.BrainId, tab.TabState.ActiveThoughtId, tab.UserId, false, tab.IsBrainBox, null, tab.TabState.FocusedId);
 
+    /// <summary>The tab's label: the brain's name, or the active thought's name when the setting asks for it and there is one.</summary>
+    public static string GetTabLabel(IBrainTab tab, TabLabel tabLabel, IEnumerable<IBrainTab> tabs) =>
+        tabLabel == TabLabel.ThoughtName && !string.IsNullOrEmpty(tab.TabState?.ThoughtName) ? tab.TabState.ThoughtName : tab.BrainName;
+
     public static string GetRouteForTab(Guid brainId, Guid activeThoughtId, Guid userId, bool isRemoteBrain, bool isBrainBox, string customRoute, Guid focusedId)
     {
         if (!string.IsNullOrEmpty(customRoute) && (brainId == Guid.Empty || isBrainBox || !customRoute.StartsWith("/brain/")))

@@ -5,6 +5,8 @@ using TheBrain.Sys.Logging;
 using VulcanShared;
 using VulcanShared.Controls.Dialogs;
 using VulcanShared.Models;
+using VulcanShared.Controls;
+using VulcanShared.Model;
 using VulcanShared.Pages;
 using VulcanShared.Pages.BrainView;
 using VulcanShared.Services;
@@ -43,7 +45,7 @@ using TheBrain.Client;
 using TheBrain.Cloud.Core;
 using VulcanShared.Pages.PersonalView;
 using Deku.Services.Controls.Personal;
-using static TheBrain.Core.Utils;
+using static TheBrain.Sys.Utils;
 
 namespace Norvanex.Pages
 {
@@ -150,7 +152,7 @@ namespace Norvanex.Pages
                 // Otherwise navigate through the tab manager.
                 await _windowTabManager.NavigateAndUpdateTabsAsync(
                     args.Route, args.ForceUseCurrentTab, skipBrainsListRebuild: true,
-                    args.SkipAutoIndexOnLoad);
+                    skipAutoIndexOnLoad: args.SkipAutoIndexOnLoad);
             }
         }
 

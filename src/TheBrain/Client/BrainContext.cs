@@ -1,7 +1,11 @@
 using System.Text.Json;
 using TheBrain.Core;
 using TheBrain.Core.Model;
+using TheBrain.Core.FileSystem;
+using TheBrain.Core.Response;
 using Venus;
+using VulcanShared.Services;
+using Link = TheBrain.Cloud.Core.Link;
 
 namespace TheBrain.Client;
 
@@ -14,10 +18,21 @@ public class BrainContext
     {
         _directory = directory;
         Brain = brain;
+        foreach (var thought in brain.Thoughts) BrainGraph.Add(thought);
     }
+
+    private readonly List<UndoItem> _undoItems = new();
 
     public BrainRecord Brain { get; private set; }
     public Guid BrainId => Brain.Id;
+
+    /// <summary>The brain's thoughts held in memory.</summary>
+    public BrainGraph BrainGraph { get; } = new();
+
+    /// <summary>Raised when a thought is about to become the active thought.</summary>
+    public event EventHandler<Deku.Services.ActivatingEventArgs>? ActivatingThought;
+
+    public void ActivateThought(Guid thoughtId) => ActivatingThought?.Invoke(this, new Deku.Services.ActivatingEventArgs(VulcanShared.Entity.EntityType.Thought, thoughtId));
 
     internal static BrainRecord? Load(string directory)
     {
@@ -70,6 +85,104 @@ public class BrainContext
             }
             return thought.Id;
         }));
+    }
+
+    public Task AddAttachmentAsync(Attachment attachment)
+    {
+        Change(brain => { brain.Attachments.Add(attachment); return 0; });
+        return Task.CompletedTask;
+    }
+
+    public Task<Tree<Thought>> GetThoughtTypeTreeAsync() => Task.FromResult(KindTree(ThoughtKind.Type));
+
+    public Task<Tree<Thought>> GetThoughtTagTreeAsync() => Task.FromResult(KindTree(ThoughtKind.Tag));
+
+    public Task<Tree<Link>> GetLinkTypeTreeAsync()
+    {
+        var root = new TreeNode<Link>(new Link { Name = Brain.Name });
+        root.UnsortedChildren.AddRange((Load(_directory) ?? Brain).LinkTypes.Select(l => new TreeNode<Link>(l)));
+        return Task.FromResult(new Tree<Link>(root));
+    }
+
+    private Tree<Thought> KindTree(ThoughtKind kind)
+    {
+        var brain = Load(_directory) ?? Brain;
+        var root = new TreeNode<Thought>(new Thought { Name = brain.Name });
+        root.UnsortedChildren.AddRange(brain.Thoughts.Where(t => t.Kind == kind).Select(t => new TreeNode<Thought>(t)));
+        return new Tree<Thought>(root);
+    }
+
+    /// <summary>The thought with its tags.</summary>
+    public Task<ThoughtGraphResponse> GetThoughtGraphAsync(Guid thoughtId, bool complete)
+    {
+        var brain = Load(_directory) ?? Brain;
+        var thought = brain.Thoughts.FirstOrDefault(t => t.Id == thoughtId) ?? throw new ArgumentException($"There is no thought {thoughtId} in this brain.");
+        return Task.FromResult(new ThoughtGraphResponse(new ThoughtGraph(thought, brain.Thoughts.Where(t => thought.TagIds.Contains(t.Id)).ToList())));
+    }
+
+    /// <summary>The pinned thoughts whose name holds the filter (all for none).</summary>
+    public Task<List<Thought>> GetPinsAsync(string? nameFilter)
+    {
+        var brain = Load(_directory) ?? Brain;
+        return Task.FromResult(brain.PinnedThoughtIds.Select(id => brain.Thoughts.FirstOrDefault(t => t.Id == id)).OfType<Thought>()
+            .Where(t => nameFilter == null || t.Name.Contains(nameFilter, StringComparison.OrdinalIgnoreCase)).ToList());
+    }
+
+    public Task SetTypeAsync(Guid thoughtId, string typeName, bool autoCapitalize) => SetSelectionTypeAsync(new List<Guid> { thoughtId }, typeName, autoCapitalize);
+
+    public Task SetTagAsync(Guid thoughtId, string tagName, bool autoCapitalize) => SetSelectionTagAsync(new List<Guid> { thoughtId }, tagName, autoCapitalize);
+
+    /// <summary>Gives the thoughts the type of that name (made when the brain has none).</summary>
+    public Task SetSelectionTypeAsync(List<Guid> thoughtIds, string typeName, bool autoCapitalize)
+    {
+        Change(brain =>
+        {
+            var type = FindOrAdd(brain, typeName, ThoughtKind.Type, autoCapitalize);
+            foreach (var thought in brain.Thoughts.Where(t => thoughtIds.Contains(t.Id))) thought.TypeId = type.Id;
+            return 0;
+        });
+        _undoItems.Add(new UndoItem("Set Type"));
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Adds the tag of that name (made when the brain has none) to the thoughts.</summary>
+    public Task SetSelectionTagAsync(List<Guid> thoughtIds, string tagName, bool autoCapitalize)
+    {
+        Change(brain =>
+        {
+            var tag = FindOrAdd(brain, tagName, ThoughtKind.Tag, autoCapitalize);
+            foreach (var thought in brain.Thoughts.Where(t => thoughtIds.Contains(t.Id) && !t.TagIds.Contains(tag.Id))) thought.TagIds.Add(tag.Id);
+            return 0;
+        });
+        _undoItems.Add(new UndoItem("Add Tag"));
+        return Task.CompletedTask;
+    }
+
+    private static Thought FindOrAdd(BrainRecord brain, string name, ThoughtKind kind, bool autoCapitalize)
+    {
+        if (autoCapitalize && name.Length > 0) name = char.ToUpperInvariant(name[0]) + name[1..];
+        var found = brain.Thoughts.FirstOrDefault(t => t.Kind == kind && string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
+        if (found != null) return found;
+        var made = new Thought { Id = Guid.NewGuid(), Name = name, Kind = kind };
+        brain.Thoughts.Add(made);
+        return made;
+    }
+
+    /// <summary>The changes made through this context, last one last.</summary>
+    public Task<UndoRedoStack> GetUndoRedoStackAsync() => Task.FromResult(new UndoRedoStack(_undoItems.ToList(), new List<UndoItem>()));
+
+    public Task<ItemResponse<List<Attachment>>> GetTopLevelAttachmentsAsync(Guid sourceId, Attachment.EntityType entityType, bool includeIcons)
+    {
+        var attachments = (Load(_directory) ?? Brain).Attachments.Where(a => a.SourceId == sourceId && (includeIcons || a.Type != AttachmentType.Icon)).ToList();
+        return Task.FromResult(new ItemResponse<List<Attachment>> { Success = true, Item = attachments });
+    }
+
+    /// <summary>The attachment's file in the brain folder, when it is there.</summary>
+    public Task<BlobReadResponse> ReadAttachmentFileAsync(Guid attachmentId)
+    {
+        var attachment = (Load(_directory) ?? Brain).Attachments.FirstOrDefault(a => a.Id == attachmentId);
+        var path = attachment == null ? null : new BrainFilePathResolver(_directory).ResolveAttachmentPath(attachment);
+        return Task.FromResult(path != null && File.Exists(path) ? new BlobReadResponse { Stream = File.OpenRead(path), FilePath = path } : new BlobReadResponse());
     }
 
     /// <summary>The brain's settings (settings.json in its folder), else the defaults.</summary>
@@ -144,3 +257,11 @@ public class BrainContext
         }
     }
 }
+
+public record ThoughtGraph(Thought Thought, List<Thought> Tags);
+
+public record ThoughtGraphResponse(ThoughtGraph Data);
+
+public record UndoItem(string ActionName);
+
+public record UndoRedoStack(List<UndoItem> UndoItems, List<UndoItem> RedoItems);

@@ -62,6 +62,18 @@ public class BrainStore
         return Directory.GetDirectories(directory).Select(BrainContext.Load).OfType<BrainRecord>().OrderBy(b => b.Name).ToList();
     }
 
+    /// <summary>Sets the brain's colour (none for null).</summary>
+    public void SetBrainColor(Guid userId, Guid brainId, string? color)
+    {
+        var directory = Path.Combine(UserDirectory(userId), brainId.ToString());
+        lock (WriteLock)
+        {
+            var brain = BrainContext.Load(directory) ?? throw new DirectoryNotFoundException($"There is no brain {brainId}.");
+            brain.Color = color;
+            BrainContext.Save(directory, brain);
+        }
+    }
+
     /// <summary>The brain, if the user has it.</summary>
     public BrainContext? TryOpen(Guid brainId, Guid userId)
     {
@@ -77,9 +89,12 @@ public class BrainRecord
     public string Name { get; set; } = string.Empty;
     public Guid UserId { get; set; }
     public Guid HomeThoughtId { get; set; }
+    public string? Color { get; set; }
     public List<Thought> Thoughts { get; set; } = new();
     public List<BrainLink> Links { get; set; } = new();
     public List<TheBrain.Core.Model.Attachment> Attachments { get; set; } = new();
+    public List<TheBrain.Cloud.Core.Link> LinkTypes { get; set; } = new();
+    public List<Guid> PinnedThoughtIds { get; set; } = new();
 }
 
 public record BrainLink(Guid Id, Guid ThoughtIdA, Guid ThoughtIdB, TheBrain.Core.Model.LinkRelation Relation);

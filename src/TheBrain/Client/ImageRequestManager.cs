@@ -10,11 +10,18 @@ public enum ImageRequestType
     ThemedIcon,
     Screenshot,
     Url,
-    Svg
+    Svg,
+    EmbeddedResource,
+    Known,
+    Attachment,
+    AttachmentIcon
 }
 
 /// <summary>An image a page may fetch by a temporary id: an attachment of a thought, or an address.</summary>
-public record struct ImageRequest(ImageRequestType RequestType, Guid? BrainId, Guid? SourceId, string? Path);
+public record struct ImageRequest(ImageRequestType RequestType, Guid? BrainId, Guid? SourceId, string? Path)
+{
+    public bool IsEmpty => RequestType == ImageRequestType.Empty;
+}
 
 public record ServedImage(Stream Stream, string ContentType, bool WasResized);
 

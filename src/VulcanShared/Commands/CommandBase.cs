@@ -24,8 +24,11 @@ public abstract class CommandBase
     /// <summary>Runs the command when it can run now.</summary>
     public void VerifyAndExecute() => _ = VerifyAndExecuteAsync();
 
-    public virtual async Task VerifyAndExecuteAsync()
+    /// <summary>Runs the command when it can run now; whether it ran.</summary>
+    public virtual async Task<bool> VerifyAndExecuteAsync()
     {
-        if (CanExecute()) await ExecuteAsync();
+        if (!CanExecute()) return false;
+        await ExecuteAsync();
+        return true;
     }
 }

@@ -12,8 +12,10 @@ public abstract class VulcanCommandBaseFullyAsync : CommandBase
     public virtual Task<bool> IsCheckedAsync() => Task.FromResult(IsChecked());
     public virtual Task<bool> IsVisibleAsync() => Task.FromResult(IsVisible());
 
-    public override async Task VerifyAndExecuteAsync()
+    public override async Task<bool> VerifyAndExecuteAsync()
     {
-        if (await CanExecuteAsync()) await ExecuteAsync();
+        if (!await CanExecuteAsync()) return false;
+        await ExecuteAsync();
+        return true;
     }
 }

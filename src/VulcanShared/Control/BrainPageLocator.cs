@@ -8,7 +8,24 @@ public class BrainPageLocator
 {
     private readonly ConcurrentDictionary<Guid, BrainPage> _pages = new();
 
-    public void Register(Guid tabId, BrainPage page) => _pages[tabId] = page;
+    private readonly List<Action<BrainPage>> _pending = new();
+
+    public void Register(Guid tabId, BrainPage page)
+    {
+        _pages[tabId] = page;
+        Action<BrainPage>[] pending;
+        lock (_pending) { pending = _pending.ToArray(); _pending.Clear(); }
+        foreach (var action in pending) action(page);
+    }
+
+    /// <summary>Runs the action on the current tab's brain page, or on the next brain page that registers.</summary>
+    public void PerformActionAfterInitialization(Action<BrainPage> action)
+    {
+        if (GetByTabId(CurrentTabId) is { } page) { action(page); return; }
+        lock (_pending) _pending.Add(action);
+    }
+
+    public void TabKnown(TheBrain.Client.TabState tabState) => SetCurrentByTabId(tabState.TabId);
 
     public void Unregister(Guid tabId, BrainPage page) => _pages.TryRemove(new KeyValuePair<Guid, BrainPage>(tabId, page));
 

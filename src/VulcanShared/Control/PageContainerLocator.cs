@@ -6,4 +6,6 @@ public class PageContainerLocator
     public Guid CurrentTabId { get; private set; }
 
     public void SetCurrentByTabId(Guid tabId) => CurrentTabId = tabId;
+
+    public void TabKnown(TheBrain.Client.TabState tabState) => SetCurrentByTabId(tabState.TabId);
 }

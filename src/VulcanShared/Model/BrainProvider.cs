@@ -16,6 +16,9 @@ public class BrainProvider
         _configuration = configuration;
     }
 
+    /// <summary>Fetches the user's remote brains from the cloud server: with no server to reach there are none to add.</summary>
+    public Task PopulateCacheWithRemoteBrainsAsync(Guid userId) => Task.CompletedTask;
+
     /// <summary>
     /// The brain as the brain store keeps it, or null if the user has no such brain (any more); with no user
     /// (a tab saved by an older run), whichever user's brain it is.

@@ -9,7 +9,29 @@ public class VulcanClientInfo
     private readonly object _gate = new();
     private Dictionary<string, List<KeyboardInputBinding>> _inputBindings = new();
 
+    private bool _presentationMode;
+
     public Guid ClientId { get; } = Guid.NewGuid();
+
+    public UserSettings UserSettings { get; set; } = new();
+
+    /// <summary>The notifications shown now; a notification leaves after its time.</summary>
+    public List<VenusNotification> Notifications { get; } = new();
+
+    public event EventHandler<bool>? PresentationModeChanged;
+
+    public bool IsPresentationMode
+    {
+        get => _presentationMode;
+        set { if (_presentationMode == value) return; _presentationMode = value; PresentationModeChanged?.Invoke(this, value); }
+    }
+
+    public async Task ShowNotificationAndAutoDismissAsync(VenusNotification notification, int milliseconds)
+    {
+        lock (Notifications) Notifications.Add(notification);
+        await Task.Delay(milliseconds);
+        lock (Notifications) Notifications.Remove(notification);
+    }
 
     public Account? Account { get; set; }
 

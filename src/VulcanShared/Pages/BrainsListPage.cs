@@ -12,10 +12,14 @@ public class BrainsListPage : ComponentBase, IPageContext
 {
     [Inject] private BrainStore BrainStore { get; set; } = null!;
     [Inject] private VulcanClientInfo ClientInfo { get; set; } = null!;
+    [Inject] private BrainsListPageLocator Locator { get; set; } = null!;
+    [Inject] public VulcanShared.Controls.Dialogs.GeneralBrainDialogs GeneralBrainDialogs { get; set; } = null!;
 
     [Parameter] public bool HideFeaturedPublicBrains { get; set; }
     [Parameter] public RenderFragment<ExtendedBrainInfo>? BrainStatusCustomRenderFragment { get; set; }
     [Parameter] public EventCallback<NavigateToBrainEventArgs> OnNavigateToBrain { get; set; }
+
+    protected override void OnInitialized() => Locator.Register(this);
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

@@ -11,6 +11,9 @@ public class CircuitMessage
         Source = source;
     }
 
+    /// <summary>A message for all windows.</summary>
+    public CircuitMessage(string messageType, string? payload, CircuitMessageSource source) : this(messageType, payload, 0, source) { }
+
     public string MessageType { get; }
 
     public string? Payload { get; set; }

@@ -30,11 +30,11 @@ public partial class NorvanexContainer : VenusComponentBase, IDekuContainer, IAs
 
     private static readonly TimeSpan MenuListsMinRebuildInterval = TimeSpan.FromSeconds(3.0);
 
-    private static readonly ConcurrentDictionary<Guid, (DateTime? LastModified, byte[] Bytes)> _menuIconBytesCache = new();
+    private static readonly ConcurrentDictionary<Guid, (DateTime? ModifiedAt, byte[] Bytes)> _menuIconBytesCache = new();
 
     private static readonly ConcurrentDictionary<string, byte[]> _embeddedIconBytesCache = new();
 
-    private static readonly ConcurrentDictionary<string, (string PaneHtml, string SwitchHtml)> _menuRenderMemo = new(StringComparer.Ordinal);
+    private static readonly ConcurrentDictionary<string, (string ImagePath, string Signature)> _menuRenderMemo = new(StringComparer.Ordinal);
 
     private void HideToolbarMenu()
     {

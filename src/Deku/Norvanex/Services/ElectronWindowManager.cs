@@ -145,7 +145,7 @@ namespace Norvanex.Services
             return await GetFocusedWindowAsync(true);
         }
 
-        public static async Task<BrowserWindow> GetFocusedWindowAsync(bool fallbackToFirst)
+        public static async Task<BrowserWindow> GetFocusedWindowAsync(bool fallbackToFirst = false)
         {
             var validWindows = ValidBrowserWindows.ToList();
             if (validWindows.Count == 0)

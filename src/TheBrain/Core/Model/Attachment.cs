@@ -10,6 +10,13 @@ public class Attachment
     public Guid SourceId { get; set; }
     public string Name { get; set; } = string.Empty;
     public DateTime ModificationDateTime { get; set; }
+    public DateTime? FileModificationDateTime => ModificationDateTime;
+    public AttachmentType Type { get; set; }
+    /// <summary>Where the attachment points: its file name, or the URL or path of a link.</summary>
+    public string? Location { get; set; }
+
+    /// <summary>The kinds of entity an attachment can belong to.</summary>
+    public enum EntityType { Thought, Link }
 
     public bool DoesLocalFileExist(BrainFilePathResolver resolver, out string localFile, out string relativePath)
     {
@@ -18,3 +25,5 @@ public class Attachment
         return File.Exists(localFile);
     }
 }
+
+public enum AttachmentType { File, Url, Icon }

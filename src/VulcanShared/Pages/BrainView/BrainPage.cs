@@ -26,6 +26,7 @@ public class BrainNavState
 public class BrainPage : ComponentBase, IAsyncDisposable
 {
     [Parameter] public Guid BrainId { get; set; }
+    [Inject] public VulcanShared.Controls.Dialogs.GeneralBrainDialogs GeneralBrainDialogs { get; set; } = null!;
     [Parameter] public Guid ActiveThoughtId { get; set; }
     [Parameter] public string BrainName { get; set; } = "";
 

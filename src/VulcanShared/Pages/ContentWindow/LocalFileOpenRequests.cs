@@ -4,6 +4,14 @@ namespace VulcanShared.Pages.ContentWindow;
 public static class LocalFileOpenRequests
 {
     private static readonly List<string> _pending = new();
+    private static object? _runner;
+
+    /// <summary>Whether a window is there to take the paths.</summary>
+    public static bool HasRunner => _runner != null;
+
+    public static void Register(object runner) => _runner = runner;
+
+    public static void Unregister(object runner) => Interlocked.CompareExchange(ref _runner, null, runner);
 
     public static void Enqueue(string[] paths)
     {

@@ -1,3 +1,6 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+
 namespace VulcanShared.Pages.ContentWindow;
 
 /// <summary>List rules of the recent local files, shared by the in-app and the native Open Recent menus.</summary>
@@ -10,6 +13,23 @@ public static class RecentLocalFiles
 
     public static List<string> Without(List<string> paths, string path)
         => paths.Where(p => !string.Equals(p, path, StringComparison.Ordinal)).ToList();
+
+    /// <summary>The toolbar menu's rows of the recent files: a click opens the file and closes the menu.</summary>
+    public static RenderFragment MenuFragment(IServiceProvider services, Action close) => builder =>
+    {
+        var paths = services.GetService<IRecentLocalFiles>()?.Paths ?? Array.Empty<string>();
+        var labels = Labels(paths);
+        for (var i = 0; i < paths.Count; i++)
+        {
+            var path = paths[i];
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "class", "menu-item recent-local-file");
+            builder.AddAttribute(2, "title", path);
+            builder.AddAttribute(3, "onclick", (Func<Task>)(async () => { close(); await LocalFileOpenHelpers.SwitchDocumentsAsync(services, path); }));
+            builder.AddContent(4, labels[i]);
+            builder.CloseElement();
+        }
+    };
 
     /// <summary>File names, with the parent folder added where two entries share a name.</summary>
     public static List<string> Labels(IReadOnlyList<string> paths)
