@@ -66,3 +66,7 @@ namespace TheBrain.Core
 {
     public static class Constants { }
 }
+namespace VulcanShared.Pages.UserPreferences { }
+namespace VulcanShared.Pages.Root { }
+namespace TheBrain.Client.Updates { }
+namespace Deku.Services.Services { }

@@ -22,6 +22,7 @@ public class StartupTests : IDisposable
         services.AddSingleton(new BackendPlatformInfo());
         services.AddSingleton<DesktopSettings>();
         services.AddSingleton<DekuStateManager>();
+        services.AddSingleton<StartupChecksService>();
         services.AddSingleton<DekuStartup>();
         services.AddSingleton<KillSwitchClientService>();
         services.AddSingleton<ChannelAccessClientService>();

@@ -64,6 +64,8 @@ public static class DekuServiceRegistration
         services.AddSingleton<BrainTabEventBus>();
         services.AddSingleton<ClosedTabHistory>();
         services.AddSingleton<EventBus>();
+        services.AddSingleton<Venus.CommandManager.MetaBrainManager>();
+        services.AddSingleton<VulcanShared.Services.AccountSwitchService>();
         services.AddSingleton<DekuStateManager>();
         services.AddScoped<TabState>();
         services.AddScoped<VenusJS>();
