@@ -73,6 +73,16 @@ public class StartTests
     }
 
     [Fact]
+    public void AnUnreadableSettingsFileStartsFromTheDefaults()
+    {
+        var path = Path.Combine(Scratch(), "core-settings.json");
+        Assert.False(DekuServiceRegistration.ReadSettings<CoreSettings>(path).UseProxy);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, "{ not json");
+        Assert.Null(DekuServiceRegistration.ReadSettings<CoreSettings>(path).ProxyAddress);
+    }
+
+    [Fact]
     public void CultureGuardPutsANonGregorianCultureOnTheGregorianCalendarOnce()
     {
         var (culture, threadDefault) = (CultureInfo.CurrentCulture, CultureInfo.DefaultThreadCurrentCulture);
