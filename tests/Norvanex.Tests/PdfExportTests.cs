@@ -5,7 +5,6 @@ using ElectronNET.API.Entities;
 using Norvanex.Services;
 using TheBrain.Client;
 using TheBrain.Core;
-using TheBrain.Core.Response;
 using TheBrain.Sys;
 using VulcanShared.Model;
 using VulcanShared.Pages.BrainView;
@@ -163,16 +162,6 @@ public class PdfExportTests
         return new { success = true, htmlFilePath = path };
     }
 
-    private sealed class OfflineClientLogic : IClientLogic
-    {
-        public IReadOnlyList<TheBrain.Client.Model.Account> SignedInAccounts => Array.Empty<TheBrain.Client.Model.Account>();
-        public Task<IServerLogicConnector> GetServerLogicConnectorAsync(Guid userId) => Task.FromResult<IServerLogicConnector>(new Offline());
-        private sealed class Offline : IServerLogicConnector
-        {
-            public Task<ItemResponse<string>> GetFrontEndBaseUrlAsync() => Task.FromResult(new ItemResponse<string>());
-        }
-    }
-
     private sealed class Strings : ILocalizer
     {
         public string this[string id] => id;
@@ -183,7 +172,8 @@ public class PdfExportTests
     [Fact]
     public async Task HelpGuideNoteBecomesAPdfWithContentsAndBookmarks()
     {
-        var store = new BrainStore(new CoreConfiguration { BrainDataDirectory = Path.Combine(Scratch, "Brains") });
+        var configuration = new CoreConfiguration { BrainDataDirectory = Path.Combine(Scratch, "Brains") };
+        var store = new BrainStore(configuration);
         var userId = Guid.NewGuid();
         var brain = store.TryOpen(await store.CreateBrainAsync(userId, "Help"), userId)!;
         await brain.AppendToNoteAsync(brain.Brain.HomeThoughtId,
@@ -192,7 +182,7 @@ public class PdfExportTests
         typeof(AssetServerHost).GetProperty(nameof(AssetServerHost.BaseUrl))!.SetValue(null, "http://localhost:5000");
         HostHook.Handle("note-html", RenderNote);
         HostHook.Handle("pdf-export", PrintToPdf);
-        var maker = new HelpBrainGuidePdfMaker(Exporter, new OfflineClientLogic(), new VulcanClientInfo(),
+        var maker = new HelpBrainGuidePdfMaker(Exporter, new ClientLogic(configuration, new VulcanClientInfo()), new VulcanClientInfo(),
             new VulcanConfiguration { ResourcePrefix = "http://localhost:5000" }, new Strings());
         byte[] bytes;
         try
