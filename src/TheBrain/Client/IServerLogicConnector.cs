@@ -7,4 +7,7 @@ public interface IServerLogicConnector
 {
     /// <summary>The address of the web client that links to thoughts open in.</summary>
     Task<ItemResponse<string>> GetFrontEndBaseUrlAsync();
+
+    /// <summary>The brain's thumbnail as the server has it.</summary>
+    Task<BlobReadResponse> GetBrainThumbnailAsync(Guid brainId);
 }
