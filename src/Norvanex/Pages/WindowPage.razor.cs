@@ -286,7 +286,7 @@ namespace Norvanex.Pages
         {
             // Only update current locator keys when this window is the focused window
             // Use skipSupport: true to avoid creating a Support window if none is focused
-            var focusedWindow = await ElectronWindowManager.GetFocusedWindowAsync(skipSupport: true);
+            var focusedWindow = await ElectronWindowManager.GetFocusedWindowAsync(fallbackToFirst: false);
             if (focusedWindow != null && focusedWindow.Id == _windowId)
             {
                 ElectronWindowManager.SetCurrentLocatorsByTabId(tabId);

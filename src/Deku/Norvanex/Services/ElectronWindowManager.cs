@@ -145,7 +145,7 @@ namespace Norvanex.Services
             return await GetFocusedWindowAsync(true);
         }
 
-        public static async Task<BrowserWindow> GetFocusedWindowAsync(bool fallbackToFirst)
+        public static async Task<BrowserWindow> GetFocusedWindowAsync(bool fallbackToFirst = true)
         {
             var validWindows = ValidBrowserWindows.ToList();
             if (validWindows.Count == 0)
@@ -2724,7 +2724,7 @@ namespace Norvanex.Services
         /// window hides when dismissed rather than closing, this way the renderer
         /// stays warm and the next open is instant.
         /// </summary>
-        public static async Task EnsureQuickCaptureWindowAsync(bool show)
+        public static async Task EnsureQuickCaptureWindowAsync(bool show = false)
         {
             await _quickCaptureLock.WaitAsync();
             try
