@@ -1,5 +1,6 @@
 using Deku.Services;
 using ElectronNET.API;
+using Microsoft.Extensions.DependencyInjection;
 using Norvanex.Services;
 using TheBrain.Cloud.Core;
 using VulcanShared.Pages.ContentWindow;
@@ -152,5 +153,91 @@ public class DesktopTests
         Assert.True(access.TryEnableDevTools("ann@example.com", password.ToUpperInvariant()));
         Assert.True(access.IsDevToolsEnabled);
         Assert.StartsWith("7:5", access.TimeRemaining);
+    }
+    private sealed class Strings : Deku.Services.ILocalizerSingleton
+    {
+        public string this[string id] => id;
+        public string Format(string id, params object[] args) => id + ":" + string.Join(",", args);
+    }
+
+    [Fact]
+    public async Task TrayShowsItsMenuAndBadgeAndStartsHiddenAtLogin()
+    {
+        var home = ScratchHome();
+        HostHook.Handle("autostart-getLaunchInfo", _ => new { Success = true, ExecPath = "/opt/WelreLio/welrelio", IsPackaged = true });
+        try
+        {
+            var tray = new ElectronTrayResidencyService(new DesktopSettings(Path.Combine(home, "s.json")), new Strings(),
+                new Microsoft.Extensions.DependencyInjection.ServiceCollection().BuildServiceProvider());
+            var status = await tray.ApplyAsync(keepInTray: true, startHiddenAtLogin: true);
+            Assert.True(status.KeepInTray && status.StartHiddenAtLogin);
+            Assert.True(Electron.Tray.IsShown);
+            Assert.Equal(["TrayResidency.TrayOpen", "TrayResidency.TrayNewQuickThought", null, "TrayResidency.TrayQuit"],
+                Electron.Tray.MenuItems.Select(item => item.Label));
+            Assert.False(Electron.WindowManager.IsQuitOnWindowAllClosed);
+            var entry = File.ReadAllText(Path.Combine(home, ".config", "autostart", "com.welrelio.norvanex.desktop"));
+            Assert.Contains("Exec=\"/opt/WelreLio/welrelio\" --hidden", entry);
+
+            QuickCaptureBridge.SetHasUnsentNote(true);
+            await Task.Delay(100);
+            Assert.EndsWith("tray-icon-unsent.png", Electron.Tray.Image);
+            QuickCaptureBridge.SetHasUnsentNote(false);
+
+            await tray.ApplyAsync(keepInTray: false, startHiddenAtLogin: false);
+            Assert.False(Electron.Tray.IsShown);
+            Assert.True(Electron.WindowManager.IsQuitOnWindowAllClosed);
+            Assert.False(File.Exists(Path.Combine(home, ".config", "autostart", "com.welrelio.norvanex.desktop")));
+        }
+        finally
+        {
+            HostHook.Handle("autostart-getLaunchInfo", null);
+        }
+    }
+
+    [Fact]
+    public async Task LinuxOpenerOpensAndRevealsThroughTheShellAndCopiesForFileManagers()
+    {
+        var home = ScratchHome();
+        var file = Path.Combine(home, "notes", "a.md");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, "# a");
+        var opener = new LinuxFileOpener(new ElectronNativeClipboard());
+
+        Assert.Equal(FileOpenResult.Succeeded, await opener.OpenFileAsync(file));
+        Assert.Equal("openPath " + file, Electron.Shell.Requests.Last());
+        Assert.Equal(FileOpenResult.Succeeded, await opener.ShowFileInFolderAsync(file));
+        Assert.Equal("openPath " + Path.GetDirectoryName(file), Electron.Shell.Requests.Last());
+        Assert.Equal(FileOpenResult.NotFound, await opener.OpenFileAsync(file + ".gone"));
+
+        await opener.CutFileToClipboardAsync(file);
+        var clipboard = new ElectronClipboardService(new ElectronNativeClipboard());
+        Assert.True(await clipboard.HasFilesAsync());
+        Assert.Equal([file], await clipboard.GetFilePathsAsync());
+    }
+
+    [Fact]
+    public async Task DueRemindersShowAToastOnceAndLaterOnesWait()
+    {
+        var service = new WindowsNotificationManagerService(new VulcanShared.Control.BrainPageLocator(), new ElectronDekuContainerLocator());
+        var due = new TheBrain.Core.Model.CalendarEvent
+        {
+            Id = Guid.NewGuid(), BrainId = Guid.NewGuid(), SourceId = Guid.NewGuid(), Summary = "Dentist", Location = "Main St",
+            StartUtc = DateTime.UtcNow.AddMinutes(5), ReminderMinutes = 10,
+        };
+        var shown = Windows.UI.Notifications.ToastNotificationManager.Shown.Count;
+        Assert.True(await service.ScheduleReminderAsync(due, "Health"));
+        var toast = Windows.UI.Notifications.ToastNotificationManager.Shown.Last();
+        var xml = toast.Content.GetXml();
+        Assert.Contains("<text id=\"1\">Dentist</text><text id=\"2\">Health • ", xml);
+        Assert.Contains("\nLocation: Main St</text>", xml);
+        Assert.Contains($"launch=\"eventId={due.Id};brainId={due.BrainId};sourceId={due.SourceId}\"", xml);
+        Assert.Contains("scenario=\"reminder\"", xml);
+        Assert.Equal((due.Id.ToString(), due.BrainId.ToString()), (toast.Tag, toast.Group));
+
+        Assert.False(await service.ScheduleReminderAsync(due, "Health"));
+        var later = new TheBrain.Core.Model.CalendarEvent { Id = Guid.NewGuid(), StartUtc = DateTime.UtcNow.AddHours(2), ReminderMinutes = 10 };
+        Assert.True(await service.ScheduleReminderAsync(later, "Health"));
+        Assert.False(await service.ScheduleReminderAsync(new TheBrain.Core.Model.CalendarEvent { Id = Guid.NewGuid() }, "Health"));
+        Assert.Equal(shown + 1, Windows.UI.Notifications.ToastNotificationManager.Shown.Count);
     }
 }
