@@ -240,4 +240,20 @@ public class DesktopTests
         Assert.False(await service.ScheduleReminderAsync(new TheBrain.Core.Model.CalendarEvent { Id = Guid.NewGuid() }, "Health"));
         Assert.Equal(shown + 1, Windows.UI.Notifications.ToastNotificationManager.Shown.Count);
     }
+
+    [Fact]
+    public async Task HotkeySettingsPersistAndAnIsolatedRunLeavesTheShortcutToTheInstalledApp()
+    {
+        var home = ScratchHome();
+        var hotkeys = new ElectronQuickCaptureHotkeyService(new DesktopSettings(Path.Combine(home, "s.json")));
+        var status = await hotkeys.ApplyCurrentSettingsAsync();
+        Assert.Equal(new QuickCaptureHotkeyStatus(true, "Alt+Shift+U", false), status);
+
+        status = await hotkeys.ApplyAsync(true, "Control+Alt+Q");
+        Assert.Equal(new QuickCaptureHotkeyStatus(true, "Control+Alt+Q", false), status);
+        Assert.Equal("Control+Alt+Q", new DesktopSettings(Path.Combine(home, "s.json")).QuickCaptureHotkeyAccelerator);
+        Assert.DoesNotContain("Control+Alt+Q", Electron.GlobalShortcut.Registered);
+
+        Assert.Equal(new QuickCaptureHotkeyStatus(false, "Alt+Shift+U", false), await hotkeys.ApplyAsync(false, ""));
+    }
 }
