@@ -1,11 +1,15 @@
 using System.Collections;
 using System.Reflection;
+using Deku.Services;
 using ElectronNET.API;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Server.Circuits;
 using Microsoft.Extensions.DependencyInjection;
 using Norvanex.Services;
+using TheBrain.Core;
+using TheBrain.Sys;
+using VulcanShared;
 using Xunit;
 
 namespace Norvanex.Tests;
@@ -30,6 +34,14 @@ public class SupervisionTests
         builder.Services.AddSingleton<ElectronPowerMonitorService>();
         builder.Services.AddSingleton<BlazorCircuitControl>();
         builder.Services.AddSingleton<CircuitSupervisorService>();
+        var config = new CoreConfiguration { ApplicationDataDirectory = Path.Combine(Path.GetTempPath(), "norvanex-supervision-" + Guid.NewGuid()) };
+        builder.Services.AddSingleton(config);
+        builder.Services.AddSingleton(new BackendPlatformInfo());
+        var localizer = new CoreConfigurationLocalizer(config);
+        builder.Services.AddSingleton<ILocalizer>(localizer);
+        builder.Services.AddSingleton(new DesktopSettings(config));
+        builder.Services.AddSingleton<IDeviceSettings>(sp => sp.GetRequiredService<DesktopSettings>());
+        builder.Services.AddSingleton<ElectronBrowserViewManager>();
         builder.Services.AddSingleton<ElectronGlobalWebViewPoolManager>();
         builder.Services.AddScoped<ElectronCircuitContext>();
         builder.Services.AddScoped<NavigationManager, PageNavigation>();
