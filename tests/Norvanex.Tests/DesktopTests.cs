@@ -256,4 +256,27 @@ public class DesktopTests
 
         Assert.Equal(new QuickCaptureHotkeyStatus(false, "Alt+Shift+U", false), await hotkeys.ApplyAsync(false, ""));
     }
+
+    [Fact]
+    public void BrzPathQueuedBeforeTheContainerListensIsHandedOverOnceAfter()
+    {
+        var services = new ServiceCollection();
+        services.AddSingleton<BrzFileOpenQueue>();
+        services.AddSingleton<CircuitMessageBus>();
+        using var provider = services.BuildServiceProvider();
+        var queue = provider.GetRequiredService<BrzFileOpenQueue>();
+        var bus = provider.GetRequiredService<CircuitMessageBus>();
+
+        // macOS open-file before any window circuit is connected: the nudge finds no listener
+        queue.Enqueue(1, new[] { "/tmp/a.brz" });
+        bus.Publish("open-brz-files", null, 1, CircuitMessageSource.WindowPage);
+        Assert.True(queue.HasPaths(1));
+
+        var opened = new List<string>();
+        bus.OnMessage += (_, m) => { if (m.MessageType == "open-brz-files") opened.AddRange(queue.TakeAll(m.WindowId)); };
+        bus.Publish("open-brz-files", null, 1, CircuitMessageSource.WindowPage);
+        bus.Publish("open-brz-files", null, 1, CircuitMessageSource.WindowPage);
+        Assert.Equal(new[] { "/tmp/a.brz" }, opened);
+        Assert.False(queue.HasPaths(1));
+    }
 }
