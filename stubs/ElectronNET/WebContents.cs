@@ -29,6 +29,8 @@ public class WebContents
         return Task.FromResult(default(T)!);
     }
 
-    /// <summary>No printers here.</summary>
-    public Task<PrinterInfo[]> GetPrintersAsync() => Task.FromResult(Array.Empty<PrinterInfo>());
+    /// <summary>The machine's printers: none until a test adds some.</summary>
+    public static List<PrinterInfo> Printers { get; } = new();
+
+    public Task<PrinterInfo[]> GetPrintersAsync() => Task.FromResult(Printers.ToArray());
 }

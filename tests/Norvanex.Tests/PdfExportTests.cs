@@ -208,4 +208,43 @@ public class PdfExportTests
         var writing = Assert.IsType<DocumentBookmarkNode>(Assert.Single(bookmarks.Roots[2].Children));
         Assert.Equal(("Writing", 2), (writing.Title, writing.PageNumber));
     }
+
+    // J54: File > Print lists the printers and hands the notes with the job's settings to the print-notes hook.
+    [Fact]
+    public async Task NotesPrintOnAChosenPrinterWithTheJobsSettings()
+    {
+        await AnyWindowAsync();
+        var bridge = new ElectronDekuBridge(null!, Exporter, new VulcanClientInfo(), new ElectronTitleBarService(), null!, null!,
+            new DevToolsAccessService(), new ElectronWindowStateService(), new CoreSettings());
+        WebContents.Printers.Add(new PrinterInfo { Name = "office", DisplayName = "Office Laser", IsDefault = true });
+        WebContents.Printers.Add(new PrinterInfo { Name = "pdf" });
+        Assert.Equal(new[] { ("office", "Office Laser", true), ("pdf", "pdf", false) },
+            (await bridge.GetPrintersAsync()).Select(p => (p.Name, p.DisplayName, p.IsDefault)));
+
+        string? printed = null, file = null;
+        JsonElement job = default;
+        HostHook.Handle("print-notes", args =>
+        {
+            file = (string)args[0];
+            printed = File.ReadAllText(file);
+            job = JsonDocument.Parse((string)args[1]).RootElement.Clone();
+            return new { success = true };
+        });
+        try
+        {
+            Assert.True(await bridge.PrintNotesAsync("<p>Print me</p>", new NotePrintOptions
+                { PrinterName = "office", Landscape = true, MarginTop = 1, Scale = 0.8, Color = false, Copies = 2 }));
+        }
+        finally
+        {
+            HostHook.Handle("print-notes", null);
+        }
+        Assert.Contains("Print me", printed);
+        Assert.False(File.Exists(file));
+        Assert.Equal(("office", "Letter", true, 1.0, 0.8, false, 2), (job.GetProperty("printerName").GetString(), job.GetProperty("pageSize").GetString(),
+            job.GetProperty("landscape").GetBoolean(), job.GetProperty("marginTop").GetDouble(), job.GetProperty("scale").GetDouble(),
+            job.GetProperty("color").GetBoolean(), job.GetProperty("copies").GetInt32()));
+        // A host that can't print answers nothing.
+        Assert.False(await bridge.PrintNotesAsync("<p>x</p>", new NotePrintOptions()));
+    }
 }
