@@ -63,6 +63,12 @@ public sealed class ApiHost : IAsyncLifetime
         services.AddSingleton<IClientLogic, ClientLogic>();
         services.AddSingleton<ApplicationFilePathResolver>();
         services.AddSingleton<LightSyncedBrainAttachmentHelper.Factory>();
+        services.AddSingleton<VulcanShared.QuickThoughts.QuickThoughtUploadsHost>();
+        services.AddSingleton<VulcanShared.QuickThoughts.IQuickThoughtsDataSource, VulcanShared.QuickThoughts.QuickThoughtsInbox>();
+        // As Program.cs on Linux.
+        services.AddSingleton<IUrlOpener, ElectronUrlOpener>();
+        services.AddSingleton<INativeClipboard, ElectronNativeClipboard>();
+        services.AddScoped<IFileOpener, LinuxFileOpener>();
         // The windows' tabs: ElectronAppStateManager and the containers are not in the build yet.
         services.AddSingleton<WindowsStandIn>();
         services.AddSingleton<IAppStateManager>(sp => sp.GetRequiredService<WindowsStandIn>());

@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
+using Norvanex.Services;
 using ModelContextProtocol.Client;
 using TheBrain.Client.Model;
 using Xunit;
@@ -230,5 +231,42 @@ public class ApiTests(ApiHost host)
         var brainId = await noWindows.CreateBrainAsync("Alone");
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => noWindows.OpenBrainAsync(brainId));
         Assert.Contains("No window", error.Message);
+    }
+
+    [Fact]
+    public async Task QuickCaptureAnswersOnlyTheBootTokenAndHoldsAddedFilesUntilSent()
+    {
+        // The quick window is an Electron window.
+        HttpRequestMessage Quick(HttpMethod method, string path, object? body = null, string? token = null)
+        {
+            var request = host.Request(method, "/quick-capture/api/" + path, body: body);
+            request.Headers.UserAgent.ParseAdd("Electron/39");
+            request.Headers.Add(QuickCaptureBridge.TokenHeader, token ?? QuickCaptureBridge.BootToken);
+            return request;
+        }
+        using var refused = await host.Http.SendAsync(Quick(HttpMethod.Get, "boot", token: "guessed"));
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        host.App.Services.GetRequiredService<VulcanShared.Model.VulcanClientInfo>().Account = new Account { UserId = Account.LOCAL_USER_ID };
+        using var boot = await host.Http.SendAsync(Quick(HttpMethod.Get, "boot"));
+        var bootText = await boot.Content.ReadAsStringAsync(); Assert.True(boot.IsSuccessStatusCode, bootText);
+        Assert.True(JsonDocument.Parse(bootText).RootElement.GetProperty("signedIn").GetBoolean());
+
+        var (fileId, noteId) = (Guid.NewGuid(), Guid.NewGuid());
+        var put = Quick(HttpMethod.Put, $"files/{fileId}");
+        put.Content = new ByteArrayContent("hello"u8.ToArray());
+        put.Headers.Add("X-QuickCapture-Note", noteId.ToString());
+        put.Headers.Add("X-QuickCapture-Name", Uri.EscapeDataString("a note.txt"));
+        using (var added = await host.Http.SendAsync(put))
+            Assert.Equal(HttpStatusCode.OK, added.StatusCode);
+        using var status = await host.Http.SendAsync(Quick(HttpMethod.Post, "files/status", new { fileIds = new[] { fileId, Guid.NewGuid() }, check = true }));
+        var file = Assert.Single(JsonDocument.Parse(await status.Content.ReadAsStringAsync()).RootElement.EnumerateArray());
+        Assert.Equal(("a note.txt", 5), (file.GetProperty("name").GetString(), file.GetProperty("byteLength").GetInt32()));
+
+        using var sent = await host.Http.SendAsync(Quick(HttpMethod.Post, "note", new { clientNoteId = noteId, text = "Idea", fileIds = new[] { fileId } }));
+        var id = JsonDocument.Parse(await sent.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetGuid();
+        var note = Path.Combine(host.Home, ".local/share/TheBrain/QuickThoughts", Account.LOCAL_USER_ID.ToString("N"), id.ToString("N"));
+        Assert.Equal("hello", File.ReadAllText(Path.Combine(note, "a note.txt")));
+        using var after = await host.Http.SendAsync(Quick(HttpMethod.Post, "files/status", new { fileIds = new[] { fileId }, check = false }));
+        Assert.Equal("[]", await after.Content.ReadAsStringAsync());
     }
 }

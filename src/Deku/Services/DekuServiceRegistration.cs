@@ -23,6 +23,7 @@ using VulcanShared.Commands;
 using VulcanShared.Control;
 using VulcanShared.Model;
 using VulcanShared.Pages;
+using VulcanShared.QuickThoughts;
 using VulcanShared.Services;
 
 namespace Deku.Services;
@@ -76,6 +77,10 @@ public static class DekuServiceRegistration
         services.AddScoped<BackgroundOverlayEventManager>();
         services.AddScoped<HostedDialogService>();
         services.AddScoped<PageHistory>();
+
+        // Quick capture: the notes' uploads and where sent notes go
+        services.AddSingleton<QuickThoughtUploadsHost>();
+        services.AddSingleton<IQuickThoughtsDataSource, QuickThoughtsInbox>();
 
         // Start-up, sign-in and the cloud server's checks
         services.AddSingleton<StartupChecksService>();

@@ -10,6 +10,7 @@ using VulcanShared.Model;
 using VulcanShared.Pages;
 using VulcanShared.QuickThoughts;
 using VulcanShared.Services;
+using ContentWindow = VulcanShared.Pages.ContentWindow;
 
 namespace Norvanex.Controllers;
 // Public JSON endpoints for the quick note window.

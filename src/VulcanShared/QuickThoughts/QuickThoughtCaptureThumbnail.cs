@@ -1,0 +1,3 @@
+namespace VulcanShared.QuickThoughts;
+
+public record QuickThoughtCaptureThumbnail(Stream Content, string ContentType);
