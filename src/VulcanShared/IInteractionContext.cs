@@ -11,7 +11,7 @@ public interface IInteractionContext
     event Func<object?, EventArgs, Task>? LinkSelectionChanged;
     event Func<object?, EventArgs, Task>? SelectionChanged;
     bool ShowNav { get; }
-    string? NavigationType { get; }
+    VulcanShared.Pages.BrainView.NavigationType NavigationType { get; }
     Thought? ActionThought { get; }
     BrainSettings? BrainSettings { get; }
     NoteEditControl? NoteEditControl { get; }

@@ -84,7 +84,7 @@ public class BrainPage : VenusComponentBase, IAsyncDisposable
             __builder2.AddComponentReferenceCapture(15, (__value) => { _brainPage = (VulcanShared.Pages.BrainView.BrainPage)__value; });
             __builder2.CloseComponent();
         }));
-        builder.AddComponentReferenceCapture(16, (__value) => { _norvanexContainer = (Norvanex.Components.NorvanexContainer)__value; });
+        builder.AddComponentReferenceCapture(16, (__value) => { _norvanexContainer = (NorvanexContainer)__value; });
         builder.CloseComponent();
     }
 

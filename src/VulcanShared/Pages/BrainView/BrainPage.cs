@@ -1,5 +1,13 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using TheBrain.Client;
+using TheBrain.Cloud.Core;
+using TheBrain.Core;
+using TheBrain.Sys;
+using Venus;
+using VulcanShared.Control;
+using VulcanShared.Model;
+using VulcanShared.Services;
 
 namespace VulcanShared.Pages.BrainView;
 
@@ -19,18 +27,53 @@ public class BrainNavState
     }
 }
 
-/// <summary>
-/// Stand-in for the brain view (the product's graph and note renderer): shows the brain and active
-/// thought it is given, keeps its navigation state and runs work on the page's renderer.
-/// </summary>
-public class BrainPage : ComponentBase, IAsyncDisposable
-{
-    [Parameter] public Guid BrainId { get; set; }
-    [Inject] public VulcanShared.Controls.Dialogs.GeneralBrainDialogs GeneralBrainDialogs { get; set; } = null!;
-    [Parameter] public Guid ActiveThoughtId { get; set; }
-    [Parameter] public string BrainName { get; set; } = "";
+/// <summary>How the page came to show its thought: a plain navigation, or a call that goes on to another page.</summary>
+public enum NavigationType { Normal, Call }
 
+/// <summary>
+/// Stand-in for the brain view (the product's graph and note renderer): opens the brain and thought of its route
+/// from the brain store and shows the thought's name with its linked thoughts as links; keeps its navigation
+/// state, registers with the brain page locator and runs work on the page's renderer.
+/// </summary>
+public class BrainPage : ComponentBase, IAsyncDisposable, IPageContext, IInteractionContext, IBrainTabContext
+{
+    [Inject] public VulcanShared.Controls.Dialogs.GeneralBrainDialogs GeneralBrainDialogs { get; set; } = null!;
+    [Inject] private BrainProvider BrainProvider { get; set; } = null!;
+    [Inject] private BrainStore BrainStore { get; set; } = null!;
+    [Inject] private BrainPageLocator Locator { get; set; } = null!;
+    [Inject] private TabState TabState { get; set; } = null!;
+
+    [Parameter] public string? UserIdString { get; set; }
+    [Parameter] public string? BrainIdString { get; set; }
+    [Parameter] public string? ThoughtIdString { get; set; }
+    [Parameter] public string? LinkIdString { get; set; }
+    [Parameter] public string? FocusedIdString { get; set; }
+    [Parameter] public string? EventIdString { get; set; }
+    [Parameter] public bool EnterEditMode { get; set; }
+    [Parameter] public EventCallback<NavigateToBrainEventArgs> OnNavigateToBrain { get; set; }
+    [Parameter] public Action<IInteractionContext>? OnBrainPageSetupComplete { get; set; }
+    [Parameter] public Action<IInteractionContext>? BeginMonitoringBrainDirectory { get; set; }
+    [Parameter] public Action<IInteractionContext>? StopMonitoringBrainDirectory { get; set; }
+    [Parameter] public Action<IInteractionContext>? OnPlexRenderComplete { get; set; }
+
+    private ThoughtResult? _thought;
+
+    public Guid BrainId => Brain?.Id ?? (Guid.TryParse(BrainIdString, out var id) ? id : Guid.Empty);
+    public ExtendedBrainInfo Brain { get; private set; }
+    public BrainContext? BrainContext { get; private set; }
     public BrainNavState NavState { get; } = new();
+
+    public event Func<object?, EventArgs, Task>? LinkSelectionChanged;
+    public event Func<object?, EventArgs, Task>? SelectionChanged;
+    public bool ShowNav => true;
+    NavigationType IInteractionContext.NavigationType => NavigationType.Normal;
+    public Thought? ActionThought => _thought?.Thought;
+    public BrainSettings? BrainSettings => BrainContext?.GetBrainDefaultSettings();
+    public NoteEditControl? NoteEditControl => null;
+    public UndoManager? UndoManager => null;
+    public List<Thought> SelectedThoughts { get; } = new();
+    public List<Link> GetSelectedLinks() => new();
+    public bool GetCommandEnabled(string commandId) => BrainContext != null;
 
     /// <summary>Raised when the page shows its tab's dialogs again after a recovery.</summary>
     public event Action RecoveredTabDialogsReopening;
@@ -42,15 +85,51 @@ public class BrainPage : ComponentBase, IAsyncDisposable
     /// <summary>Saves the notes being edited on the page (the stand-in edits none).</summary>
     public Task SaveNotesAsync() => Task.CompletedTask;
 
+    protected override async Task OnParametersSetAsync()
+    {
+        var userId = Guid.TryParse(UserIdString, out var u) ? u : Guid.Empty;
+        Brain = Guid.TryParse(BrainIdString, out var brainId) ? await BrainProvider.TryGetBrainAsync(userId, brainId) : null;
+        BrainContext = Brain == null ? null : BrainStore.TryOpen(Brain.Id, Brain.AccessContext.UserId);
+        var thoughtId = Guid.TryParse(ThoughtIdString, out var t) ? t : BrainContext?.Brain.HomeThoughtId ?? Guid.Empty;
+        _thought = BrainContext == null ? null : await BrainContext.GetThoughtAsync(thoughtId, true);
+        if (_thought?.Thought != null)
+            BrainContext!.ActivateThought(_thought.Thought.Id);
+    }
+
+    protected override void OnAfterRender(bool firstRender)
+    {
+        if (!firstRender) return;
+        Locator.Register(TabState.TabId, this);
+        BeginMonitoringBrainDirectory?.Invoke(this);
+        OnBrainPageSetupComplete?.Invoke(this);
+        OnPlexRenderComplete?.Invoke(this);
+    }
+
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "brain-page");
         builder.AddAttribute(2, "data-brain-id", BrainId.ToString());
-        builder.AddAttribute(3, "data-thought-id", ActiveThoughtId.ToString());
-        builder.AddContent(4, BrainName);
+        builder.AddAttribute(3, "data-thought-id", ActionThought?.Id.ToString());
+        builder.OpenElement(4, "h1");
+        builder.AddContent(5, ActionThought?.Name ?? Brain?.Name ?? "This brain is not here.");
+        builder.CloseElement();
+        foreach (var linked in _thought?.LinkedThoughts ?? new())
+        {
+            var route = Utils.GetBrainRoute(BrainId, linked.Id);
+            builder.OpenElement(6, "a");
+            builder.AddAttribute(7, "class", "linked-thought");
+            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create(this, () => OnNavigateToBrain.InvokeAsync(new NavigateToBrainEventArgs { Route = route })));
+            builder.AddContent(11, linked.Name);
+            builder.CloseElement();
+        }
         builder.CloseElement();
     }
 
-    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    public ValueTask DisposeAsync()
+    {
+        StopMonitoringBrainDirectory?.Invoke(this);
+        Locator.Unregister(TabState.TabId, this);
+        return ValueTask.CompletedTask;
+    }
 }
