@@ -33,6 +33,7 @@ public class PagesTests : BunitContext
     public void SignInOnlyChannelKeepsTheAppOnTheSignInPage()
     {
         Services.GetRequiredService<ChannelSignInGate>().IsSignInOnly = true;
+        ComponentFactories.AddStub<Norvanex.Pages.LoginPage>(); // where the gate leads, not what the sign-in page shows
         RenderApp("/brains");
         Assert.EndsWith("/login", Services.GetRequiredService<NavigationManager>().Uri);
     }
