@@ -9,6 +9,9 @@ public class Account
 
     public string? Username { get; set; }
 
+    /// <summary>Whether the account signed in with the server (the local user never has).</summary>
+    public bool IsAuthenticated { get; set; }
+
     public string? EmailAddress { get; set; }
 
     public string? FirstName { get; set; }
