@@ -923,12 +923,12 @@ public class ElectronWindowTabManager : IWindowTabManager, IDisposable
             await ActivateTabAsync(tabToActivate);
     }
 
-    public async Task RemoveTabAsync(Guid brainTabId, bool activateNewTabOnRemoval = true, bool notifyCloudServer = false)
+    public async Task RemoveTabAsync(Guid brainTabId, bool activateNewTabOnRemoval = true, bool notifyCloudServer = false, bool discardBrain = true)
     {
         await RemoveTabAsync(brainTabId, activateNewTabOnRemoval, recordForReopen: activateNewTabOnRemoval);
     }
 
-    private async Task RemoveTabAsync(Guid brainTabId, bool activateNewTabOnRemoval, bool recordForReopen, bool notifyCloudServer = false)
+    private async Task RemoveTabAsync(Guid brainTabId, bool activateNewTabOnRemoval, bool recordForReopen)
     {
         var tab = _tabs.OfType<ElectronBrainTab>().FirstOrDefault(t => t.Id == brainTabId);
         if (tab == null)

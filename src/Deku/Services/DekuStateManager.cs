@@ -7,10 +7,16 @@ public class DekuStateManager
     public DekuStateManager(DesktopSettings appStateSettings, StartupChecksService startupChecks)
     {
         AppStateSettings = appStateSettings;
+        _startupChecks = startupChecks;
         startupChecks.ChecksCompleted += (_, _) => CompleteAppInitialization();
     }
 
+    private readonly StartupChecksService _startupChecks;
+
     public DesktopSettings AppStateSettings { get; }
+
+    /// <summary>The start-up checks are still to run (once, on the first window's first render).</summary>
+    public bool ShouldPerformAppStartupChecks => !_startupChecks.HasCompleted && !IsPerformingAppStartupChecks;
 
     public bool IsAppFullyInitializedAndReady { get; private set; }
 

@@ -25,9 +25,10 @@ public class ElectronCircuitContext : ICircuitContext
         Initialized?.Invoke();
     }
 
-    public void Initialize(bool isPoolView, int windowId, int slotId = -1)
+    /// <summary>The main circuit of a window's content is its pool view's.</summary>
+    public void Initialize(bool isMainCircuit, int windowId, int slotId = -1)
     {
-        Initialize(isPoolView ? ElectronCircuitType.PoolView : ElectronCircuitType.MainWindow, windowId, slotId);
+        Initialize(isMainCircuit ? ElectronCircuitType.PoolView : ElectronCircuitType.MainWindow, windowId, slotId);
     }
 
     public void Reinitialize(ElectronCircuitType circuitType, int windowId, int slotId = -1)

@@ -26,6 +26,16 @@ public class VulcanClientInfo
         set { if (_presentationMode == value) return; _presentationMode = value; PresentationModeChanged?.Invoke(this, value); }
     }
 
+    /// <summary>Shows the notification until the user dismisses it; one with the same id replaces it.</summary>
+    public void AddNotification(VenusNotification notification)
+    {
+        lock (Notifications)
+        {
+            Notifications.RemoveAll(n => n.Id == notification.Id);
+            Notifications.Add(notification);
+        }
+    }
+
     public async Task ShowNotificationAndAutoDismissAsync(VenusNotification notification, int milliseconds)
     {
         lock (Notifications) Notifications.Add(notification);

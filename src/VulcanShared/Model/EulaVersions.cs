@@ -1,0 +1,7 @@
+namespace VulcanShared.Model;
+
+/// <summary>The licence agreement's versions: the notification that says it changed keeps one id.</summary>
+public static class EulaVersions
+{
+    public static readonly Guid UpdatedNotificationId = new("5b0f6b36-6f0e-4d0b-9a57-2f1c8e0f7a11");
+}
