@@ -54,6 +54,7 @@ public class BrainContext
             Brain = Load(_directory) ?? throw new DirectoryNotFoundException($"Brain {BrainId} is gone.");
             var result = change(Brain);
             Save(_directory, Brain);
+            foreach (var thought in Brain.Thoughts) BrainGraph.Add(thought);
             return result;
         }
     }
