@@ -504,7 +504,7 @@ public class ElectronWindowTabManager : IWindowTabManager, IDisposable
     /// <summary>
     /// Creates a new brains list page tab asynchronously.
     /// </summary>
-    public async Task<IBrainTab> CreateBrainsTabAsync(bool activateTab)
+    public async Task<IBrainTab> CreateBrainsTabAsync(bool activateTab = false)
     {
         var info = BrainTabHelper.CreateBrainsListTabInfo(_clientInfo.UserId, _localizer);
         var tab = await CreateTabFromInfoAsync(info, activateTab);
@@ -514,7 +514,7 @@ public class ElectronWindowTabManager : IWindowTabManager, IDisposable
     /// <summary>
     /// Creates a new tab from a route item (route-based tab creation).
     /// </summary>
-    public async Task<IBrainTab> CreateTabFromRouteAsync(string route, bool activateTab)
+    public async Task<IBrainTab> CreateTabFromRouteAsync(string route, bool activateTab = false, bool startLoading = true)
     {
         route = BrainTabHelper.ExtractTargetRoute(route);
 

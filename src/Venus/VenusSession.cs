@@ -8,12 +8,12 @@ public class VenusSession
     private static readonly ILogger logger = LogManager.GetLogger("Venus.VenusSession");
     private bool? _isDark;
 
-    public event EventHandler? IsDarkChanged;
+    public event Func<object?, EventArgs, Task>? IsDarkChanged;
 
     public bool? IsDark
     {
         get => _isDark;
-        set { if (_isDark == value) return; _isDark = value; IsDarkChanged?.Invoke(this, EventArgs.Empty); }
+        set { if (_isDark == value) return; _isDark = value; _ = IsDarkChanged?.Invoke(this, EventArgs.Empty); }
     }
 
     /// <summary>The alert on screen: title, message, button labels and their actions.</summary>

@@ -65,6 +65,7 @@ public static class DekuServiceRegistration
         services.AddSingleton<ClosedTabHistory>();
         services.AddSingleton<EventBus>();
         services.AddSingleton<Venus.CommandManager.MetaBrainManager>();
+        services.AddSingleton<Venus.Services.BrainBoxFileImporter>();
         services.AddSingleton<VulcanShared.Services.AccountSwitchService>();
         services.AddSingleton<DekuStateManager>();
         services.AddScoped<TabState>();

@@ -25,4 +25,7 @@ public class CircuitMessage
 
     /// <summary>The tab the message is for; null for every tab.</summary>
     public Guid? TargetTabId { get; set; }
+
+    /// <summary>The tab the message comes from; null when it is not a tab's.</summary>
+    public Guid? SourceTabId { get; set; }
 }
