@@ -52,6 +52,7 @@ public static class DekuServiceRegistration
         services.AddSingleton<UndoRedoManager>();
         services.AddSingleton<ApplicationFilePathResolver>();
         services.AddSingleton<IClientLogic, ClientLogic>();
+        services.AddSingleton<TheBrain.Client.Connectors.IServerLogicConnectorFactory, TheBrain.Client.Connectors.OfflineServerLogicConnectorFactory>();
         services.AddSingleton<IBrainFilePathResolverFactory, BrainFilePathResolverFactory>();
         services.AddSingleton<ICoreBlobStore, CoreBlobStore>();
         services.AddSingleton<FileDownloadManager>();

@@ -1,3 +1,5 @@
+using TheBrain.Core.Model;
+using TheBrain.Core.Model.Api;
 using TheBrain.Core.Response;
 
 namespace TheBrain.Client;
@@ -10,4 +12,7 @@ public interface IServerLogicConnector
 
     /// <summary>The brain's thumbnail as the server has it.</summary>
     Task<BlobReadResponse> GetBrainThumbnailAsync(Guid brainId);
+
+    /// <summary>The latest release of a channel for this platform.</summary>
+    Task<ItemResponse<UpdateInfo>> GetUpdateInfoAsync(DistributionChannel channel, string platform);
 }

@@ -1,3 +1,5 @@
+using TheBrain.Core.Model;
+using TheBrain.Core.Model.Api;
 using TheBrain.Core.Response;
 
 namespace TheBrain.Client;
@@ -8,4 +10,7 @@ public class OfflineServerLogicConnector : IServerLogicConnector
     public Task<ItemResponse<string>> GetFrontEndBaseUrlAsync() => Task.FromResult(new ItemResponse<string> { Success = false });
 
     public Task<BlobReadResponse> GetBrainThumbnailAsync(Guid brainId) => Task.FromResult(new BlobReadResponse());
+
+    public Task<ItemResponse<UpdateInfo>> GetUpdateInfoAsync(DistributionChannel channel, string platform)
+        => Task.FromResult(new ItemResponse<UpdateInfo> { Success = false });
 }

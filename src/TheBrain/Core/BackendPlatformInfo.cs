@@ -17,6 +17,8 @@ public class BackendPlatformInfo
     public bool IsDekuDesktop => EnvironmentType == EnvironmentType.Electron;
     /// <summary>Set where timers and checks in the background must not run (tests, tools).</summary>
     public static bool DisableBackgroundTasks { get; set; }
+    public static bool IsWindows => OperatingSystem.IsWindows();
+    public InstallerType InstallerType { get; set; }
 
     public static BackendPlatformInfo Create(string signature, Version version, EnvironmentType environmentType, OsType osType,
         Version osVersion, string osVersionString, string deviceName) => new()
