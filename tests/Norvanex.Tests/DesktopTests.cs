@@ -154,6 +154,20 @@ public class DesktopTests
         Assert.True(access.IsDevToolsEnabled);
         Assert.StartsWith("7:5", access.TimeRemaining);
     }
+    [Fact]
+    public async Task UpdateCheckFindsNoNewerVersionAndAnInteractiveUpdateFails()
+    {
+        ScratchHome();
+        var platform = new TheBrain.Core.BackendPlatformInfo { ApplicationVersion = new Version(1, 0) };
+        var helper = new ElectronUpdateHelper(null!, new DekuUserManager(), null!, new TheBrain.Client.Connectors.OfflineServerLogicConnectorFactory(),
+            new Strings(), new VulcanShared.Model.VulcanClientInfo(), platform, null!, new TheBrain.Core.CoreConfiguration(), null!, null!);
+        var failed = false;
+        helper.OnUpdateFailed += (_, _) => failed = true;
+        Assert.Null(await helper.CheckForUpdateAsync());
+        Assert.False(await helper.RunUpdateAsync(interactive: true));
+        Assert.True(failed);
+    }
+
     private sealed class Strings : Deku.Services.ILocalizerSingleton
     {
         public string this[string id] => id;
