@@ -13,7 +13,7 @@ public class VenusJS
 
     public ValueTask KeyboardJSInvokeVoidAsync(string name, params object?[] args) => _js.InvokeVoidAsync("venusKeyboard." + name, args);
     public ValueTask<T> KeyboardJSInvokeAsync<T>(string name, params object?[] args) => _js.InvokeAsync<T>("venusKeyboard." + name, args);
-    public ValueTask VenusUtilsInvokeVoidAsync(string name, params object?[] args) => _js.InvokeVoidAsync("venusUtils." + name, args);
+    public Task VenusUtilsInvokeVoidAsync(string name, params object?[] args) => _js.InvokeVoidAsync("venusUtils." + name, args).AsTask();
     public ValueTask DomUtilsInvokeVoidAsync(string name, params object?[] args) => _js.InvokeVoidAsync("venusDomUtils." + name, args);
     public ValueTask<T> DomUtilsInvokeAsync<T>(string name, params object?[] args) => _js.InvokeAsync<T>("venusDomUtils." + name, args);
 

@@ -499,6 +499,8 @@ public class ElectronDialogWindowService : IDialogWindowService
     /// Remembers the given tab's dialogs as closed by its page's recovery, so the recovered page can
     /// hand them back.  The closings themselves are the caller's.
     /// </summary>
+    public void ReopenLater(Guid tabId, DialogWindow dialogWindow) => ReopenLater(tabId, [dialogWindow]);
+
     public void ReopenLater(Guid tabId, IEnumerable<DialogWindow> dialogWindows)
     {
         var now = DateTime.UtcNow;

@@ -19,5 +19,8 @@ public static class Extensions
         }
     }
 
+    /// <summary>The same for callers that name it through <c>using static</c>, which imports no extension methods.</summary>
+    public static Task EnableExceptionLogging(Task task) => task.EnableExceptionLogging(null);
+
     public static Task EnableExceptionLogging(this ValueTask task, string? context = null) => task.AsTask().EnableExceptionLogging(context);
 }

@@ -16,7 +16,11 @@ public class BrainPageLocator
         Action<BrainPage>[] pending;
         lock (_pending) { pending = _pending.ToArray(); _pending.Clear(); }
         foreach (var action in pending) action(page);
+        TabPageChanged?.Invoke(tabId);
     }
+
+    /// <summary>Raised with the tab id when a tab's page registers or leaves.</summary>
+    public event Action<Guid>? TabPageChanged;
 
     /// <summary>Runs the action on the current tab's brain page, or on the next brain page that registers.</summary>
     public void PerformActionAfterInitialization(Action<BrainPage> action)
@@ -27,7 +31,10 @@ public class BrainPageLocator
 
     public void TabKnown(TheBrain.Client.TabState tabState) => SetCurrentByTabId(tabState.TabId);
 
-    public void Unregister(Guid tabId, BrainPage page) => _pages.TryRemove(new KeyValuePair<Guid, BrainPage>(tabId, page));
+    public void Unregister(Guid tabId, BrainPage page)
+    {
+        if (_pages.TryRemove(new KeyValuePair<Guid, BrainPage>(tabId, page))) TabPageChanged?.Invoke(tabId);
+    }
 
     public Guid CurrentTabId { get; private set; }
 

@@ -25,4 +25,6 @@ public class CircuitMessage
 
     /// <summary>The tab the message is for; null for every tab.</summary>
     public Guid? TargetTabId { get; set; }
+
+    public Guid? SourceTabId { get; set; }
 }

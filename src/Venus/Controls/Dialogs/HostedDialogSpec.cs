@@ -27,4 +27,5 @@ public class HostedDialogSpec
     public string? WindowTitleKey { get; init; }
     public string? DialogTitleKey { get; init; }
     public string? BackgroundColorClasses { get; init; }
+    public BaseDialog.DialogSettings DialogSettings { get; init; } = new();
 }

@@ -42,6 +42,8 @@ public class BrainPage : ComponentBase, IAsyncDisposable, IPageContext, IInterac
     [Inject] private BrainStore BrainStore { get; set; } = null!;
     [Inject] private BrainPageLocator Locator { get; set; } = null!;
     [Inject] private TabState TabState { get; set; } = null!;
+    /// <summary>The page circuit's app actions, for windows that act on this page.</summary>
+    [Inject] public ICoreAppActions AppActions { get; set; } = null!;
 
     [Parameter] public string? UserIdString { get; set; }
     [Parameter] public string? BrainIdString { get; set; }
@@ -62,6 +64,8 @@ public class BrainPage : ComponentBase, IAsyncDisposable, IPageContext, IInterac
     public ExtendedBrainInfo Brain { get; private set; }
     public BrainContext? BrainContext { get; private set; }
     public BrainNavState NavState { get; } = new();
+    /// <summary>The brain theme's colours for the content area, in JSON; the stand-in shows no theme.</summary>
+    public string? ContentAreaTheme => null;
 
     public event Func<object?, EventArgs, Task>? LinkSelectionChanged;
     public event Func<object?, EventArgs, Task>? SelectionChanged;
