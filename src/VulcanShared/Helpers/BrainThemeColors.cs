@@ -8,6 +8,12 @@ public class BrainThemeColors
 {
     public Dictionary<string, string> Variables { get; init; } = new();
 
+    /// <summary>Whether the theme is dark, as its "isDark" entry says.</summary>
+    public bool IsDark => Variables.TryGetValue("isDark", out var dark) && dark == "true";
+
+    /// <summary>The colours of a page's content area theme (JSON as above); none when it has no theme.</summary>
+    public static BrainThemeColors From(string? theme) => TryParse(theme, out var colors) ? colors! : new BrainThemeColors();
+
     public static bool TryParse(string? json, out BrainThemeColors? colors)
     {
         colors = null;
@@ -25,9 +31,16 @@ public class BrainThemeColors
         }
     }
 
+    /// <summary>Applies the colours; following dark also switches the page's dark mode to the theme's.</summary>
+    public async Task ApplyAsync(VenusJS venusJS, bool followDark)
+    {
+        await ApplyAsync(venusJS);
+        if (followDark) await venusJS.VenusUtilsInvokeVoidAsync("setIsDark", IsDark);
+    }
+
     public async Task ApplyAsync(VenusJS venusJS)
     {
-        foreach (var (name, value) in Variables)
+        foreach (var (name, value) in Variables.Where(v => v.Key != "isDark"))
             await venusJS.DomUtilsInvokeVoidAsync("setCssVariable", name.StartsWith("--") ? name : "--" + name, value);
     }
 }
