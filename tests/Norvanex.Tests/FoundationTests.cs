@@ -72,7 +72,7 @@ public class StartupFoundationTests
     {
         // A development run prefers the build's web port plus ten (8001 + 10); it steps by two past a taken port.
         using var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 8011);
-        taken.Start();
+        try { taken.Start(); } catch (System.Net.Sockets.SocketException) { } // already taken by another run: as good
         ElectronPortSelector.SeedWebPort();
         Assert.NotEqual(8011, ElectronNET.ElectronNetRuntime.AspNetWebPort);
         Assert.True(ElectronNET.ElectronNetRuntime.AspNetWebPort > 8011);
