@@ -1,3 +1,4 @@
+using Bunit;
 using Deku.Services;
 using Deku.Services.Platform;
 using ElectronNET.API;
@@ -239,6 +240,62 @@ public class WindowsTests(WindowsFixture app)
         await dialogs.CloseAsync(request);
         Assert.True(spare.IsClosed);
         Assert.True(request.IsCompleted);
+    }
+
+    [Fact]
+    public async Task DialogWindowHostShowsTheRequestedDialogAndCompletesItWhenTheContentCloses()
+    {
+        var tabs = await app.OpenNewWindowAsync(BrainRoute);
+        using var scope = app.Services.CreateScope();
+        scope.ServiceProvider.GetRequiredService<ElectronCircuitContext>().Initialize(false, tabs.WindowId);
+        var dialogs = scope.ServiceProvider.GetRequiredService<ElectronDialogWindowService>();
+        var request = new HostedDialogRequest(typeof(ClosingContent), new HostedDialogSpec { WindowWidth = 400, WindowHeight = 300 },
+            new Dictionary<string, object> { ["Result"] = "done" });
+        var showing = dialogs.ShowAsync(request);
+        var spare = await WaitForAsync(() => Electron.WindowManager.BrowserWindows.LastOrDefault(w => !w.IsClosed && w.Url?.Contains("DialogWindowHost") == true && ElectronDialogWindowService.GetRequestIdShownIn(w.Id) == null));
+
+        using var bunit = new BunitContext();
+        bunit.JSInterop.Mode = JSRuntimeMode.Loose;
+        var circuit = new ElectronCircuitContext();
+        circuit.Initialize(false, spare.Id);
+        bunit.Services.AddSingleton(circuit);
+        bunit.Services.AddSingleton<IDialogWindowService>(dialogs);
+        foreach (var type in new[] { typeof(PageContainerLocator), typeof(BrainPageLocator), typeof(ElectronWindowManager), typeof(ICircuitMessageBus), typeof(VulcanClientInfo), typeof(ILocalizer) })
+            bunit.Services.AddSingleton(type, app.Services.GetRequiredService(type));
+        bunit.Services.AddSingleton<VulcanShared.Commands.VulcanCommandManager>();
+        bunit.Services.AddSingleton<IDeepLinkCoordinator, NoDeepLinks>();
+        bunit.Services.AddSingleton<ICoreAppActions, CoreAppActions>();
+        bunit.Services.AddSingleton<HostedDialogService>();
+        bunit.Services.AddSingleton<Venus.Services.FocusManager>();
+        bunit.Services.AddSingleton<TabState>();
+        bunit.Services.AddSingleton<Venus.VenusSession>();
+        bunit.Services.AddSingleton<Venus.VenusJS>();
+        var host = bunit.Render<Norvanex.Components.DialogWindowHost>();
+
+        Assert.Same(request, await showing);
+        var close = await WaitForAsync(() => host.FindAll("button.close-content").FirstOrDefault());
+        close.Click();
+        Assert.Equal("done", await request.Completion.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    /// <summary>Dialog content that closes its host with its result.</summary>
+    public sealed class ClosingContent : Microsoft.AspNetCore.Components.ComponentBase
+    {
+        [Microsoft.AspNetCore.Components.CascadingParameter] public IDialogHost Host { get; set; }
+        [Microsoft.AspNetCore.Components.Parameter] public string Result { get; set; }
+
+        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
+        {
+            builder.OpenElement(0, "button");
+            builder.AddAttribute(1, "class", "close-content");
+            builder.AddAttribute(2, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, () => Host.Close(Result)));
+            builder.CloseElement();
+        }
+    }
+
+    private sealed class NoDeepLinks : IDeepLinkCoordinator
+    {
+        public Task HandleDeepLinkAsync(string url) => Task.CompletedTask;
     }
 
     [Fact]
