@@ -133,3 +133,19 @@ public class StartTests
             Assert.True(pauses.IsPaused("/brains/b"));
     }
 }
+
+public class StartedProgramTests
+{
+    [Fact]
+    public async Task TheStartedProgramServesItsFirstWindowsPageAndTheAppState()
+    {
+        var program = await StartedProgram.StartAsync();
+        var window = ElectronNET.API.Electron.WindowManager.BrowserWindows.First(w => w.Url != null);
+        var page = new HttpRequestMessage(HttpMethod.Get, new Uri(window.Url!).PathAndQuery);
+        page.Headers.UserAgent.ParseAdd("Mozilla/5.0 Electron/38");
+        using var response = await program.Http.SendAsync(page);
+        Assert.Contains("<html", await response.Content.ReadAsStringAsync());
+        var state = await program.SendJsonAsync(HttpMethod.Get, "/api/app/state", program.LocalUserKey);
+        Assert.False(state.GetProperty("isLoggedIn").GetBoolean());
+    }
+}

@@ -1,0 +1,104 @@
+using System.Diagnostics;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using ElectronNET;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Norvanex.Services;
+using Xunit;
+
+namespace Norvanex.Tests;
+
+/// <summary>
+/// The program as the README starts it: Program.Main on its own thread, in a scratch HOME, on the free port its
+/// port selector takes, with the E2E API key set from the command line. One run serves every test of the process.
+/// </summary>
+public sealed class StartedProgram : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object?>>
+{
+    public const string E2EKey = "e2e-test-key";
+    private static readonly Lazy<StartedProgram> Instance = new(() => new StartedProgram());
+    private readonly TaskCompletionSource<IHost> _host = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly TaskCompletionSource _ready = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly IDisposable _subscription;
+
+    public static string Home { get; } = Path.Combine(Path.GetTempPath(), "norvanex-program-" + Guid.NewGuid());
+    public IServiceProvider Services { get; private set; } = null!;
+    public HttpClient Http { get; private set; } = null!;
+    public LocalOrionClientSettings Keys => (LocalOrionClientSettings)Services.GetRequiredService<Orion.Shared.Middleware.IOrionClientSettings>();
+    public string LocalUserKey => Keys.GetApiKey(TheBrain.Client.Model.Account.LOCAL_USER_ID);
+
+    /// <summary>The running program, started by the first test that asks for it.</summary>
+    public static async Task<StartedProgram> StartAsync()
+    {
+        var program = Instance.Value;
+        await program._ready.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        return program;
+    }
+
+    private StartedProgram()
+    {
+        Environment.SetEnvironmentVariable("HOME", Home);
+        // Razor pages and the asset server's controllers are found in the application's assembly: Norvanex, not the test host.
+        Environment.SetEnvironmentVariable("DOTNET_APPLICATIONNAME", typeof(Program).Assembly.GetName().Name);
+        _subscription = DiagnosticListener.AllListeners.Subscribe(this);
+        new Thread(() => Program.Main(["--E2EApiKey=" + E2EKey])) { IsBackground = true, Name = "Program.Main" }.Start();
+        _ = WaitUntilServingAsync();
+    }
+
+    private async Task WaitUntilServingAsync()
+    {
+        try
+        {
+            var host = await _host.Task.WaitAsync(TimeSpan.FromSeconds(60));
+            Services = host.Services;
+            var lifetime = Services.GetRequiredService<IHostApplicationLifetime>();
+            var started = new TaskCompletionSource();
+            lifetime.ApplicationStarted.Register(started.SetResult);
+            await started.Task;
+            // Started once the Electron ready callback has made the first window and it loads its page.
+            while (!ElectronNET.API.Electron.WindowManager.BrowserWindows.Any(w => w.Url != null))
+                await Task.Delay(50);
+            Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{ElectronNetRuntime.AspNetWebPort}") };
+            _ready.SetResult();
+        }
+        catch (Exception ex) { _ready.TrySetException(ex); }
+    }
+
+    public HttpRequestMessage Request(HttpMethod method, string path, string? apiKey = null, object? body = null, bool e2e = false)
+    {
+        var request = new HttpRequestMessage(method, path);
+        if (apiKey != null)
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
+        if (e2e)
+            request.Headers.Add(VulcanShared.Middleware.E2EApiKeyMiddleware.HeaderName, E2EKey);
+        if (body != null)
+            request.Content = JsonContent.Create(body);
+        return request;
+    }
+
+    public async Task<JsonElement> SendJsonAsync(HttpMethod method, string path, string? apiKey = null, object? body = null, bool e2e = false)
+    {
+        using var response = await Http.SendAsync(Request(method, path, apiKey, body, e2e));
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{method} {path}: {(int)response.StatusCode} {text}");
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    void IObserver<DiagnosticListener>.OnNext(DiagnosticListener listener)
+    {
+        if (listener.Name == "Microsoft.Extensions.Hosting")
+            listener.Subscribe(this);
+    }
+
+    void IObserver<KeyValuePair<string, object?>>.OnNext(KeyValuePair<string, object?> value)
+    {
+        if (value.Key == "HostBuilt" && value.Value is IHost host)
+            _host.TrySetResult(host);
+    }
+
+    void IObserver<DiagnosticListener>.OnCompleted() { }
+    void IObserver<DiagnosticListener>.OnError(Exception error) { }
+    void IObserver<KeyValuePair<string, object?>>.OnCompleted() { }
+    void IObserver<KeyValuePair<string, object?>>.OnError(Exception error) { }
+}
