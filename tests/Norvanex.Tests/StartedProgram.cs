@@ -24,6 +24,8 @@ public sealed class StartedProgram : IObserver<DiagnosticListener>, IObserver<Ke
 
     public static string Home { get; } = Path.Combine(Path.GetTempPath(), "norvanex-program-" + Guid.NewGuid());
     public IServiceProvider Services { get; private set; } = null!;
+    /// <summary>What Program registered: a window's circuit makes its own scoped services from these.</summary>
+    public IServiceCollection Registrations { get; private set; } = null!;
     public HttpClient Http { get; private set; } = null!;
     public LocalOrionClientSettings Keys => (LocalOrionClientSettings)Services.GetRequiredService<Orion.Shared.Middleware.IOrionClientSettings>();
     public string LocalUserKey => Keys.GetApiKey(TheBrain.Client.Model.Account.LOCAL_USER_ID);
@@ -93,6 +95,8 @@ public sealed class StartedProgram : IObserver<DiagnosticListener>, IObserver<Ke
 
     void IObserver<KeyValuePair<string, object?>>.OnNext(KeyValuePair<string, object?> value)
     {
+        if (value.Key == "HostBuilding" && value.Value is IHostBuilder builder)
+            builder.ConfigureServices(services => Registrations ??= services);
         if (value.Key == "HostBuilt" && value.Value is IHost host)
             _host.TrySetResult(host);
     }
@@ -101,4 +105,32 @@ public sealed class StartedProgram : IObserver<DiagnosticListener>, IObserver<Ke
     void IObserver<DiagnosticListener>.OnError(Exception error) { }
     void IObserver<KeyValuePair<string, object?>>.OnCompleted() { }
     void IObserver<KeyValuePair<string, object?>>.OnError(Exception error) { }
+}
+
+/// <summary>
+/// A window of the started program as its browser shows it: the program's singletons, and the window's own
+/// circuit services (scoped and transient) made from Program's registrations, with bUnit's renderer and JS.
+/// </summary>
+public class ProgramWindow : Bunit.BunitContext
+{
+    public StartedProgram Program { get; }
+
+    public ProgramWindow(StartedProgram program)
+    {
+        Program = program;
+        JSInterop.Mode = Bunit.JSRuntimeMode.Loose;
+        var own = Services.Select(d => d.ServiceType).ToHashSet();
+        foreach (var d in program.Registrations.Where(d => !own.Contains(d.ServiceType)))
+            Services.Add(d.Lifetime == ServiceLifetime.Singleton && !d.ServiceType.IsGenericTypeDefinition && !d.IsKeyedService
+                ? ServiceDescriptor.Singleton(d.ServiceType, _ => program.Services.GetRequiredService(d.ServiceType)) : d);
+    }
+
+    public static async Task<ProgramWindow> OpenAsync() => new(await StartedProgram.StartAsync());
+
+    /// <summary>The app's router at <paramref name="route"/>.</summary>
+    public Bunit.IRenderedComponent<App> Show(string route)
+    {
+        Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().NavigateTo(route);
+        return Render<App>();
+    }
 }

@@ -79,6 +79,7 @@ public static class DekuServiceRegistration
         services.AddScoped<BackgroundOverlayEventManager>();
         services.AddScoped<HostedDialogService>();
         services.AddScoped<PageHistory>();
+        services.AddScoped<VulcanShared.Controls.Dialogs.GeneralBrainDialogs>();
 
         // Quick capture: the notes' uploads and where sent notes go
         services.AddSingleton<QuickThoughtUploadsHost>();
