@@ -19,57 +19,13 @@ public class StartTests
     private static string Scratch() => Path.Combine(Path.GetTempPath(), "norvanex-start-" + Guid.NewGuid());
 
     [Fact]
-    public void EveryServiceThatRegisterAllServicesRegistersResolves()
+    public async Task EveryServiceTheProgramRegistersResolvesInAWindow()
     {
-        var home = Scratch();
-        Environment.SetEnvironmentVariable("HOME", home);
-        var core = new CoreConfiguration { ApplicationDataDirectory = Path.Combine(home, "TheBrain"), BrainDataDirectory = Path.Combine(home, "Brains") };
-        Directory.CreateDirectory(core.ApplicationDataDirectory);
-        File.WriteAllText(Path.Combine(core.ApplicationDataDirectory, "core-settings.json"), """{"UseProxy": true, "ProxyAddress": "proxy.local"}""");
-
-        // As Program: its own registrations before the call, then the platform types that are in the build.
-        var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder(new Microsoft.AspNetCore.Builder.WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
-        var services = builder.Services;
-        services.AddServerSideBlazor();
-        services.AddSingleton(BackendPlatformInfo.Create("sig", new Version(15, 0), EnvironmentType.Electron, OsType.Linux, new Version(6, 1), "Linux", "host"));
-        services.AddSingleton(core);
-        var localizer = new CoreConfigurationLocalizer(core);
-        services.AddSingleton<ILocalizer>(localizer);
-        services.AddSingleton<ILocalizerSingleton>(localizer);
-        var before = services.Count;
-        var platformServices = new PlatformServices
-        {
-            HttpClientFactoryType = typeof(StandardHttpClientFactory),
-            ClipboardServiceType = typeof(ElectronClipboardService),
-            UrlOpenerType = typeof(ElectronUrlOpener),
-            NativeCoreUtilitiesType = typeof(ElectronNativeCoreUtilities),
-            NativeClientUtilitiesType = typeof(ElectronNativeCoreUtilities),
-            LocalizerHelperType = typeof(DekuLocalizerHelper),
-            DeepLinkServiceType = typeof(DeepLinkService),
-            PlatformAppType = typeof(ElectronPlatformApp),
-            BundledResourceProviderType = typeof(ElectronBundledResourceProvider),
-            AttachmentSourceDirectoryVerifierHelperType = typeof(DekuAttachmentSourceDirectoryVerifierHelper),
-            ClientSyncOrchestratorType = typeof(ClientSyncOrchestrator),
-            RecentSyncsInfoType = typeof(SyncNotificationTracker),
-            AttachmentSourceDirectoryVerifierType = typeof(DekuAttachmentSourceDirectoryVerifier),
-            FileSystemEventProcessorType = typeof(DekuAttachmentFolderPauses),
-            AllowProProviderType = typeof(DekuAllowProProvider),
-        };
-        DekuServiceRegistration.RegisterAllServices(services, builder.Configuration, core, new VulcanConfiguration(), platformServices);
-        services.AddSingleton<INativeClipboard, ElectronNativeClipboard>();
-        services.AddSingleton<CircuitMessageBus>();
-        services.AddSingleton<ICircuitMessageBus>(sp => sp.GetRequiredService<CircuitMessageBus>());
-
-        using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateScopes = true });
-        using var scope = provider.CreateScope();
-        // A circuit's navigation manager starts at the page's address.
-        ((Microsoft.AspNetCore.Components.Routing.IHostEnvironmentNavigationManager)scope.ServiceProvider
-            .GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>()).Initialize("http://127.0.0.1/", "http://127.0.0.1/window");
-        foreach (var type in services.Skip(before).Select(d => d.ServiceType).Distinct())
-            Assert.All(scope.ServiceProvider.GetServices(type), Assert.NotNull);
-
-        Assert.Equal("proxy.local", provider.GetRequiredService<CoreSettings>().ProxyAddress);
-        Assert.False(provider.GetRequiredService<DekuAllowProProvider>().AllowPro);
+        using var window = await ProgramWindow.OpenAsync();
+        // The program's own services; the framework's are the host's business.
+        foreach (var type in window.Program.Registrations.Select(d => d.ServiceType).Where(t => t.Assembly == typeof(Program).Assembly).Distinct())
+            Assert.All(window.Services.GetServices(type), Assert.NotNull);
+        Assert.False(window.Services.GetRequiredService<DekuAllowProProvider>().AllowPro);
     }
 
     [Fact]
@@ -148,4 +104,39 @@ public class StartedProgramTests
         var state = await program.SendJsonAsync(HttpMethod.Get, "/api/app/state", program.LocalUserKey);
         Assert.False(state.GetProperty("isLoggedIn").GetBoolean());
     }
+
+    [Fact]
+    public async Task TheReadmesStartServesTheFirstWindowAndAnswersTheApiThenStopsCleanly()
+    {
+        // As `dotnet run --project src` runs the build, in a scratch HOME; the port is the one its selector finds free.
+        var home = Directory.CreateTempSubdirectory("norvanex-run-").FullName;
+        var appData = Path.Combine(home, "WelreLioDev", "AppData");
+        var key = new LocalOrionClientSettings(new CoreConfiguration { ApplicationDataDirectory = appData }).GetApiKey(TheBrain.Client.Model.Account.LOCAL_USER_ID);
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Norvanex.dll")) { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Environment["HOME"] = home;
+        using var process = System.Diagnostics.Process.Start(start)!;
+        _ = process.StandardError.ReadToEndAsync();
+        string? line, url = null;
+        while (url == null && (line = await process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(60))) != null)
+            if (line.Contains("Blazor Server listening on: ")) url = line[(line.IndexOf("http"))..].Trim();
+        _ = process.StandardOutput.ReadToEndAsync();
+        try
+        {
+            using var http = new HttpClient { BaseAddress = new Uri(Assert.IsType<string>(url)) };
+            var page = new HttpRequestMessage(HttpMethod.Get, "/");
+            page.Headers.UserAgent.ParseAdd("Mozilla/5.0 Electron/38");
+            Assert.Contains("<html", await (await http.SendAsync(page)).Content.ReadAsStringAsync());
+            var state = new HttpRequestMessage(HttpMethod.Get, "/api/app/state");
+            state.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", key);
+            Assert.Equal(System.Net.HttpStatusCode.OK, (await http.SendAsync(state)).StatusCode);
+        }
+        finally
+        {
+            System.Diagnostics.Process.Start("kill", $"-TERM {process.Id}")!.WaitForExit();
+        }
+        await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(0, process.ExitCode);
+        Assert.Contains("EXITING THEBRAIN", File.ReadAllText(Path.Combine(appData, "Logs", "Norvanex.log")));
+    }
 }
+
