@@ -92,15 +92,23 @@ public class StartTests
 
 public class StartedProgramTests
 {
+    private static HttpRequestMessage FromElectron(string path)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Get, path);
+        request.Headers.UserAgent.ParseAdd("Mozilla/5.0 Electron/38");
+        return request;
+    }
+
     [Fact]
     public async Task TheStartedProgramServesItsFirstWindowsPageAndTheAppState()
     {
         var program = await StartedProgram.StartAsync();
         var window = ElectronNET.API.Electron.WindowManager.BrowserWindows.First(w => w.Url != null);
-        var page = new HttpRequestMessage(HttpMethod.Get, new Uri(window.Url!).PathAndQuery);
-        page.Headers.UserAgent.ParseAdd("Mozilla/5.0 Electron/38");
-        using var response = await program.Http.SendAsync(page);
+        using var response = await program.Http.SendAsync(FromElectron(new Uri(window.Url!).PathAndQuery));
         Assert.Contains("<html", await response.Content.ReadAsStringAsync());
+        // The page's script and the app's own scripts are served.
+        foreach (var script in new[] { "/_framework/blazor.server.js", "/_content/VulcanShared/js/dist/graphicsBenchmark.js" })
+            Assert.Equal(System.Net.HttpStatusCode.OK, (await program.Http.SendAsync(FromElectron(script))).StatusCode);
         var state = await program.SendJsonAsync(HttpMethod.Get, "/api/app/state", program.LocalUserKey);
         Assert.False(state.GetProperty("isLoggedIn").GetBoolean());
     }
@@ -114,6 +122,7 @@ public class StartedProgramTests
         var key = new LocalOrionClientSettings(new CoreConfiguration { ApplicationDataDirectory = appData }).GetApiKey(TheBrain.Client.Model.Account.LOCAL_USER_ID);
         var start = new System.Diagnostics.ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Norvanex.dll")) { RedirectStandardOutput = true, RedirectStandardError = true };
         start.Environment["HOME"] = home;
+        start.Environment["ASPNETCORE_ENVIRONMENT"] = "Development"; // the launch profile `dotnet run` takes
         using var process = System.Diagnostics.Process.Start(start)!;
         _ = process.StandardError.ReadToEndAsync();
         string? line, url = null;
@@ -123,9 +132,7 @@ public class StartedProgramTests
         try
         {
             using var http = new HttpClient { BaseAddress = new Uri(Assert.IsType<string>(url)) };
-            var page = new HttpRequestMessage(HttpMethod.Get, "/");
-            page.Headers.UserAgent.ParseAdd("Mozilla/5.0 Electron/38");
-            Assert.Contains("<html", await (await http.SendAsync(page)).Content.ReadAsStringAsync());
+            Assert.Contains("<html", await (await http.SendAsync(FromElectron("/"))).Content.ReadAsStringAsync());
             var state = new HttpRequestMessage(HttpMethod.Get, "/api/app/state");
             state.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", key);
             Assert.Equal(System.Net.HttpStatusCode.OK, (await http.SendAsync(state)).StatusCode);

@@ -43,6 +43,7 @@ public sealed class StartedProgram : IObserver<DiagnosticListener>, IObserver<Ke
         Environment.SetEnvironmentVariable("HOME", Home);
         // Razor pages and the asset server's controllers are found in the application's assembly: Norvanex, not the test host.
         Environment.SetEnvironmentVariable("DOTNET_APPLICATIONNAME", typeof(Program).Assembly.GetName().Name);
+        Environment.SetEnvironmentVariable("ASPNETCORE_ENVIRONMENT", "Development"); // as src/Properties/launchSettings.json
         _subscription = DiagnosticListener.AllListeners.Subscribe(this);
         new Thread(() => Program.Main(["--E2EApiKey=" + E2EKey])) { IsBackground = true, Name = "Program.Main" }.Start();
         _ = WaitUntilServingAsync();
