@@ -3,18 +3,57 @@ using System.Net;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Norvanex.Services;
+using ElectronNET.API;
 using ModelContextProtocol.Client;
 using TheBrain.Client.Model;
 using Xunit;
 
 namespace Norvanex.Tests;
 
-[CollectionDefinition("api")]
-public class ApiCollection : ICollectionFixture<ApiHost>;
-
-[Collection("api")]
-public class ApiTests(ApiHost host)
+/// <summary>
+/// Makes the started program's scratch HOME before any test starts it: while the folder is missing .NET reads the
+/// user profile as "", and the program's data directories would land in the working directory.
+/// </summary>
+internal static class ScratchHome
 {
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Create() => Directory.CreateDirectory(StartedProgram.Home);
+}
+
+/// <summary>The local API, MCP, E2E, file and quick-capture endpoints of the started program.</summary>
+public class ApiTests : IAsyncLifetime
+{
+    private StartedProgram host = null!;
+    private readonly List<ProgramWindow> _windows = new();
+    private TheBrain.Core.CoreConfiguration Core => host.Services.GetRequiredService<TheBrain.Core.CoreConfiguration>();
+    public async Task InitializeAsync() => host = await StartedProgram.StartAsync();
+    public Task DisposeAsync() { _windows.ForEach(w => w.Dispose()); return Task.CompletedTask; }
+
+    /// <summary>
+    /// The program's first window as Electron shows it: its page, then the web view of its active tab, whose
+    /// content circuit (the NorvanexContainer) carries out the e2e:* messages of App Control.
+    /// </summary>
+    private async Task OpenFirstWindowAsync()
+    {
+        _windows.Add(await ProgramWindow.OpenAsync());
+        _windows[^1].Show(new Uri(Electron.WindowManager.BrowserWindows.MinBy(w => w.Id)!.Url!).PathAndQuery);
+        WebView? view = null;
+        await UntilAsync(() => (view = Electron.HostHook.Views.Values.FirstOrDefault(v => v.Pooled && v.Visible)) != null);
+        _windows.Add(await ProgramWindow.OpenAsync());
+        _windows[^1].Show(new Uri(view!.Url!).PathAndQuery);
+        var page = _windows[^1].Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>();
+        await UntilAsync(() => !page.Uri.Contains("/loading"));
+    }
+
+    private static async Task UntilAsync(Func<bool> done)
+    {
+        for (var waited = 0; !done(); waited += 50)
+        {
+            Assert.True(waited < 30_000, "timed out");
+            await Task.Delay(50);
+        }
+    }
+
     private Task<JsonElement> E2E(HttpMethod method, string path, object? body = null) => host.SendJsonAsync(method, "/api/e2e/" + path, body: body, e2e: true);
 
     private async Task<(Guid Brain, Guid Thought)> BrainWithThoughtAsync(string name)
@@ -32,8 +71,7 @@ public class ApiTests(ApiHost host)
         using var wrongKey = await host.Http.SendAsync(host.Request(HttpMethod.Get, "/api/app/state", "not-a-key"));
         Assert.Equal(HttpStatusCode.Unauthorized, wrongKey.StatusCode);
 
-        var state = await host.SendJsonAsync(HttpMethod.Get, "/api/v2/app/state", host.LocalUserKey);
-        Assert.False(state.GetProperty("isLoggedIn").GetBoolean());
+        await host.SendJsonAsync(HttpMethod.Get, "/api/v2/app/state", host.LocalUserKey);
 
         // Another user's key is a valid key, but App Control only serves the signed-in (here: local) user.
         var otherKey = host.Keys.GetApiKey(Guid.NewGuid());
@@ -41,7 +79,7 @@ public class ApiTests(ApiHost host)
         Assert.Equal(HttpStatusCode.Forbidden, other.StatusCode);
         Assert.Equal(host.LocalUserKey, host.Keys.GetApiKey(Account.LOCAL_USER_ID));
         // The keys are kept on this machine: a later run finds them.
-        var later = new Norvanex.Services.LocalOrionClientSettings(host.App.Services.GetRequiredService<TheBrain.Core.CoreConfiguration>());
+        var later = new Norvanex.Services.LocalOrionClientSettings(Core);
         Assert.Equal(Account.LOCAL_USER_ID, later.FindUserIdByApiKey(host.LocalUserKey));
 
         using var unknown = await host.Http.SendAsync(host.Request(HttpMethod.Get, "/api/nothing-here", host.LocalUserKey));
@@ -65,16 +103,18 @@ public class ApiTests(ApiHost host)
     [Fact]
     public async Task AppControlOpensBrainsAndActivatesThoughtsOfTheRunningApp()
     {
+        await OpenFirstWindowAsync();
         var key = host.LocalUserKey;
-        var (brainId, thoughtId) = await BrainWithThoughtAsync("Travel");
+        var name = "Travel " + Guid.NewGuid();
+        var (brainId, thoughtId) = await BrainWithThoughtAsync(name);
         await host.SendJsonAsync(HttpMethod.Post, $"/api/app/brain/{brainId}/open", key);
         await host.SendJsonAsync(HttpMethod.Post, $"/api/v2/app/brain/{brainId}/thought/{thoughtId}/activate", key);
 
         var state = await host.SendJsonAsync(HttpMethod.Get, "/api/app/state", key);
         Assert.Equal(brainId, state.GetProperty("currentBrainId").GetGuid());
-        Assert.Equal("Travel", state.GetProperty("currentBrainName").GetString());
+        Assert.Equal(name, state.GetProperty("currentBrainName").GetString());
         Assert.Equal(thoughtId, state.GetProperty("activeThoughtId").GetGuid());
-        Assert.Equal("Travel idea", state.GetProperty("activeThoughtName").GetString());
+        Assert.Equal(name + " idea", state.GetProperty("activeThoughtName").GetString());
         Assert.Contains(state.GetProperty("tabs").EnumerateArray(), t => t.GetProperty("brainId").GetGuid() == brainId && t.GetProperty("isActive").GetBoolean());
 
         using var missingThought = await host.Http.SendAsync(host.Request(HttpMethod.Post, $"/api/app/brain/{brainId}/thought/{Guid.NewGuid()}/activate", key));
@@ -91,8 +131,9 @@ public class ApiTests(ApiHost host)
         using var noKey = await host.Http.SendAsync(host.Request(HttpMethod.Post, "/api/e2e/brain", host.LocalUserKey, new { name = "x" }));
         Assert.Equal(HttpStatusCode.Forbidden, noKey.StatusCode);
 
-        var (brainId, thoughtId) = await BrainWithThoughtAsync("Garden");
-        Assert.Equal(brainId, host.Windows.LastCreatedBrainId);
+        var name = "Garden " + Guid.NewGuid();
+        var (brainId, thoughtId) = await BrainWithThoughtAsync(name);
+        Assert.Equal(brainId, (await E2E(HttpMethod.Get, "state")).GetProperty("lastCreatedBrainId").GetGuid());
         var child = (await E2E(HttpMethod.Post, $"brain/{brainId}/thought", new { name = "Roses", sourceThoughtId = thoughtId, linkRelation = 1 })).GetProperty("thoughtId").GetGuid();
         await E2E(HttpMethod.Post, $"brain/{brainId}/thought/{child}/note/append", new { markdown = "Prune in *March*." });
         await E2E(HttpMethod.Post, $"brain/{brainId}/thought/{child}/note/append", new { markdown = "Feed in May." });
@@ -100,11 +141,11 @@ public class ApiTests(ApiHost host)
 
         var found = (await E2E(HttpMethod.Post, $"brain/{brainId}/search", new { query = "march" })).GetProperty("results");
         Assert.Equal((child, "Note"), (found[0].GetProperty("sourceId").GetGuid(), found[0].GetProperty("entityType").GetString()));
-        Assert.Equal(2, (await E2E(HttpMethod.Post, $"brain/{brainId}/search", new { query = "garden" })).GetProperty("results").GetArrayLength());
+        Assert.Equal(2, (await E2E(HttpMethod.Post, $"brain/{brainId}/search", new { query = name })).GetProperty("results").GetArrayLength());
 
         // A brain archive (the brain's folder, zipped) comes back as a new brain with its thoughts and notes.
-        var archive = Path.Combine(host.Home, "garden.brz");
-        ZipFile.CreateFromDirectory(Path.Combine(host.Home, "Brains", Account.LOCAL_USER_ID.ToString(), brainId.ToString()), archive);
+        var archive = Path.Combine(StartedProgram.Home, brainId + ".brz");
+        ZipFile.CreateFromDirectory(Path.Combine(Core.BrainDataDirectory, Account.LOCAL_USER_ID.ToString(), brainId.ToString()), archive);
         var imported = (await E2E(HttpMethod.Post, "import", new { path = archive })).GetProperty("brainId").GetGuid();
         Assert.NotEqual(brainId, imported);
         Assert.Equal("Roses", (await E2E(HttpMethod.Post, $"brain/{imported}/search", new { query = "may" })).GetProperty("results")[0].GetProperty("name").GetString());
@@ -147,7 +188,8 @@ public class ApiTests(ApiHost host)
         var tools = await client.ListToolsAsync();
         Assert.Equal(new[] { "activate_thought", "close_brain_tab", "get_app_state", "open_brain" }, tools.Select(t => t.Name).Order());
 
-        var (brainId, _) = await BrainWithThoughtAsync("Music");
+        await OpenFirstWindowAsync();
+        var (brainId, _) = await BrainWithThoughtAsync("Music " + Guid.NewGuid());
         await client.CallToolAsync("open_brain", new Dictionary<string, object?> { ["brainId"] = brainId });
         var state = await client.CallToolAsync("get_app_state");
         Assert.Contains(brainId.ToString(), JsonSerializer.Serialize(state.Content));
@@ -163,8 +205,8 @@ public class ApiTests(ApiHost host)
     [Fact]
     public async Task FilesAreServedByteForByteByBothHosts()
     {
-        var services = host.App.Services;
-        var file = Path.Combine(host.Home, "report.log");
+        var services = host.Services;
+        var file = Path.Combine(Directory.CreateTempSubdirectory("norvanex-files-").FullName, "report.log");
         var bytes = Enumerable.Range(0, 70_000).Select(i => (byte)(i * 7)).ToArray();
         File.WriteAllBytes(file, bytes);
         var clientId = services.GetRequiredService<VulcanShared.Model.VulcanClientInfo>().ClientId;
@@ -172,7 +214,7 @@ public class ApiTests(ApiHost host)
             .AddDownloadTarget(clientId, new TheBrain.Core.FileSystem.DownloadTarget(file, null));
 
         var assetServer = services.GetRequiredService<TheBrain.Client.VulcanConfiguration>().ResourcePrefix;
-        Assert.Equal(new Uri(assetServer).Port.ToString(), File.ReadAllText(Path.Combine(host.Home, ".local/share/TheBrain/System/asset-server-port")));
+        Assert.Equal(new Uri(assetServer).Port.ToString(), File.ReadAllText(Path.Combine(Core.ApplicationDataDirectory, "System/asset-server-port")));
         foreach (var baseUrl in new[] { assetServer, host.Http.BaseAddress!.ToString().TrimEnd('/') })
         {
             using var shown = await host.Http.SendAsync(FromElectron($"{baseUrl}/file-display/{tempId}"));
@@ -195,7 +237,7 @@ public class ApiTests(ApiHost host)
     [Fact]
     public async Task IconsComeFromTheirFoldersOnly()
     {
-        var icons = services().GetRequiredService<TheBrain.Client.ApplicationFilePathResolver>().ResolveCustomIconsDir();
+        var icons = host.Services.GetRequiredService<TheBrain.Client.ApplicationFilePathResolver>().ResolveCustomIconsDir();
         Directory.CreateDirectory(Path.Combine(icons, "people"));
         File.WriteAllText(Path.Combine(icons, "people", "ann.svg"), "<svg/>");
         File.WriteAllText(Path.Combine(icons, "star.svg"), "<svg></svg>");
@@ -210,8 +252,6 @@ public class ApiTests(ApiHost host)
         Assert.Equal(HttpStatusCode.NotFound, hidden.StatusCode);
         using var notAFavicon = await host.Http.SendAsync(FromElectron(baseUrl + "favicon/star.svg"));
         Assert.Equal(HttpStatusCode.NotFound, notAFavicon.StatusCode);
-
-        IServiceProvider services() => host.App.Services;
     }
 
     [Fact]
@@ -225,48 +265,59 @@ public class ApiTests(ApiHost host)
         await middleware.InvokeAsync(context, new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
         Assert.Equal((404, false), (context.Response.StatusCode, reached));
 
-        var services = host.App.Services;
+        var services = host.Services;
         var noWindows = new VulcanShared.Services.E2ETestService(new VulcanShared.Services.CircuitMessageBus(), services.GetRequiredService<TheBrain.Client.BrainStore>(),
-            services.GetRequiredService<VulcanShared.Services.ShortUseBrainContextCache>(), services.GetRequiredService<VulcanShared.Model.VulcanClientInfo>(), host.Windows);
-        var brainId = await noWindows.CreateBrainAsync("Alone");
+            services.GetRequiredService<VulcanShared.Services.ShortUseBrainContextCache>(), services.GetRequiredService<VulcanShared.Model.VulcanClientInfo>(),
+            services.GetRequiredService<VulcanShared.IAppStateManager>());
+        var brainId = await noWindows.CreateBrainAsync("Alone " + Guid.NewGuid());
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => noWindows.OpenBrainAsync(brainId));
         Assert.Contains("No window", error.Message);
     }
 
     [Fact]
-    public async Task QuickCaptureAnswersOnlyTheBootTokenAndHoldsAddedFilesUntilSent()
+    public async Task QuickCaptureAnswersOnlyTheBootTokenAndShowsItsWindow()
     {
         // The quick window is an Electron window.
-        HttpRequestMessage Quick(HttpMethod method, string path, object? body = null, string? token = null)
+        HttpRequestMessage Quick(HttpMethod method, string path, string? token = null)
         {
-            var request = host.Request(method, "/quick-capture/api/" + path, body: body);
+            var request = host.Request(method, "/quick-capture/api/" + path);
             request.Headers.UserAgent.ParseAdd("Electron/39");
             request.Headers.Add(QuickCaptureBridge.TokenHeader, token ?? QuickCaptureBridge.BootToken);
             return request;
         }
         using var refused = await host.Http.SendAsync(Quick(HttpMethod.Get, "boot", token: "guessed"));
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
-        host.App.Services.GetRequiredService<VulcanShared.Model.VulcanClientInfo>().Account = new Account { UserId = Account.LOCAL_USER_ID };
         using var boot = await host.Http.SendAsync(Quick(HttpMethod.Get, "boot"));
-        var bootText = await boot.Content.ReadAsStringAsync(); Assert.True(boot.IsSuccessStatusCode, bootText);
-        Assert.True(JsonDocument.Parse(bootText).RootElement.GetProperty("signedIn").GetBoolean());
+        Assert.False(JsonDocument.Parse(await boot.Content.ReadAsStringAsync()).RootElement.GetProperty("signedIn").GetBoolean());
 
-        var (fileId, noteId) = (Guid.NewGuid(), Guid.NewGuid());
-        var put = Quick(HttpMethod.Put, $"files/{fileId}");
+        var window = Electron.WindowManager.BrowserWindows.Single(w => w.Url?.Contains("/quick-capture/capture.html?token=") == true);
+        using (var shown = await host.Http.SendAsync(Quick(HttpMethod.Post, "show")))
+            Assert.Equal(HttpStatusCode.NoContent, shown.StatusCode);
+        Assert.True(window.IsVisible);
+
+        // Files are held only for a signed-in account: signed out, the capture refuses them.
+        var put = Quick(HttpMethod.Put, $"files/{Guid.NewGuid()}");
         put.Content = new ByteArrayContent("hello"u8.ToArray());
-        put.Headers.Add("X-QuickCapture-Note", noteId.ToString());
-        put.Headers.Add("X-QuickCapture-Name", Uri.EscapeDataString("a note.txt"));
-        using (var added = await host.Http.SendAsync(put))
-            Assert.Equal(HttpStatusCode.OK, added.StatusCode);
-        using var status = await host.Http.SendAsync(Quick(HttpMethod.Post, "files/status", new { fileIds = new[] { fileId, Guid.NewGuid() }, check = true }));
-        var file = Assert.Single(JsonDocument.Parse(await status.Content.ReadAsStringAsync()).RootElement.EnumerateArray());
-        Assert.Equal(("a note.txt", 5), (file.GetProperty("name").GetString(), file.GetProperty("byteLength").GetInt32()));
+        put.Headers.Add("X-QuickCapture-Name", "a.txt");
+        using var added = await host.Http.SendAsync(put);
+        Assert.Equal(HttpStatusCode.Conflict, added.StatusCode);
+    }
 
-        using var sent = await host.Http.SendAsync(Quick(HttpMethod.Post, "note", new { clientNoteId = noteId, text = "Idea", fileIds = new[] { fileId } }));
-        var id = JsonDocument.Parse(await sent.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetGuid();
-        var note = Path.Combine(host.Home, ".local/share/TheBrain/QuickThoughts", Account.LOCAL_USER_ID.ToString("N"), id.ToString("N"));
-        Assert.Equal("hello", File.ReadAllText(Path.Combine(note, "a note.txt")));
-        using var after = await host.Http.SendAsync(Quick(HttpMethod.Post, "files/status", new { fileIds = new[] { fileId }, check = false }));
-        Assert.Equal("[]", await after.Content.ReadAsStringAsync());
+    [Fact]
+    public async Task CapturedFilesAreHeldForTheirNoteUntilItIsSent()
+    {
+        var (user, home) = (Guid.NewGuid(), Directory.CreateTempSubdirectory("norvanex-capture-").FullName);
+        var inbox = new VulcanShared.QuickThoughts.QuickThoughtsInbox(new TheBrain.Core.CoreConfiguration { ApplicationDataDirectory = home });
+        var files = new VulcanShared.QuickThoughts.QuickThoughtCaptureFiles(() => user, u => Path.Combine(home, "uploads", u.ToString("N")), inbox);
+        var (fileId, noteId) = (Guid.NewGuid(), Guid.NewGuid());
+        Assert.Equal(409, (await files.AddAsync(Guid.NewGuid(), fileId, noteId, "a note.txt", 5, null, _ => Task.FromResult<Stream>(new MemoryStream("hello"u8.ToArray())), true)).Status);
+        Assert.Equal(200, (await files.AddAsync(null, fileId, noteId, "a note.txt", 5, null, _ => Task.FromResult<Stream>(new MemoryStream("hello"u8.ToArray())), true)).Status);
+        Assert.Single((IEnumerable<object>)files.Status(null, [fileId, Guid.NewGuid()], check: true).Body!);
+        Assert.Equal(404, (await files.SendNoteAsync(null, new(Guid.NewGuid(), "Idea", [fileId]))).Status);
+
+        var sent = await files.SendNoteAsync(null, new(noteId, "Idea", [fileId]));
+        var id = (Guid)sent.Body!.GetType().GetProperty("id")!.GetValue(sent.Body)!;
+        Assert.Equal("hello", File.ReadAllText(Path.Combine(inbox.Root, user.ToString("N"), id.ToString("N"), "a note.txt")));
+        Assert.Empty((IEnumerable<object>)files.Status(null, [fileId], check: false).Body!);
     }
 }

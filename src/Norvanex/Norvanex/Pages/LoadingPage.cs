@@ -515,6 +515,7 @@ namespace Norvanex.Pages
                 return;
             }
 
+            TryUpdateTabStateFromSlot();
             NavigateToRoute(Utils.GetBrainRoute(brainId: Guid.Empty));
         }
 

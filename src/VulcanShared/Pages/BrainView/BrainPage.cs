@@ -97,7 +97,10 @@ public class BrainPage : ComponentBase, IAsyncDisposable, IPageContext, IInterac
         var thoughtId = Guid.TryParse(ThoughtIdString, out var t) ? t : BrainContext?.Brain.HomeThoughtId ?? Guid.Empty;
         _thought = BrainContext == null ? null : await BrainContext.GetThoughtAsync(thoughtId, true);
         if (_thought?.Thought != null)
+        {
             BrainContext!.ActivateThought(_thought.Thought.Id);
+            (TabState.ActiveThoughtId, TabState.ThoughtName) = (_thought.Thought.Id, _thought.Thought.Name);
+        }
     }
 
     protected override void OnAfterRender(bool firstRender)
