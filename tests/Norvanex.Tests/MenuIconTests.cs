@@ -12,10 +12,12 @@ public class MenuIconTests
         return (bitmap.Width, bitmap.Height, bitmap.Pixels.Count(p => p.Alpha > 0));
     }
 
+    // J37: the application menu, as the started program builds it, shows a command's glyph as a template PNG at 1x and 2x.
     [Fact]
-    public void CommandIconIsAGlyphTemplatePngAt1xAnd2x()
+    public async Task MenuCommandIconIsAGlyphTemplatePngAt1xAnd2x()
     {
-        var path = MenuIconCatalog.GetIconPathForCommand("Brain.ImportBrain");
+        await MenuTests.BuildMenuAsync();
+        var path = MenuTests.Find(ElectronNET.API.Electron.Menu.ApplicationMenu, "File", "Import Brain")!.Icon!;
 
         Assert.EndsWith("Template.png", path);
         var (w, h, inked) = Inspect(path);

@@ -2,15 +2,15 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using ElectronNET.API;
 using ElectronNET.API.Entities;
+using Microsoft.Extensions.DependencyInjection;
 using Norvanex.Services;
 using TheBrain.Client;
+using TheBrain.Client.Model;
 using TheBrain.Core;
 using TheBrain.Sys;
 using VulcanShared.Model;
 using VulcanShared.Pages.BrainView;
 using PdfSharp.Drawing;
-using PdfSharp.Fonts;
-using TheBrain.Drawing.SkiaSharp;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Outline;
 using Venus.Model;
@@ -24,19 +24,14 @@ public class PdfExportTests
 {
     private static readonly string Scratch = Directory.CreateTempSubdirectory("norvanex-pdf-").FullName;
 
-    static PdfExportTests()
-    {
-        Environment.SetEnvironmentVariable("HOME", Scratch);
-        // As Program sets it after Build.
-        GlobalFontSettings.FallbackFontResolver ??= new SystemFontResolver(null);
-    }
-
-    private static readonly ElectronPdfExporter Exporter = new(new GoogleFontFetcher(Path.Combine(Scratch, "fonts")));
+    /// <summary>The started program's bridge, which the core calls to export and print notes (fonts as Program set them).</summary>
+    internal static async Task<ElectronDekuBridge> BridgeAsync() =>
+        (await StartedProgram.StartAsync()).Services.GetRequiredService<ElectronDekuBridge>();
 
     // Stands in for Chromium behind the pdf-export hook: each block's text on its own line, a page per page break.
     private static int _printings;
 
-    private static object? PrintToPdf(object[] args)
+    internal static object? PrintToPdf(object[] args)
     {
         _printings++;
         var html = File.ReadAllText((string)args[0]);
@@ -57,7 +52,7 @@ public class PdfExportTests
         return new { success = true, pdfFilePath = path };
     }
 
-    private static NoteExportOptions Options() => new()
+    internal static NoteExportOptions Options() => new()
     {
         PageSize = "Letter", MarginTop = 0.5, MarginBottom = 0.5, MarginLeft = 0.5, MarginRight = 0.5,
         PageNumberLocation = PageNumberLocation.BottomCenter, GenerateBookmarks = true,
@@ -75,14 +70,11 @@ public class PdfExportTests
         public void Report(NoteExportProgress value) => All.Add(value);
     }
 
-    private static async Task<BrowserWindow> AnyWindowAsync() =>
-        Electron.WindowManager.BrowserWindows.FirstOrDefault() ?? await Electron.WindowManager.CreateWindowAsync(new BrowserWindowOptions(), "");
-
     // J53: the user picks a file; the printed pages get bookmarks, page numbers and the contents' page numbers.
     [Fact]
     public async Task NotesExportToAPdfWithBookmarksPageNumbersAndContents()
     {
-        await AnyWindowAsync();
+        var bridge = await BridgeAsync();
         var target = Path.Combine(Scratch, "out", "Notes.pdf");
         Dialog.QueueSaveDialogAnswer(target);
         HostHook.Handle("pdf-export", PrintToPdf);
@@ -91,7 +83,7 @@ public class PdfExportTests
         var html = string.Format(NotesHtml, NoteDocumentHelper.ContentsEntry("Intro", "intro"), NoteDocumentHelper.ContentsEntry("Details", "details"));
         try
         {
-            Assert.Equal(target, await Exporter.ExportAsync(html, "Notes", Options(), reports));
+            Assert.Equal(target, await bridge.ExportNotesToPdfAsync(html, "Notes", Options(), reports));
         }
         finally
         {
@@ -123,14 +115,14 @@ public class PdfExportTests
     [Fact]
     public async Task CancelledOrUnprintedExportsWriteNothing()
     {
-        await AnyWindowAsync();
+        var bridge = await BridgeAsync();
         var reports = new Reports();
-        Assert.Null(await Exporter.ExportAsync("<p>x</p>", "Notes", Options(), reports));
+        Assert.Null(await bridge.ExportNotesToPdfAsync("<p>x</p>", "Notes", Options(), reports));
         Assert.Empty(reports.All);
 
         var target = Path.Combine(Scratch, "never.pdf");
         Dialog.QueueSaveDialogAnswer(target);
-        Assert.Null(await Exporter.ExportAsync("<p>x</p>", "Notes", Options(), reports));
+        Assert.Null(await bridge.ExportNotesToPdfAsync("<p>x</p>", "Notes", Options(), reports));
         Assert.False(File.Exists(target));
         Assert.Equal(NoteExportStage.Starting, reports.All[0].Stage);
     }
@@ -162,28 +154,19 @@ public class PdfExportTests
         return new { success = true, htmlFilePath = path };
     }
 
-    private sealed class Strings : ILocalizer
-    {
-        public string this[string id] => id;
-    }
-
     // J55: the Help Brain guide's note becomes a PDF with its title, contents page numbers, page breaks and
     // bookmarks that nest by the chapters' own numbering.
     [Fact]
     public async Task HelpGuideNoteBecomesAPdfWithContentsAndBookmarks()
     {
-        var configuration = new CoreConfiguration { BrainDataDirectory = Path.Combine(Scratch, "Brains") };
-        var store = new BrainStore(configuration);
-        var userId = Guid.NewGuid();
-        var brain = store.TryOpen(await store.CreateBrainAsync(userId, "Help"), userId)!;
+        var program = await StartedProgram.StartAsync();
+        var store = program.Services.GetRequiredService<BrainStore>();
+        var brain = store.TryOpen(await store.CreateBrainAsync(Account.LOCAL_USER_ID, $"Help {Guid.NewGuid():N}"), Account.LOCAL_USER_ID)!;
         await brain.AppendToNoteAsync(brain.Brain.HomeThoughtId,
             "- Getting Started\n- Notes\n\n# 1 Getting Started\nWelcome.\n## Overview\nThe overview.\n---\n# 2 Notes\n## Writing\nWrite things.\n");
-        // The note renderer page is served by the asset server, which Program starts.
-        typeof(AssetServerHost).GetProperty(nameof(AssetServerHost.BaseUrl))!.SetValue(null, "http://localhost:5000");
         HostHook.Handle("note-html", RenderNote);
         HostHook.Handle("pdf-export", PrintToPdf);
-        var maker = new HelpBrainGuidePdfMaker(Exporter, new ClientLogic(configuration, new VulcanClientInfo()), new VulcanClientInfo(),
-            new VulcanConfiguration { ResourcePrefix = "http://localhost:5000" }, new Strings());
+        var maker = program.Services.GetRequiredService<HelpBrainGuidePdfMaker>();
         byte[] bytes;
         try
         {
@@ -213,13 +196,12 @@ public class PdfExportTests
     [Fact]
     public async Task NotesPrintOnAChosenPrinterWithTheJobsSettings()
     {
-        await AnyWindowAsync();
-        var bridge = new ElectronDekuBridge(null!, Exporter, new VulcanClientInfo(), new ElectronTitleBarService(), null!, null!,
-            new DevToolsAccessService(), new ElectronWindowStateService(), new CoreSettings());
-        WebContents.Printers.Add(new PrinterInfo { Name = "office", DisplayName = "Office Laser", IsDefault = true });
-        WebContents.Printers.Add(new PrinterInfo { Name = "pdf" });
-        Assert.Equal(new[] { ("office", "Office Laser", true), ("pdf", "pdf", false) },
-            (await bridge.GetPrintersAsync()).Select(p => (p.Name, p.DisplayName, p.IsDefault)));
+        var bridge = await BridgeAsync();
+        var office = "office-" + Guid.NewGuid().ToString("N");
+        WebContents.Printers.Add(new PrinterInfo { Name = office, DisplayName = "Office Laser", IsDefault = true });
+        WebContents.Printers.Add(new PrinterInfo { Name = office + "-pdf" });
+        Assert.Equal(new[] { (office, "Office Laser", true), (office + "-pdf", office + "-pdf", false) },
+            (await bridge.GetPrintersAsync()).Select(p => (p.Name, p.DisplayName, p.IsDefault)).Where(p => p.Name.StartsWith(office)));
 
         string? printed = null, file = null;
         JsonElement job = default;
@@ -233,7 +215,7 @@ public class PdfExportTests
         try
         {
             Assert.True(await bridge.PrintNotesAsync("<p>Print me</p>", new NotePrintOptions
-                { PrinterName = "office", Landscape = true, MarginTop = 1, Scale = 0.8, Color = false, Copies = 2 }));
+                { PrinterName = office, Landscape = true, MarginTop = 1, Scale = 0.8, Color = false, Copies = 2 }));
         }
         finally
         {
@@ -241,7 +223,7 @@ public class PdfExportTests
         }
         Assert.Contains("Print me", printed);
         Assert.False(File.Exists(file));
-        Assert.Equal(("office", "Letter", true, 1.0, 0.8, false, 2), (job.GetProperty("printerName").GetString(), job.GetProperty("pageSize").GetString(),
+        Assert.Equal((office, "Letter", true, 1.0, 0.8, false, 2), (job.GetProperty("printerName").GetString(), job.GetProperty("pageSize").GetString(),
             job.GetProperty("landscape").GetBoolean(), job.GetProperty("marginTop").GetDouble(), job.GetProperty("scale").GetDouble(),
             job.GetProperty("color").GetBoolean(), job.GetProperty("copies").GetInt32()));
         // A host that can't print answers nothing.

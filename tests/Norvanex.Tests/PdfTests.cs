@@ -1,4 +1,8 @@
+using ElectronNET.API;
+using Microsoft.Extensions.DependencyInjection;
 using Norvanex.Services;
+using TheBrain.Core;
+using UglyToad.PdfPig;
 using Xunit;
 
 namespace Norvanex.Tests;
@@ -7,9 +11,33 @@ public class PdfTests
 {
     private static readonly string Scratch = Directory.CreateTempSubdirectory("norvanex-pdf-").FullName;
 
-    static PdfTests() => Environment.SetEnvironmentVariable("HOME", Scratch);
+    // J56: a web font the notes use, saved in the program's web-font cache, draws the exported PDF's page numbers.
+    [Fact]
+    public async Task ExportedPageNumbersUseTheCachedWebFont()
+    {
+        var bridge = await PdfExportTests.BridgeAsync();
+        var cache = Path.Combine((await StartedProgram.StartAsync()).Services.GetRequiredService<CoreConfiguration>().ApplicationDataDirectory, "GoogleFonts");
+        // Font Awesome's Solid face is installed nowhere on the machine: it stands in for a downloaded Google font.
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Resources", "Fonts", "fa-solid-900.ttf"),
+            Path.Combine(Directory.CreateDirectory(cache).FullName, "FontAwesome6Free-400.ttf"), true);
+        var target = Path.Combine(Scratch, "Fonts.pdf");
+        Dialog.QueueSaveDialogAnswer(target);
+        HostHook.Handle("pdf-export", PdfExportTests.PrintToPdf);
+        var options = PdfExportTests.Options();
+        options.FontFamily = "Font Awesome 6 Free";
+        try
+        {
+            Assert.Equal(target, await bridge.ExportNotesToPdfAsync("<p>Hello fonts</p>", "Fonts", options));
+        }
+        finally
+        {
+            HostHook.Handle("pdf-export", null);
+        }
+        using var pdf = PdfDocument.Open(target);
+        Assert.Contains(pdf.GetPage(1).Letters, l => l.FontName.Contains("Font Awesome 6 Free"));
+    }
 
-    // J56: a family installed on this machine is found by its name table, a CSS stack is cut to its first
+    // A family installed on this machine is found by its name table, a CSS stack is cut to its first
     // family, the plain face beats Condensed/ExtraLight, and a missing family falls back to a common sans.
     [Fact]
     public void SystemFontResolverFindsInstalledFamiliesAndFallsBack()

@@ -14,5 +14,6 @@ public class ApplicationFilePathResolver
 
     public string ResolveStockIconsDir() => Path.Combine(AppContext.BaseDirectory, "StockIcons");
     public string ResolveCustomIconsDir() => Path.Combine(_configuration.ApplicationDataDirectory, "CustomIcons");
-    public string GetFontsPath() => Path.Combine(AppContext.BaseDirectory, "Fonts");
+    /// <summary>The web-font cache, which GoogleFontFetcher keeps.</summary>
+    public string GetFontsPath() => Path.Combine(_configuration.ApplicationDataDirectory, "GoogleFonts");
 }
