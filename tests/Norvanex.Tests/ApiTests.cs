@@ -31,9 +31,9 @@ public class ApiTests : IAsyncLifetime
 
     /// <summary>
     /// The program's first window as Electron shows it: its page, then the web view of its active tab, whose
-    /// content circuit (the NorvanexContainer) carries out the e2e:* messages of App Control.
+    /// content circuit (the NorvanexContainer) carries out the e2e:* messages of App Control. Returns the tab's navigation.
     /// </summary>
-    private async Task OpenFirstWindowAsync()
+    private async Task<Microsoft.AspNetCore.Components.NavigationManager> OpenFirstWindowAsync()
     {
         _windows.Add(await ProgramWindow.OpenAsync());
         _windows[^1].Show(new Uri(Electron.WindowManager.BrowserWindows.MinBy(w => w.Id)!.Url!).PathAndQuery);
@@ -43,6 +43,7 @@ public class ApiTests : IAsyncLifetime
         _windows[^1].Show(new Uri(view!.Url!).PathAndQuery);
         var page = _windows[^1].Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>();
         await UntilAsync(() => !page.Uri.Contains("/loading"));
+        return page;
     }
 
     private static async Task UntilAsync(Func<bool> done)
@@ -103,13 +104,14 @@ public class ApiTests : IAsyncLifetime
     [Fact]
     public async Task AppControlOpensBrainsAndActivatesThoughtsOfTheRunningApp()
     {
-        await OpenFirstWindowAsync();
+        var tab = await OpenFirstWindowAsync();
         var key = host.LocalUserKey;
         var name = "Travel " + Guid.NewGuid();
         var (brainId, thoughtId) = await BrainWithThoughtAsync(name);
         await host.SendJsonAsync(HttpMethod.Post, $"/api/app/brain/{brainId}/open", key);
         await host.SendJsonAsync(HttpMethod.Post, $"/api/v2/app/brain/{brainId}/thought/{thoughtId}/activate", key);
 
+        Assert.EndsWith($"/brain/{brainId}/{thoughtId}", tab.Uri);
         var state = await host.SendJsonAsync(HttpMethod.Get, "/api/app/state", key);
         Assert.Equal(brainId, state.GetProperty("currentBrainId").GetGuid());
         Assert.Equal(name, state.GetProperty("currentBrainName").GetString());
