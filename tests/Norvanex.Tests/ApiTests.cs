@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Net;
 using System.Text.Json;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Norvanex.Services;
 using ElectronNET.API;
@@ -25,25 +26,35 @@ public class ApiTests : IAsyncLifetime
 {
     private StartedProgram host = null!;
     private readonly List<ProgramWindow> _windows = new();
+    private readonly Dictionary<string, NavigationManager> _tabs = new();
     private TheBrain.Core.CoreConfiguration Core => host.Services.GetRequiredService<TheBrain.Core.CoreConfiguration>();
     public async Task InitializeAsync() => host = await StartedProgram.StartAsync();
     public Task DisposeAsync() { _windows.ForEach(w => w.Dispose()); return Task.CompletedTask; }
 
     /// <summary>
-    /// The program's first window as Electron shows it: its page, then the web view of its active tab, whose
-    /// content circuit (the NorvanexContainer) carries out the e2e:* messages of App Control. Returns the tab's navigation.
+    /// The active tab of the program's first window as Electron shows it: the window's page, then the web view of its
+    /// active tab, whose content circuit (the NorvanexContainer) carries out App Control's e2e:* messages. Returns the tab's navigation.
     /// </summary>
-    private async Task<Microsoft.AspNetCore.Components.NavigationManager> OpenFirstWindowAsync()
+    private async Task<NavigationManager> ShowActiveTabAsync()
     {
-        _windows.Add(await ProgramWindow.OpenAsync());
-        _windows[^1].Show(new Uri(Electron.WindowManager.BrowserWindows.MinBy(w => w.Id)!.Url!).PathAndQuery);
+        var first = Electron.WindowManager.BrowserWindows.Where(w => w.Url != null && new Uri(w.Url).GetLeftPart(UriPartial.Path) == host.Http.BaseAddress!.ToString()).MinBy(w => w.Id)!;
+        if (_windows.Count == 0)
+            await ShowAsync($"{host.Http.BaseAddress}window?windowId={first.Id}");
+        var (windows, pool) = (host.Services.GetRequiredService<ElectronWindowManager>(), host.Services.GetRequiredService<ElectronGlobalWebViewPoolManager>());
         WebView? view = null;
-        await UntilAsync(() => (view = Electron.HostHook.Views.Values.FirstOrDefault(v => v.Pooled && v.Visible)) != null);
-        _windows.Add(await ProgramWindow.OpenAsync());
-        _windows[^1].Show(new Uri(view!.Url!).PathAndQuery);
-        var page = _windows[^1].Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>();
+        await UntilAsync(() => (view = windows.GetWindowTabManager(first.Id)?.GetActiveTab() is { } tab && pool.GetSlotForTab(tab.Id) is { } slot
+            ? Electron.HostHook.Views.GetValueOrDefault(slot.BrowserViewId.ToString()) : null) != null);
+        if (!_tabs.TryGetValue(view!.Id, out var page))
+            _tabs[view.Id] = page = await ShowAsync(view.Url!);
         await UntilAsync(() => !page.Uri.Contains("/loading"));
         return page;
+    }
+
+    private async Task<NavigationManager> ShowAsync(string url)
+    {
+        _windows.Add(await ProgramWindow.OpenAsync());
+        _windows[^1].Show(new Uri(url).PathAndQuery);
+        return _windows[^1].Services.GetRequiredService<NavigationManager>();
     }
 
     private static async Task UntilAsync(Func<bool> done)
@@ -104,11 +115,13 @@ public class ApiTests : IAsyncLifetime
     [Fact]
     public async Task AppControlOpensBrainsAndActivatesThoughtsOfTheRunningApp()
     {
-        var tab = await OpenFirstWindowAsync();
+        await ShowActiveTabAsync();
         var key = host.LocalUserKey;
         var name = "Travel " + Guid.NewGuid();
         var (brainId, thoughtId) = await BrainWithThoughtAsync(name);
         await host.SendJsonAsync(HttpMethod.Post, $"/api/app/brain/{brainId}/open", key);
+        // The brain opens in place on the brains list, else in a tab of its own.
+        var tab = await ShowActiveTabAsync();
         await host.SendJsonAsync(HttpMethod.Post, $"/api/v2/app/brain/{brainId}/thought/{thoughtId}/activate", key);
 
         Assert.EndsWith($"/brain/{brainId}/{thoughtId}", tab.Uri);
@@ -190,7 +203,7 @@ public class ApiTests : IAsyncLifetime
         var tools = await client.ListToolsAsync();
         Assert.Equal(new[] { "activate_thought", "close_brain_tab", "get_app_state", "open_brain" }, tools.Select(t => t.Name).Order());
 
-        await OpenFirstWindowAsync();
+        await ShowActiveTabAsync();
         var (brainId, _) = await BrainWithThoughtAsync("Music " + Guid.NewGuid());
         await client.CallToolAsync("open_brain", new Dictionary<string, object?> { ["brainId"] = brainId });
         var state = await client.CallToolAsync("get_app_state");
