@@ -1,31 +1,65 @@
+using System.Reflection;
+using System.Runtime.Loader;
 using Deku.Services;
+using Deku.Services.Platform;
 using ElectronNET.API;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using Norvanex.Pages;
 using Norvanex.Services;
+using TheBrain.Client;
 using TheBrain.Cloud.Core;
 using VulcanShared.Pages.ContentWindow;
 using VulcanShared.Services;
+using VulcanShared.Services.ExternalAuth;
+using Bunit;
 using Xunit;
 
 namespace Norvanex.Tests;
 
-/// <summary>Desktop integration: clipboard, files, associations, notifications, tray, quick capture, updates, deep links.</summary>
+/// <summary>Desktop integration through the started program: clipboard, files, associations, notifications, tray, quick capture, updates, deep links.</summary>
 public class DesktopTests
 {
-    private static string ScratchHome()
+    private static async Task Until(Func<bool> condition)
     {
-        var home = Path.Combine(Path.GetTempPath(), "norvanex-desktop-" + Guid.NewGuid());
-        Directory.CreateDirectory(home);
-        Environment.SetEnvironmentVariable("HOME", home);
-        foreach (var name in new[] { "XDG_CONFIG_HOME", "XDG_DATA_HOME", "XDG_CONFIG_DIRS", "XDG_DATA_DIRS" })
-            Environment.SetEnvironmentVariable(name, null);
-        return home;
+        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
+        Assert.True(condition());
+    }
+
+    /// <summary>The program's first window as its renderer shows it; like that renderer, it stays open while the program runs.</summary>
+    private static readonly Lazy<Task<(ProgramWindow Main, WindowPage Page, ElectronWindowTabManager Tabs)>> FirstWindow = new(async () =>
+    {
+        var main = await ProgramWindow.OpenAsync();
+        var id = Electron.WindowManager.BrowserWindows.First(w => w.Url != null).Id;
+        var page = main.Show($"/window?windowId={id}").FindComponent<WindowPage>().Instance;
+        await Until(() => main.JSInterop.Invocations["setBrzFilesHandler"].Count > 0);
+        return (main, page, main.Program.Services.GetRequiredService<ElectronWindowManager>().GetWindowTabManager(id));
+    });
+
+    private static readonly List<ProgramWindow> Views = [];
+
+    /// <summary>A view of one of the window's tabs at a brain page (the loading page hands a view its tab's state); it stays open too.</summary>
+    private static (ProgramWindow View, NavigationManager Navigation) ShowTab(StartedProgram program, ElectronWindowTabManager tabs, IBrainTab tab, Guid brainId)
+    {
+        var view = new ProgramWindow(program);
+        Views.Add(view);
+        view.Services.GetRequiredService<TabState>().SetProxyTabState(tab.TabState);
+        view.Show($"/brain/{brainId}?poolView=true&windowId={tabs.WindowId}&slotId={tabs.Tabs.ToList().IndexOf(tab)}");
+        return (view, view.Services.GetRequiredService<NavigationManager>());
     }
 
     [Fact]
-    public async Task MarkdownAssociationIsReadAndSetThroughMimeappsList()
+    public async Task MarkdownAssociationIsLeftToTheInstalledAppAndOtherwiseSetThroughMimeappsList()
     {
-        var home = ScratchHome();
+        var program = await StartedProgram.StartAsync();
+        var isolated = program.Services.GetRequiredService<ILocalFileAssociations>();
+        Assert.Equal(DefaultAppState.Undetermined, await isolated.GetMarkdownStateAsync());
+        Assert.Contains("installed", await isolated.MakeDefaultForMarkdownAsync());
+
+        var (home, programHome) = (Directory.CreateTempSubdirectory("norvanex-mime-").FullName, Environment.GetEnvironmentVariable("HOME"));
+        Environment.SetEnvironmentVariable("HOME", home);
+        foreach (var name in new[] { "XDG_CONFIG_HOME", "XDG_DATA_HOME" })
+            Environment.SetEnvironmentVariable(name, null);
         Environment.SetEnvironmentVariable("XDG_DATA_DIRS", Path.Combine(home, "none"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_DIRS", Path.Combine(home, "none"));
         var associations = new LinuxLocalFileAssociations();
@@ -46,6 +80,9 @@ public class DesktopTests
         Assert.Contains("[Added Associations]\ntext/markdown=vim.desktop;", text);
         Assert.Contains("[Default Applications]\ntext/markdown=com.welrelio.norvanex.desktop;\ntext/plain=vim.desktop;", text);
         Assert.Single(text.Split('\n'), line => line.StartsWith("text/markdown=com."));
+        Environment.SetEnvironmentVariable("XDG_DATA_DIRS", null);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_DIRS", null);
+        Environment.SetEnvironmentVariable("HOME", programHome);
     }
 
     [Fact]
@@ -57,32 +94,33 @@ public class DesktopTests
     }
 
     [Fact]
-    public void BrzPathsQueuedForAWindowAreHandedOverOnce()
+    public async Task BrzFilesOpenedThroughElectronAreTakenOnceByTheWindowsActiveTab()
     {
-        var queue = new BrzFileOpenQueue();
-        queue.Enqueue(3, ["/tmp/a.brz"]);
-        queue.Enqueue(3, ["/tmp/b.brz"]);
-        Assert.True(queue.HasPaths(3));
-        Assert.False(queue.HasPaths(4));
-        Assert.Equal(["/tmp/a.brz", "/tmp/b.brz"], queue.TakeAll(3));
-        Assert.False(queue.HasPaths(3));
-        Assert.Empty(queue.TakeAll(3));
+        var (main, page, tabs) = await FirstWindow.Value;
+        ShowTab(main.Program, tabs, tabs.Tabs.First(t => t.Id == tabs.ActiveTabId), Guid.NewGuid());
+        var brz = Path.Combine(StartedProgram.Home, Guid.NewGuid() + ".brz");
+        File.WriteAllText(brz, "");
+        main.JSInterop.Setup<string[]?>("checkPendingBrzFiles").SetResult([brz]);
+
+        page.HandleBrzFilesAvailable();
+        await Until(() => Views.Any(v => v.Services.GetRequiredService<VulcanShared.Controls.Dialogs.GeneralBrainDialogs>().PendingBrzFiles.Contains(brz)));
+        Assert.False(main.Program.Services.GetRequiredService<BrzFileOpenQueue>().HasPaths(tabs.WindowId));
     }
 
     [Fact]
-    public void RecentLocalFilesArePersistedNewestFirstAndKeptInStepWithTheOs()
+    public async Task RecentLocalFilesArePersistedNewestFirstAndKeptInStepWithTheOs()
     {
-        var home = ScratchHome();
-        var settingsPath = Path.Combine(home, "desktop-settings.json");
-        var recent = new ElectronRecentLocalFiles(new DesktopSettings(settingsPath));
+        var program = await StartedProgram.StartAsync();
+        var recent = program.Services.GetRequiredService<IRecentLocalFiles>();
         int changes = 0;
         recent.Changed += () => changes++;
 
         recent.Add("/notes/a.md");
         recent.Add("/notes/b.md");
         recent.Add("/notes/a.md");
-        Assert.Equal(["/notes/a.md", "/notes/b.md"], recent.Paths);
-        Assert.Equal(["/notes/a.md", "/notes/b.md"], new ElectronRecentLocalFiles(new DesktopSettings(settingsPath)).Paths);
+        Assert.Equal(["/notes/a.md", "/notes/b.md"], recent.Paths.Take(2));
+        var settings = new DesktopSettings(program.Services.GetRequiredService<TheBrain.Core.CoreConfiguration>());
+        Assert.Equal(["/notes/a.md", "/notes/b.md"], new ElectronRecentLocalFiles(settings).Paths.Take(2));
         Assert.Contains("/notes/b.md", Electron.App.RecentDocuments);
 
         recent.Remove("/notes/missing.md");
@@ -92,32 +130,28 @@ public class DesktopTests
         Assert.Empty(Electron.App.RecentDocuments);
     }
 
-    private sealed class NoHttpClients : System.Net.Http.IHttpClientFactory
-    {
-        public HttpClient CreateClient(string name) => throw new InvalidOperationException("no server is reached");
-    }
-
     [Fact]
     public async Task SsoSignInOpensTheBrowserAndFinishesOnTheCallback()
     {
-        var provider = new ElectronExternalAuthProvider(new CloudConfiguration { ServerUrl = "https://sso.example" }, new NoHttpClients());
+        var program = await StartedProgram.StartAsync();
+        var provider = program.Services.GetRequiredService<IExternalAuthProvider>();
         var signIn = provider.SignInAsync();
-        var opened = Electron.Shell.Requests.Last();
-        Assert.StartsWith("openExternal https://sso.example/sso/start?response_type=code&redirect_uri=brain", opened);
+        var server = program.Services.GetRequiredService<CloudConfiguration>().ServerUrl;
+        Assert.StartsWith($"openExternal {server}/sso/start?response_type=code&redirect_uri=brain", Electron.Shell.Requests.Last());
 
-        Deku.Services.ExternalAuthProviderBase.HandleAuthCallback("https://app.example/auth/callback?code=other&state=stale");
+        ExternalAuthProviderBase.HandleAuthCallback("https://app.example/auth/callback?code=other&state=stale");
         Assert.Null(await signIn);
 
         signIn = provider.SignInAsync();
         var state = Electron.Shell.Requests.Last().Split("state=")[1];
-        Deku.Services.ExternalAuthProviderBase.HandleAuthCallback($"brain://auth0/callback?code=abc&state={state}");
+        ExternalAuthProviderBase.HandleAuthCallback($"brain://auth0/callback?code=abc&state={state}");
         Assert.Equal("abc", await signIn);
     }
 
     [Fact]
     public async Task TextImagesAndCustomFormatsRoundTripThroughTheClipboardService()
     {
-        var clipboard = new ElectronClipboardService(new ElectronNativeClipboard());
+        var clipboard = (await StartedProgram.StartAsync()).Services.GetRequiredService<IClipboardService>();
 
         Assert.True(await clipboard.SetTextAsync("a thought"));
         Assert.Equal("a thought", await clipboard.GetTextAsync());
@@ -154,13 +188,11 @@ public class DesktopTests
         Assert.True(access.IsDevToolsEnabled);
         Assert.StartsWith("7:5", access.TimeRemaining);
     }
+
     [Fact]
     public async Task UpdateCheckFindsNoNewerVersionAndAnInteractiveUpdateFails()
     {
-        ScratchHome();
-        var platform = new TheBrain.Core.BackendPlatformInfo { ApplicationVersion = new Version(1, 0) };
-        var helper = new ElectronUpdateHelper(null!, new DekuUserManager(), null!, new TheBrain.Client.Connectors.OfflineServerLogicConnectorFactory(),
-            new Strings(), new VulcanShared.Model.VulcanClientInfo(), platform, null!, new TheBrain.Core.CoreConfiguration(), null!, null!);
+        var helper = (ElectronUpdateHelper)(await StartedProgram.StartAsync()).Services.GetRequiredService<IUpdateHelper>();
         var failed = false;
         helper.OnUpdateFailed += (_, _) => failed = true;
         Assert.Null(await helper.CheckForUpdateAsync());
@@ -168,54 +200,53 @@ public class DesktopTests
         Assert.True(failed);
     }
 
-    private sealed class Strings : Deku.Services.ILocalizerSingleton
-    {
-        public string this[string id] => id;
-        public string Format(string id, params object[] args) => id + ":" + string.Join(",", args);
-    }
-
     [Fact]
-    public async Task TrayShowsItsMenuAndBadgeAndStartsHiddenAtLogin()
+    public async Task TrayShowsItsMenuAndBadgeAndTheInstalledAppStartsHiddenAtLogin()
     {
-        var home = ScratchHome();
-        HostHook.Handle("autostart-getLaunchInfo", _ => new { Success = true, ExecPath = "/opt/WelreLio/welrelio", IsPackaged = true });
+        var tray = (await StartedProgram.StartAsync()).Services.GetRequiredService<ITrayResidencyService>();
+        var before = await tray.GetStatusAsync();
+        Environment.SetEnvironmentVariable("HOME", StartedProgram.Home);
+        var entry = Path.Combine(StartedProgram.Home, ".config", "autostart", "com.welrelio.norvanex.desktop");
         try
         {
-            var tray = new ElectronTrayResidencyService(new DesktopSettings(Path.Combine(home, "s.json")), new Strings(),
-                new Microsoft.Extensions.DependencyInjection.ServiceCollection().BuildServiceProvider());
-            var status = await tray.ApplyAsync(keepInTray: true, startHiddenAtLogin: true);
-            Assert.True(status.KeepInTray && status.StartHiddenAtLogin);
+            Assert.True((await tray.ApplyAsync(keepInTray: true, startHiddenAtLogin: true)).KeepInTray);
             Assert.True(Electron.Tray.IsShown);
-            Assert.Equal(["TrayResidency.TrayOpen", "TrayResidency.TrayNewQuickThought", null, "TrayResidency.TrayQuit"],
-                Electron.Tray.MenuItems.Select(item => item.Label));
+            Assert.Equal(["Open", "New Quick Thought", null, "Quit"], Electron.Tray.MenuItems.Select(item => item.Label));
             Assert.False(Electron.WindowManager.IsQuitOnWindowAllClosed);
-            var entry = File.ReadAllText(Path.Combine(home, ".config", "autostart", "com.welrelio.norvanex.desktop"));
-            Assert.Contains("Exec=\"/opt/WelreLio/welrelio\" --hidden", entry);
+            Assert.False(File.Exists(entry)); // a development run registers no login item
 
             QuickCaptureBridge.SetHasUnsentNote(true);
-            await Task.Delay(100);
-            Assert.EndsWith("tray-icon-unsent.png", Electron.Tray.Image);
+            await Until(() => Electron.Tray.Image?.EndsWith("tray-icon-unsent.png") == true);
             QuickCaptureBridge.SetHasUnsentNote(false);
 
             await tray.ApplyAsync(keepInTray: false, startHiddenAtLogin: false);
             Assert.False(Electron.Tray.IsShown);
             Assert.True(Electron.WindowManager.IsQuitOnWindowAllClosed);
-            Assert.False(File.Exists(Path.Combine(home, ".config", "autostart", "com.welrelio.norvanex.desktop")));
         }
         finally
         {
-            HostHook.Handle("autostart-getLaunchInfo", null);
+            await tray.ApplyAsync(before.KeepInTray, before.StartHiddenAtLogin);
         }
+
+        var app = new InstalledApp();
+        dynamic installed = app.New(typeof(ElectronTrayResidencyService), app.Settings(), app.New(typeof(TheBrain.Core.CoreConfigurationLocalizer),
+            app.New(typeof(TheBrain.Core.CoreConfiguration)), null!), new ServiceCollection().BuildServiceProvider());
+        await installed.ApplyAsync(true, true);
+        Assert.Contains($"Exec=\"{Environment.ProcessPath}\" --hidden", File.ReadAllText(entry));
+        await installed.ApplyAsync(false, false);
+        Assert.False(File.Exists(entry));
+        app.Unload();
     }
 
     [Fact]
     public async Task LinuxOpenerOpensAndRevealsThroughTheShellAndCopiesForFileManagers()
     {
-        var home = ScratchHome();
-        var file = Path.Combine(home, "notes", "a.md");
+        var program = await StartedProgram.StartAsync();
+        using var scope = program.Services.CreateScope();
+        var opener = scope.ServiceProvider.GetRequiredService<IFileOpener>();
+        var file = Path.Combine(StartedProgram.Home, "notes-" + Guid.NewGuid(), "a.md");
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         File.WriteAllText(file, "# a");
-        var opener = new LinuxFileOpener(new ElectronNativeClipboard());
 
         Assert.Equal(FileOpenResult.Succeeded, await opener.OpenFileAsync(file));
         Assert.Equal("openPath " + file, Electron.Shell.Requests.Last());
@@ -224,7 +255,7 @@ public class DesktopTests
         Assert.Equal(FileOpenResult.NotFound, await opener.OpenFileAsync(file + ".gone"));
 
         await opener.CutFileToClipboardAsync(file);
-        var clipboard = new ElectronClipboardService(new ElectronNativeClipboard());
+        var clipboard = program.Services.GetRequiredService<IClipboardService>();
         Assert.True(await clipboard.HasFilesAsync());
         Assert.Equal([file], await clipboard.GetFilePathsAsync());
     }
@@ -232,7 +263,7 @@ public class DesktopTests
     [Fact]
     public async Task DueRemindersShowAToastOnceAndLaterOnesWait()
     {
-        var service = new WindowsNotificationManagerService(new VulcanShared.Control.BrainPageLocator(), new ElectronDekuContainerLocator());
+        var service = (await StartedProgram.StartAsync()).Services.GetRequiredService<INotificationManagerService>();
         var due = new TheBrain.Core.Model.CalendarEvent
         {
             Id = Guid.NewGuid(), BrainId = Guid.NewGuid(), SourceId = Guid.NewGuid(), Summary = "Dentist", Location = "Main St",
@@ -255,42 +286,65 @@ public class DesktopTests
         Assert.Equal(shown + 1, Windows.UI.Notifications.ToastNotificationManager.Shown.Count);
     }
 
-    [Fact]
-    public async Task HotkeySettingsPersistAndAnIsolatedRunLeavesTheShortcutToTheInstalledApp()
+    /// <summary>The installed app: a second copy of the program's code and of the Electron stand-in (statics of their own), started packaged.</summary>
+    private sealed class InstalledApp : AssemblyLoadContext
     {
-        var home = ScratchHome();
-        var hotkeys = new ElectronQuickCaptureHotkeyService(new DesktopSettings(Path.Combine(home, "s.json")));
-        var status = await hotkeys.ApplyCurrentSettingsAsync();
-        Assert.Equal(new QuickCaptureHotkeyStatus(true, "Alt+Shift+U", false), status);
+        private readonly Assembly _norvanex, _stubs;
 
-        status = await hotkeys.ApplyAsync(true, "Control+Alt+Q");
-        Assert.Equal(new QuickCaptureHotkeyStatus(true, "Control+Alt+Q", false), status);
-        Assert.Equal("Control+Alt+Q", new DesktopSettings(Path.Combine(home, "s.json")).QuickCaptureHotkeyAccelerator);
-        Assert.DoesNotContain("Control+Alt+Q", Electron.GlobalShortcut.Registered);
+        public InstalledApp() : base("installed app", isCollectible: true)
+        {
+            (_norvanex, _stubs) = (LoadFromAssemblyName(new("Norvanex")), LoadFromAssemblyName(new("Stubs")));
+            Environment.SetEnvironmentVariable("ELECTRON_STARTUP_METHOD", "PackagedDotnetFirst");
+            try { Assert.False((bool)_norvanex.GetType(typeof(DevelopmentIsolation).FullName!)!.GetProperty("IsIsolated")!.GetValue(null)!); }
+            finally { Environment.SetEnvironmentVariable("ELECTRON_STARTUP_METHOD", null); }
+        }
 
-        Assert.Equal(new QuickCaptureHotkeyStatus(false, "Alt+Shift+U", false), await hotkeys.ApplyAsync(false, ""));
+        protected override Assembly? Load(AssemblyName name) => name.Name is "Norvanex" or "Stubs"
+            ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+
+        public object New(Type type, params object?[] args) => Activator.CreateInstance(_norvanex.GetType(type.FullName!)!, args)!;
+        public object Settings() => New(typeof(DesktopSettings), Path.Combine(StartedProgram.Home, Guid.NewGuid() + ".json"));
+        public dynamic Electron(string name) => _stubs.GetType(typeof(Electron).FullName!)!.GetProperty(name)!.GetValue(null)!;
     }
 
     [Fact]
-    public void BrzPathQueuedBeforeTheContainerListensIsHandedOverOnceAfter()
+    public async Task InstalledAppRegistersTheHotkeyAndReRegistersItWhenTheSettingChanges()
     {
-        var services = new ServiceCollection();
-        services.AddSingleton<BrzFileOpenQueue>();
-        services.AddSingleton<CircuitMessageBus>();
-        using var provider = services.BuildServiceProvider();
-        var queue = provider.GetRequiredService<BrzFileOpenQueue>();
-        var bus = provider.GetRequiredService<CircuitMessageBus>();
+        // The test process is an isolated development run: it leaves the shortcut to the installed app.
+        var program = await StartedProgram.StartAsync();
+        Assert.True(DevelopmentIsolation.IsIsolated);
+        Assert.False((await program.Services.GetRequiredService<IQuickCaptureHotkeyService>().GetStatusAsync()).Registered);
 
-        // macOS open-file before any window circuit is connected: the nudge finds no listener
-        queue.Enqueue(1, new[] { "/tmp/a.brz" });
-        bus.Publish("open-brz-files", null, 1, CircuitMessageSource.WindowPage);
-        Assert.True(queue.HasPaths(1));
+        var app = new InstalledApp();
+        dynamic hotkeys = app.New(typeof(ElectronQuickCaptureHotkeyService), app.Settings());
+        var shortcuts = app.Electron("GlobalShortcut");
+        Assert.True((await hotkeys.ApplyCurrentSettingsAsync()).Registered);
+        Assert.Equal(["Alt+Shift+U"], (IEnumerable<string>)shortcuts.Registered);
+        Assert.True((await hotkeys.ApplyAsync(true, "Control+Alt+Q")).Registered);
+        Assert.Equal(["Control+Alt+Q"], (IEnumerable<string>)shortcuts.Registered);
+        Assert.False((await hotkeys.ApplyAsync(false, "")).Registered);
+        Assert.Empty((IEnumerable<string>)shortcuts.Registered);
+        app.Unload();
+    }
 
-        var opened = new List<string>();
-        bus.OnMessage += (_, m) => { if (m.MessageType == "open-brz-files") opened.AddRange(queue.TakeAll(m.WindowId)); };
-        bus.Publish("open-brz-files", null, 1, CircuitMessageSource.WindowPage);
-        bus.Publish("open-brz-files", null, 1, CircuitMessageSource.WindowPage);
-        Assert.Equal(new[] { "/tmp/a.brz" }, opened);
-        Assert.False(queue.HasPaths(1));
+    [Fact]
+    public async Task DeepLinksFromElectronReachTheWindowAndTabThatHoldTheBrain()
+    {
+        var (main, page, tabs) = await FirstWindow.Value;
+        ShowTab(main.Program, tabs, tabs.Tabs.First(t => t.Id == tabs.ActiveTabId), Guid.NewGuid());
+        Guid brainId = Guid.NewGuid(), thoughtId = Guid.NewGuid();
+
+        // A brain that no window holds: the focused window's active tab takes it, and the window opens a tab for the brain.
+        page.HandleDeepLinkFromElectron($"brain://{brainId}/{thoughtId}");
+        await Until(() => tabs.Tabs.Any(t => t.BrainId == brainId && t.Id == tabs.ActiveTabId));
+
+        // The tab that holds the brain takes the next link: held until its view marches in, then handed to it.
+        page.HandleDeepLinkFromElectron($"brain://{brainId}/{thoughtId = Guid.NewGuid()}");
+        var (_, navigation) = ShowTab(main.Program, tabs, tabs.Tabs.Single(t => t.BrainId == brainId), brainId);
+        await Until(() => navigation.Uri.EndsWith($"/brain/{brainId}/{thoughtId}"));
+
+        // Once it is up, the link reaches it through the message bus.
+        page.HandleDeepLinkFromElectron($"brain://{brainId}/{thoughtId = Guid.NewGuid()}");
+        await Until(() => navigation.Uri.EndsWith($"/brain/{brainId}/{thoughtId}"));
     }
 }

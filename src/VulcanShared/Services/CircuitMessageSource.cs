@@ -6,11 +6,9 @@ public enum CircuitMessageSource
     Server,
     ServerApp,
     Host,
-    External,
     Deku,
     Window,
     WindowPage,
-    MainWindow,
     Container,
     ContainerPage,
     ContentView,
@@ -21,4 +19,7 @@ public enum CircuitMessageSource
     // window page publishes as WindowPage what a tab's overlay service reads as Circuit.
     Global = WebPage,
     Circuit = WindowPage,
+    // The window page and the deep link coordinator publish as WindowPage and External what a tab's container reads as MainWindow.
+    MainWindow = WindowPage,
+    External = WindowPage,
 }
