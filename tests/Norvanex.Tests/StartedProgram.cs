@@ -40,7 +40,7 @@ public sealed class StartedProgram : IObserver<DiagnosticListener>, IObserver<Ke
 
     private StartedProgram()
     {
-        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Home).FullName);
         // Razor pages and the asset server's controllers are found in the application's assembly: Norvanex, not the test host.
         Environment.SetEnvironmentVariable("DOTNET_APPLICATIONNAME", typeof(Program).Assembly.GetName().Name);
         Environment.SetEnvironmentVariable("ASPNETCORE_ENVIRONMENT", "Development"); // as src/Properties/launchSettings.json
