@@ -335,6 +335,7 @@ public class DesktopTests
         Guid brainId = Guid.NewGuid(), thoughtId = Guid.NewGuid();
 
         // A brain that no window holds: the focused window's active tab takes it, and the window opens a tab for the brain.
+        Electron.WindowManager.BrowserWindows.First(w => w.Id == tabs.WindowId).Focus();
         page.HandleDeepLinkFromElectron($"brain://{brainId}/{thoughtId}");
         await Until(() => tabs.Tabs.Any(t => t.BrainId == brainId && t.Id == tabs.ActiveTabId));
 
@@ -346,5 +347,13 @@ public class DesktopTests
         // Once it is up, the link reaches it through the message bus.
         page.HandleDeepLinkFromElectron($"brain://{brainId}/{thoughtId = Guid.NewGuid()}");
         await Until(() => navigation.Uri.EndsWith($"/brain/{brainId}/{thoughtId}"));
+
+        // With no window at all (a copy of the program before its first window), the link waits for the first window's container.
+        var app = new InstalledApp();
+        dynamic coordinator = app.New(typeof(ElectronDeepLinkCoordinator), app.New(typeof(DeepLinkService)), null, app.New(typeof(CircuitMessageBus)));
+        await coordinator.HandleDeepLinkAsync($"brain://{brainId}");
+        Assert.Equal($"brain://{brainId}", (string)coordinator.RegisterContainerAndGetPendingDeepLink(1));
+        Assert.Null((string?)coordinator.RegisterContainerAndGetPendingDeepLink(2));
+        app.Unload();
     }
 }
