@@ -1,12 +1,65 @@
+using Bunit;
+using Deku.Services;
+using ElectronNET.API;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Norvanex.Services;
 using TheBrain.Client;
 using TheBrain.Client.Model;
 using TheBrain.Core;
 using Venus.CommandManager;
+using VulcanShared.Services;
 using Xunit;
 
 namespace Norvanex.Tests;
 
-/// <summary>The container's brain jobs: the BrainBox inbox it files opened items into, and the type and tag menus.</summary>
+/// <summary>
+/// A new window of the started program as its browsers show it: the window's page (loaded from the window's own URL)
+/// and, in a circuit of its own, the view of a tab (loaded from the URL the pool gave the tab's view).
+/// </summary>
+public sealed class OpenedWindow : IDisposable
+{
+    private readonly List<ProgramWindow> _circuits = new();
+    public StartedProgram Program { get; private init; } = null!;
+    public BrowserWindow Window { get; private set; } = null!;
+    public ElectronWindowTabManager Tabs { get; private set; } = null!;
+    public IRenderedComponent<App> Shell { get; private set; } = null!;
+
+    public static async Task<OpenedWindow> OpenAsync(string route)
+    {
+        var window = new OpenedWindow { Program = await StartedProgram.StartAsync() };
+        var manager = window.Program.Services.GetRequiredService<ElectronWindowManager>();
+        var id = await manager.CreateNewWindowInternalAsync(null, null, null, null, route);
+        window.Window = Electron.WindowManager.BrowserWindows.Single(w => w.Id == id);
+        window.Shell = window.Load(window.Window.Url!);
+        window.Shell.WaitForAssertion(() => Assert.Single(manager.GetWindowTabManager(id).Tabs), TimeSpan.FromSeconds(5));
+        window.Tabs = manager.GetWindowTabManager(id);
+        return window;
+    }
+
+    /// <summary>The page at the URL, in a circuit of its own.</summary>
+    public IRenderedComponent<App> Load(string url)
+    {
+        var circuit = new ProgramWindow(Program);
+        _circuits.Add(circuit);
+        return circuit.Show(new Uri(new Uri("http://localhost"), url).PathAndQuery);
+    }
+
+    /// <summary>The tab's view: the page that the pool loaded into it.</summary>
+    public IRenderedComponent<App> View(IBrainTab tab)
+    {
+        var pool = Program.Services.GetRequiredService<ElectronGlobalWebViewPoolManager>();
+        return Load(Electron.HostHook.Views[pool.GetSlotForTab(tab.Id).BrowserViewId.ToString()].Url!);
+    }
+
+    public void Dispose()
+    {
+        Window.Close();
+        _circuits.ForEach(c => c.Dispose());
+    }
+}
+
+/// <summary>The content container in a window's tab: toolbar menu, tab overflow, new type/tag dialog, maintenance mode.</summary>
 public class ContainerTests
 {
     private static BrainStore NewStore() =>
@@ -27,22 +80,77 @@ public class ContainerTests
     }
 
     [Fact]
-    public async Task ANewTagOrTypeFromTheMenuIsMadeOnceAndApplied()
+    public async Task TheToolbarMenuOpensOnAClickAndItsItemDoesItsWork()
     {
-        var store = NewStore();
-        var brainId = await store.CreateBrainAsync(Account.LOCAL_USER_ID, "Work");
+        using var window = await OpenedWindow.OpenAsync("/brains");
+        var tab = window.View(window.Tabs.Tabs[0]);
+
+        window.Shell.Find("button.main-menu").Click();
+        tab.WaitForAssertion(() => tab.Find(".popover [data-id='MainMenu.BrainBox']").Click());
+
+        tab.WaitForAssertion(() => Assert.True(window.Tabs.GetActiveTab()!.IsBrainBox));
+        Assert.Empty(tab.FindAll(".popover"));
+    }
+
+    [Fact]
+    public async Task TheTabOverflowListsTheWindowsTabsAndAClickActivatesOne()
+    {
+        using var window = await OpenedWindow.OpenAsync("/brains");
+        var tab = window.View(window.Tabs.Tabs[0]);
+        while (window.Tabs.Tabs.Count <= NorvanexWindowToolbar.MaxVisibleTabs)
+            await window.Tabs.CreateBrainsTabAsync(false);
+        var hidden = window.Tabs.Tabs[^1];
+
+        window.Shell.WaitForAssertion(() => window.Shell.Find("button.tab-overflow").Click());
+        tab.WaitForAssertion(() => Assert.Equal(window.Tabs.Tabs.Count, tab.FindAll(".popover .truncate").Count));
+        tab.FindAll(".popover .cursor-pointer")[^1].Click();
+
+        tab.WaitForAssertion(() => Assert.Equal(hidden.Id, window.Tabs.ActiveTabId));
+        var pool = window.Program.Services.GetRequiredService<ElectronGlobalWebViewPoolManager>();
+        Assert.True(Electron.HostHook.Views[pool.GetSlotForTab(hidden.Id).BrowserViewId.ToString()].Visible);
+    }
+
+    [Fact]
+    public async Task ANewTagFromTheMenusDialogIsMadeAndAppliedToTheThought()
+    {
+        var program = await StartedProgram.StartAsync();
+        var store = program.Services.GetRequiredService<BrainStore>();
+        var brainId = await store.CreateBrainAsync(Account.LOCAL_USER_ID, "Tagged " + Guid.NewGuid());
+        using var window = await OpenedWindow.OpenAsync($"/brain/{brainId}");
+        var tab = window.View(window.Tabs.Tabs[0]);
+        tab.WaitForAssertion(() => tab.Find(".brain-page h1"));
+
+        // The app menu's Thought > Set Tags > New Tag... (built on macOS only) sends the focused tab this.
+        program.Services.GetRequiredService<CircuitMessageBus>().Publish(new CircuitMessage("native-menu-dynamic",
+            System.Text.Json.JsonSerializer.Serialize(new { ListId = "Tags", ItemId = "create-new" }), 0, CircuitMessageSource.ServerApp) { TargetTabId = window.Tabs.ActiveTabId });
+        tab.WaitForAssertion(() => tab.Find(".simple-text-input-dialog input").Input("Urgent"));
+        tab.Find(".simple-text-input-dialog button.ok").Click();
+
         var brain = store.TryOpen(brainId, Account.LOCAL_USER_ID)!;
-        var thoughtId = brain.Brain.HomeThoughtId;
+        tab.WaitForAssertion(() => Assert.Equal("Urgent", Assert.Single(brain.GetThoughtGraphAsync(brain.Brain.HomeThoughtId, complete: false).Result.Data.Tags).Name));
+        Assert.Empty(tab.FindAll(".simple-text-input-dialog"));
+    }
 
-        await brain.SetTagAsync(thoughtId, "urgent", autoCapitalize: true);
-        await brain.SetSelectionTagAsync(new List<Guid> { thoughtId }, "Urgent", autoCapitalize: false);
-        await brain.SetTypeAsync(thoughtId, "Project", autoCapitalize: false);
+    [Fact]
+    public async Task MaintenanceModeShowsItsOverlayInTheTabAndClearsIt()
+    {
+        using var window = await OpenedWindow.OpenAsync("/brains");
+        var tab = window.View(window.Tabs.Tabs[0]);
+        var manager = window.Program.Services.GetRequiredService<ElectronWindowManager>();
 
-        var tag = Assert.Single((await brain.GetThoughtTagTreeAsync()).RootNode.UnsortedChildren).Item;
-        Assert.Equal("Urgent", tag.Name);
-        Assert.Equal(tag.Id, Assert.Single((await brain.GetThoughtGraphAsync(thoughtId, complete: false)).Data.Tags).Id);
-        var type = Assert.Single((await brain.GetThoughtTypeTreeAsync()).RootNode.UnsortedChildren).Item;
-        Assert.Equal(type.Id, Assert.Single(brain.BrainGraph.GetThoughts(new List<Guid> { thoughtId })).TypeId);
-        Assert.Equal("Set Type", (await brain.GetUndoRedoStackAsync()).UndoItems.Last().ActionName);
+        Assert.True(await manager.EnterMaintenanceModeAsync("Upgrading brains", async progress =>
+        {
+            tab.WaitForAssertion(() => Assert.Equal("Upgrading brains", tab.Find(".maintenance-overlay .maintenance-message").TextContent));
+            Assert.Empty(window.Shell.FindAll(".window-toolbar"));
+            progress.Report(40);
+            tab.WaitForAssertion(() => Assert.Equal("40", tab.Find(".maintenance-overlay progress").GetAttribute("value")));
+            await manager.ShowMaintenanceCompleteAsync("Brains upgraded");
+            tab.WaitForAssertion(() => Assert.Equal("Brains upgraded", tab.Find(".maintenance-message").TextContent));
+        }));
+        await manager.ExitMaintenanceModeAsync();
+
+        tab.WaitForAssertion(() => Assert.Empty(tab.FindAll(".maintenance-overlay")));
+        tab.Find(".brains-list-page");
+        window.Shell.WaitForAssertion(() => window.Shell.Find(".window-toolbar"));
     }
 }

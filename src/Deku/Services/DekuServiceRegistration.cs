@@ -109,7 +109,8 @@ public static class DekuServiceRegistration
         Add(services, typeof(INativeCoreUtilities), platform.NativeCoreUtilitiesType);
         Add(services, typeof(INativeClientUtilities), platform.NativeClientUtilitiesType);
         Add(services, typeof(IPlatformUtilities), platform.PlatformUtilitiesType);
-        Add(services, typeof(IWindowTabManagerAccessor), platform.WindowTabManagerAccessorType);
+        if (platform.WindowTabManagerAccessorType != null) // reads the circuit's own window: one per circuit
+            services.AddScoped(typeof(IWindowTabManagerAccessor), platform.WindowTabManagerAccessorType);
         Add(services, typeof(IDekuContainerLocator), platform.DekuContainerLocatorType);
         Add(services, typeof(ILocalizerHelper), platform.LocalizerHelperType);
         Add(services, typeof(IPersistentApplicationState), platform.PersistentApplicationStateType);

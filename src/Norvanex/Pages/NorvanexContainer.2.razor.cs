@@ -260,21 +260,7 @@ namespace Norvanex.Pages
 
         public async Task EnterMaintenanceMode(string message, IProgress<double> progress)
         {
-            await InvokeAsync(() =>
-            {
-                _maintenanceMessage = message;
-                _maintenanceProgressValue = 0;
-                _maintenanceMessage = message;
-                _showMaintenanceMode = true;
-            });
-            
-            _maintenanceProgress = progress;
-            
-            if (progress != null)
-            {
-                MaintenanceProgress.ProgressChanged += OnMaintenanceProgressChanged;
-            }
-
+            await ShowMaintenanceModeAsync(message, progress);
             await Task.Delay(100);
         }
 
@@ -284,24 +270,13 @@ namespace Norvanex.Pages
             {
                 _maintenanceProgressValue = 100;
                 _maintenanceMessage = message;
+                StateHasChanged();
             });
 
             await Task.Delay(1500);
         }
 
-        public async Task ExitMaintenanceMode()
-        {
-            if (_maintenanceProgress != null)
-            {
-                MaintenanceProgress.ProgressChanged -= OnMaintenanceProgressChanged;
-                _maintenanceProgress = null;
-            }
-                
-            await InvokeAsync(() =>
-            {
-                _showMaintenanceMode = false;
-            });
-        }
+        public Task ExitMaintenanceMode() => HideMaintenanceModeAsync();
 
         async Task ExitApplicationAsync()
         {

@@ -323,8 +323,8 @@ public partial class NorvanexContainer : Venus.VenusComponentBase, Deku.Services
         try
         {
             using var doc = System.Text.Json.JsonDocument.Parse(payload);
-            var listId = doc.RootElement.GetProperty("listId").GetString();
-            var itemId = doc.RootElement.GetProperty("itemId").GetString();
+            var listId = doc.RootElement.GetProperty("ListId").GetString();
+            var itemId = doc.RootElement.GetProperty("ItemId").GetString();
 
             if (itemId == "create-new")
             {

@@ -325,7 +325,7 @@ namespace Norvanex.Pages
                 }
             };
             // Wire up BrainBox forwarding - MainWindow handles the actual check + publish
-            DekuStateManager.IsBrainBoxDialogShowingFunc = () => InteractionManager.ActiveBrainDialogs?.IsBrainBoxDialogShowing ?? false;
+            DekuStateManager.IsBrainBoxDialogShowingFunc = () => !_isDisposed && (InteractionManager.ActiveBrainDialogs?.IsBrainBoxDialogShowing ?? false);
 
             // Subscribe to window tabs restored to ensure current tab is activated
             // after persisted window tabs are recreated
@@ -436,8 +436,9 @@ namespace Norvanex.Pages
                 return;
             }
             
-            if (message.Source == CircuitMessageSource.MainWindow ||
-                message.Source == CircuitMessageSource.E2E)
+            // The window page, its toolbar, the host, the menu and the app's services publish what this container handles.
+            if (message.Source is CircuitMessageSource.MainWindow or CircuitMessageSource.WindowPage or CircuitMessageSource.Host
+                or CircuitMessageSource.ServerApp or CircuitMessageSource.Server or CircuitMessageSource.External or CircuitMessageSource.E2E)
             {
                 // Defense-in-depth: only process messages whose target matches this circuit's
                 // single active tab.

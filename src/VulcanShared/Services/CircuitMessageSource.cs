@@ -11,14 +11,14 @@ public enum CircuitMessageSource
     Window,
     WindowPage,
     MainWindow,
-    Container,
     ContainerPage,
     ContentView,
     WebPage,
     E2E,
 
-    // A tab's overlay service publishes as Global what the window page reads as WebPage; the
-    // window page publishes as WindowPage what a tab's overlay service reads as Circuit.
+    // A tab's overlay service and container publish as Global and Container what the window page reads as
+    // WebPage; the window page publishes as WindowPage what a tab's overlay service reads as Circuit.
     Global = WebPage,
+    Container = WebPage,
     Circuit = WindowPage,
 }
