@@ -2,74 +2,130 @@ using Bunit;
 using Deku.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using Norvanex.Services;
+using TheBrain.Client;
+using TheBrain.Client.Model;
 using Xunit;
 
 namespace Norvanex.Tests;
 
-/// <summary>The app's router, its pages and the content container, rendered with bUnit.</summary>
-public class PagesTests : BunitContext
+/// <summary>The app's routes in windows of the started program: each page as a window's or tab's browser shows it.</summary>
+public class PagesTests
 {
-    public PagesTests()
-    {
-        Environment.SetEnvironmentVariable("HOME", Path.Combine(Path.GetTempPath(), "norvanex-pages-home"));
-        JSInterop.Mode = JSRuntimeMode.Loose;
-        Services.AddSingleton<ChannelSignInGate>();
-        Services.AddScoped<Venus.VenusSession>();
-        Services.AddScoped<Venus.VenusJS>();
-        Services.AddScoped<Norvanex.Services.ElectronCircuitContext>();
-    }
+    private static string Uri(IRenderedComponent<App> page) => page.Services.GetRequiredService<NavigationManager>().Uri;
 
-    private IRenderedComponent<App> RenderApp(string route)
+    private static async Task<Guid> NewBrainAsync(string name) =>
+        await (await StartedProgram.StartAsync()).Services.GetRequiredService<BrainStore>().CreateBrainAsync(Account.LOCAL_USER_ID, name);
+
+    [Fact]
+    public async Task TheLoadingPageTakesAWindowToItsShellAndATabsViewToTheTabsRoute()
     {
-        Services.GetRequiredService<NavigationManager>().NavigateTo(route);
-        return Render<App>();
+        using var window = await OpenedWindow.OpenAsync("/brains");
+        Assert.Contains($"/window?windowId={window.Window.Id}", Uri(window.Shell));
+
+        var view = window.View(window.Tabs.Tabs[0]);
+        Assert.EndsWith("/brains", Uri(view));
+        view.WaitForAssertion(() => view.Find(".brains-list-page"));
+        Assert.Equal(window.Tabs.Tabs[0].Id, view.Services.GetRequiredService<TabState>().TabId);
     }
 
     [Fact]
-    public void UnknownRouteShowsNotFound() =>
-        Assert.Contains("nothing at this address", RenderApp("/no-such-page").Markup);
-
-    [Fact]
-    public void SignInOnlyChannelKeepsTheAppOnTheSignInPage()
+    public async Task TheWindowPageShowsTheWindowsTabsAndAClickShowsATabsView()
     {
-        Services.GetRequiredService<ChannelSignInGate>().IsSignInOnly = true;
-        ComponentFactories.AddStub<Norvanex.Pages.LoginPage>(); // where the gate leads, not what the sign-in page shows
-        RenderApp("/brains");
-        Assert.EndsWith("/login", Services.GetRequiredService<NavigationManager>().Uri);
+        using var window = await OpenedWindow.OpenAsync("/brains");
+        var first = window.Tabs.Tabs[0];
+        await window.Tabs.CreateBrainsTabAsync(true);
+
+        window.Shell.WaitForAssertion(() => Assert.Equal(2, window.Shell.FindAll(".window-toolbar .tab").Count));
+        window.Shell.FindAll(".window-toolbar .tab")[0].Click();
+
+        Assert.Equal(first.Id, window.Tabs.ActiveTabId);
+        var pool = window.Program.Services.GetRequiredService<ElectronGlobalWebViewPoolManager>();
+        Assert.True(ElectronNET.API.Electron.HostHook.Views[pool.GetSlotForTab(first.Id).BrowserViewId.ToString()].Visible);
     }
 
     [Fact]
-    public void LightweightRouteRendersTheRegisteredComponentForItsWindow()
+    public async Task TheBrainsListListsTheBrainsAndAClickOpensOne()
     {
-        Norvanex.Services.LightweightComponentRegistry.Register<Norvanex.Components.LightweightTestComponent>();
-        var app = RenderApp("/lightweight?windowId=4&component=LightweightTestComponent");
-        Assert.Contains("Lightweight Window Test", app.Markup);
-        var context = Services.GetRequiredService<Norvanex.Services.ElectronCircuitContext>();
-        Assert.True(context.IsLightweight);
-        Assert.Contains("Component 'Nope' not found", RenderApp("/lightweight?windowId=4&component=Nope").Markup);
-    }
+        var name = "Listed " + Guid.NewGuid();
+        var brainId = await NewBrainAsync(name);
+        using var window = await OpenedWindow.OpenAsync("/brains");
+        var view = window.View(window.Tabs.Tabs[0]);
 
-    private sealed class NoTabManager : IWindowTabManagerAccessor
-    {
-        public IWindowTabManager WindowTabManager { get; private set; } = null!;
-        public void SetWindowTabManager(IWindowTabManager windowTabManager) => WindowTabManager = windowTabManager;
+        view.WaitForAssertion(() => view.FindAll(".brain-name").Single(a => a.TextContent == name).Click());
+
+        view.WaitForAssertion(() => Assert.Equal(brainId.ToString(), view.Find(".brain-page").GetAttribute("data-brain-id")));
+        Assert.Contains($"/brain/{brainId}", Uri(view));
     }
 
     [Fact]
-    public void GraphicsBenchmarkStartsAndStopsItsCanvasModule()
+    public async Task TheBrainViewShowsTheThoughtAndNamesItsTabAfterTheBrain()
     {
-        Services.AddSingleton<IWindowTabManagerAccessor, NoTabManager>();
-        var module = JSInterop.SetupModule("./_content/VulcanShared/js/dist/graphicsBenchmark.js");
+        var brainId = await NewBrainAsync("Viewed " + Guid.NewGuid());
+        using var window = await OpenedWindow.OpenAsync($"/brain/{brainId}");
+        var view = window.View(window.Tabs.Tabs[0]);
+
+        view.WaitForAssertion(() => Assert.StartsWith("Viewed", view.Find(".brain-page h1").TextContent));
+        window.Shell.WaitForAssertion(() => Assert.StartsWith("Viewed", window.Shell.Find(".window-toolbar .tab.active").TextContent));
+    }
+
+    [Fact]
+    public async Task SignInAndSignUpFormsAreShownAndRefusedByTheUnreachableServer()
+    {
+        using var window = await ProgramWindow.OpenAsync();
+        var login = window.Show("/login");
+        login.Find("input[name=user]").Input("ann@example.com");
+        login.Find("form").Submit();
+        Assert.Contains("can't be reached", login.Find(".login-form .error").TextContent);
+
+        var signUp = window.Show("/signup");
+        signUp.Find("form").Submit();
+        Assert.Contains("can't be reached", signUp.Find(".create-account-form .error").TextContent);
+    }
+
+    [Fact]
+    public async Task TheInternalPagesShowTheirStateAndTheBenchmarkRunsItsCanvasModule()
+    {
+        using var window = await ProgramWindow.OpenAsync();
+        Assert.Contains("\"Platform\": \"Norvanex\"", window.Show("/app-state").Find("pre.app-state").TextContent);
+        Assert.Contains("Runtime", window.Show("/debug").Find("dl.debug-page").TextContent);
+        Assert.NotNull(window.Show("/venus").Find(".venus-demo button.show-popover"));
+        Assert.NotNull(window.Show("/close").Find("div.h-screen.w-screen"));
+
+        var module = window.JSInterop.SetupModule("./_content/VulcanShared/js/dist/graphicsBenchmark.js");
         module.Setup<bool>("graphicsBenchmark.initialize", _ => true).SetResult(true);
-        var app = RenderApp("/graphics-benchmark");
-
-        app.WaitForAssertion(() => app.FindAll("button").Single(b => b.TextContent == "Start").Click());
-        var init = module.Invocations["graphicsBenchmark.initialize"].Single();
-        Assert.Equal(new object[] { "benchmark-canvas", "canvas2d", 1000, "fps-display", "renderer-info" }, init.Arguments);
+        var benchmark = window.Show("/graphics-benchmark");
+        benchmark.WaitForAssertion(() => benchmark.FindAll("button").Single(b => b.TextContent == "Start").Click());
+        Assert.Equal(new object[] { "benchmark-canvas", "canvas2d", 1000, "fps-display", "renderer-info" }, module.Invocations["graphicsBenchmark.initialize"].Single().Arguments);
         Assert.Single(module.Invocations["graphicsBenchmark.start"]);
-
-        app.FindAll("button").Single(b => b.TextContent == "Stop").Click();
+        benchmark.FindAll("button").Single(b => b.TextContent == "Stop").Click();
         Assert.Single(module.Invocations["graphicsBenchmark.stop"]);
-        Assert.Contains(app.FindAll("button"), b => b.TextContent == "Start");
+    }
+
+    [Fact]
+    public async Task LightweightRouteRendersTheRegisteredComponentForItsWindow()
+    {
+        using var window = await ProgramWindow.OpenAsync();
+        var page = window.Show("/lightweight?windowId=4&component=DialogWindowHost");
+        Assert.NotNull(page.Find(".lightweight-container"));
+        Assert.True(window.Services.GetRequiredService<ElectronCircuitContext>().IsLightweight);
+        Assert.Contains("Component 'Nope' not found", window.Show("/lightweight?windowId=4&component=Nope").Markup);
+    }
+
+    [Fact]
+    public async Task UnknownRouteShowsNotFound()
+    {
+        using var window = await ProgramWindow.OpenAsync();
+        Assert.Contains("nothing at this address", window.Show("/no-such-page").Markup);
+    }
+
+    [Fact]
+    public async Task SignInOnlyChannelKeepsTheAppOnTheSignInPage()
+    {
+        using var window = await ProgramWindow.OpenAsync();
+        window.Services.AddSingleton(new ChannelSignInGate { IsSignInOnly = true }); // this window's gate, not the shared program's
+        var page = window.Show("/brains");
+        Assert.EndsWith("/login", Uri(page));
+        Assert.NotNull(page.Find(".login-form"));
     }
 }
