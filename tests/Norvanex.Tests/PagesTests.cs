@@ -107,7 +107,7 @@ public class PagesTests
     {
         using var window = await ProgramWindow.OpenAsync();
         var page = window.Show("/lightweight?windowId=4&component=DialogWindowHost");
-        Assert.NotNull(page.Find(".lightweight-container"));
+        Assert.NotNull(page.FindComponent<Norvanex.Components.DialogWindowHost>()); // Program registers it
         Assert.True(window.Services.GetRequiredService<ElectronCircuitContext>().IsLightweight);
         Assert.Contains("Component 'Nope' not found", window.Show("/lightweight?windowId=4&component=Nope").Markup);
     }
