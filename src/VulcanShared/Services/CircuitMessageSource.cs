@@ -6,20 +6,19 @@ public enum CircuitMessageSource
     Server,
     ServerApp,
     Host,
+    External,
     Deku,
     Window,
     WindowPage,
-    Container,
+    MainWindow,
     ContainerPage,
     ContentView,
     WebPage,
     E2E,
 
-    // A tab's overlay service publishes as Global what the window page reads as WebPage; the
-    // window page publishes as WindowPage what a tab's overlay service reads as Circuit.
+    // A tab's overlay service and container publish as Global and Container what the window page reads as
+    // WebPage; the window page publishes as WindowPage what a tab's overlay service reads as Circuit.
     Global = WebPage,
+    Container = WebPage,
     Circuit = WindowPage,
-    // The window page and the deep link coordinator publish as WindowPage and External what a tab's container reads as MainWindow.
-    MainWindow = WindowPage,
-    External = WindowPage,
 }
