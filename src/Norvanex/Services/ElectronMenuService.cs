@@ -950,7 +950,7 @@ public class ElectronMenuService
             else if (ElectronWindowManager.GetFocusedWindowActiveTabId() is not null)
             {
                 // Sent to the focused tab as a dynamic-list command.
-                var payload = System.Text.Json.JsonSerializer.Serialize(new { CommandId = "RecentLocalFiles", ProviderObject = path });
+                var payload = System.Text.Json.JsonSerializer.Serialize(new { ListId = "RecentLocalFiles", ItemId = path });
                 _messageBus.Publish(ForFocusedTab("native-menu-dynamic", payload));
             }
             else
