@@ -121,9 +121,16 @@ public class ProgramWindow : Bunit.BunitContext
         Program = program;
         JSInterop.Mode = Bunit.JSRuntimeMode.Loose;
         var own = Services.Select(d => d.ServiceType).ToHashSet();
-        foreach (var d in program.Registrations.Where(d => !own.Contains(d.ServiceType)))
-            Services.Add(d.Lifetime == ServiceLifetime.Singleton && !d.ServiceType.IsGenericTypeDefinition && !d.IsKeyedService
-                ? ServiceDescriptor.Singleton(d.ServiceType, _ => program.Services.GetRequiredService(d.ServiceType)) : d);
+        // The program's singletons go in as its instances, which the window's container does not own or dispose.
+        foreach (var type in program.Registrations.Where(d => !own.Contains(d.ServiceType)).GroupBy(d => d.ServiceType))
+        {
+            if (type.All(d => d.Lifetime == ServiceLifetime.Singleton && !d.IsKeyedService) && !type.Key.IsGenericTypeDefinition)
+                foreach (var instance in program.Services.GetServices(type.Key))
+                    Services.AddSingleton(type.Key, instance!);
+            else
+                foreach (var d in type)
+                    Services.Add(d);
+        }
     }
 
     public static async Task<ProgramWindow> OpenAsync() => new(await StartedProgram.StartAsync());
