@@ -1,18 +1,13 @@
 using Bunit;
 using Deku.Services;
-using Deku.Services.Platform;
 using ElectronNET.API;
 using Microsoft.Extensions.DependencyInjection;
 using Norvanex.Services;
-using TheBrain.Client;
-using TheBrain.Client.Model;
 using TheBrain.Core;
 using TheBrain.Sys;
 using Venus.Controls.Dialogs;
 using VulcanShared;
-using VulcanShared.Control;
 using VulcanShared.Model;
-using VulcanShared.Pages;
 using VulcanShared.Pages.ContentWindow;
 using VulcanShared.Services;
 using Xunit;
@@ -20,269 +15,183 @@ using Xunit;
 namespace Norvanex.Tests;
 
 /// <summary>
-/// The window services joined as Program joins them, over the Electron stand-in. Each window's page
-/// (WindowPage) is played by <see cref="OpenWindowPageAsync"/>, which does what the page does when it loads.
+/// The window jobs through the started program: windows opened by its window manager, their pages shown as the
+/// windows would show them, the results read in the Electron stand-in and the program's layout file.
+/// Each test closes the windows it opened; the program's first window stays.
 /// </summary>
-public sealed class WindowsFixture
+public class WindowsTests
 {
-    public ServiceProvider Services { get; }
-    public ElectronWindowManager WindowManager { get; }
-    public ElectronPersistentApplicationState State { get; }
-    public ElectronGlobalWebViewPoolManager Pool { get; }
-    public CoreConfiguration Config { get; }
-    public ExtendedBrainInfo Brain { get; }
+    private static readonly Lazy<Task<StartedProgram>> Loaded = new(LoadFirstWindowAsync);
 
-    public WindowsFixture()
+    /// <summary>
+    /// The program with its first window loaded as the Electron host loads it: its page, and its first tab's view,
+    /// which runs the start-up checks and restores the window. The host keeps them open for the whole run.
+    /// </summary>
+    private static async Task<StartedProgram> LoadFirstWindowAsync()
     {
-        var home = Path.Combine(Path.GetTempPath(), "norvanex-windows-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(home);
-        Environment.SetEnvironmentVariable("HOME", home);
-        Config = new CoreConfiguration { ApplicationDataDirectory = Path.Combine(home, "data"), BrainDataDirectory = Path.Combine(home, "Brains") };
-
-        var services = new ServiceCollection();
-        services.AddSingleton(Config);
-        services.AddSingleton<ILocalizer, KeyLocalizer>();
-        services.AddSingleton<IDeviceSettings, PoolSettings>();
-        services.AddSingleton(new BackendPlatformInfo());
-        services.AddSingleton(sp => new DesktopSettings(sp.GetRequiredService<CoreConfiguration>()));
-        services.AddSingleton<DekuStateManager>();
-        services.AddSingleton<IPersistentApplicationState, ElectronPersistentApplicationState>();
-        services.AddSingleton(sp => (ElectronPersistentApplicationState)sp.GetRequiredService<IPersistentApplicationState>());
-        services.AddSingleton<CircuitMessageBus>();
-        services.AddSingleton<ICircuitMessageBus>(sp => sp.GetRequiredService<CircuitMessageBus>());
-        services.AddSingleton<ElectronBrowserViewManager>();
-        services.AddSingleton<ElectronGlobalWebViewPoolManager>();
-        services.AddSingleton<ElectronWindowStateService>();
-        services.AddSingleton<ElectronWindowControlActionService>();
-        services.AddSingleton<ElectronWindowEventService>();
-        services.AddSingleton<StartupChecksService>();
-        services.AddSingleton<BrainStore>();
-        services.AddSingleton<BrainProvider>();
-        services.AddSingleton<BrainIconManager>();
-        services.AddSingleton(new VulcanClientInfo { Account = new Account { UserId = Guid.NewGuid() } });
-        services.AddSingleton<EventBus>();
-        services.AddSingleton<BrainTabEventBus>();
-        services.AddSingleton<BrainPageLocator>();
-        services.AddSingleton<PageContainerLocator>();
-        services.AddSingleton<BrainsListPageLocator>();
-        services.AddSingleton<ClosedTabHistory>();
-        services.AddSingleton<ElectronDekuContainerLocator>();
-        services.AddSingleton(sp => new ElectronWindowManager(sp.GetRequiredService<IPersistentApplicationState>(), null, null, null, null, null, null, null));
-        services.AddSingleton<IWindowManager>(sp => sp.GetRequiredService<ElectronWindowManager>());
-        services.AddScoped<ElectronCircuitContext>();
-        services.AddScoped<TabState>();
-        services.AddScoped<ElectronDialogWindowService>();
-        services.AddScoped<ElectronCrossWindowTabService>();
-        services.AddSingleton<ElectronAccountLayoutHost>();
-        services.AddSingleton<Venus.Services.IFullscreenService, ElectronFullscreenService>();
-        services.AddSingleton<Venus.Services.ICursorTracker, ElectronCursorTracker>();
-        Services = services.BuildServiceProvider();
-
-        WindowManager = Services.GetRequiredService<ElectronWindowManager>();
-        State = Services.GetRequiredService<ElectronPersistentApplicationState>();
-        Pool = Services.GetRequiredService<ElectronGlobalWebViewPoolManager>();
-        var clientInfo = Services.GetRequiredService<VulcanClientInfo>();
-        var brainId = Services.GetRequiredService<BrainStore>().CreateBrainAsync(clientInfo.UserId, "Physics").GetAwaiter().GetResult();
-        Brain = Services.GetRequiredService<BrainProvider>().TryGetBrainAsync(clientInfo.UserId, brainId).GetAwaiter().GetResult();
-        Services.GetRequiredService<DesktopSettings>().LastUserId = clientInfo.UserId;
-
-        // As Program, after Build and in the Electron ready callback.
-        var windowEvents = Services.GetRequiredService<ElectronWindowEventService>();
-        windowEvents.StartListening();
-        ElectronWindowManager.SetCircuitMessageBus(Services.GetRequiredService<CircuitMessageBus>());
-        ElectronWindowManager.SetBrainPageLocator(Services.GetRequiredService<BrainPageLocator>());
-        ElectronWindowManager.SetPageLocators(Services.GetRequiredService<PageContainerLocator>(), Services.GetRequiredService<BrainsListPageLocator>());
-        ElectronWindowManager.SetDekuContainerLocator(Services.GetRequiredService<ElectronDekuContainerLocator>());
-        ElectronWindowManager.SetGlobalPoolManager(Pool);
-        ElectronWindowManager.SetWindowStateService(Services.GetRequiredService<ElectronWindowStateService>());
-        ElectronWindowManager.SetWindowControlActionService(Services.GetRequiredService<ElectronWindowControlActionService>());
-        ElectronWindowManager.SetWindowEventService(windowEvents);
-        ElectronWindowManager.BaseUrl = "http://127.0.0.1:5999";
-        FirstWindow = ElectronWindowManager.CreateFirstWindowAsync(null).GetAwaiter().GetResult();
-        var checks = Services.GetRequiredService<StartupChecksService>();
-        ElectronWindowManager.CompleteFirstWindowSetup(State, checks, new List<PersistentWindowState>(), () => Task.CompletedTask, () => Task.CompletedTask);
-        Pool.Initialize(ElectronWindowManager.BaseUrl);
-        OpenWindowPageAsync(FirstWindow.Id, "/brains").GetAwaiter().GetResult();
-        checks.PerformStartupChecksAsync().GetAwaiter().GetResult();
+        var program = await StartedProgram.StartAsync();
+        var first = await WaitForAsync(() => Electron.WindowManager.BrowserWindows.FirstOrDefault(IsFirst));
+        // Its own id, as the host's only window at start: other tests' stand-in windows may be listed before it.
+        new ProgramWindow(program).Show($"/?windowId={first.Id}");
+        var view = await WaitForAsync(() => ViewsOf(first.Id).FirstOrDefault(v => v.Visible));
+        new ProgramWindow(program).Show(PathOf(view.Url));
+        var state = program.Services.GetRequiredService<ElectronPersistentApplicationState>();
+        await WaitForAsync(() => program.Services.GetRequiredService<DekuStateManager>().IsAppFullyInitializedAndReady
+            && !state.IsWindowPendingTabRestore(first.Id) ? state : null);
+        return program;
     }
 
-    public BrowserWindow FirstWindow { get; }
+    /// <summary>The window that Program's Electron ready callback made: it loads the program's own address.</summary>
+    private static BrowserWindow FirstWindow => Electron.WindowManager.BrowserWindows.First(IsFirst);
+    private static bool IsFirst(BrowserWindow window) => window.Url != null && window.Url == ElectronWindowManager.BaseUrl;
+    private static string PathOf(string? url) => new Uri(url!).PathAndQuery;
+    private static IEnumerable<WebView> ViewsOf(int windowId) => Electron.HostHook.Views.Values.Where(v => v.Pooled && v.WindowId == windowId);
+    private static T Get<T>(StartedProgram program) where T : notnull => program.Services.GetRequiredService<T>();
 
-    /// <summary>What WindowPage does when its page loads in a window: tab manager, pool and first tab.</summary>
-    public async Task<ElectronWindowTabManager> OpenWindowPageAsync(int windowId, string startRoute)
+    private static Task<Guid> CreateBrainAsync(StartedProgram program, string name) =>
+        Get<TheBrain.Client.BrainStore>(program).CreateBrainAsync(Get<VulcanClientInfo>(program).UserId, name + " " + Guid.NewGuid().ToString("N")[..6]);
+
+    /// <summary>A window that the window manager opened, with its page (WindowPage) shown and its first tab active.</summary>
+    internal sealed class OpenWindow(BrowserWindow window, ProgramWindow page, IRenderedComponent<App> shown, ElectronWindowTabManager tabs) : IAsyncDisposable
     {
-        var tabs = WindowManager.GetOrCreateWindowTabManager(windowId, Services);
-        State.RegisterWindowTabManager(windowId, tabs);
-        tabs.WindowId = windowId;
-        var pool = Pool.GetOrCreateWindowPoolManager(windowId);
-        tabs.WebViewPoolManager = pool;
-        if (State.IsWindowPendingTabRestore(windowId))
-            startRoute = null;
-        var first = await tabs.CreateTabFromRouteAsync(startRoute, false);
-        tabs.SetActiveTab(first.Id);
-        await pool.InitializeAsync(BrainTabHelper.GetLoadingPageUrl(startRoute), first);
-        await tabs.ActivateTabAsync(first);
-        if (State.IsWindowPendingTabRestore(windowId))
-            await State.RestoreTabsAsync(windowId);
-        else
-            State.MarkWindowFullyInitialized(windowId);
-        return tabs;
+        public BrowserWindow Window => window;
+        public ProgramWindow Page => page;
+        public IRenderedComponent<App> Shown => shown;
+        public ElectronWindowTabManager Tabs => tabs;
+        public int Id => window.Id;
+
+        public async ValueTask DisposeAsync()
+        {
+            window.Close();
+            var manager = Get<ElectronWindowManager>(page.Program);
+            await WaitForAsync(() => manager.GetWindowTabManager(window.Id) == null ? window : null);
+            await page.DisposeAsync();
+            FirstWindow.Focus();
+        }
     }
 
-    public async Task<ElectronWindowTabManager> OpenNewWindowAsync(string route)
+    internal static async Task<OpenWindow> OpenWindowAsync(string route)
     {
-        var windowId = await WindowManager.CreateNewWindowInternalAsync(null, null, null, null, route);
-        return await OpenWindowPageAsync(windowId, route);
+        var program = await Loaded.Value;
+        var manager = Get<ElectronWindowManager>(program);
+        var id = await manager.CreateNewWindowInternalAsync(null, null, null, null, route);
+        var window = Electron.WindowManager.BrowserWindows.Single(w => w.Id == id);
+        var page = new ProgramWindow(program);
+        var shown = page.Show(PathOf(window.Url));
+        await WaitForAsync(() => ViewsOf(id).FirstOrDefault(v => v.Visible));
+        return new OpenWindow(window, page, shown, manager.GetWindowTabManager(id));
     }
 
-    public static IEnumerable<WebView> ViewsOf(int windowId) => Electron.HostHook.Views.Values.Where(v => v.Pooled && v.WindowId == windowId);
-
-    private sealed class KeyLocalizer : ILocalizer
+    private static async Task CloseWindowsOpenedSince(HashSet<int> before)
     {
-        public string this[string id] => id;
+        foreach (var window in Electron.WindowManager.BrowserWindows.Where(w => !before.Contains(w.Id)))
+            window.Close();
+        await WaitForAsync(() => Get<ElectronPersistentApplicationState>(Loaded.Value.Result).GetRegisteredWindowIds().All(before.Contains) ? before : null);
+        FirstWindow.Focus();
     }
-
-    private sealed class PoolSettings : IDeviceSettings
-    {
-        public int TabPoolSize => 12;
-        public bool AllowOfflineAccess => true;
-    }
-}
-
-[CollectionDefinition("Windows")]
-public class WindowsCollection : ICollectionFixture<WindowsFixture>;
-
-[Collection("Windows")]
-public class WindowsTests(WindowsFixture app)
-{
-    private string BrainRoute => $"/brain/{app.Brain.Id}";
 
     [Fact]
     public async Task AWindowOpensWithItsTabsEachShownInAViewOfItsOwn()
     {
-        var tabs = await app.OpenNewWindowAsync("/brains");
-        var windowId = tabs.WindowId;
-        var brainTab = await tabs.CreateTabFromRouteAsync(BrainRoute, true);
+        var program = await Loaded.Value;
+        var brainId = await CreateBrainAsync(program, "Physics");
+        await using var window = await OpenWindowAsync("/brains");
+        var brainTab = await window.Tabs.CreateTabFromRouteAsync($"/brain/{brainId}", true);
 
-        Assert.Contains(Electron.WindowManager.BrowserWindows, w => w.Id == windowId && w.IsVisible);
-        Assert.Equal(2, tabs.Tabs.Count);
-        Assert.Equal(brainTab.Id, tabs.ActiveTabId);
-        Assert.Equal(app.Brain.Name, brainTab.BrainName);
-        var views = WindowsFixture.ViewsOf(windowId).ToList();
+        Assert.True(window.Window.IsVisible);
+        Assert.Equal(brainTab.Id, window.Tabs.ActiveTabId);
+        Assert.StartsWith("Physics", brainTab.BrainName);
+        window.Shown.WaitForAssertion(() => Assert.Equal(2, window.Shown.FindAll(".window-toolbar .tab").Count));
+        var views = ViewsOf(window.Id).ToList();
         Assert.Equal(2, views.Count);
         var shown = Assert.Single(views, v => v.Visible);
-        Assert.Equal(app.Pool.GetSlotForTab(brainTab.Id).BrowserViewId.ToString(), shown.Id);
-        Assert.Contains($"windowId={windowId}", shown.Url);
+        Assert.Equal(Get<ElectronGlobalWebViewPoolManager>(program).GetSlotForTab(brainTab.Id).BrowserViewId.ToString(), shown.Id);
+        Assert.Contains($"windowId={window.Id}", shown.Url);
     }
 
     [Fact]
     public async Task ATabMovesToAnotherWindowWithItsView()
     {
-        var source = await app.OpenNewWindowAsync(BrainRoute);
-        var target = await app.OpenNewWindowAsync("/brains");
-        var tab = await source.CreateTabFromRouteAsync(BrainRoute, true);
-        var view = app.Pool.GetSlotForTab(tab.Id).BrowserViewId;
-        using var scope = app.Services.CreateScope();
-        var crossWindow = scope.ServiceProvider.GetRequiredService<ElectronCrossWindowTabService>();
+        var program = await Loaded.Value;
+        var route = $"/brain/{await CreateBrainAsync(program, "Chemistry")}";
+        await using var source = await OpenWindowAsync(route);
+        await using var target = await OpenWindowAsync("/brains");
+        var tab = await source.Tabs.CreateTabFromRouteAsync(route, true);
+        var view = Get<ElectronGlobalWebViewPoolManager>(program).GetSlotForTab(tab.Id).BrowserViewId;
 
-        Assert.True(await crossWindow.TransferTabAsync(tab, source.WindowId, target.WindowId));
+        Assert.True(await source.Page.Services.GetRequiredService<ICrossWindowTabService>().TransferTabAsync(tab, source.Id, target.Id));
 
-        Assert.DoesNotContain(source.Tabs, t => t.Id == tab.Id);
-        Assert.Equal(tab.Id, target.ActiveTabId);
+        Assert.DoesNotContain(source.Tabs.Tabs, t => t.Id == tab.Id);
+        Assert.Equal(tab.Id, target.Tabs.ActiveTabId);
         var moved = Electron.HostHook.Views[view.ToString()];
-        Assert.Equal(target.WindowId, moved.WindowId);
+        Assert.Equal(target.Id, moved.WindowId);
         Assert.True(moved.Visible);
     }
 
     [Fact]
     public async Task TheLayoutIsSavedAndTheAccountsLayoutRestored()
     {
+        var program = await Loaded.Value;
+        var brainId = await CreateBrainAsync(program, "Biology");
         var thoughtId = Guid.NewGuid();
-        var tabs = await app.OpenNewWindowAsync($"{BrainRoute}/{thoughtId}");
-        await tabs.CreateBrainsTabAsync(true);
-        var userId = app.Services.GetRequiredService<VulcanClientInfo>().UserId;
-        var layoutHost = app.Services.GetRequiredService<ElectronAccountLayoutHost>();
-
-        await layoutHost.ParkLayoutAsync(userId);
-
-        var stored = ElectronPersistentApplicationState.LoadStoredWindowStates(app.Config);
-        var saved = Assert.Single(stored, s => s.TabStates.Count == 2 && s.TabStates[0].ActiveThoughtId == thoughtId);
-        Assert.Equal(app.Brain.Id, saved.TabStates[0].BrainId);
-        Assert.True(saved.TabStates[1].IsBrainsListPageTab);
-        Assert.Equal(1, saved.SelectedTabIndex);
-        Assert.True(layoutHost.HasSavedLayout(userId));
-
-        var kept = await app.OpenNewWindowAsync("/brains");
-        Assert.True(await layoutHost.RestoreLayoutAsync(userId, kept.WindowId));
-        Assert.Contains(kept.Tabs, t => t.TabState.ActiveThoughtId == thoughtId);
-    }
-
-    [Fact]
-    public async Task ADialogOpensInAWindowOfItsOwnAndCloses()
-    {
-        var tabs = await app.OpenNewWindowAsync(BrainRoute);
-        using var scope = app.Services.CreateScope();
-        scope.ServiceProvider.GetRequiredService<ElectronCircuitContext>().Initialize(false, tabs.WindowId);
-        var dialogs = scope.ServiceProvider.GetRequiredService<ElectronDialogWindowService>();
+        var settings = Get<DesktopSettings>(program);
+        var userId = Get<VulcanClientInfo>(program).UserId;
         var before = Electron.WindowManager.BrowserWindows.Select(w => w.Id).ToHashSet();
-        var request = new HostedDialogRequest(typeof(WindowsTests), new HostedDialogSpec { WindowWidth = 400, WindowHeight = 300 });
+        var layoutHost = Get<IAccountLayoutHost>(program);
+        settings.LastUserId = userId; // as a sign-in records it
+        try
+        {
+            await using var window = await OpenWindowAsync($"/brain/{brainId}/{thoughtId}");
+            await window.Tabs.CreateBrainsTabAsync(true);
 
-        var showing = dialogs.ShowAsync(request);
-        // The spare window's page (DialogWindowHost) reports in once it has loaded, and takes the dialog.
-        var spare = await WaitForAsync(() => Electron.WindowManager.BrowserWindows.FirstOrDefault(w => !before.Contains(w.Id) && w.Url?.Contains("DialogWindowHost") == true));
-        string shownId = null;
-        ElectronDialogWindowService.RegisterSpare(spare.Id, id => { shownId = id; return Task.FromResult(true); });
-        Assert.Same(request, await showing);
+            // Saved on a debounce once the tabs change.
+            var saved = await WaitForAsync(() => ElectronPersistentApplicationState.LoadStoredWindowStates(Get<CoreConfiguration>(program))
+                .FirstOrDefault(s => s.TabStates.Count == 2 && s.TabStates[0].ActiveThoughtId == thoughtId));
+            Assert.Equal(brainId, saved.TabStates[0].BrainId);
+            Assert.True(saved.TabStates[1].IsBrainsListPageTab);
+            Assert.Equal(1, saved.SelectedTabIndex);
 
-        Assert.Equal(shownId, ElectronDialogWindowService.GetRequestIdShownIn(spare.Id));
-        Assert.Equal(400, spare.Bounds.Width);
-
-        await dialogs.CloseAsync(request);
-        Assert.True(spare.IsClosed);
-        Assert.True(request.IsCompleted);
+            await layoutHost.ParkLayoutAsync(userId);
+            Assert.True(layoutHost.HasSavedLayout(userId));
+            await using var kept = await OpenWindowAsync("/brains");
+            Assert.True(await layoutHost.RestoreLayoutAsync(userId, kept.Id));
+            Assert.Contains(kept.Tabs.Tabs, t => t.TabState.ActiveThoughtId == thoughtId);
+        }
+        finally
+        {
+            layoutHost.ResumeSaving();
+            settings.LastUserId = Guid.Empty;
+            await CloseWindowsOpenedSince(before);
+        }
     }
 
     [Fact]
-    public async Task DialogWindowHostShowsTheRequestedDialogAndCompletesItWhenTheContentCloses()
+    public async Task ADialogOpensInAWindowOfItsOwnShowsItsContentAndCloses()
     {
-        var tabs = await app.OpenNewWindowAsync(BrainRoute);
-        using var scope = app.Services.CreateScope();
-        scope.ServiceProvider.GetRequiredService<ElectronCircuitContext>().Initialize(false, tabs.WindowId);
-        var dialogs = scope.ServiceProvider.GetRequiredService<ElectronDialogWindowService>();
+        await using var owner = await OpenWindowAsync("/brains");
         var request = new HostedDialogRequest(typeof(ClosingContent), new HostedDialogSpec { WindowWidth = 400, WindowHeight = 300 },
             new Dictionary<string, object> { ["Result"] = "done" });
-        var showing = dialogs.ShowAsync(request);
-        var spare = await WaitForAsync(() => Electron.WindowManager.BrowserWindows.LastOrDefault(w => !w.IsClosed && w.Url?.Contains("DialogWindowHost") == true && ElectronDialogWindowService.GetRequestIdShownIn(w.Id) == null));
 
-        using var bunit = new BunitContext();
-        bunit.JSInterop.Mode = JSRuntimeMode.Loose;
-        var circuit = new ElectronCircuitContext();
-        circuit.Initialize(false, spare.Id);
-        bunit.Services.AddSingleton(circuit);
-        bunit.Services.AddSingleton<IDialogWindowService>(dialogs);
-        foreach (var type in new[] { typeof(PageContainerLocator), typeof(BrainPageLocator), typeof(ElectronWindowManager), typeof(ICircuitMessageBus), typeof(VulcanClientInfo), typeof(ILocalizer) })
-            bunit.Services.AddSingleton(type, app.Services.GetRequiredService(type));
-        bunit.Services.AddSingleton<VulcanShared.Commands.VulcanCommandManager>();
-        bunit.Services.AddSingleton<IDeepLinkCoordinator, NoDeepLinks>();
-        bunit.Services.AddSingleton<ICoreAppActions, CoreAppActions>();
-        bunit.Services.AddSingleton<HostedDialogService>();
-        bunit.Services.AddSingleton<Venus.Services.FocusManager>();
-        bunit.Services.AddSingleton<TabState>();
-        bunit.Services.AddSingleton<Venus.VenusSession>();
-        bunit.Services.AddSingleton<Venus.VenusJS>();
-        var host = bunit.Render<Norvanex.Components.DialogWindowHost>();
+        var showing = owner.Page.Services.GetRequiredService<IDialogWindowService>().ShowAsync(request);
+        // The spare window's page (DialogWindowHost) reports in once it has loaded, and takes the dialog.
+        var spare = await WaitForAsync(() => Electron.WindowManager.BrowserWindows.LastOrDefault(w => !w.IsClosed
+            && w.Url?.Contains("DialogWindowHost") == true && ElectronDialogWindowService.GetRequestIdShownIn(w.Id) == null));
+        await using var host = new ProgramWindow(owner.Page.Program);
+        var shown = host.Show(PathOf(spare.Url));
+        Assert.Same(request, await showing.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.NotNull(ElectronDialogWindowService.GetRequestIdShownIn(spare.Id));
+        Assert.Equal(400, spare.Bounds.Width);
 
-        Assert.Same(request, await showing);
-        var close = await WaitForAsync(() => host.FindAll("button.close-content").FirstOrDefault());
-        close.Click();
+        shown.WaitForElement("button.close-content").Click();
         Assert.Equal("done", await request.Completion.WaitAsync(TimeSpan.FromSeconds(5)));
+        await WaitForAsync(() => spare.IsClosed ? spare : null);
     }
 
     /// <summary>Dialog content that closes its host with its result.</summary>
     public sealed class ClosingContent : Microsoft.AspNetCore.Components.ComponentBase
     {
-        [Microsoft.AspNetCore.Components.CascadingParameter] public IDialogHost Host { get; set; }
-        [Microsoft.AspNetCore.Components.Parameter] public string Result { get; set; }
+        [Microsoft.AspNetCore.Components.CascadingParameter] public IDialogHost Host { get; set; } = null!;
+        [Microsoft.AspNetCore.Components.Parameter] public string Result { get; set; } = null!;
 
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
         {
@@ -293,16 +202,12 @@ public class WindowsTests(WindowsFixture app)
         }
     }
 
-    private sealed class NoDeepLinks : IDeepLinkCoordinator
-    {
-        public Task HandleDeepLinkAsync(string url) => Task.CompletedTask;
-    }
-
     [Fact]
     public async Task ClosingTheLastTab()
     {
-        var tabs = await app.OpenNewWindowAsync(BrainRoute);
-        var window = Electron.WindowManager.BrowserWindows.Single(w => w.Id == tabs.WindowId);
+        var brainId = await CreateBrainAsync(await Loaded.Value, "Geology");
+        await using var window = await OpenWindowAsync($"/brain/{brainId}");
+        var tabs = window.Tabs;
         var brainTab = Assert.Single(tabs.Tabs);
 
         // The last brain tab turns into the brains list, and can be reopened.
@@ -310,93 +215,116 @@ public class WindowsTests(WindowsFixture app)
         Assert.True(Assert.Single(tabs.Tabs).IsBrainsListPageTab);
         Assert.True(tabs.CanReopenClosedTab);
         var reopened = await tabs.ReopenClosedTabAsync();
-        Assert.Equal(app.Brain.Id, reopened.BrainId);
+        Assert.Equal(brainId, reopened.BrainId);
 
         // The last brains-list tab closes the window.
         await tabs.RemoveTabAsync(reopened.Id);
         await tabs.RemoveTabAsync(tabs.Tabs.Single().Id);
-        Assert.True(window.IsClosed);
+        Assert.True(window.Window.IsClosed);
     }
 
     [Fact]
     public async Task ALayoutWrittenByAnOlderRunIsRestored()
     {
+        var program = await Loaded.Value;
+        var brainId = await CreateBrainAsync(program, "Botany");
         // An older run wrote no user ids, always-on-top flags or tab numbers, and a selected index past the end.
-        var older = $$"""
-            [{"X":40,"Y":40,"Width":900,"Height":700,"IsMaximized":false,"SelectedTabIndex":5,
-              "TabStates":[{"BrainId":"{{app.Brain.Id}}","ActiveThoughtId":"{{Guid.NewGuid()}}"},{"IsBrainsListPageTab":true}]}]
-            """;
-        var path = DesktopSettings.FilePath(app.Config);
-        var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(path));
-        json["PersistentApplicationState"] = Newtonsoft.Json.Linq.JToken.Parse(older);
-        File.WriteAllText(path, json.ToString());
+        var config = new CoreConfiguration { ApplicationDataDirectory = Path.Combine(StartedProgram.Home, "older-" + Guid.NewGuid()) };
+        Directory.CreateDirectory(config.ApplicationDataDirectory);
+        File.WriteAllText(DesktopSettings.FilePath(config), $$"""
+            {"PersistentApplicationState":[{"X":40,"Y":40,"Width":900,"Height":700,"IsMaximized":false,"SelectedTabIndex":5,
+              "TabStates":[{"BrainId":"{{brainId}}","ActiveThoughtId":"{{Guid.NewGuid()}}"},{"IsBrainsListPageTab":true}]}]}
+            """);
 
-        var stored = Assert.Single(ElectronPersistentApplicationState.LoadStoredWindowStates(app.Config));
+        var stored = Assert.Single(ElectronPersistentApplicationState.LoadStoredWindowStates(config));
         Assert.False(stored.IsAlwaysOnTop);
-        var tabs = await app.OpenNewWindowAsync("/brains");
-        await app.State.RestoreTabsIntoWindowAsync(tabs.WindowId, stored);
+        await using var window = await OpenWindowAsync("/brains");
+        await Get<ElectronPersistentApplicationState>(program).RestoreTabsIntoWindowAsync(window.Id, stored);
 
-        Assert.Equal(2, tabs.Tabs.Count);
-        Assert.Equal(app.Brain.Id, tabs.Tabs[0].BrainId);
-        Assert.Equal(stored.TabStates[0].ActiveThoughtId, tabs.Tabs[0].TabState.ActiveThoughtId);
-        Assert.Equal(tabs.Tabs[1].Id, tabs.ActiveTabId);
+        var tabs = window.Tabs.Tabs;
+        Assert.Equal(2, tabs.Count);
+        Assert.Equal(brainId, tabs[0].BrainId);
+        Assert.Equal(stored.TabStates[0].ActiveThoughtId, tabs[0].TabState.ActiveThoughtId);
+        Assert.Equal(tabs[1].Id, window.Tabs.ActiveTabId);
     }
 
     [Fact]
     public async Task AWindowStoredOffEveryDisplayOpensOnThePrimaryDisplay()
     {
+        await Loaded.Value;
         var before = Electron.WindowManager.BrowserWindows.Select(w => w.Id).ToHashSet();
         var states = new[] { (0, 0, 800, 600), (5000, -3000, 1200, 800), (300, 200, 1000, 700) }
             .Select(b => new PersistentWindowState
             {
                 X = b.Item1, Y = b.Item2, Width = b.Item3, Height = b.Item4,
-                TabStates = { new VulcanShared.PersistentTabState { IsBrainsListPageTab = true } },
+                TabStates = { new PersistentTabState { IsBrainsListPageTab = true } },
             }).ToList();
+        try
+        {
+            await ElectronWindowManager.RestoreAccountWindowsAsync(states, 0);
 
-        await ElectronWindowManager.RestoreAccountWindowsAsync(states, 0);
-
-        var opened = Electron.WindowManager.BrowserWindows.Where(w => !before.Contains(w.Id)).OrderBy(w => w.Id).ToList();
-        Assert.Equal(2, opened.Count);
-        var area = (await Electron.Screen.GetPrimaryDisplayAsync()).WorkArea;
-        var moved = opened[0].Bounds;
-        Assert.InRange(moved.X, area.X, area.X + area.Width - moved.Width);
-        Assert.InRange(moved.Y, area.Y, area.Y + area.Height - moved.Height);
-        Assert.Equal((300, 200, 1000, 700), (opened[1].Bounds.X, opened[1].Bounds.Y, opened[1].Bounds.Width, opened[1].Bounds.Height));
+            var opened = Electron.WindowManager.BrowserWindows.Where(w => !before.Contains(w.Id)).OrderBy(w => w.Id).ToList();
+            Assert.Equal(2, opened.Count);
+            var area = (await Electron.Screen.GetPrimaryDisplayAsync()).WorkArea;
+            var moved = opened[0].Bounds;
+            Assert.InRange(moved.X, area.X, area.X + area.Width - moved.Width);
+            Assert.InRange(moved.Y, area.Y, area.Y + area.Height - moved.Height);
+            Assert.Equal((300, 200, 1000, 700), (opened[1].Bounds.X, opened[1].Bounds.Y, opened[1].Bounds.Width, opened[1].Bounds.Height));
+        }
+        finally
+        {
+            await CloseWindowsOpenedSince(before);
+        }
     }
 
     [Fact]
-    public async Task NativeWindowEventsReachTheAppAndTheFocusedWindowGoesFullScreen()
+    public async Task NativeWindowEventsReachTheAppAndACloseIsApprovedOnceWritesSettle()
     {
-        var tabs = await app.OpenNewWindowAsync(BrainRoute);
-        var window = Electron.WindowManager.BrowserWindows.Single(w => w.Id == tabs.WindowId);
+        var program = await Loaded.Value;
+        await using var window = await OpenWindowAsync("/brains");
         var messages = new List<CircuitMessage>();
-        var bus = app.Services.GetRequiredService<CircuitMessageBus>();
-        bus.OnMessage += (_, m) => { lock (messages) messages.Add(m); };
+        Get<CircuitMessageBus>(program).OnMessage += (_, m) => { lock (messages) messages.Add(m); };
 
-        app.FirstWindow.Focus();
-        window.Focus();
+        FirstWindow.Focus();
+        window.Window.Focus();
         Assert.Equal(window.Id, ElectronWindowManager.LastFocusedWindowId);
         lock (messages)
-            Assert.Contains(messages, m => m.MessageType == "window-focused" && m.WindowId == window.Id && m.TargetTabId == tabs.ActiveTabId);
+            Assert.Contains(messages, m => m.MessageType == "window-focused" && m.WindowId == window.Id && m.TargetTabId == window.Tabs.ActiveTabId);
+        window.Window.Maximize();
+        Assert.True(Get<ElectronWindowControlActionService>(program).IsMaximized(window.Id));
 
-        window.Maximize();
-        Assert.True(app.Services.GetRequiredService<ElectronWindowControlActionService>().IsMaximized(window.Id));
+        window.Window.Close();
+        await WaitForAsync(() => Electron.HostHook.LastCalls.GetValueOrDefault("window-approveClose") is [var approved]
+            && approved.ToString() == $"{{\"windowId\":{window.Id}}}" ? approved : null);
+    }
 
-        app.Services.GetRequiredService<Venus.Services.IFullscreenService>().EnterFullScreen();
-        await WaitForAsync(() => window.IsFullScreen ? window : null);
-        Assert.True(app.Services.GetRequiredService<ElectronWindowStateService>().IsFullscreen(window.Id));
-        window.SetFullScreen(false);
-        Assert.False(app.Services.GetRequiredService<ElectronWindowStateService>().IsFullscreen(window.Id));
+    [Fact]
+    public async Task TheFocusedWindowGoesFullScreenAndIsPinnedOnTop()
+    {
+        var program = await Loaded.Value;
+        await using var window = await OpenWindowAsync("/brains");
+        window.Window.Focus();
+        var states = Get<ElectronWindowStateService>(program);
+
+        Get<Venus.Services.IFullscreenService>(program).EnterFullScreen();
+        await WaitForAsync(() => window.Window.IsFullScreen ? window : null);
+        Assert.True(states.IsFullscreen(window.Id));
+        window.Window.SetFullScreen(false);
+        Assert.False(states.IsFullscreen(window.Id));
+
+        await Get<ElectronDekuBridge>(program).ToggleAlwaysOnTopAsync();
+        Assert.True(window.Window.IsAlwaysOnTop);
+        Assert.True(states.IsAlwaysOnTop(window.Id));
     }
 
     [Fact]
     public async Task TheCursorIsTrackedOnTheScreenWhileRequested()
     {
-        var tabs = await app.OpenNewWindowAsync("/brains");
-        var window = Electron.WindowManager.BrowserWindows.Single(w => w.Id == tabs.WindowId);
-        window.Focus();
-        window.SetBounds(new ElectronNET.API.Entities.Rectangle { X = 0, Y = 0, Width = 400, Height = 300 });
-        var tracker = app.Services.GetRequiredService<Venus.Services.ICursorTracker>();
+        var program = await Loaded.Value;
+        await using var window = await OpenWindowAsync("/brains");
+        window.Window.Focus();
+        window.Window.SetBounds(new ElectronNET.API.Entities.Rectangle { X = 0, Y = 0, Width = 400, Height = 300 });
+        var tracker = Get<Venus.Services.ICursorTracker>(program);
         var moved = new TaskCompletionSource<Venus.Services.ICursorTracker.MouseMoveEventArgs>();
         tracker.OnCursorMove += (_, e) => moved.TrySetResult(e);
 
@@ -409,9 +337,9 @@ public class WindowsTests(WindowsFixture app)
         Assert.True(position.IsOutOfWindow);
     }
 
-    private static async Task<T> WaitForAsync<T>(Func<T> find) where T : class
+    internal static async Task<T> WaitForAsync<T>(Func<T?> find) where T : class
     {
-        for (var i = 0; i < 100; i++)
+        for (var i = 0; i < 200; i++)
         {
             if (find() is { } found)
                 return found;

@@ -15,7 +15,11 @@ public class VulcanInteractionManager : InteractionManager
 {
     private readonly IServiceProvider _services;
 
-    public VulcanInteractionManager(IServiceProvider serviceProvider) : base(serviceProvider) => _services = serviceProvider;
+    public VulcanInteractionManager(IServiceProvider serviceProvider) : base(serviceProvider)
+    {
+        _services = serviceProvider;
+        ActiveBrainDialogs = serviceProvider.GetService<ActiveBrainDialogs>();
+    }
 
     public IPageContext? PageContext { get; private set; }
     public ExtendedBrainInfo? SelectedRemoteBrain { get; private set; }
@@ -30,7 +34,8 @@ public class VulcanInteractionManager : InteractionManager
     public BrainContext? BrainContext => (PageContext as IBrainTabContext)?.BrainContext;
     public List<Thought> SelectedThoughts => InteractionContext?.SelectedThoughts ?? new();
     public FocusManager? FocusManager => _services.GetService<FocusManager>();
-    public ActiveBrainDialogs? ActiveBrainDialogs => _services.GetService<ActiveBrainDialogs>();
+    // Taken with the circuit: the app state asks for it after the circuit may have closed.
+    public ActiveBrainDialogs? ActiveBrainDialogs { get; }
     public GeneralBrainDialogs GeneralBrainDialogs => _services.GetRequiredService<GeneralBrainDialogs>();
     public IWindowTabManager? WindowTabManager => _services.GetService<IWindowTabManagerAccessor>()?.WindowTabManager;
 
