@@ -17,7 +17,7 @@ public class WebEmbedTests
         await window.Tabs.ActivateTabAsync(tab);
         // The tab's own view shows its page, and the note there renders the embed.
         var slot = window.Page.Program.Services.GetRequiredService<ElectronGlobalWebViewPoolManager>().GetSlotForTab(tab.Id);
-        await using var view = new ProgramWindow(window.Page.Program);
+        var view = new ProgramWindow(window.Page.Program);
         view.Show(new Uri(Electron.HostHook.Views[slot.BrowserViewId.ToString()].Url!).PathAndQuery);
         var embed = view.Services.GetRequiredService<IWebEmbedRenderer>();
         var navigated = new TaskCompletionSource<string>();
@@ -32,5 +32,6 @@ public class WebEmbedTests
 
         await window.Tabs.RemoveTabAsync(tab.Id);
         Assert.False(Electron.HostHook.Views.ContainsKey(native.Id));
+        await view.DisposeComponentsAsync();
     }
 }

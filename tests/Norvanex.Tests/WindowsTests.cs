@@ -65,7 +65,8 @@ public class WindowsTests
             window.Close();
             var manager = Get<ElectronWindowManager>(page.Program);
             await WaitForAsync(() => manager.GetWindowTabManager(window.Id) == null ? window : null);
-            await page.DisposeAsync();
+            // Its components go as the circuit does; disposing the context would dispose the program's singletons it holds.
+            await page.DisposeComponentsAsync();
             FirstWindow.Focus();
         }
     }
@@ -74,6 +75,9 @@ public class WindowsTests
     {
         var program = await Loaded.Value;
         var manager = Get<ElectronWindowManager>(program);
+        // A disposed ProgramWindow disposes the program's singletons it resolved (StartTests resolves them all),
+        // this one among them: listening again (a no-op while it listens) keeps new windows' native events coming.
+        Get<ElectronWindowEventService>(program).StartListening();
         var id = await manager.CreateNewWindowInternalAsync(null, null, null, null, route);
         var window = Electron.WindowManager.BrowserWindows.Single(w => w.Id == id);
         var page = new ProgramWindow(program);
@@ -176,7 +180,7 @@ public class WindowsTests
         // The spare window's page (DialogWindowHost) reports in once it has loaded, and takes the dialog.
         var spare = await WaitForAsync(() => Electron.WindowManager.BrowserWindows.LastOrDefault(w => !w.IsClosed
             && w.Url?.Contains("DialogWindowHost") == true && ElectronDialogWindowService.GetRequestIdShownIn(w.Id) == null));
-        await using var host = new ProgramWindow(owner.Page.Program);
+        var host = new ProgramWindow(owner.Page.Program);
         var shown = host.Show(PathOf(spare.Url));
         Assert.Same(request, await showing.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.NotNull(ElectronDialogWindowService.GetRequestIdShownIn(spare.Id));
@@ -185,6 +189,7 @@ public class WindowsTests
         shown.WaitForElement("button.close-content").Click();
         Assert.Equal("done", await request.Completion.WaitAsync(TimeSpan.FromSeconds(5)));
         await WaitForAsync(() => spare.IsClosed ? spare : null);
+        await host.DisposeComponentsAsync();
     }
 
     /// <summary>Dialog content that closes its host with its result.</summary>
@@ -315,6 +320,22 @@ public class WindowsTests
         await Get<ElectronDekuBridge>(program).ToggleAlwaysOnTopAsync();
         Assert.True(window.Window.IsAlwaysOnTop);
         Assert.True(states.IsAlwaysOnTop(window.Id));
+    }
+
+    [Fact]
+    public async Task ADraggedTabsIconIsHandedToTheHostInTheTitleBarColour()
+    {
+        await using var window = await OpenWindowAsync("/brains");
+        var feedback = (ElectronDragFeedbackService)window.Page.Services.GetRequiredService<IDragFeedbackWrapper>();
+
+        var image = await feedback.GetImagePathAsync(new Venus.Controls.AdvancedTabs.TabInfo { IconSource = "/img/brain.svg" });
+        Assert.Equal(ElectronWindowManager.BaseUrl + "/img/brain.svg", image);
+        await feedback.StartDragFeedbackAsync(image!);
+
+        var call = Electron.HostHook.LastCalls["dragFeedback-start"];
+        Assert.Equal(image, call[0]);
+        Assert.Matches("^#[0-9a-f]{6}", call[1].ToString());
+        Assert.False(feedback.IsActive); // a host without the floating window: the drag goes on without it
     }
 
     [Fact]
