@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Bunit;
 using ElectronNET.API;
 using Microsoft.AspNetCore.Components.Server.Circuits;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,33 +13,19 @@ using Xunit;
 
 namespace Norvanex.Tests;
 
-/// <summary>Collects log lines in memory, across reconfigurations of NLog.</summary>
-internal static class LogCapture
+/// <summary>The started program's log file, where Program says it is.</summary>
+internal static class ProgramLog
 {
-    private static readonly NLog.Targets.MemoryTarget Target = new("backend-tests") { Layout = "${logger} ${message}" };
-
-    static LogCapture()
-    {
-        TheBrain.Sys.Logging.LogManager.GetLogger("Norvanex.Tests");
-        NLog.LogManager.ConfigurationChanged += (_, e) => Attach(e.ActivatedConfiguration);
-        Attach(NLog.LogManager.Configuration);
-    }
-
-    private static void Attach(NLog.Config.LoggingConfiguration? config)
-    {
-        if (config == null || config.FindTargetByName("backend-tests") != null) return;
-        config.AddRuleForAllLevels(Target);
-        NLog.LogManager.ReconfigExistingLoggers();
-    }
-
-    public static void Begin() { } // runs the static constructor, which attaches the target
-
     public static async Task<bool> WaitForAsync(string text, int timeoutMs = 5000)
     {
-        for (var waited = 0; waited < timeoutMs; waited += 50)
+        var program = await StartedProgram.StartAsync();
+        var path = program.Services.GetRequiredService<TheBrain.Core.CoreConfiguration>().LogFilePath!;
+        for (var waited = 0; waited < timeoutMs; waited += 100)
         {
-            lock (Target) { if (Target.Logs.ToArray().Any(l => l.Contains(text))) return true; }
-            await Task.Delay(50);
+            NLog.LogManager.Flush();
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                if ((await reader.ReadToEndAsync()).Contains(text)) return true;
+            await Task.Delay(100);
         }
         return false;
     }
@@ -51,77 +38,56 @@ public class BackendTests
     [Fact]
     public async Task MemoryStatsAreLoggedPeriodicallyAndACaptureReportsItCouldNotRun()
     {
-        using var service = new MemoryDiagnosticsService();
-        LogCapture.Begin();
-        service.StartPeriodicStatsLogging();
+        var program = await StartedProgram.StartAsync();
+        var service = program.Services.GetRequiredService<MemoryDiagnosticsService>();
         var timer = (Timer)typeof(MemoryDiagnosticsService).GetField("_statsTimer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service)!;
-        timer.Change(0, Timeout.Infinite); // the 10 minute period, brought forward
-        Assert.True(await LogCapture.WaitForAsync("Memory stats (periodic): working set"));
+        timer.Change(TimeSpan.Zero, TimeSpan.FromMinutes(10)); // the program's 10 minute period, its next tick brought forward
+        Assert.True(await ProgramLog.WaitForAsync("Memory stats (periodic): working set"));
 
-        Assert.Null(await service.CaptureGCDumpAsync(Path.Combine(Path.GetTempPath(), "gcdump-" + Guid.NewGuid())));
-        Assert.True(await LogCapture.WaitForAsync("GCDump capture failed"));
+        var diagnostics = program.Services.GetRequiredService<Deku.Services.IMemoryDiagnosticsService>();
+        Assert.Null(await diagnostics.CaptureGCDumpAsync(Path.Combine(StartedProgram.Home, "gcdump-" + Guid.NewGuid())));
+        Assert.True(await ProgramLog.WaitForAsync("GCDump capture failed"));
         Assert.False(service.IsCapturing);
     }
 
     [Fact]
-    public void AToolbarOverlayRaisedInATabCircuitReachesTheWindowPageAndItsClickComesBack()
+    public async Task AToolbarOverlayShownInATabDimsItsWindowsToolbarAndAClickThereDismissesIt()
     {
-        // As Program registers them: one bus, and per circuit a context, a tab state and the overlay service.
-        var services = new ServiceCollection();
-        services.AddSingleton<CircuitMessageBus>();
-        services.AddScoped<ElectronCircuitContext>();
-        services.AddScoped<ICircuitContext>(sp => sp.GetRequiredService<ElectronCircuitContext>());
-        services.AddScoped(_ => new TabState(Guid.NewGuid(), Guid.Empty, null));
-        services.AddScoped<CrossCircuitOverlayService>();
-        services.AddScoped<ICrossCircuitOverlayService>(sp => sp.GetRequiredService<CrossCircuitOverlayService>());
-        services.AddScoped<CircuitHandler>(sp => sp.GetRequiredService<CrossCircuitOverlayService>());
-        using var provider = services.BuildServiceProvider();
-        var bus = provider.GetRequiredService<CircuitMessageBus>();
-        var toolbarSaw = new List<string>();
-        bus.OnMessage += (_, m) => { if (m.Source == CircuitMessageSource.WebPage && m.WindowId == 4) toolbarSaw.Add($"{m.MessageType} {m.Payload}"); };
-
-        using var tab = provider.CreateScope();
-        tab.ServiceProvider.GetRequiredService<ElectronCircuitContext>().Initialize(ElectronCircuitType.PoolView, 4, 1);
-        tab.ServiceProvider.GetRequiredService<TabState>().SetIsActiveTabFunc(() => true);
-        var overlays = tab.ServiceProvider.GetRequiredService<ICrossCircuitOverlayService>();
+        var windowId = Electron.WindowManager.BrowserWindows.First(w => w.Url != null).Id;
+        using var toolbar = await ProgramWindow.OpenAsync();
+        var page = toolbar.Show($"/window?windowId={windowId}");
+        using var tab = await ProgramWindow.OpenAsync();
+        tab.Services.GetRequiredService<ElectronCircuitContext>().Initialize(ElectronCircuitType.PoolView, windowId, 1);
+        tab.Services.GetRequiredService<TabState>().SetIsActiveTabFunc(() => true);
+        var overlays = tab.Services.GetRequiredService<ICrossCircuitOverlayService>();
         var clicked = new List<string>();
         overlays.OnToolbarOverlayClicked += (_, id) => clicked.Add(id);
 
-        overlays.NotifyOverlayShowing("dialog-1", isDismissible: true);
-        bus.Publish("toolbar-overlay-clicked", "dialog-1", 4, CircuitMessageSource.WindowPage);
-        bus.Publish("toolbar-overlay-clicked", "dialog-9", 5, CircuitMessageSource.WindowPage);
-        overlays.NotifyOverlayHiding("dialog-1");
+        overlays.NotifyOverlayShowing("dialog-" + windowId, isDismissible: true);
+        var overlay = page.WaitForElement("div.fixed.h-full");
+        overlay.Click();
+        Assert.Equal(new[] { "dialog-" + windowId }, clicked);
 
-        Assert.Equal(new[] { "overlay-showing dialog-1|1", "overlay-hiding dialog-1" }, toolbarSaw);
-        Assert.Equal(new[] { "dialog-1" }, clicked);
-    }
-
-    private sealed class KeyLocalizer : TheBrain.Sys.ILocalizer
-    {
-        public string this[string id] => id;
+        overlays.NotifyOverlayHiding("dialog-" + windowId);
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll("div.fixed.h-full")));
     }
 
     [Fact]
     public async Task SleepPausesWebEmbedPollingAndWakingResumesIt()
     {
-        // As Program joins them: the power monitor's suspend and resume drive the browser view manager.
-        using var windowEvents = new ElectronWindowEventService();
-        windowEvents.StartListening();
-        using var power = new ElectronPowerMonitorService(windowEvents);
-        using var views = new ElectronBrowserViewManager(new KeyLocalizer());
-        power.OnSuspending += () => views.Suspend();
-        power.OnResuming += () => views.Resume();
-        power.Start();
+        var program = await StartedProgram.StartAsync();
+        var views = program.Services.GetRequiredService<ElectronBrowserViewManager>();
         var polls = 0;
-        HostHook.Handle("webembed-createBrowserView", _ => new { success = true });
         HostHook.Handle("webembed-pollNavigationEvents", _ => { Interlocked.Increment(ref polls); return new { success = true }; });
+        var tab = Guid.NewGuid();
         try
         {
-            await views.CreateBrowserViewAsync("https://example.org", 1);
+            await views.CreateBrowserViewAsync("https://example.org", 1, tab);
             await Task.Delay(700);
             Assert.True(polls > 0);
 
             Electron.PowerMonitor.Emit("suspend");
+            Assert.True(program.Services.GetRequiredService<ElectronPowerMonitorService>().IsSuspended);
             await Task.Delay(600); // a poll under way ends
             var asleep = polls;
             await Task.Delay(1500);
@@ -133,8 +99,8 @@ public class BackendTests
         }
         finally
         {
-            HostHook.Handle("webembed-createBrowserView", null);
             HostHook.Handle("webembed-pollNavigationEvents", null);
+            await views.DestroyViewsForParentTabAsync(tab);
         }
     }
 
@@ -153,16 +119,10 @@ public class BackendTests
     [Fact]
     public async Task EvictionWaitsOutSuspendGivesAResumeGraceThenTerminatesTheStillDisconnected()
     {
-        LogCapture.Begin();
-        var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder();
-        builder.Services.AddServerSideBlazor();
-        await using var app = builder.Build();
-        var provider = app.Services;
-        using var windowEvents = new ElectronWindowEventService();
-        windowEvents.StartListening();
-        using var power = new ElectronPowerMonitorService(windowEvents);
-        power.Start();
-        using var eviction = new CircuitEvictionService(provider, power);
+        // Nothing in the program makes or starts the eviction service (job 60): it runs here on the program's circuits and power monitor.
+        var program = await StartedProgram.StartAsync();
+        var power = program.Services.GetRequiredService<ElectronPowerMonitorService>();
+        using var eviction = new CircuitEvictionService(program.Services, power);
         eviction.Start();
         var tracked = (IDictionary)typeof(CircuitEvictionService).GetField("circuits", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(eviction)!;
         DateTime? Deadline(string id) => (DateTime?)tracked[id]!.GetType().GetField("DisconnectDeadlineUtc")!.GetValue(tracked[id]);
@@ -192,7 +152,7 @@ public class BackendTests
         Sweep();
         Assert.False(tracked.Contains("away"));
         Assert.True(tracked.Contains("back"));
-        Assert.True(await LogCapture.WaitForAsync("Terminating circuit disconnected past grace: id=away"));
+        Assert.True(await ProgramLog.WaitForAsync("Terminating circuit disconnected past grace: id=away"));
     }
 
     [Fact]

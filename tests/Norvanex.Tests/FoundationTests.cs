@@ -1,4 +1,8 @@
+using System.Reflection;
+using ElectronNET.API;
+using Microsoft.Extensions.DependencyInjection;
 using Norvanex.Services;
+using TheBrain.Core;
 using TheBrain.Sys.Logging;
 using Venus;
 using Xunit;
@@ -8,22 +12,21 @@ namespace Norvanex.Tests;
 public class FoundationTests
 {
     [Fact]
-    public void RendererErrorsAndStallsAreWrittenToTheLog()
+    public async Task RendererErrorsAndStallsAreWrittenToTheProgramsLog()
     {
-        var directory = Path.Combine(Path.GetTempPath(), "norvanex-log-" + Guid.NewGuid());
-        LogManager.SetLogOutputDirectory(directory);
+        var program = await StartedProgram.StartAsync();
+        Assert.Equal(Path.Combine(program.Services.GetRequiredService<CoreConfiguration>().ApplicationDataDirectory, "Logs"), LogManager.LogOutputDirectory);
+        var id = Guid.NewGuid();
 
-        RendererErrorLog.LogJsError("""{"type":"error","message":"boom","location":"/window","repeats":3,"source":"app.js","lineno":7,"colno":2}""");
-        RendererStallLog.LogRendererStall("""{"message":"Renderer stalled 5s","lines":["at a"],"suppressed":2}""");
-        RendererErrorLog.LogJsError("not json");
-        NLog.LogManager.Flush();
+        RendererErrorLog.LogJsError($$"""{"type":"error","message":"boom {{id}}","location":"/window","repeats":3,"source":"app.js","lineno":7,"colno":2}""");
+        RendererStallLog.LogRendererStall($$"""{"message":"Renderer stalled {{id}}","lines":["at a"],"suppressed":2}""");
+        RendererErrorLog.LogJsError($"not json {id}");
 
-        var text = File.ReadAllText(Path.Combine(directory, "Norvanex.log"));
-        Assert.Contains("Renderer error: boom (repeated 3x since last report)", text);
-        Assert.Contains("source=app.js:7:2", text);
-        Assert.Contains("Renderer stalled 5s\n  at a", text.Replace("\r", ""));
-        Assert.Contains("(2 earlier stall(s) not reported: rate limit)", text);
-        Assert.Contains("Renderer error (unparsed): not json", text);
+        Assert.True(await ProgramLog.WaitForAsync($"Renderer error: boom {id} (repeated 3x since last report)"));
+        Assert.True(await ProgramLog.WaitForAsync("source=app.js:7:2"));
+        Assert.True(await ProgramLog.WaitForAsync($"Renderer stalled {id}{Environment.NewLine}  at a"));
+        Assert.True(await ProgramLog.WaitForAsync("(2 earlier stall(s) not reported: rate limit)"));
+        Assert.True(await ProgramLog.WaitForAsync($"Renderer error (unparsed): not json {id}"));
     }
 
     [Fact]
@@ -55,45 +58,45 @@ public class FoundationTests
 public class StartupFoundationTests
 {
     [Fact]
-    public void ADevelopmentRunKeepsItsDataApart()
+    public async Task ADevelopmentRunKeepsItsDataApartOnPortsOfItsOwn()
     {
-        Assert.True(DevelopmentIsolation.IsDevelopmentRun);
+        var program = await StartedProgram.StartAsync();
+        var config = program.Services.GetRequiredService<CoreConfiguration>();
         Assert.True(DevelopmentIsolation.IsIsolated);
-        Assert.Equal("WelreLio Dev", DevelopmentIsolation.AppName);
-        // The profile is read once, at the first use; other tests' fixtures change HOME afterwards.
-        var root = DevelopmentIsolation.RootDirectory;
-        Assert.Equal("WelreLioDev", Path.GetFileName(root));
-        Assert.Equal(Path.Combine(root, "AppData"), DevelopmentIsolation.ApplicationDataDirectory);
-        Assert.Equal(Path.Combine(root, "Brains"), DevelopmentIsolation.BrainDataDirectory);
-    }
+        Assert.Equal("WelreLioDev", Path.GetFileName(DevelopmentIsolation.RootDirectory));
+        Assert.Equal(DevelopmentIsolation.ApplicationDataDirectory, config.ApplicationDataDirectory);
+        Assert.Equal(DevelopmentIsolation.BrainDataDirectory, config.BrainDataDirectory);
+        Assert.Equal("WelreLio Dev", Electron.App.Name);
+        Assert.IsType<IsolatedLocalFileAssociations>(program.Services.GetRequiredService<VulcanShared.Pages.ContentWindow.ILocalFileAssociations>());
 
-    [Fact]
-    public void APortInUseIsSkipped()
-    {
-        // A development run prefers the build's web port plus ten (8001 + 10); it steps by two past a taken port.
-        using var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 8011);
-        try { taken.Start(); } catch (System.Net.Sockets.SocketException) { } // already taken by another run: as good
-        ElectronPortSelector.SeedWebPort();
-        Assert.NotEqual(8011, ElectronNET.ElectronNetRuntime.AspNetWebPort);
-        Assert.True(ElectronNET.ElectronNetRuntime.AspNetWebPort > 8011);
-        Assert.True(ElectronNET.ElectronNetRuntime.AspNetWebPort % 2 == 1);
-
-        ElectronPortSelector.SeedSocketPortForDotnetFirstLaunch();
-        Assert.NotNull(ElectronNET.ElectronNetRuntime.ElectronSocketPort);
-        Assert.NotEqual(ElectronNET.ElectronNetRuntime.AspNetWebPort, ElectronNET.ElectronNetRuntime.ElectronSocketPort);
+        // The build's ports (web 8001, socket 8000) shifted by ten, and past any port in use: the program listens on its web port.
+        var webPort = ElectronNET.ElectronNetRuntime.AspNetWebPort;
+        var socketPort = ElectronNET.ElectronNetRuntime.ElectronSocketPort!.Value;
+        Assert.True(webPort >= 8011 && webPort % 2 == 1 && socketPort >= 8010 && socketPort != webPort);
+        Assert.Equal(webPort, program.Http.BaseAddress!.Port);
+        var findFreePort = typeof(ElectronPortSelector).GetMethod("FindFreePort", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Assert.NotEqual(webPort, (int)findFreePort.Invoke(null, [webPort, 2, null])!); // the port the program holds is passed by
     }
 
     [Fact]
     public async Task AProxySettingIsHandedToTheHost()
     {
-        var settings = new TheBrain.Client.CoreSettings { UseProxy = true, ProxyAddress = "proxy.local", ProxyPort = "3128", ProxyAuthenticationRequired = true, ProxyUsername = "me", ProxyPassword = "pw" };
-        await ElectronProxyService.ApplyProxyConfigurationAsync(settings);
-        var config = System.Text.Json.JsonDocument.Parse((string)ElectronNET.API.Electron.HostHook.LastCalls["proxy-configure"][0]).RootElement;
-        Assert.Equal("""{"enabled":true,"address":"proxy.local","port":"3128","authenticationRequired":true,"username":"me","password":"pw"}""", config.GetRawText());
-
-        await ElectronProxyService.ApplyProxyConfigurationAsync(new TheBrain.Client.CoreSettings { ProxyAddress = "ignored", ProxyUsername = "me" });
-        config = System.Text.Json.JsonDocument.Parse((string)ElectronNET.API.Electron.HostHook.LastCalls["proxy-configure"][0]).RootElement;
-        Assert.Equal("""{"enabled":false,"address":null,"port":null,"authenticationRequired":false,"username":null,"password":null}""", config.GetRawText());
+        var program = await StartedProgram.StartAsync();
+        var settings = program.Services.GetRequiredService<TheBrain.Client.CoreSettings>();
+        var bridge = program.Services.GetRequiredService<ElectronDekuBridge>();
+        string Configured() => System.Text.Json.JsonDocument.Parse((string)Electron.HostHook.LastCalls["proxy-configure"][0]).RootElement.GetRawText();
+        Assert.Equal("""{"enabled":false,"address":null,"port":null,"authenticationRequired":false,"username":null,"password":null}""", Configured()); // at start-up
+        try
+        {
+            (settings.UseProxy, settings.ProxyAddress, settings.ProxyPort, settings.ProxyAuthenticationRequired, settings.ProxyUsername, settings.ProxyPassword) = (true, "proxy.local", "3128", true, "me", "pw");
+            await bridge.ApplyProxySettingsAsync();
+            Assert.Equal("""{"enabled":true,"address":"proxy.local","port":"3128","authenticationRequired":true,"username":"me","password":"pw"}""", Configured());
+        }
+        finally
+        {
+            (settings.UseProxy, settings.ProxyAddress, settings.ProxyPort, settings.ProxyAuthenticationRequired, settings.ProxyUsername, settings.ProxyPassword) = (false, null, null, false, null, null);
+            await bridge.ApplyProxySettingsAsync();
+        }
     }
 
     [Fact]

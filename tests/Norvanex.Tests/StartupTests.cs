@@ -11,7 +11,8 @@ using Xunit;
 
 namespace Norvanex.Tests;
 
-/// <summary>The backend's start and exit (jobs 4 and 5), with the services joined as Program registers them.</summary>
+/// <summary>The backend's start (job 4) in the started program; its exit and stop (jobs 4 and 5) on backends of their own,
+/// joined as Program registers them, as a test must not stop the shared program.</summary>
 public class StartupTests : IDisposable
 {
     private static ServiceProvider Backend(string dataDirectory)
@@ -32,10 +33,21 @@ public class StartupTests : IDisposable
         return services.BuildServiceProvider();
     }
 
+    private static readonly PropertyInfo AppLifetime = typeof(ElectronNET.API.App).GetProperty("Lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
+    private readonly object? _programLifetime = AppLifetime.GetValue(Electron.App);
+
     static StartupTests()
     {
         // The exit sequence's 10 s watchdog would end the test host: count the force exit as started.
         typeof(ElectronShutdownGuard).GetField("_forceExitStarted", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, 1);
+    }
+
+    /// <summary>The quit and exit of these backends must not reach the shared program: while they run, the Electron
+    /// stand-in's app counts as quitting already (no will-quit to the program) and its exit stops no host.</summary>
+    public StartupTests()
+    {
+        AppLifetime.SetValue(Electron.App, null);
+        Electron.App.GetType().GetProperty("QuitRequested")!.SetValue(Electron.App, true);
     }
 
     /// <summary>Leaves the process-wide quit state as it found it, for the tests after these.</summary>
@@ -46,25 +58,39 @@ public class StartupTests : IDisposable
         foreach (var name in new[] { "QuitRequested", "RelaunchRequested" })
             Electron.App.GetType().GetProperty(name)!.SetValue(Electron.App, false);
         Electron.App.GetType().GetProperty("ExitCode")!.SetValue(Electron.App, null);
+        AppLifetime.SetValue(Electron.App, _programLifetime);
     }
 
     [Fact]
-    public async Task BackendStartsRefusesASecondInstanceExitsAndTheSecondThenRelaunches()
+    public async Task TheStartedProgramHoldsItsDataAndASecondBackendOnItIsRefused()
     {
-        var data = Path.Combine(Path.GetTempPath(), "norvanex-start-" + Guid.NewGuid());
-        using var first = Backend(data);
-        var startup = first.GetRequiredService<ElectronStartup>();
-        Assert.True(await startup.StartAsync());
+        var program = await StartedProgram.StartAsync();
+        var startup = program.Services.GetRequiredService<ElectronStartup>();
         Assert.True(startup.IsStartedSuccessfully && startup.IsStartupFinished && !startup.NeedsHelpToStart);
+        var config = program.Services.GetRequiredService<CoreConfiguration>();
+        Assert.True(File.Exists(Path.Combine(config.ApplicationDataDirectory, "System", "running")));
 
-        using var secondBackend = Backend(data);
-        var second = secondBackend.GetRequiredService<ElectronStartup>();
+        var platform = program.Services.GetRequiredService<BackendPlatformInfo>();
+        var second = new ElectronStartup(new DekuStartup(config, platform), platform, null!, null!,
+            program.Services.GetRequiredService<KillSwitchClientService>(), program.Services.GetRequiredService<ChannelAccessClientService>());
         var finished = new TaskCompletionSource();
         second.OnStartupFinished += (_, _) => finished.TrySetResult();
         Assert.False(await second.StartAsync());
         await finished.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.True(second.AnotherInstanceIsRunning && second.NeedsHelpToStart && !second.IsStartedSuccessfully);
-        Assert.False(await second.StartAsync()); // still blocked
+        Assert.False(await second.StartAsync()); // still blocked while the program runs
+    }
+
+    [Fact]
+    public async Task AnExitReleasesTheDataAndARefusedSecondBackendThenRelaunches()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "norvanex-start-" + Guid.NewGuid());
+        using var first = Backend(data);
+        var startup = first.GetRequiredService<ElectronStartup>();
+        Assert.True(await startup.StartAsync());
+        using var secondBackend = Backend(data);
+        var second = secondBackend.GetRequiredService<ElectronStartup>();
+        Assert.False(await second.StartAsync());
 
         Assert.True(await startup.ExitApplicationAsync(true, true));
         Assert.False(File.Exists(Path.Combine(data, "System", "running")));
