@@ -16,15 +16,23 @@ namespace Norvanex.Tests;
 /// <summary>The started program's log file, where Program says it is.</summary>
 internal static class ProgramLog
 {
-    public static async Task<bool> WaitForAsync(string text, int timeoutMs = 5000)
+    public static async Task<string> ReadAsync()
     {
         var program = await StartedProgram.StartAsync();
+        NLog.LogManager.Flush();
         var path = program.Services.GetRequiredService<TheBrain.Core.CoreConfiguration>().LogFilePath!;
+        using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+        return await reader.ReadToEndAsync();
+    }
+
+    public static int Count(string log, string text) => log.Split(text).Length - 1;
+
+    /// <summary>Whether the log comes to hold the text (at least <paramref name="times"/> times) within the time.</summary>
+    public static async Task<bool> WaitForAsync(string text, int timeoutMs = 5000, int times = 1)
+    {
         for (var waited = 0; waited < timeoutMs; waited += 100)
         {
-            NLog.LogManager.Flush();
-            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
-                if ((await reader.ReadToEndAsync()).Contains(text)) return true;
+            if (Count(await ReadAsync(), text) >= times) return true;
             await Task.Delay(100);
         }
         return false;

@@ -1,4 +1,5 @@
 using System.Reflection;
+using Bunit;
 using ElectronNET.API;
 using Microsoft.Extensions.DependencyInjection;
 using Norvanex.Services;
@@ -11,24 +12,6 @@ namespace Norvanex.Tests;
 
 public class FoundationTests
 {
-    [Fact]
-    public async Task RendererErrorsAndStallsAreWrittenToTheProgramsLog()
-    {
-        var program = await StartedProgram.StartAsync();
-        Assert.Equal(Path.Combine(program.Services.GetRequiredService<CoreConfiguration>().ApplicationDataDirectory, "Logs"), LogManager.LogOutputDirectory);
-        var id = Guid.NewGuid();
-
-        RendererErrorLog.LogJsError($$"""{"type":"error","message":"boom {{id}}","location":"/window","repeats":3,"source":"app.js","lineno":7,"colno":2}""");
-        RendererStallLog.LogRendererStall($$"""{"message":"Renderer stalled {{id}}","lines":["at a"],"suppressed":2}""");
-        RendererErrorLog.LogJsError($"not json {id}");
-
-        Assert.True(await ProgramLog.WaitForAsync($"Renderer error: boom {id} (repeated 3x since last report)"));
-        Assert.True(await ProgramLog.WaitForAsync("source=app.js:7:2"));
-        Assert.True(await ProgramLog.WaitForAsync($"Renderer stalled {id}{Environment.NewLine}  at a"));
-        Assert.True(await ProgramLog.WaitForAsync("(2 earlier stall(s) not reported: rate limit)"));
-        Assert.True(await ProgramLog.WaitForAsync($"Renderer error (unparsed): not json {id}"));
-    }
-
     [Fact]
     public void AcceleratorsTakeElectronsModifierOrderAndKeyNames()
     {
@@ -97,6 +80,39 @@ public class StartupFoundationTests
             (settings.UseProxy, settings.ProxyAddress, settings.ProxyPort, settings.ProxyAuthenticationRequired, settings.ProxyUsername, settings.ProxyPassword) = (false, null, null, false, null, null);
             await bridge.ApplyProxySettingsAsync();
         }
+    }
+
+    [Fact]
+    public async Task RendererErrorsStallsAndBrainOpenTimingAreWrittenToTheProgramsLog()
+    {
+        var program = await StartedProgram.StartAsync();
+        Assert.Equal(Path.Combine(program.Services.GetRequiredService<CoreConfiguration>().ApplicationDataDirectory, "Logs"), LogManager.LogOutputDirectory);
+        var id = Guid.NewGuid();
+
+        RendererErrorLog.LogJsError($$"""{"type":"error","message":"boom {{id}}","location":"/window","repeats":3,"source":"app.js","lineno":7,"colno":2}""");
+        RendererStallLog.LogRendererStall($$"""{"message":"Renderer stalled {{id}}","lines":["at a"],"suppressed":2}""");
+        RendererErrorLog.LogJsError($"not json {id}");
+
+        Assert.True(await ProgramLog.WaitForAsync($"Renderer error: boom {id} (repeated 3x since last report)"));
+        Assert.True(await ProgramLog.WaitForAsync("source=app.js:7:2"));
+        Assert.True(await ProgramLog.WaitForAsync($"Renderer stalled {id}{Environment.NewLine}  at a"));
+        Assert.True(await ProgramLog.WaitForAsync("(2 earlier stall(s) not reported: rate limit)"));
+        Assert.True(await ProgramLog.WaitForAsync($"Renderer error (unparsed): not json {id}"));
+
+        // A brain opened from the brains list of a window's tab, as the window's view shows it.
+        using var window = await ProgramWindow.OpenAsync();
+        var windowId = Electron.WindowManager.BrowserWindows.First(w => w.Url != null).Id;
+        var name = "Timed " + id;
+        await program.Services.GetRequiredService<TheBrain.Client.BrainStore>().CreateBrainAsync(program.Services.GetRequiredService<VulcanShared.Model.VulcanClientInfo>().UserId, name);
+        var tab = await program.Services.GetRequiredService<ElectronWindowManager>().GetOrCreateWindowTabManager(windowId, window.Services).CreateBrainsTabAsync(true);
+        window.Services.GetRequiredService<TheBrain.Client.TabState>().SetProxyTabState(tab.TabState);
+        window.Services.GetRequiredService<ElectronCircuitContext>().Initialize(ElectronCircuitType.PoolView, windowId, 1);
+        var list = window.Show("/brains");
+        const string Timing = "BRAIN_OPEN_TIMING plex-render-complete approach=in-place elapsedMs=";
+        var opened = ProgramLog.Count(await ProgramLog.ReadAsync(), Timing);
+        list.WaitForElements("a.brain-name").Single(a => a.TextContent == name).Click();
+        Assert.True(await ProgramLog.WaitForAsync(Timing, times: opened + 1));
+        Assert.True(await ProgramLog.WaitForAsync("BRAIN_OPEN_TIMING setup-complete approach=in-place", times: opened + 1));
     }
 
     [Fact]

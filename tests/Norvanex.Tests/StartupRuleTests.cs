@@ -1,4 +1,7 @@
+using Deku.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
+using Norvanex.Services;
 using TheBrain.Client.KillSwitch;
 using TheBrain.Client.UpdateChannels;
 using TheBrain.Core;
@@ -16,6 +19,26 @@ public class StartupRuleTests
         Directory.CreateDirectory(Path.Combine(config.ApplicationDataDirectory, "System"));
         if (killSwitchJson != null) File.WriteAllText(Path.Combine(config.ApplicationDataDirectory, "System", "kill-switch.json"), killSwitchJson);
         return config;
+    }
+
+    [Fact]
+    public async Task TheStartedProgramHoldsItsDataAndASecondBackendOnItIsRefused()
+    {
+        var program = await StartedProgram.StartAsync();
+        var startup = program.Services.GetRequiredService<ElectronStartup>();
+        Assert.True(startup.IsStartedSuccessfully && startup.IsStartupFinished && !startup.NeedsHelpToStart);
+        var config = program.Services.GetRequiredService<CoreConfiguration>();
+        Assert.True(File.Exists(Path.Combine(config.ApplicationDataDirectory, "System", "running")));
+
+        var platform = program.Services.GetRequiredService<BackendPlatformInfo>();
+        var second = new ElectronStartup(new DekuStartup(config, platform), platform, null!, null!,
+            program.Services.GetRequiredService<KillSwitchClientService>(), program.Services.GetRequiredService<ChannelAccessClientService>());
+        var finished = new TaskCompletionSource();
+        second.OnStartupFinished += (_, _) => finished.TrySetResult();
+        Assert.False(await second.StartAsync());
+        await finished.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.True(second.AnotherInstanceIsRunning && second.NeedsHelpToStart && !second.IsStartedSuccessfully);
+        Assert.False(await second.StartAsync()); // still blocked while the program runs
     }
 
     [Fact]

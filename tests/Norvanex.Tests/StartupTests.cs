@@ -11,8 +11,8 @@ using Xunit;
 
 namespace Norvanex.Tests;
 
-/// <summary>The backend's start (job 4) in the started program; its exit and stop (jobs 4 and 5) on backends of their own,
-/// joined as Program registers them, as a test must not stop the shared program.</summary>
+/// <summary>The backend's exit and stop (jobs 4 and 5) on backends of their own, joined as Program registers them,
+/// as a test must not stop the shared program (its start: StartupRuleTests).</summary>
 public class StartupTests : IDisposable
 {
     private static ServiceProvider Backend(string dataDirectory)
@@ -59,26 +59,6 @@ public class StartupTests : IDisposable
             Electron.App.GetType().GetProperty(name)!.SetValue(Electron.App, false);
         Electron.App.GetType().GetProperty("ExitCode")!.SetValue(Electron.App, null);
         AppLifetime.SetValue(Electron.App, _programLifetime);
-    }
-
-    [Fact]
-    public async Task TheStartedProgramHoldsItsDataAndASecondBackendOnItIsRefused()
-    {
-        var program = await StartedProgram.StartAsync();
-        var startup = program.Services.GetRequiredService<ElectronStartup>();
-        Assert.True(startup.IsStartedSuccessfully && startup.IsStartupFinished && !startup.NeedsHelpToStart);
-        var config = program.Services.GetRequiredService<CoreConfiguration>();
-        Assert.True(File.Exists(Path.Combine(config.ApplicationDataDirectory, "System", "running")));
-
-        var platform = program.Services.GetRequiredService<BackendPlatformInfo>();
-        var second = new ElectronStartup(new DekuStartup(config, platform), platform, null!, null!,
-            program.Services.GetRequiredService<KillSwitchClientService>(), program.Services.GetRequiredService<ChannelAccessClientService>());
-        var finished = new TaskCompletionSource();
-        second.OnStartupFinished += (_, _) => finished.TrySetResult();
-        Assert.False(await second.StartAsync());
-        await finished.Task.WaitAsync(TimeSpan.FromSeconds(5));
-        Assert.True(second.AnotherInstanceIsRunning && second.NeedsHelpToStart && !second.IsStartedSuccessfully);
-        Assert.False(await second.StartAsync()); // still blocked while the program runs
     }
 
     [Fact]

@@ -30,7 +30,7 @@ public class VulcanInteractionManager : InteractionManager
     public BrainContext? BrainContext => (PageContext as IBrainTabContext)?.BrainContext;
     public List<Thought> SelectedThoughts => InteractionContext?.SelectedThoughts ?? new();
     public FocusManager? FocusManager => _services.GetService<FocusManager>();
-    public ActiveBrainDialogs? ActiveBrainDialogs => _services.GetService<ActiveBrainDialogs>();
+    public ActiveBrainDialogs? ActiveBrainDialogs { get; } = new();
     public GeneralBrainDialogs GeneralBrainDialogs => _services.GetRequiredService<GeneralBrainDialogs>();
     public IWindowTabManager? WindowTabManager => _services.GetService<IWindowTabManagerAccessor>()?.WindowTabManager;
 
