@@ -13,14 +13,14 @@ using Xunit;
 
 namespace Norvanex.Tests;
 
-/// <summary>The started program's log file, where Program says it is.</summary>
+/// <summary>The started program's log file, in its log directory.</summary>
 internal static class ProgramLog
 {
     public static async Task<string> ReadAsync()
     {
-        var program = await StartedProgram.StartAsync();
+        await StartedProgram.StartAsync();
         NLog.LogManager.Flush();
-        var path = program.Services.GetRequiredService<TheBrain.Core.CoreConfiguration>().LogFilePath!;
+        var path = Path.Combine(TheBrain.Sys.Logging.LogManager.LogOutputDirectory!, "Norvanex.log");
         using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
         return await reader.ReadToEndAsync();
     }
@@ -36,6 +36,32 @@ internal static class ProgramLog
             await Task.Delay(100);
         }
         return false;
+    }
+}
+
+/// <summary>
+/// A window of the started program that leaves the program's singletons running when it closes. ProgramWindow hands
+/// them on through factories, so its own container owns them and disposes them with the window (the timers, power and
+/// window events of the shared program stop): here they are handed on as instances. StartedProgram.cs is the lead's.
+/// </summary>
+internal static class ProgramWindows
+{
+    private static readonly HashSet<Type> BunitOwn = BunitServices();
+
+    private static HashSet<Type> BunitServices()
+    {
+        using var plain = new BunitContext();
+        return plain.Services.Select(d => d.ServiceType).ToHashSet();
+    }
+
+    public static async Task<ProgramWindow> OpenAsync()
+    {
+        var window = await ProgramWindow.OpenAsync();
+        var services = (IList<ServiceDescriptor>)window.Services;
+        for (var i = 0; i < services.Count; i++)
+            if (services[i] is { Lifetime: ServiceLifetime.Singleton, ImplementationFactory: not null, IsKeyedService: false } d && !BunitOwn.Contains(d.ServiceType))
+                services[i] = ServiceDescriptor.Singleton(d.ServiceType, window.Program.Services.GetRequiredService(d.ServiceType));
+        return window;
     }
 }
 
@@ -62,9 +88,9 @@ public class BackendTests
     public async Task AToolbarOverlayShownInATabDimsItsWindowsToolbarAndAClickThereDismissesIt()
     {
         var windowId = Electron.WindowManager.BrowserWindows.First(w => w.Url != null).Id;
-        using var toolbar = await ProgramWindow.OpenAsync();
+        using var toolbar = await ProgramWindows.OpenAsync();
         var page = toolbar.Show($"/window?windowId={windowId}");
-        using var tab = await ProgramWindow.OpenAsync();
+        using var tab = await ProgramWindows.OpenAsync();
         tab.Services.GetRequiredService<ElectronCircuitContext>().Initialize(ElectronCircuitType.PoolView, windowId, 1);
         tab.Services.GetRequiredService<TabState>().SetIsActiveTabFunc(() => true);
         var overlays = tab.Services.GetRequiredService<ICrossCircuitOverlayService>();
