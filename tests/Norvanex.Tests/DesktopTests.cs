@@ -299,7 +299,8 @@ public class DesktopTests
             finally { Environment.SetEnvironmentVariable("ELECTRON_STARTUP_METHOD", null); }
         }
 
-        protected override Assembly? Load(AssemblyName name) => name.Name is "Norvanex" or "Stubs"
+        // Its own NLog too: the copy's log set-up must not take over the running program's log.
+        protected override Assembly? Load(AssemblyName name) => name.Name is "Norvanex" or "Stubs" or "NLog"
             ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
 
         public object New(Type type, params object?[] args) => Activator.CreateInstance(_norvanex.GetType(type.FullName!)!, args)!;
