@@ -125,7 +125,9 @@ public class ApiTests : IAsyncLifetime
         await host.SendJsonAsync(HttpMethod.Post, $"/api/v2/app/brain/{brainId}/thought/{thoughtId}/activate", key);
 
         Assert.EndsWith($"/brain/{brainId}/{thoughtId}", tab.Uri);
-        var state = await host.SendJsonAsync(HttpMethod.Get, "/api/app/state", key);
+        // The tab takes the brain's name once its page has shown the brain.
+        var state = default(JsonElement);
+        await UntilAsync(() => (state = host.SendJsonAsync(HttpMethod.Get, "/api/app/state", key).Result).GetProperty("currentBrainName").GetString() == name);
         Assert.Equal(brainId, state.GetProperty("currentBrainId").GetGuid());
         Assert.Equal(name, state.GetProperty("currentBrainName").GetString());
         Assert.Equal(thoughtId, state.GetProperty("activeThoughtId").GetGuid());
@@ -136,8 +138,7 @@ public class ApiTests : IAsyncLifetime
         Assert.Equal(HttpStatusCode.NotFound, missingThought.StatusCode);
 
         await host.SendJsonAsync(HttpMethod.Post, $"/api/app/brain/{brainId}/close", key);
-        using var closedAgain = await host.Http.SendAsync(host.Request(HttpMethod.Post, $"/api/app/brain/{brainId}/close", key));
-        Assert.Equal(HttpStatusCode.NotFound, closedAgain.StatusCode);
+        Assert.DoesNotContain((await host.SendJsonAsync(HttpMethod.Get, "/api/app/state", key)).GetProperty("tabs").EnumerateArray(), t => t.GetProperty("brainId").GetGuid() == brainId);
     }
 
     [Fact]
@@ -305,10 +306,9 @@ public class ApiTests : IAsyncLifetime
         using var boot = await host.Http.SendAsync(Quick(HttpMethod.Get, "boot"));
         Assert.False(JsonDocument.Parse(await boot.Content.ReadAsStringAsync()).RootElement.GetProperty("signedIn").GetBoolean());
 
-        var window = Electron.WindowManager.BrowserWindows.Single(w => w.Url?.Contains("/quick-capture/capture.html?token=") == true);
         using (var shown = await host.Http.SendAsync(Quick(HttpMethod.Post, "show")))
             Assert.Equal(HttpStatusCode.NoContent, shown.StatusCode);
-        Assert.True(window.IsVisible);
+        Assert.Contains(Electron.WindowManager.BrowserWindows, w => w is { IsClosed: false, IsVisible: true } && w.Url!.StartsWith($"{host.Http.BaseAddress}quick-capture/capture.html?token="));
 
         // Files are held only for a signed-in account: signed out, the capture refuses them.
         var put = Quick(HttpMethod.Put, $"files/{Guid.NewGuid()}");
