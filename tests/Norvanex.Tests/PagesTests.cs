@@ -106,8 +106,11 @@ public class PagesTests
     public async Task LightweightRouteRendersTheRegisteredComponentForItsWindow()
     {
         using var window = await ProgramWindow.OpenAsync();
-        var page = window.Show("/lightweight?windowId=4&component=DialogWindowHost");
-        Assert.NotNull(page.FindComponent<Norvanex.Components.DialogWindowHost>()); // Program registers it
+        Assert.True(LightweightComponentRegistry.IsRegistered(nameof(Norvanex.Components.DialogWindowHost))); // Program registers it
+        // A component of its own: a shown DialogWindowHost would offer itself to the program as its spare dialog window.
+        LightweightComponentRegistry.Register<Norvanex.Components.LightweightTestComponent>();
+        var page = window.Show("/lightweight?windowId=4&component=LightweightTestComponent");
+        Assert.NotNull(page.FindComponent<Norvanex.Components.LightweightTestComponent>());
         Assert.True(window.Services.GetRequiredService<ElectronCircuitContext>().IsLightweight);
         Assert.Contains("Component 'Nope' not found", window.Show("/lightweight?windowId=4&component=Nope").Markup);
     }
