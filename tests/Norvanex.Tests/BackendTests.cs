@@ -20,7 +20,7 @@ internal static class ProgramLog
     {
         await StartedProgram.StartAsync();
         NLog.LogManager.Flush();
-        var path = Path.Combine(TheBrain.Sys.Logging.LogManager.LogOutputDirectory!, "Norvanex.log");
+        var path = Path.Combine(TheBrain.Sys.Logging.LogManager.LogOutputDirectory!, "Output.log");
         using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
         return await reader.ReadToEndAsync();
     }

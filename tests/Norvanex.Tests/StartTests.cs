@@ -143,7 +143,7 @@ public class StartedProgramTests
         }
         await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Equal(0, process.ExitCode);
-        Assert.Contains("EXITING THEBRAIN", File.ReadAllText(Path.Combine(appData, "Logs", "Norvanex.log")));
+        Assert.Contains("EXITING THEBRAIN", File.ReadAllText(Path.Combine(appData, "Logs", "Output.log")));
     }
 }
 

@@ -100,7 +100,7 @@ public static class LogManager
         {
             config.AddRuleForAllLevels(new FileTarget("file")
             {
-                FileName = Path.Combine(LogOutputDirectory, "Norvanex.log"),
+                FileName = Path.Combine(LogOutputDirectory, "Output.log"),
                 Layout = layout
             });
         }
