@@ -137,6 +137,9 @@ public class ApiTests : IAsyncLifetime
         using var missingThought = await host.Http.SendAsync(host.Request(HttpMethod.Post, $"/api/app/brain/{brainId}/thought/{Guid.NewGuid()}/activate", key));
         Assert.Equal(HttpStatusCode.NotFound, missingThought.StatusCode);
 
+        // Another brain opens in a tab of its own, so closing this brain's tab leaves the window a tab (closing its last tab closes it).
+        await host.SendJsonAsync(HttpMethod.Post, $"/api/app/brain/{(await BrainWithThoughtAsync("Other " + Guid.NewGuid())).Brain}/open", key);
+        await ShowActiveTabAsync();
         await host.SendJsonAsync(HttpMethod.Post, $"/api/app/brain/{brainId}/close", key);
         Assert.DoesNotContain((await host.SendJsonAsync(HttpMethod.Get, "/api/app/state", key)).GetProperty("tabs").EnumerateArray(), t => t.GetProperty("brainId").GetGuid() == brainId);
     }
