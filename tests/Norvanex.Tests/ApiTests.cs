@@ -15,12 +15,6 @@ namespace Norvanex.Tests;
 /// Makes the started program's scratch HOME before any test starts it: while the folder is missing .NET reads the
 /// user profile as "", and the program's data directories would land in the working directory.
 /// </summary>
-internal static class ScratchHome
-{
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void Create() => Directory.CreateDirectory(StartedProgram.Home);
-}
-
 /// <summary>The local API, MCP, E2E, file and quick-capture endpoints of the started program.</summary>
 public class ApiTests : IAsyncLifetime
 {

@@ -30,6 +30,10 @@ public sealed class StartedProgram : IObserver<DiagnosticListener>, IObserver<Ke
     public LocalOrionClientSettings Keys => (LocalOrionClientSettings)Services.GetRequiredService<Orion.Shared.Middleware.IOrionClientSettings>();
     public string LocalUserKey => Keys.GetApiKey(TheBrain.Client.Model.Account.LOCAL_USER_ID);
 
+    /// <summary>The test process's HOME from its first line on: what is read from it once (the development data folder) is in scratch.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UseScratchHome() => Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Home).FullName);
+
     /// <summary>The running program, started by the first test that asks for it.</summary>
     public static async Task<StartedProgram> StartAsync()
     {
