@@ -39,32 +39,6 @@ internal static class ProgramLog
     }
 }
 
-/// <summary>
-/// A window of the started program that leaves the program's singletons running when it closes. ProgramWindow hands
-/// them on through factories, so its own container owns them and disposes them with the window (the timers, power and
-/// window events of the shared program stop): here they are handed on as instances. StartedProgram.cs is the lead's.
-/// </summary>
-internal static class ProgramWindows
-{
-    private static readonly HashSet<Type> BunitOwn = BunitServices();
-
-    private static HashSet<Type> BunitServices()
-    {
-        using var plain = new BunitContext();
-        return plain.Services.Select(d => d.ServiceType).ToHashSet();
-    }
-
-    public static async Task<ProgramWindow> OpenAsync()
-    {
-        var window = await ProgramWindow.OpenAsync();
-        var services = (IList<ServiceDescriptor>)window.Services;
-        for (var i = 0; i < services.Count; i++)
-            if (services[i] is { Lifetime: ServiceLifetime.Singleton, ImplementationFactory: not null, IsKeyedService: false } d && !BunitOwn.Contains(d.ServiceType))
-                services[i] = ServiceDescriptor.Singleton(d.ServiceType, window.Program.Services.GetRequiredService(d.ServiceType));
-        return window;
-    }
-}
-
 public class BackendTests
 {
     private static readonly DateTime T0 = new(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
@@ -88,9 +62,9 @@ public class BackendTests
     public async Task AToolbarOverlayShownInATabDimsItsWindowsToolbarAndAClickThereDismissesIt()
     {
         var windowId = Electron.WindowManager.BrowserWindows.First(w => w.Url != null).Id;
-        using var toolbar = await ProgramWindows.OpenAsync();
+        using var toolbar = await ProgramWindow.OpenAsync();
         var page = toolbar.Show($"/window?windowId={windowId}");
-        using var tab = await ProgramWindows.OpenAsync();
+        using var tab = await ProgramWindow.OpenAsync();
         tab.Services.GetRequiredService<ElectronCircuitContext>().Initialize(ElectronCircuitType.PoolView, windowId, 1);
         tab.Services.GetRequiredService<TabState>().SetIsActiveTabFunc(() => true);
         var overlays = tab.Services.GetRequiredService<ICrossCircuitOverlayService>();

@@ -100,7 +100,7 @@ public class StartupFoundationTests
         Assert.True(await ProgramLog.WaitForAsync($"Renderer error (unparsed): not json {id}"));
 
         // A brain opened from the brains list of a window's tab, as the window's view shows it.
-        using var window = await ProgramWindows.OpenAsync();
+        using var window = await ProgramWindow.OpenAsync();
         var windowId = Electron.WindowManager.BrowserWindows.First(w => w.Url != null).Id;
         var name = "Timed " + id;
         await program.Services.GetRequiredService<TheBrain.Client.BrainStore>().CreateBrainAsync(program.Services.GetRequiredService<VulcanShared.Model.VulcanClientInfo>().UserId, name);

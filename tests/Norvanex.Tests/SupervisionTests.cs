@@ -17,7 +17,7 @@ public class SupervisionTests
     [Fact]
     public async Task ASilentWindowCircuitIsReloadedOnceTheResumeGraceHasPassed()
     {
-        using var window = await ProgramWindows.OpenAsync();
+        using var window = await ProgramWindow.OpenAsync();
         var supervisor = window.Program.Services.GetRequiredService<CircuitSupervisorService>();
         window.Services.GetRequiredService<NavigationManager>().NavigateTo("/window?windowId=2");
         var handler = window.Services.GetServices<CircuitHandler>().OfType<LoggingCircuitHandler>().Single();

@@ -65,7 +65,7 @@ public class WindowsTests
             window.Close();
             var manager = Get<ElectronWindowManager>(page.Program);
             await WaitForAsync(() => manager.GetWindowTabManager(window.Id) == null ? window : null);
-            // Its components go as the circuit does; disposing the context would dispose the program's singletons it holds.
+            // Its components go as the circuit does.
             await page.DisposeComponentsAsync();
             FirstWindow.Focus();
         }
@@ -75,9 +75,6 @@ public class WindowsTests
     {
         var program = await Loaded.Value;
         var manager = Get<ElectronWindowManager>(program);
-        // A disposed ProgramWindow disposes the program's singletons it resolved (StartTests resolves them all),
-        // this one among them: listening again (a no-op while it listens) keeps new windows' native events coming.
-        Get<ElectronWindowEventService>(program).StartListening();
         var id = await manager.CreateNewWindowInternalAsync(null, null, null, null, route);
         var window = Electron.WindowManager.BrowserWindows.Single(w => w.Id == id);
         var page = new ProgramWindow(program);
