@@ -176,8 +176,12 @@ public class DesktopTests
     }
 
     [Fact]
-    public void DevToolsOpenOnlyWithTodaysPasswordForTheEmail()
+    public async Task TheLogDirectoryIsHandedToTheHostAndDevToolsOpenOnlyWithTodaysPasswordForTheEmail()
     {
+        // The host's "open log folder" item gets the program's log directory at start-up.
+        await StartedProgram.StartAsync();
+        Assert.Equal(TheBrain.Sys.Logging.LogManager.LogOutputDirectory, Electron.HostHook.LastCalls["diagnostics-setLogDirectory"][0]);
+
         var access = new DevToolsAccessService();
         var password = DevToolsAccessService.GeneratePassword("Ann@Example.com");
         Assert.False(access.TryEnableDevTools("bob@example.com", password));
