@@ -208,13 +208,6 @@ public class ApiTests : IAsyncLifetime
         Assert.Contains(brainId.ToString(), JsonSerializer.Serialize(state.Content));
     }
 
-    private static HttpRequestMessage FromElectron(string url)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Get, url);
-        request.Headers.UserAgent.ParseAdd("Mozilla/5.0 Electron/38.0.0");
-        return request;
-    }
-
     [Fact]
     public async Task FilesAreServedByteForByteByBothHosts()
     {
@@ -230,20 +223,20 @@ public class ApiTests : IAsyncLifetime
         Assert.Equal(new Uri(assetServer).Port.ToString(), File.ReadAllText(Path.Combine(Core.ApplicationDataDirectory, "System/asset-server-port")));
         foreach (var baseUrl in new[] { assetServer, host.Http.BaseAddress!.ToString().TrimEnd('/') })
         {
-            using var shown = await host.Http.SendAsync(FromElectron($"{baseUrl}/file-display/{tempId}"));
+            using var shown = await host.Http.SendAsync(StartedProgram.FromElectron($"{baseUrl}/file-display/{tempId}"));
             Assert.Equal(bytes, await shown.Content.ReadAsByteArrayAsync());
             Assert.Equal("text/plain", shown.Content.Headers.ContentType!.MediaType);
         }
-        using var download = await host.Http.SendAsync(FromElectron($"{assetServer}/file-download/{tempId}"));
+        using var download = await host.Http.SendAsync(StartedProgram.FromElectron($"{assetServer}/file-download/{tempId}"));
         Assert.Equal("report.log", download.Content.Headers.ContentDisposition!.FileName);
         Assert.Equal("*", download.Headers.GetValues("Access-Control-Allow-Origin").Single());
 
         // Only the file-download controller is on the asset server, and only for Electron.
         using var browser = await host.Http.GetAsync($"{assetServer}/file-display/{tempId}");
         Assert.Equal(HttpStatusCode.Forbidden, browser.StatusCode);
-        using var api = await host.Http.SendAsync(FromElectron($"{assetServer}/api/app/state"));
+        using var api = await host.Http.SendAsync(StartedProgram.FromElectron($"{assetServer}/api/app/state"));
         Assert.Equal(HttpStatusCode.NotFound, api.StatusCode);
-        using var unknown = await host.Http.SendAsync(FromElectron($"{assetServer}/file-display/{Guid.NewGuid()}"));
+        using var unknown = await host.Http.SendAsync(StartedProgram.FromElectron($"{assetServer}/file-display/{Guid.NewGuid()}"));
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
     }
 
@@ -256,14 +249,14 @@ public class ApiTests : IAsyncLifetime
         File.WriteAllText(Path.Combine(icons, "star.svg"), "<svg></svg>");
         var baseUrl = host.Http.BaseAddress!.ToString();
 
-        using var inCategory = await host.Http.SendAsync(FromElectron(baseUrl + "custom-icons/people/ann.svg"));
+        using var inCategory = await host.Http.SendAsync(StartedProgram.FromElectron(baseUrl + "custom-icons/people/ann.svg"));
         Assert.Equal("<svg/>", await inCategory.Content.ReadAsStringAsync());
         Assert.Equal("image/svg+xml", inCategory.Content.Headers.ContentType!.MediaType);
-        using var root = await host.Http.SendAsync(FromElectron(baseUrl + "custom-icons-root/star.svg"));
+        using var root = await host.Http.SendAsync(StartedProgram.FromElectron(baseUrl + "custom-icons-root/star.svg"));
         Assert.Equal(HttpStatusCode.OK, root.StatusCode);
-        using var hidden = await host.Http.SendAsync(FromElectron(baseUrl + "custom-icons/people/.ann.svg"));
+        using var hidden = await host.Http.SendAsync(StartedProgram.FromElectron(baseUrl + "custom-icons/people/.ann.svg"));
         Assert.Equal(HttpStatusCode.NotFound, hidden.StatusCode);
-        using var notAFavicon = await host.Http.SendAsync(FromElectron(baseUrl + "favicon/star.svg"));
+        using var notAFavicon = await host.Http.SendAsync(StartedProgram.FromElectron(baseUrl + "favicon/star.svg"));
         Assert.Equal(HttpStatusCode.NotFound, notAFavicon.StatusCode);
     }
 

@@ -92,23 +92,16 @@ public class StartTests
 
 public class StartedProgramTests
 {
-    private static HttpRequestMessage FromElectron(string path)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Get, path);
-        request.Headers.UserAgent.ParseAdd("Mozilla/5.0 Electron/38");
-        return request;
-    }
-
     [Fact]
     public async Task TheStartedProgramServesItsFirstWindowsPageAndTheAppState()
     {
         var program = await StartedProgram.StartAsync();
         var window = ElectronNET.API.Electron.WindowManager.BrowserWindows.First(w => w.Url != null);
-        using var response = await program.Http.SendAsync(FromElectron(new Uri(window.Url!).PathAndQuery));
+        using var response = await program.Http.SendAsync(StartedProgram.FromElectron(new Uri(window.Url!).PathAndQuery));
         Assert.Contains("<html", await response.Content.ReadAsStringAsync());
         // The page's script and the app's own scripts are served.
         foreach (var script in new[] { "/_framework/blazor.server.js", "/_content/VulcanShared/js/dist/graphicsBenchmark.js" })
-            Assert.Equal(System.Net.HttpStatusCode.OK, (await program.Http.SendAsync(FromElectron(script))).StatusCode);
+            Assert.Equal(System.Net.HttpStatusCode.OK, (await program.Http.SendAsync(StartedProgram.FromElectron(script))).StatusCode);
         var state = await program.SendJsonAsync(HttpMethod.Get, "/api/app/state", program.LocalUserKey);
         Assert.False(state.GetProperty("isLoggedIn").GetBoolean());
     }
@@ -132,7 +125,7 @@ public class StartedProgramTests
         try
         {
             using var http = new HttpClient { BaseAddress = new Uri(Assert.IsType<string>(url)) };
-            Assert.Contains("<html", await (await http.SendAsync(FromElectron("/"))).Content.ReadAsStringAsync());
+            Assert.Contains("<html", await (await http.SendAsync(StartedProgram.FromElectron("/"))).Content.ReadAsStringAsync());
             var state = new HttpRequestMessage(HttpMethod.Get, "/api/app/state");
             state.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", key);
             Assert.Equal(System.Net.HttpStatusCode.OK, (await http.SendAsync(state)).StatusCode);

@@ -72,6 +72,14 @@ public sealed class StartedProgram : IObserver<DiagnosticListener>, IObserver<Ke
         catch (Exception ex) { _ready.TrySetException(ex); }
     }
 
+    /// <summary>A page request as an Electron window sends it (pages answer only Electron).</summary>
+    public static HttpRequestMessage FromElectron(string url)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Get, url);
+        request.Headers.UserAgent.ParseAdd("Mozilla/5.0 Electron/38.0.0");
+        return request;
+    }
+
     public HttpRequestMessage Request(HttpMethod method, string path, string? apiKey = null, object? body = null, bool e2e = false)
     {
         var request = new HttpRequestMessage(method, path);
