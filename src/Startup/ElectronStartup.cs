@@ -29,6 +29,7 @@ public class ElectronStartup : IAppStartup
     private readonly IPersistentApplicationState _persistentApplicationState;
     private readonly KillSwitchClientService _killSwitchClientService;
     private readonly ChannelAccessClientService _channelAccessClientService;
+    private readonly ChannelSignInGate _channelSignInGate;
     private bool _exitStarted;
     private bool _stoppedAtNotStartedPage;
     private KillSwitchDecision _killSwitchDecision;
@@ -144,7 +145,8 @@ public class ElectronStartup : IAppStartup
     /// <param name="persistentApplicationState">The <see cref="ElectronPersistentApplicationState" />.</param>
     /// <param name="killSwitchClientService">The kill switch client, used for the blocked version check and page.</param>
     /// <param name="channelAccessClientService">The channel access client, used for the blocked channel check and page.</param>
-    public ElectronStartup(DekuStartup dekuStartup, BackendPlatformInfo backendPlatformInfo, DekuStateManager dekuStateManager, IPersistentApplicationState persistentApplicationState, KillSwitchClientService killSwitchClientService, ChannelAccessClientService channelAccessClientService)
+    /// <param name="channelSignInGate">Holds the app to sign-in while its channel waits for a signed-in account.</param>
+    public ElectronStartup(DekuStartup dekuStartup, BackendPlatformInfo backendPlatformInfo, DekuStateManager dekuStateManager, IPersistentApplicationState persistentApplicationState, KillSwitchClientService killSwitchClientService, ChannelAccessClientService channelAccessClientService, ChannelSignInGate channelSignInGate)
     {
         _dekuStartup = dekuStartup;
         _backendPlatformInfo = backendPlatformInfo;
@@ -152,6 +154,7 @@ public class ElectronStartup : IAppStartup
         _persistentApplicationState = persistentApplicationState;
         _killSwitchClientService = killSwitchClientService;
         _channelAccessClientService = channelAccessClientService;
+        _channelSignInGate = channelSignInGate;
     }
 
     /// <summary>
@@ -205,6 +208,7 @@ public class ElectronStartup : IAppStartup
                 return false;
             }
 
+            _channelSignInGate.IsSignInOnly = ChannelDecision.RequiresSignIn;
             await _dekuStartup.InitializeAsync(typeof(DekuInteractionManager).Assembly);
 
             IsStartedSuccessfully = true;

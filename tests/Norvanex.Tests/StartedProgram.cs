@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Bunit;
 using ElectronNET;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -67,9 +68,38 @@ public sealed class StartedProgram : IObserver<DiagnosticListener>, IObserver<Ke
             while (!ElectronNET.API.Electron.WindowManager.BrowserWindows.Any(w => w.Url != null))
                 await Task.Delay(50);
             Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{ElectronNetRuntime.AspNetWebPort}") };
+            await AcceptTheLicenceAgreementAsync();
             _ready.SetResult();
         }
         catch (Exception ex) { _ready.TrySetException(ex); }
+    }
+
+    /// <summary>
+    /// The first start asks for the licence agreement in the first window's tab, in the spare dialog window: a user's click
+    /// on Accept there lets the start go on. The window's page and its tab's view stay open, as the Electron host keeps them.
+    /// </summary>
+    private async Task AcceptTheLicenceAgreementAsync()
+    {
+        var windows = ElectronNET.API.Electron.WindowManager;
+        var first = await UntilAsync(() => windows.BrowserWindows.FirstOrDefault(w => w.Url == ElectronWindowManager.BaseUrl));
+        new ProgramWindow(this).Show($"/?windowId={first.Id}");
+        using var spare = new ProgramWindow(this);
+        var dialog = spare.Show(PathOf((await UntilAsync(() => windows.BrowserWindows.LastOrDefault(w => !w.IsClosed && w.Url?.Contains("DialogWindowHost") == true))).Url));
+        new ProgramWindow(this).Show(PathOf((await UntilAsync(() => ElectronNET.API.Electron.HostHook.Views.Values.FirstOrDefault(v => v.Pooled && v.WindowId == first.Id))).Url));
+        dialog.WaitForElement(".eula button", TimeSpan.FromSeconds(30)).Click(); // Accept
+        await UntilAsync(() => Services.GetRequiredService<Deku.Services.StartupChecksService>().HasCompleted ? first : null);
+    }
+
+    private static string PathOf(string? url) => new Uri(url!).PathAndQuery;
+
+    private static async Task<T> UntilAsync<T>(Func<T?> find) where T : class
+    {
+        for (var waited = 0; waited < 30_000; waited += 50)
+        {
+            if (find() is { } found) return found;
+            await Task.Delay(50);
+        }
+        throw new TimeoutException();
     }
 
     /// <summary>A page request as an Electron window sends it (pages answer only Electron).</summary>

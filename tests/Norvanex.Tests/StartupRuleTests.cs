@@ -32,7 +32,7 @@ public class StartupRuleTests
 
         var platform = program.Services.GetRequiredService<BackendPlatformInfo>();
         var second = new ElectronStartup(new DekuStartup(config, platform), platform, null!, null!,
-            program.Services.GetRequiredService<KillSwitchClientService>(), program.Services.GetRequiredService<ChannelAccessClientService>());
+            program.Services.GetRequiredService<KillSwitchClientService>(), program.Services.GetRequiredService<ChannelAccessClientService>(), new ChannelSignInGate());
         var finished = new TaskCompletionSource();
         second.OnStartupFinished += (_, _) => finished.TrySetResult();
         Assert.False(await second.StartAsync());

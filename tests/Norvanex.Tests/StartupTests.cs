@@ -27,6 +27,7 @@ public class StartupTests : IDisposable
         services.AddSingleton<DekuStartup>();
         services.AddSingleton<KillSwitchClientService>();
         services.AddSingleton<ChannelAccessClientService>();
+        services.AddSingleton<ChannelSignInGate>();
         services.AddSingleton<IPersistentApplicationState>(sp => null!);
         services.AddSingleton<ElectronStartup>();
         services.AddSingleton<IAppStartup>(sp => sp.GetRequiredService<ElectronStartup>());

@@ -26,7 +26,7 @@ public class DekuStateManager
 
     public Func<bool> IsBrainBoxDialogShowingFunc { get; set; }
 
-    public bool IsPerformingAppStartupChecks { get; set; }
+    public bool IsPerformingAppStartupChecks => _startupChecks.IsPerforming;
 
     private readonly DekuAppState _appState = new();
 

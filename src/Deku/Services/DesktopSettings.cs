@@ -59,6 +59,8 @@ public class DesktopSettings : IDeviceSettings
     public bool AllowOfflineAccess { get => Get(true); set => Set(value); }
 
     public Guid LastUserId { get => Get(Guid.Empty); set => Set(value); }
+    /// <summary>The version of the licence agreement the user accepted through its dialog; 0 when none was.</summary>
+    public int EulaAcceptedVersion { get => Get(0); set => Set(value); }
     public bool RememberQuickThoughtsWindowPlaces { get => Get(true); set => Set(value); }
     public WindowScreenBounds? QuickThoughtsCaptureWindowBounds { get => Get<WindowScreenBounds?>(null); set => Set(value); }
     public bool StandaloneContentWindowsWithoutBrainWindow { get => Get(false, WithoutBrainWindowKey); set => Set(value, WithoutBrainWindowKey); }

@@ -9,11 +9,17 @@ public class HostedDialogService
 {
     private readonly IDialogWindowService? _dialogWindows;
     private readonly List<HostedDialogRequest> _open = new();
+    private readonly List<HostedDialogRequest> _inPage = new();
 
     public HostedDialogService(IServiceProvider services) => _dialogWindows = (IDialogWindowService?)services.GetService(typeof(IDialogWindowService));
 
     /// <summary>The dialogs shown and not yet closed.</summary>
     public IReadOnlyList<HostedDialogRequest> OpenDialogs { get { lock (_open) return _open.ToList(); } }
+
+    /// <summary>The open dialogs that no window of their own took: the page shows them (HostedDialogs).</summary>
+    public IReadOnlyList<HostedDialogRequest> InPageDialogs { get { lock (_open) return _inPage.ToList(); } }
+
+    public event Action? InPageDialogsChanged;
 
     public bool HasOpenModalWindow => OpenDialogs.Count > 0;
 
@@ -25,12 +31,18 @@ public class HostedDialogService
         lock (_open) _open.Add(request);
         try
         {
-            if (_dialogWindows is { IsEnabled: true }) await _dialogWindows.ShowAsync(request);
+            if (_dialogWindows is not { IsEnabled: true } || await _dialogWindows.ShowAsync(request) == null)
+            {
+                lock (_open) _inPage.Add(request);
+                InPageDialogsChanged?.Invoke();
+            }
             return await request.Completion;
         }
         finally
         {
-            lock (_open) _open.Remove(request);
+            bool inPage;
+            lock (_open) inPage = _open.Remove(request) && _inPage.Remove(request);
+            if (inPage) InPageDialogsChanged?.Invoke();
         }
     }
 }
