@@ -1,3 +1,4 @@
+using Bunit;
 using Deku.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -39,6 +40,21 @@ public class StartupRuleTests
         await finished.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.True(second.AnotherInstanceIsRunning && second.NeedsHelpToStart && !second.IsStartedSuccessfully);
         Assert.False(await second.StartAsync()); // still blocked while the program runs
+        using var page = new BunitContext();
+        page.Services.AddSingleton(second);
+        Assert.Contains("already running", page.Render<VulcanShared.Controls.NotStartedControl>().Find(".reason").TextContent);
+    }
+
+    [Fact]
+    public async Task TheFirstStartsAgreementIsAcceptedInItsDialogAndKeptSoTheNextStartDoesNotAsk()
+    {
+        var program = await StartedProgram.StartAsync(); // its first window's tab asked, and Accept was clicked in the dialog
+        var kept = new DesktopSettings(DesktopSettings.FilePath(program.Services.GetRequiredService<CoreConfiguration>()));
+        Assert.Equal(VulcanShared.Model.EulaVersions.Current, kept.EulaAcceptedVersion);
+
+        var next = new StartupChecksService(kept) { ShowEulaDialogAsync = () => throw new InvalidOperationException("asked again") };
+        await next.PerformStartupChecksAsync();
+        Assert.True(next.HasCompleted);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using Bunit;
 using System.Reflection;
 using Deku.Services;
 using Deku.Services.Platform;
@@ -77,6 +78,47 @@ public class StartupTests : IDisposable
         Assert.False(File.Exists(Path.Combine(data, "System", "running")));
         Assert.True(await second.StartAsync()); // nothing blocks any longer: relaunch
         Assert.True(Electron.App.RelaunchRequested);
+    }
+
+    [Fact]
+    public async Task AnUpdatedAgreementIsToldAndAskedAgainAndDecliningItKeepsTheStartFromGoingOn()
+    {
+        var settings = new DesktopSettings(Path.Combine(Path.GetTempPath(), "norvanex-eula-" + Guid.NewGuid(), "desktop-settings.json"))
+            { EulaAcceptedVersion = VulcanShared.Model.EulaVersions.Current - 1 };
+        var (told, completed) = (false, false);
+        var checks = new StartupChecksService(settings) { ShowEulaUpdatedNotification = () => told = true, ShowEulaDialogAsync = () => Task.FromResult(false) };
+        checks.ChecksCompleted += (_, _) => completed = true;
+
+        await checks.PerformStartupChecksAsync(); // declined: the app quits
+        Assert.True(told);
+        Assert.False(completed || checks.HasCompleted);
+        Assert.Equal(VulcanShared.Model.EulaVersions.Current - 1, settings.EulaAcceptedVersion);
+
+        checks.ShowEulaDialogAsync = () => Task.FromResult(true);
+        await checks.PerformStartupChecksAsync();
+        Assert.True(completed);
+        Assert.Equal(VulcanShared.Model.EulaVersions.Current, settings.EulaAcceptedVersion);
+    }
+
+    [Fact]
+    public async Task ABlockedStartShowsTheRulesMessageAndItsRetryRelaunchesOnceTheRuleIsGone()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "norvanex-blocked-" + Guid.NewGuid());
+        var rules = Directory.CreateDirectory(Path.Combine(data, "System")).FullName + "/kill-switch.json";
+        File.WriteAllText(rules, "[{ \"Message\": \"This version is retired.\" }]");
+        using var backend = Backend(data);
+        var startup = backend.GetRequiredService<ElectronStartup>();
+        Assert.False(await startup.StartAsync());
+        using var page = new BunitContext();
+        page.Services.AddSingleton(startup);
+        var control = page.Render<VulcanShared.Controls.NotStartedControl>();
+        Assert.Equal("This version is retired.", control.Find(".reason").TextContent);
+
+        control.Find("button.retry").Click();
+        Assert.False(Electron.App.RelaunchRequested); // the cached rule still blocks
+        File.Delete(rules);
+        control.Find("button.retry").Click();
+        control.WaitForAssertion(() => Assert.True(Electron.App.RelaunchRequested));
     }
 
     [Fact]
