@@ -29,10 +29,12 @@ public class ApiTests : IAsyncLifetime
     /// The active tab of the program's first window as Electron shows it: the window's page, then the web view of its
     /// active tab, whose content circuit (the NorvanexContainer) carries out App Control's e2e:* messages. Returns the tab's navigation.
     /// </summary>
-    private async Task<NavigationManager> ShowActiveTabAsync()
+    private BrowserWindow First => Electron.WindowManager.BrowserWindows.Where(w => w.Url != null && new Uri(w.Url).GetLeftPart(UriPartial.Path) == host.Http.BaseAddress!.ToString()).MinBy(w => w.Id)!;
+
+    private async Task<NavigationManager> ShowActiveTabAsync(BrowserWindow? window = null)
     {
-        var first = Electron.WindowManager.BrowserWindows.Where(w => w.Url != null && new Uri(w.Url).GetLeftPart(UriPartial.Path) == host.Http.BaseAddress!.ToString()).MinBy(w => w.Id)!;
-        if (_windows.Count == 0)
+        var first = window ?? First;
+        if (_windows.Count == 0 || window != null)
             await ShowAsync($"{host.Http.BaseAddress}window?windowId={first.Id}");
         var (windows, pool) = (host.Services.GetRequiredService<ElectronWindowManager>(), host.Services.GetRequiredService<ElectronGlobalWebViewPoolManager>());
         WebView? view = null;
@@ -113,7 +115,17 @@ public class ApiTests : IAsyncLifetime
         var key = host.LocalUserKey;
         var name = "Travel " + Guid.NewGuid();
         var (brainId, thoughtId) = await BrainWithThoughtAsync(name);
+        // A second window, its active tab up too: App Control acts in the focused window alone.
+        var windows = host.Services.GetRequiredService<ElectronWindowManager>();
+        var secondId = await windows.CreateNewWindowInternalAsync(null, null, null, null, "/brains");
+        var second = Electron.WindowManager.BrowserWindows.Single(w => w.Id == secondId);
+        await ShowActiveTabAsync(second);
+        First.Focus();
         await host.SendJsonAsync(HttpMethod.Post, $"/api/app/brain/{brainId}/open", key);
+        Assert.DoesNotContain(windows.GetWindowTabManager(second.Id)!.Tabs, t => t.BrainId == brainId);
+        second.Close();
+        await UntilAsync(() => windows.GetWindowTabManager(second.Id) == null);
+        First.Focus();
         // The brain opens in place on the brains list, else in a tab of its own.
         var tab = await ShowActiveTabAsync();
         await host.SendJsonAsync(HttpMethod.Post, $"/api/v2/app/brain/{brainId}/thought/{thoughtId}/activate", key);

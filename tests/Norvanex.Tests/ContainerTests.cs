@@ -68,7 +68,8 @@ public class ContainerTests
     [Fact]
     public async Task AFileOpenedFromTheCommandLineGoesIntoTheInboxOnce()
     {
-        var store = NewStore();
+        var data = Directory.CreateTempSubdirectory("norvanex-container-").FullName;
+        var store = new BrainStore(new CoreConfiguration { BrainDataDirectory = data });
         var file = Path.GetTempFileName();
         var manager = new MetaBrainManager(store);
         Assert.True((await manager.AttachFileOrFolderToInboxAsync(Account.LOCAL_USER_ID, file)).IsSuccess());
@@ -77,6 +78,12 @@ public class ContainerTests
         var inbox = Assert.Single(store.ListBrains(Account.LOCAL_USER_ID));
         Assert.Equal(MetaBrainManager.MetaBrainName, inbox.Name);
         Assert.Single(inbox.Attachments);
+
+        // The inbox's archive comes back as a brain of its own, whose attachments are looked up under its new id.
+        var archive = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".brz");
+        System.IO.Compression.ZipFile.CreateFromDirectory(Path.Combine(data, Account.LOCAL_USER_ID.ToString(), inbox.Id.ToString()), archive);
+        var imported = await store.ImportBrainArchiveAsync(Account.LOCAL_USER_ID, archive);
+        Assert.Equal(imported, Assert.Single(store.ListBrains(Account.LOCAL_USER_ID).Single(b => b.Id == imported).Attachments).BrainId);
     }
 
     [Fact]

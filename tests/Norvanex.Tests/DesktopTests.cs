@@ -353,6 +353,12 @@ public class DesktopTests
         page.HandleDeepLinkFromElectron($"brain://{brainId}/{thoughtId = Guid.NewGuid()}");
         await Until(() => navigation.Uri.EndsWith($"/brain/{brainId}/{thoughtId}"));
 
+        // While another tab is active, the link activates the brain's tab and opens no other.
+        await tabs.ActivateTabAsync(tabs.Tabs.First(t => t.BrainId != brainId));
+        page.HandleDeepLinkFromElectron($"brain://{brainId}/{thoughtId = Guid.NewGuid()}");
+        await Until(() => navigation.Uri.EndsWith($"/brain/{brainId}/{thoughtId}"));
+        Assert.Equal(tabs.Tabs.Single(t => t.BrainId == brainId).Id, tabs.ActiveTabId);
+
         // With no window at all (a copy of the program before its first window), the link waits for the first window's container.
         var app = new InstalledApp();
         dynamic coordinator = app.New(typeof(ElectronDeepLinkCoordinator), app.New(typeof(DeepLinkService)), null, app.New(typeof(CircuitMessageBus)));

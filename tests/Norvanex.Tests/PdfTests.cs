@@ -49,7 +49,9 @@ public class PdfTests
         Assert.Equal("DejaVuSerif-Bold.ttf", Path.GetFileName(resolver.ResolveTypeface("\"DejaVu Serif\", serif", true, false)!.FaceName));
 
         Assert.False(resolver.HasFamily("No Such Family"));
-        Assert.Equal("DejaVuSans.ttf", Path.GetFileName(resolver.ResolveTypeface("No Such Family", false, false)!.FaceName));
+        // The first common sans installed here (.ci/run makes sure of DejaVu Sans) stands in for it.
+        var sans = new[] { "Arial", "Helvetica", "Liberation Sans", "DejaVu Sans" }.First(resolver.HasFamily);
+        Assert.Equal(resolver.ResolveTypeface(sans, false, false)!.FaceName, resolver.ResolveTypeface("No Such Family", false, false)!.FaceName);
         Assert.NotEmpty(resolver.GetFont(resolver.ResolveTypeface("No Such Family", false, false)!.FaceName)!);
     }
 

@@ -108,6 +108,8 @@ public class WindowsTests
         var shown = Assert.Single(views, v => v.Visible);
         Assert.Equal(Get<ElectronGlobalWebViewPoolManager>(program).GetSlotForTab(brainTab.Id).BrowserViewId.ToString(), shown.Id);
         Assert.Contains($"windowId={window.Id}", shown.Url);
+        // The window takes the page's colour scheme from its probe (light: bUnit's JS answers false).
+        window.Shown.WaitForAssertion(() => Assert.False(window.Page.Services.GetRequiredService<Venus.VenusSession>().IsDark ?? true));
     }
 
     [Fact]

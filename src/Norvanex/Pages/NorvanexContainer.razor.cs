@@ -458,7 +458,9 @@ namespace Norvanex.Pages
                 
                 if (message.Source == CircuitMessageSource.E2E)
                 {
-                    HandleE2EMessage(message);
+                    // App Control acts in the focused window; a tab is closed by whichever window holds it.
+                    if (message.MessageType == "e2e:close-tab" || IsFocusedWindowActiveTab())
+                        HandleE2EMessage(message);
                     return;
                 }
 

@@ -41,6 +41,7 @@ public class BrainStore
             ?? throw new InvalidDataException($"{Path.GetFileName(archivePath)} holds no {BrainFileName}.");
         brain.Id = brainId;
         brain.UserId = userId;
+        brain.Attachments.ForEach(a => a.BrainId = brainId);
         BrainContext.Save(directory, brain);
         return Task.FromResult(brainId);
     }

@@ -593,7 +593,7 @@ namespace Norvanex.Services
                     // Set always-on-top from preloaded state
                     if (state.IsAlwaysOnTop)
                     {
-                        var window = ValidBrowserWindows.FirstOrDefault(w => w.Id == windowId);
+                        var window = Electron.WindowManager.BrowserWindows.FirstOrDefault(w => w.Id == windowId);
                         window?.SetAlwaysOnTop(true);
                         _windowStateServiceRef?.SetAlwaysOnTop(windowId, true);
                     }

@@ -137,7 +137,7 @@ public class ElectronDeepLinkCoordinator : DeepLinkCoordinatorBase
                 }
             }
 
-            if (targetTabIsActive && targetTab is not null && brainId != Guid.Empty)
+            if (!targetTabIsActive && targetTab is not null && brainId != Guid.Empty)
             {
                 await tabManager!.ActivateTabAsync(targetTab);
             }
