@@ -10,6 +10,9 @@ public class VenusSession
 
     public event Func<object?, EventArgs, Task>? IsDarkChanged;
 
+    /// <summary>Raised when an alert shows or is answered.</summary>
+    public event Action? AlertChanged;
+
     public bool? IsDark
     {
         get => _isDark;
@@ -27,6 +30,7 @@ public class VenusSession
         if (ignoreIfAlreadyShowingAlert && HasAlertDialog) return;
         logger.Info(LogMessage.Create($"Alert: {title}: {message}"));
         Alert = (title, message, buttons ?? new[] { "OK" }, actions);
+        AlertChanged?.Invoke();
     }
 
     /// <summary>Answers the alert with the button at the index and runs its action.</summary>
@@ -34,6 +38,7 @@ public class VenusSession
     {
         var alert = Alert;
         Alert = null;
+        AlertChanged?.Invoke();
         if (alert?.Actions is { } actions && button < actions.Length && actions[button] != null) await actions[button]();
     }
 }

@@ -22,6 +22,7 @@ public static class WebApplicationBuilderExtensions
             if (ElectronNetRuntime.AspNetWebPort is int port)
                 options.Listen(IPAddress.Loopback, port);
         });
+        Electron.HostHook.HoldLaunchFiles(args);
         builder.Services.AddHostedService(sp => new ElectronReadyService(sp.GetRequiredService<IHostApplicationLifetime>(), onAppReadyCallback));
         return builder;
     }

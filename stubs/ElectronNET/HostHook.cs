@@ -25,12 +25,16 @@ public class HostHook
     private readonly ConcurrentDictionary<string, object[]> _lastCalls = new();
     private readonly ConcurrentQueue<object> _navigationEvents = new();
     private int _lastPoolViewId;
+    private string[] _launchFiles = [];
 
     /// <summary>The clipboard, by format ("text/plain", "text/html", "image/png" or a custom one).</summary>
     public IReadOnlyDictionary<string, byte[]> Clipboard => _clipboard;
 
     /// <summary>The web views that pool-* and webembed-* made, by view id.</summary>
     public IReadOnlyDictionary<string, WebView> Views => _views;
+
+    /// <summary>The existing files named on the launch's command line, held until they are handed to the app (set by UseElectron).</summary>
+    internal void HoldLaunchFiles(IEnumerable<string> args) => _launchFiles = args.Where(File.Exists).Select(Path.GetFullPath).ToArray();
 
     /// <summary>The arguments of the last call of each channel.</summary>
     public IReadOnlyDictionary<string, object[]> LastCalls => _lastCalls;
@@ -57,7 +61,9 @@ public class HostHook
         _ when channel.StartsWith("window-") || channel.StartsWith("lightweight-") => WindowHook(channel, args),
         _ when channel.StartsWith("pool-") || channel.StartsWith("webembed-") || channel.StartsWith("browserView-") => ViewHook(channel, args),
         "cursor-getPosition" => new { Success = true, X = 960.0, Y = 540.0 },
-        "localfiles-hasPending" => new { Success = true, HasPending = false },
+        // A .brz opens in the brain window, so only other files keep that window waiting.
+        "localfiles-hasPending" => new { Success = true, HasPending = _launchFiles.Any(f => !f.EndsWith(".brz", StringComparison.OrdinalIgnoreCase)) },
+        "quickcapture-setShowUrl" => HandLaunchFiles(args.ElementAtOrDefault(2)?.ToString()),
         "proxy-configure" => new { Success = true, Applied = true },
         "autostart-getLaunchInfo" => new
         {
@@ -68,6 +74,19 @@ public class HostHook
         },
         _ => new { Success = true },
     };
+
+    /// <summary>Once the app has pushed its URL for opening local files, the launch's files are posted to it, once.</summary>
+    private object HandLaunchFiles(string? openLocalFilesUrl)
+    {
+        var files = Interlocked.Exchange(ref _launchFiles, []);
+        if (files.Length > 0 && openLocalFilesUrl != null)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, openLocalFilesUrl) { Content = new StringContent(JsonSerializer.Serialize(files), Encoding.UTF8, "application/json") };
+            request.Headers.UserAgent.ParseAdd("Electron/38.0.0");
+            _ = new HttpClient().SendAsync(request);
+        }
+        return new { Success = true };
+    }
 
     private object ClipboardHook(string action, JsonNode?[] args)
     {

@@ -65,6 +65,16 @@ public class ContainerTests
     private static BrainStore NewStore() =>
         new(new CoreConfiguration { BrainDataDirectory = Directory.CreateTempSubdirectory("norvanex-container-").FullName });
 
+    /// <summary>A new brain of the local user, and its brain archive (the brain's folder, zipped).</summary>
+    internal static async Task<(Guid BrainId, string Archive)> BrainArchiveAsync(StartedProgram program, string name)
+    {
+        var brainId = await program.Services.GetRequiredService<BrainStore>().CreateBrainAsync(Account.LOCAL_USER_ID, name);
+        var archive = Path.Combine(StartedProgram.Home, brainId + ".brz");
+        var brains = program.Services.GetRequiredService<CoreConfiguration>().BrainDataDirectory;
+        System.IO.Compression.ZipFile.CreateFromDirectory(Path.Combine(brains, Account.LOCAL_USER_ID.ToString(), brainId.ToString()), archive);
+        return (brainId, archive);
+    }
+
     [Fact]
     public async Task AFileOpenedFromTheCommandLineGoesIntoTheInboxOnce()
     {
@@ -80,6 +90,22 @@ public class ContainerTests
     }
 
     [Fact]
+    public async Task ABrainArchiveHandedToTheAppAtLaunchOpensInTheWindowsTab()
+    {
+        var program = await StartedProgram.StartAsync();
+        var name = "Launched " + Guid.NewGuid();
+        var (brainId, archive) = await BrainArchiveAsync(program, name);
+        // The Electron host hands the launch's files to the URL the app pushed to it.
+        var request = StartedProgram.FromElectron((string)Electron.HostHook.LastCalls["quickcapture-setShowUrl"][2]);
+        (request.Method, request.Content) = (HttpMethod.Post, System.Net.Http.Json.JsonContent.Create(new[] { archive }));
+        using var handed = await program.Http.SendAsync(request);
+
+        using var window = await OpenedWindow.OpenAsync("/brains");
+        window.View(window.Tabs.Tabs[0]);
+        await DesktopTests.Until(() => window.Tabs.Tabs.Any(t => t.BrainName == name && t.BrainId != brainId));
+    }
+
+    [Fact]
     public async Task TheToolbarMenuOpensOnAClickAndItsItemDoesItsWork()
     {
         using var window = await OpenedWindow.OpenAsync("/brains");
@@ -90,6 +116,22 @@ public class ContainerTests
 
         tab.WaitForAssertion(() => Assert.True(window.Tabs.GetActiveTab()!.IsBrainBox));
         Assert.Empty(tab.FindAll(".popover"));
+    }
+
+    [Fact]
+    public async Task TheAccountMenusApiKeysShowsTheKeyThatTheLocalApiTakes()
+    {
+        using var window = await OpenedWindow.OpenAsync("/brains");
+        var tab = window.View(window.Tabs.Tabs[0]);
+        window.Program.Services.GetRequiredService<CircuitMessageBus>().Publish("toolbar-click:account", "{\"x\":900,\"y\":40}", window.Window.Id, CircuitMessageSource.MainWindow);
+        tab.WaitForAssertion(() => tab.Find(".popover [data-id='Account.ApiKeys']").Click());
+
+        var key = "";
+        tab.WaitForAssertion(() => key = System.Text.RegularExpressions.Regex.Match(tab.Find(".alert-dialog p").TextContent, "key: (\\w+)").Groups[1].Value);
+        await window.Program.SendJsonAsync(HttpMethod.Get, "/api/app/state", key);
+        var brains = await window.Program.SendJsonAsync(HttpMethod.Get, "/api/brains", key);
+        Assert.Equal(window.Program.Services.GetRequiredService<BrainStore>().ListBrains(Account.LOCAL_USER_ID).Select(b => b.Id),
+            brains.EnumerateArray().Select(b => b.GetProperty("id").GetGuid()));
     }
 
     [Fact]

@@ -20,7 +20,7 @@ namespace Norvanex.Tests;
 /// <summary>Desktop integration through the started program: clipboard, files, associations, notifications, tray, quick capture, updates, deep links.</summary>
 public class DesktopTests
 {
-    private static async Task Until(Func<bool> condition)
+    internal static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
         Assert.True(condition());
@@ -94,16 +94,17 @@ public class DesktopTests
     }
 
     [Fact]
-    public async Task BrzFilesOpenedThroughElectronAreTakenOnceByTheWindowsActiveTab()
+    public async Task BrzFilesOpenedThroughElectronAreImportedAndOpenedOnceByTheWindowsActiveTab()
     {
         var (main, page, tabs) = await FirstWindow.Value;
         ShowTab(main.Program, tabs, tabs.Tabs.First(t => t.Id == tabs.ActiveTabId), Guid.NewGuid());
-        var brz = Path.Combine(StartedProgram.Home, Guid.NewGuid() + ".brz");
-        File.WriteAllText(brz, "");
+        var name = "Archived " + Guid.NewGuid();
+        var (brainId, brz) = await ContainerTests.BrainArchiveAsync(main.Program, name);
         main.JSInterop.Setup<string[]?>("checkPendingBrzFiles").SetResult([brz]);
 
         page.HandleBrzFilesAvailable();
-        await Until(() => Views.Any(v => v.Services.GetRequiredService<VulcanShared.Controls.Dialogs.GeneralBrainDialogs>().PendingBrzFiles.Contains(brz)));
+        await Until(() => tabs.Tabs.Any(t => t.BrainName == name && t.BrainId != brainId));
+        Assert.Equal(2, main.Program.Services.GetRequiredService<BrainStore>().ListBrains(TheBrain.Client.Model.Account.LOCAL_USER_ID).Count(b => b.Name == name));
         Assert.False(main.Program.Services.GetRequiredService<BrzFileOpenQueue>().HasPaths(tabs.WindowId));
     }
 
@@ -288,6 +289,12 @@ public class DesktopTests
         Assert.True(await service.ScheduleReminderAsync(later, "Health"));
         Assert.False(await service.ScheduleReminderAsync(new TheBrain.Core.Model.CalendarEvent { Id = Guid.NewGuid() }, "Health"));
         Assert.Equal(shown + 1, Windows.UI.Notifications.ToastNotificationManager.Shown.Count);
+
+        // The program started the checks: a reminder due in a second shows once it is due.
+        var soon = new TheBrain.Core.Model.CalendarEvent { Id = Guid.NewGuid(), StartUtc = DateTime.UtcNow.AddSeconds(1), ReminderMinutes = 0 };
+        Assert.True(await service.ScheduleReminderAsync(soon, "Health"));
+        for (var i = 0; i < 300 && !Windows.UI.Notifications.ToastNotificationManager.Shown.Any(t => t.Tag == soon.Id.ToString()); i++) await Task.Delay(50);
+        Assert.Single(Windows.UI.Notifications.ToastNotificationManager.Shown, t => t.Tag == soon.Id.ToString());
     }
 
     /// <summary>The installed app: a second copy of the program's code and of the Electron stand-in (statics of their own), started packaged.</summary>

@@ -106,4 +106,33 @@ public class MenuTests
         }
         Assert.True(Await(["File", "New Tab"], i => i.Enabled).Enabled);
     }
+
+    [Fact]
+    public async Task AClickRunsTheCommandInTheFocusedTabWhoseStateTheMenuFollows()
+    {
+        var program = await BuildMenuAsync();
+        var bus = program.Services.GetRequiredService<CircuitMessageBus>();
+        var states = new List<string>();
+        EventHandler<CircuitMessage> listen = (_, m) => { if (m.MessageType is "menu-state-update" or "undo-redo-labels-update") lock (states) states.Add(m.Payload!); };
+        bus.OnMessage += listen;
+        try
+        {
+            using var window = await OpenedWindow.OpenAsync("/brains");
+            window.View(window.Tabs.Tabs[0]);
+            await DesktopTests.Until(() => { lock (states) return states.Any(s => s.Contains("View.ShowBrainBox")); });
+
+            Find(Electron.Menu.ApplicationMenu, "View", "Panels", "BrainBox")!.Click!();
+            await DesktopTests.Until(() => window.Tabs.GetActiveTab()!.IsBrainBox);
+            window.View(window.Tabs.GetActiveTab()!);
+            Find(Electron.Menu.ApplicationMenu, "View", "Panels", "Quick Thoughts")!.Click!();
+            await DesktopTests.Until(() => ((ElectronBrainTab)window.Tabs.GetActiveTab()!).CustomRoute == "/new-note");
+            // After a click the tab sends its undo state: the item keeps its own word.
+            await DesktopTests.Until(() => { lock (states) return states.Any(s => s.Contains("undoEnabled")); });
+            Assert.Null(Await(["Edit", "Undo Undo"], _ => true));
+        }
+        finally
+        {
+            bus.OnMessage -= listen;
+        }
+    }
 }

@@ -76,6 +76,7 @@ public static class DekuServiceRegistration
         services.AddScoped<VulcanJS>();
         services.AddScoped<FocusManager>();
         services.AddScoped<VulcanCommandManager>();
+        services.AddScoped<Venus.CommandManager.CommandStatusHub>();
         services.AddScoped<BackgroundOverlayEventManager>();
         services.AddScoped<HostedDialogService>();
         services.AddScoped<PageHistory>();

@@ -490,7 +490,7 @@ namespace Norvanex.Pages
                                && ((InteractionManager?.InteractionContext?.UndoManager?.RedoLevel ?? 0) > 0);
                 }
 
-                PublishUndoRedoLabels("Undo", "Redo", undoEnabled, redoEnabled);
+                PublishUndoRedoLabels(null, null, undoEnabled, redoEnabled); // the menu adds its own "Undo"/"Redo"
             }
             catch (Exception ex)
             {

@@ -263,6 +263,15 @@ namespace Norvanex.Pages
             CircuitMessageBus.OnMessage += HandleCircuitMessage;
             
             _commandStatusHub = ServiceProviderServiceExtensions.GetService<CommandStatusHub>(InteractionManager.ServiceProvider);
+            if (_commandStatusHub != null)
+                _commandStatusHub.Executor = commandId =>
+                {
+                    // A command the command manager holds runs; one it doesn't hold did not run.
+                    if (VulcanCommandManager.GetCommandById(InteractionManager, commandId) == null)
+                        return false;
+                    ExecuteNativeMenuCommandAsync(commandId).EnableExceptionLogging("NorvanexContainer.ExecuteNativeMenuCommand");
+                    return true;
+                };
 
             // Request command IDs from main window (for native menu building)
             // Send with the current window's ID so main window can send response to the correct window's main window

@@ -23,7 +23,7 @@ public class LocalOrionApiKeyMiddleware
         {
             context.Response.StatusCode = StatusCodes.Status401Unauthorized;
             await context.Response.WriteAsync("A valid local API key is required in the Authorization header (\"Bearer {key}\"). "
-                                              + "Find your key in the desktop app under Settings > User > Local API.");
+                                              + "Find your key in the desktop app under Account > API Keys...");
             return;
         }
 

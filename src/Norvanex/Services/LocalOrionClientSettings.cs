@@ -6,7 +6,7 @@ using TheBrain.Core;
 namespace Norvanex.Services;
 
 /// <summary>
-/// The local API's keys: one a user, made on first request (Settings > User > Local API) and kept on
+/// The local API's keys: one a user, made on first request (Account > API Keys...) and kept on
 /// this machine in System/local-api-keys.json under the application data directory.
 /// </summary>
 public class LocalOrionClientSettings : IOrionClientSettings

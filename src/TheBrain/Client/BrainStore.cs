@@ -8,7 +8,7 @@ namespace TheBrain.Client;
 /// Keeps each user's brains as folders under the brain data directory: {user}/{brain}/brain.json holds the
 /// brain's thoughts and links, {thought}/Notes/Notes.md a thought's note, collections/ its collections.
 /// </summary>
-public class BrainStore
+public class BrainStore : Orion.Shared.Controllers.IOrionBrainStore
 {
     internal const string BrainFileName = "brain.json";
     internal static readonly object WriteLock = new();
@@ -61,6 +61,9 @@ public class BrainStore
         if (!Directory.Exists(directory)) return new();
         return Directory.GetDirectories(directory).Select(BrainContext.Load).OfType<BrainRecord>().OrderBy(b => b.Name).ToList();
     }
+
+    IEnumerable<object> Orion.Shared.Controllers.IOrionBrainStore.ListBrains(Guid userId) =>
+        ListBrains(userId).Select(b => new { b.Id, b.Name, b.HomeThoughtId });
 
     /// <summary>Sets the brain's colour (none for null).</summary>
     public void SetBrainColor(Guid userId, Guid brainId, string? color)

@@ -20,13 +20,16 @@ public class VulcanCommandManager
     {
         ["MainMenu.BrainBox"] = im => new BrainBoxCommand(im),
         ["MainMenu.QuickThoughts"] = im => new QuickThoughtsCommand(im),
+        ["View.ShowBrainBox"] = im => new BrainBoxCommand(im),
+        ["View.ShowQuickThoughts"] = im => new QuickThoughtsCommand(im),
+        ["Account.ApiKeys"] = im => new ApiKeysCommand(im),
     };
 
     // Rows of each menu: a command id, "-" for a separator, "#Id" for a fragment the menu's host renders.
     private static readonly Dictionary<string, string[]> Menus = new()
     {
         ["MainToolbarMenu"] = new[] { "#UndoCustomRenderFragment", "#RedoCustomRenderFragment", "-", "MainMenu.BrainBox", "MainMenu.QuickThoughts", "-", "#RecentLocalFilesCustomRenderFragment" },
-        ["AccountMenu"] = new[] { "#AccountInfoCustomRenderFragment", "-", "#SwitchUsersCustomRenderFragment" },
+        ["AccountMenu"] = new[] { "#AccountInfoCustomRenderFragment", "Account.ApiKeys", "-", "#SwitchUsersCustomRenderFragment" },
         ["TabContextMenu"] = new[] { "#SetBrainColorCustomRenderFragment" },
     };
 

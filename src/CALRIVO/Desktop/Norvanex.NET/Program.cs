@@ -297,6 +297,7 @@ namespace Norvanex
             // LOCAL API AUTH (Orion.Shared)
             // ============================================================
             builder.Services.AddSingleton<Orion.Shared.Middleware.IOrionClientSettings, Norvanex.Services.LocalOrionClientSettings>();
+            builder.Services.AddSingleton<Orion.Shared.Controllers.IOrionBrainStore>(sp => sp.GetRequiredService<BrainStore>());
 
             builder.Services.AddAuthentication()
                 .AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, Norvanex.Services.LocalOrionApiKeyAuthenticationHandler>(
@@ -679,6 +680,9 @@ namespace Norvanex
             // circuit cannot pump JS-interop traffic and reloads it in place rather than
             // waiting up to the idle ping to discover it.
             app.Services.GetRequiredService<Norvanex.Services.CircuitSupervisorService>().Start();
+
+            // Reminders: the notification manager checks the due ones (the window manager stops and restarts it around maintenance).
+            app.Services.GetRequiredService<ReminderBackgroundService>().Start();
 
             // Forced exit when Electron reports its BrowserWindows are all gone — see ElectronShutdownGuard.
             ElectronShutdownGuard.StartElectronExitMonitor();

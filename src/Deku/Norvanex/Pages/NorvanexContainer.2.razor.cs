@@ -616,6 +616,10 @@ namespace Norvanex.Pages
         /// </summary>
         private async Task HandleLaunchAndActivationRequestsAsync()
         {
+            // Brain archives among the local files handed to the app open here, as brains.
+            if (!_isDisposed)
+                OpenBrzFiles(VulcanShared.Pages.ContentWindow.LocalFileOpenRequests.TakeAll(".brz").ToList());
+
             if (!string.IsNullOrEmpty(NativeHandlers.PendingFileActivationRequest))
             {
                 if (InteractionManager.GeneralBrainDialogs != null)

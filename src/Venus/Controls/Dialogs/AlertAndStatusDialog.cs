@@ -4,9 +4,15 @@ using Microsoft.AspNetCore.Components.Rendering;
 namespace Venus.Controls.Dialogs;
 
 /// <summary>The alert of the circuit's VenusSession: title, message and a button for each answer.</summary>
-public class AlertAndStatusDialog : ComponentBase
+public class AlertAndStatusDialog : ComponentBase, IDisposable
 {
     [Inject] private VenusSession VenusSession { get; set; } = null!;
+
+    protected override void OnInitialized() => VenusSession.AlertChanged += Refresh;
+
+    private void Refresh() => InvokeAsync(StateHasChanged);
+
+    public void Dispose() => VenusSession.AlertChanged -= Refresh;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

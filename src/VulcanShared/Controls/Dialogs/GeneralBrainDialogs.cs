@@ -1,4 +1,7 @@
+using TheBrain.Client;
 using TheBrain.Sys.Logging;
+using VulcanShared.Model;
+using VulcanShared.Services;
 
 namespace VulcanShared.Controls.Dialogs;
 
@@ -6,17 +9,24 @@ namespace VulcanShared.Controls.Dialogs;
 public class GeneralBrainDialogs
 {
     private static readonly ILogger logger = LogManager.GetLogger("VulcanShared.Controls.Dialogs.GeneralBrainDialogs");
+    private readonly BrainStore _brainStore;
+    private readonly VulcanClientInfo _clientInfo;
+    private readonly ICoreAppActions _appActions;
 
-    /// <summary>The .brz files handed in and not yet imported.</summary>
-    public List<string> PendingBrzFiles { get; } = new();
+    public GeneralBrainDialogs(BrainStore brainStore, VulcanClientInfo clientInfo, ICoreAppActions appActions)
+    {
+        _brainStore = brainStore;
+        _clientInfo = clientInfo;
+        _appActions = appActions;
+    }
 
-    public Task BrzFileUploadedAsync(List<string> paths)
+    /// <summary>Imports each brain archive as a new brain of the user and opens it.</summary>
+    public async Task BrzFileUploadedAsync(List<string> paths)
     {
         foreach (var path in paths.Where(File.Exists))
         {
             logger.Info(LogMessage.Create($"Brain file to import: {path}"));
-            PendingBrzFiles.Add(path);
+            await _appActions.OpenBrainAsync(await _brainStore.ImportBrainArchiveAsync(_clientInfo.UserId, path));
         }
-        return Task.CompletedTask;
     }
 }

@@ -35,13 +35,13 @@ public static class LocalFileOpenRequests
         }
     }
 
-    /// <summary>Takes the waiting paths, oldest first.</summary>
-    public static string[] TakeAll()
+    /// <summary>Takes the waiting paths (those with the extension, when one is given), oldest first.</summary>
+    public static string[] TakeAll(string? extension = null)
     {
         lock (_pending)
         {
-            var paths = _pending.ToArray();
-            _pending.Clear();
+            var paths = _pending.Where(p => extension == null || p.EndsWith(extension, StringComparison.OrdinalIgnoreCase)).ToArray();
+            _pending.RemoveAll(paths.Contains);
             return paths;
         }
     }
