@@ -93,6 +93,20 @@ public class ContainerTests
     }
 
     [Fact]
+    public async Task TheToolbarsButtonsRaiseTheActionsThatTheActiveTabDoes()
+    {
+        var brainId = await (await StartedProgram.StartAsync()).Services.GetRequiredService<BrainStore>().CreateBrainAsync(Account.LOCAL_USER_ID, "Toolbar " + Guid.NewGuid());
+        using var window = await OpenedWindow.OpenAsync($"/brain/{brainId}");
+        var tab = window.View(window.Tabs.Tabs[0]);
+
+        window.Shell.WaitForAssertion(() => window.Shell.Find("button.account").Click());
+        tab.WaitForAssertion(() => tab.Find(".popover"));
+        window.Shell.Find("button.open-brains-tab").Click();
+        window.Shell.WaitForAssertion(() => Assert.True(Assert.Single(window.Tabs.Tabs, t => t.Id == window.Tabs.ActiveTabId).IsBrainsListPageTab));
+        Assert.Equal(2, window.Tabs.Tabs.Count);
+    }
+
+    [Fact]
     public async Task TheTabOverflowListsTheWindowsTabsAndAClickActivatesOne()
     {
         using var window = await OpenedWindow.OpenAsync("/brains");

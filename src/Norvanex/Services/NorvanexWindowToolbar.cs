@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Deku.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -7,9 +8,10 @@ using VulcanShared.Services;
 namespace Norvanex.Services;
 
 /// <summary>
-/// The window's title-bar toolbar: the main menu button and the tab bar of the window's tabs (from the cascading
-/// WindowTabManager); a click activates a tab. Tabs past <see cref="MaxVisibleTabs"/> go behind the overflow button
-/// (the product's bar measures its width). The buttons tell the window's active tab, whose container shows the menus.
+/// The window's title-bar toolbar: the main menu, back, forward, home and brains list buttons, the tab bar of the
+/// window's tabs (from the cascading WindowTabManager), the new tab and account buttons. A click activates a tab, a
+/// right click shows its context menu. Tabs past <see cref="MaxVisibleTabs"/> go behind the overflow button (the
+/// product's bar measures its width). The buttons tell the window's active tab, whose container does their work.
 /// </summary>
 public class NorvanexWindowToolbar : ComponentBase
 {
@@ -25,6 +27,10 @@ public class NorvanexWindowToolbar : ComponentBase
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "window-toolbar flex");
         Button(builder, "main-menu", "☰");
+        Button(builder, "back", "‹");
+        Button(builder, "forward", "›");
+        Button(builder, "navigate", "⌂", "/");
+        Button(builder, "brains-list", "▾");
         if (ShowTabs && WindowTabManager != null)
         {
             foreach (var tab in WindowTabManager.Tabs.Take(MaxVisibleTabs))
@@ -33,22 +39,31 @@ public class NorvanexWindowToolbar : ComponentBase
                 builder.SetKey(tab.Id);
                 builder.AddAttribute(3, "class", tab.Id == WindowTabManager.ActiveTabId ? "tab active" : "tab");
                 builder.AddAttribute(4, "onclick", EventCallback.Factory.Create(this, () => WindowTabManager.ActivateTabAsync(tab)));
-                builder.AddContent(5, tab.BrainName);
+                builder.AddAttribute(5, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this, e =>
+                    Publish("tab-context-menu", JsonSerializer.Serialize(new { x = e.ClientX, y = e.ClientY, tabId = tab.Id }))));
+                builder.AddEventPreventDefaultAttribute(6, "oncontextmenu", true);
+                builder.AddContent(7, tab.BrainName);
                 builder.CloseElement();
             }
             if (WindowTabManager.Tabs.Count > MaxVisibleTabs)
                 Button(builder, "tab-overflow", "»");
         }
+        Button(builder, "open-brains-tab", "+");
+        Button(builder, "account", "◉");
         builder.CloseElement();
     }
 
-    private void Button(RenderTreeBuilder builder, string action, string text)
+    /// <summary>A button that raises its action, with the route it goes to or else where it was clicked.</summary>
+    private void Button(RenderTreeBuilder builder, string action, string text, string? route = null)
     {
-        builder.OpenElement(6, "button");
-        builder.AddAttribute(7, "class", action);
-        builder.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => CircuitMessageBus.Publish(
-            "toolbar-click:" + action, FormattableString.Invariant($"{{\"x\":{e.ClientX},\"y\":{e.ClientY}}}"), CircuitContext.WindowId, CircuitMessageSource.MainWindow)));
-        builder.AddContent(9, text);
+        builder.OpenElement(8, "button");
+        builder.AddAttribute(9, "class", action);
+        builder.AddAttribute(10, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, e =>
+            Publish(action, route ?? JsonSerializer.Serialize(new { x = e.ClientX, y = e.ClientY }))));
+        builder.AddContent(11, text);
         builder.CloseElement();
     }
+
+    private void Publish(string action, string payload) =>
+        CircuitMessageBus.Publish("toolbar-click:" + action, payload, CircuitContext.WindowId, CircuitMessageSource.MainWindow);
 }
