@@ -70,6 +70,59 @@ public class PagesTests
     }
 
     [Fact]
+    public async Task ATabsBrainIconIsTheBrainsThumbnailFromTheAssetServer()
+    {
+        var brainId = await NewBrainAsync("Iconic " + Guid.NewGuid());
+        using var window = await OpenedWindow.OpenAsync($"/brain/{brainId}");
+        var thumbnail = Path.Combine(window.Program.Services.GetRequiredService<TheBrain.Core.CoreConfiguration>().BrainDataDirectory,
+            Account.LOCAL_USER_ID.ToString(), brainId.ToString(), "brain-thumbnail.png");
+        var png = new byte[] { 137, 80, 78, 71 };
+        await File.WriteAllBytesAsync(thumbnail, png);
+
+        using var icon = await window.Program.Http.SendAsync(StartedProgram.FromElectron(window.Tabs.Tabs[0].BrainIconSrc));
+        Assert.Equal(png, await icon.Content.ReadAsByteArrayAsync());
+    }
+
+    [Fact]
+    public async Task TheBrainBoxTabShowsTheBrainThatSendToBrainBoxFills()
+    {
+        var program = await StartedProgram.StartAsync();
+        await program.Services.GetRequiredService<Venus.Services.BrainBoxFileImporter>().AddFilesToBrainBoxAsync([Path.GetTempFileName()]);
+        var brainBox = program.Services.GetRequiredService<BrainStore>().ListBrains(Account.LOCAL_USER_ID).Single(b => b.Attachments.Count > 0);
+        using var window = await OpenedWindow.OpenAsync("/brainbox");
+        var view = window.View(window.Tabs.Tabs[0]);
+
+        view.WaitForAssertion(() => Assert.Equal(brainBox.Id.ToString(), view.Find(".brain-page").GetAttribute("data-brain-id")));
+        Assert.Equal("BrainBox", view.Find(".brain-page h1").TextContent);
+        window.Shell.WaitForAssertion(() => Assert.Equal("BrainBox", window.Shell.Find(".window-toolbar .tab.active").TextContent));
+    }
+
+    [Fact]
+    public async Task ThePageLoadsTheScriptsThatDefineWhatThePagesCall()
+    {
+        var program = await StartedProgram.StartAsync();
+        var page = await (await program.Http.SendAsync(StartedProgram.FromElectron("/brains"))).Content.ReadAsStringAsync();
+        var scripts = new Dictionary<string, string[]>
+        {
+            ["/" + System.Text.RegularExpressions.Regex.Match(page, "<script src=\"(js/[^\"]+)\"").Groups[1].Value] =
+            [
+                "vulcanDragAndDrop", "initLocalFileDrops", "startGlobalDropPrevention", "vulcanGestures", "init", "cleanup", "venusKeyboard", "setIgnoreGlobalKeyboardShortcuts",
+                "addSubscriber", "setShortcuts", "initUndoContextTracking", "disposeUndoContextTracking", "getUndoContext", "nativeTextUndo", "nativeTextRedo",
+                "venusUtils", "setHintRedirectModeFromDotNet", "clearHintRedirectMode", "showHintAt", "hideHint", "setBaseFontSize", "removeAppCssVars",
+                "setIsDark", "venusDomUtils", "focusFirstEditControlUnlessFocusWithin", "getElementFitHeight", "observeElementHeight", "setCssVariable",
+                "blockOutside", "getThemeStorageKey", "updateTheme", "adoptWindowTheme", "venusProbeGetIsDark", "venusImgRetry", "setDeepLinkHandler",
+                "checkPendingDeepLink", "setBrainBoxFilesHandler", "checkPendingBrainBoxFiles", "setBrzFilesHandler", "checkPendingBrzFiles"
+            ],
+            ["/_content/VulcanShared/js/dist/web-embed.js"] = ["webEmbedHelper", "setDotNetHelper", "startTracking", "stopTracking"],
+        };
+        foreach (var (url, functions) in scripts)
+        {
+            var script = await program.Http.GetStringAsync(url);
+            Assert.All(functions, name => Assert.Matches($@"\b{name}(\(| = |: )", script));
+        }
+    }
+
+    [Fact]
     public async Task SignInAndSignUpFormsAreShownAndRefusedByTheUnreachableServer()
     {
         using var window = await ProgramWindow.OpenAsync();

@@ -21,10 +21,10 @@ public class BrainStore
 
     private string UserDirectory(Guid userId) => Path.Combine(_configuration.BrainDataDirectory, userId.ToString());
 
-    public Task<Guid> CreateBrainAsync(Guid userId, string name)
+    public Task<Guid> CreateBrainAsync(Guid userId, string name, Guid? brainId = null)
     {
         var home = new Thought { Id = Guid.NewGuid(), Name = name };
-        var brain = new BrainRecord { Id = Guid.NewGuid(), Name = name, UserId = userId, HomeThoughtId = home.Id, Thoughts = { home } };
+        var brain = new BrainRecord { Id = brainId ?? Guid.NewGuid(), Name = name, UserId = userId, HomeThoughtId = home.Id, Thoughts = { home } };
         var directory = Path.Combine(UserDirectory(userId), brain.Id.ToString());
         Directory.CreateDirectory(directory);
         BrainContext.Save(directory, brain);

@@ -1,9 +1,13 @@
 using TheBrain.Client;
+using TheBrain.Core;
 using TheBrain.Core.Model;
 
 namespace Venus.CommandManager;
 
-/// <summary>The user's meta brain ("BrainBox" in the brain store): its home thought is the inbox that files and folders are attached to.</summary>
+/// <summary>
+/// The user's meta brain ("BrainBox" in the brain store, under the id that UserMetaBrainHelper gives it): its home
+/// thought is the inbox that files and folders are attached to.
+/// </summary>
 public class MetaBrainManager
 {
     public const string MetaBrainName = "BrainBox";
@@ -11,10 +15,18 @@ public class MetaBrainManager
 
     public MetaBrainManager(BrainStore store) => _store = store;
 
+    /// <summary>The id of the user's meta brain, made when the user has none yet.</summary>
+    public async Task<Guid> GetMetaBrainIdAsync(Guid userId)
+    {
+        var brainId = UserMetaBrainHelper.GetBrainId(userId);
+        if (_store.TryOpen(brainId, userId) == null)
+            await _store.CreateBrainAsync(userId, MetaBrainName, brainId);
+        return brainId;
+    }
+
     public async Task<MetaBrainResult> AttachFileOrFolderToInboxAsync(Guid userId, string path)
     {
-        var brainId = _store.ListBrains(userId).FirstOrDefault(b => b.Name == MetaBrainName)?.Id
-            ?? await _store.CreateBrainAsync(userId, MetaBrainName);
+        var brainId = await GetMetaBrainIdAsync(userId);
         var brain = _store.TryOpen(brainId, userId)!;
         var name = Path.GetFullPath(path);
         if (brain.Brain.Attachments.Any(a => a.SourceId == brain.Brain.HomeThoughtId && a.Name == name))

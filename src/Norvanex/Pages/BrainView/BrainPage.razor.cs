@@ -47,6 +47,15 @@ public class BrainPage : VenusComponentBase, IAsyncDisposable
     [Inject]
     private VulcanClientInfo ClientInfo { get; set; } = default!;
 
+    [Inject]
+    private Venus.CommandManager.MetaBrainManager MetaBrainManager { get; set; } = default!;
+
+    [Inject]
+    private NavigationManager NavigationManager { get; set; } = default!;
+
+    /// <summary>The user's meta brain, which /brainbox shows.</summary>
+    private Guid? _brainBoxId;
+
     private NorvanexContainer _norvanexContainer = default!;
     private VulcanShared.Pages.BrainView.BrainPage _brainPage = default!;
 
@@ -70,7 +79,7 @@ public class BrainPage : VenusComponentBase, IAsyncDisposable
         {
             __builder2.OpenComponent<VulcanShared.Pages.BrainView.BrainPage>(2);
             __builder2.AddComponentParameter(3, "UserIdString", (object)RuntimeHelpers.TypeCheck<string>(ClientInfo.UserId.ToString()));
-            __builder2.AddComponentParameter(4, "BrainIdString", (object)RuntimeHelpers.TypeCheck<string>(BrainIdString));
+            __builder2.AddComponentParameter(4, "BrainIdString", (object)RuntimeHelpers.TypeCheck<string>(BrainIdString ?? _brainBoxId?.ToString()));
             __builder2.AddComponentParameter(5, "ThoughtIdString", (object)RuntimeHelpers.TypeCheck<string>(ThoughtIdString));
             __builder2.AddComponentParameter(6, "LinkIdString", (object)RuntimeHelpers.TypeCheck<string>(LinkIdString));
             __builder2.AddComponentParameter(7, "FocusedIdString", (object)RuntimeHelpers.TypeCheck<string>(FocusedIdString));
@@ -86,6 +95,12 @@ public class BrainPage : VenusComponentBase, IAsyncDisposable
         }));
         builder.AddComponentReferenceCapture(16, (__value) => { _norvanexContainer = (NorvanexContainer)__value; });
         builder.CloseComponent();
+    }
+
+    protected override async Task OnParametersSetAsync()
+    {
+        if (BrainIdString == null && NavigationManager.ToBaseRelativePath(NavigationManager.Uri).Split('?')[0] == "brainbox")
+            _brainBoxId = await MetaBrainManager.GetMetaBrainIdAsync(ClientInfo.UserId);
     }
 
     /// <inheritdoc />
