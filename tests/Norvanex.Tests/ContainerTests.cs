@@ -130,7 +130,7 @@ public class ContainerTests
     {
         using var window = await OpenedWindow.OpenAsync("/brains");
         var tab = window.View(window.Tabs.Tabs[0]);
-        window.Program.Services.GetRequiredService<CircuitMessageBus>().Publish("toolbar-click:account", "{\"x\":900,\"y\":40}", window.Window.Id, CircuitMessageSource.MainWindow);
+        window.Shell.WaitForAssertion(() => window.Shell.Find("button.account").Click());
         tab.WaitForAssertion(() => tab.Find(".popover [data-id='Account.ApiKeys']").Click());
 
         var key = "";
@@ -139,6 +139,18 @@ public class ContainerTests
         var brains = await window.Program.SendJsonAsync(HttpMethod.Get, "/api/brains", key);
         Assert.Equal(window.Program.Services.GetRequiredService<BrainStore>().ListBrains(Account.LOCAL_USER_ID).Select(b => b.Id),
             brains.EnumerateArray().Select(b => b.GetProperty("id").GetGuid()));
+    }
+
+    [Fact]
+    public async Task TheToolbarsButtonsRaiseTheActionsThatTheActiveTabDoes()
+    {
+        var brainId = await (await StartedProgram.StartAsync()).Services.GetRequiredService<BrainStore>().CreateBrainAsync(Account.LOCAL_USER_ID, "Toolbar " + Guid.NewGuid());
+        using var window = await OpenedWindow.OpenAsync($"/brain/{brainId}");
+        var tab = window.View(window.Tabs.Tabs[0]);
+
+        window.Shell.WaitForAssertion(() => window.Shell.Find("button.open-brains-tab").Click());
+        window.Shell.WaitForAssertion(() => Assert.True(Assert.Single(window.Tabs.Tabs, t => t.Id == window.Tabs.ActiveTabId).IsBrainsListPageTab));
+        Assert.Equal(2, window.Tabs.Tabs.Count);
     }
 
     [Fact]

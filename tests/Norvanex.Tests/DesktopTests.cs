@@ -361,7 +361,7 @@ public class DesktopTests
         await Until(() => navigation.Uri.EndsWith($"/brain/{brainId}/{thoughtId}"));
 
         // While another tab is active, the link activates the brain's tab and opens no other.
-        await tabs.ActivateTabAsync(tabs.Tabs.First(t => t.BrainId != brainId));
+        await tabs.CreateBrainsTabAsync(activateTab: true);
         page.HandleDeepLinkFromElectron($"brain://{brainId}/{thoughtId = Guid.NewGuid()}");
         await Until(() => navigation.Uri.EndsWith($"/brain/{brainId}/{thoughtId}"));
         Assert.Equal(tabs.Tabs.Single(t => t.BrainId == brainId).Id, tabs.ActiveTabId);
