@@ -8,7 +8,7 @@ namespace TheBrain.Client;
 /// Keeps each user's brains as folders under the brain data directory: {user}/{brain}/brain.json holds the
 /// brain's thoughts and links, {thought}/Notes/Notes.md a thought's note, collections/ its collections.
 /// </summary>
-public class BrainStore
+public class BrainStore : Orion.Shared.Controllers.IOrionBrainStore
 {
     internal const string BrainFileName = "brain.json";
     internal static readonly object WriteLock = new();
@@ -21,10 +21,10 @@ public class BrainStore
 
     private string UserDirectory(Guid userId) => Path.Combine(_configuration.BrainDataDirectory, userId.ToString());
 
-    public Task<Guid> CreateBrainAsync(Guid userId, string name)
+    public Task<Guid> CreateBrainAsync(Guid userId, string name, Guid? brainId = null)
     {
         var home = new Thought { Id = Guid.NewGuid(), Name = name };
-        var brain = new BrainRecord { Id = Guid.NewGuid(), Name = name, UserId = userId, HomeThoughtId = home.Id, Thoughts = { home } };
+        var brain = new BrainRecord { Id = brainId ?? Guid.NewGuid(), Name = name, UserId = userId, HomeThoughtId = home.Id, Thoughts = { home } };
         var directory = Path.Combine(UserDirectory(userId), brain.Id.ToString());
         Directory.CreateDirectory(directory);
         BrainContext.Save(directory, brain);
@@ -41,6 +41,7 @@ public class BrainStore
             ?? throw new InvalidDataException($"{Path.GetFileName(archivePath)} holds no {BrainFileName}.");
         brain.Id = brainId;
         brain.UserId = userId;
+        brain.Attachments.ForEach(a => a.BrainId = brainId);
         BrainContext.Save(directory, brain);
         return Task.FromResult(brainId);
     }
@@ -61,6 +62,9 @@ public class BrainStore
         if (!Directory.Exists(directory)) return new();
         return Directory.GetDirectories(directory).Select(BrainContext.Load).OfType<BrainRecord>().OrderBy(b => b.Name).ToList();
     }
+
+    IEnumerable<object> Orion.Shared.Controllers.IOrionBrainStore.ListBrains(Guid userId) =>
+        ListBrains(userId).Select(b => new { b.Id, b.Name, b.HomeThoughtId });
 
     /// <summary>Sets the brain's colour (none for null).</summary>
     public void SetBrainColor(Guid userId, Guid brainId, string? color)
