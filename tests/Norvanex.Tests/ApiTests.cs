@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -274,14 +275,14 @@ public class ApiTests : IAsyncLifetime
         var services = host.Services;
         var noWindows = new VulcanShared.Services.E2ETestService(new VulcanShared.Services.CircuitMessageBus(), services.GetRequiredService<TheBrain.Client.BrainStore>(),
             services.GetRequiredService<VulcanShared.Services.ShortUseBrainContextCache>(), services.GetRequiredService<VulcanShared.Model.VulcanClientInfo>(),
-            services.GetRequiredService<VulcanShared.IAppStateManager>());
+            services.GetRequiredService<VulcanShared.IAppStateManager>(), services.GetRequiredService<VulcanShared.Services.AccountSwitchService>());
         var brainId = await noWindows.CreateBrainAsync("Alone " + Guid.NewGuid());
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => noWindows.OpenBrainAsync(brainId));
         Assert.Contains("No window", error.Message);
     }
 
     [Fact]
-    public async Task QuickCaptureAnswersOnlyTheBootTokenAndShowsItsWindow()
+    public async Task QuickCaptureAnswersOnlyTheBootTokenShowsItsWindowAndFilesANoteOnceSignedIn()
     {
         // The quick window is an Electron window.
         HttpRequestMessage Quick(HttpMethod method, string path, string? token = null)
@@ -306,6 +307,23 @@ public class ApiTests : IAsyncLifetime
         put.Headers.Add("X-QuickCapture-Name", "a.txt");
         using var added = await host.Http.SendAsync(put);
         Assert.Equal(HttpStatusCode.Conflict, added.StatusCode);
+
+        // Signed in through the E2E login (the account server's stand-in takes any name), the note is filed for the account.
+        var login = await E2E(HttpMethod.Post, "login", new { username = "bob", password = "pw" });
+        try
+        {
+            Assert.True(login.GetProperty("success").GetBoolean());
+            var note = Quick(HttpMethod.Post, "note");
+            note.Content = JsonContent.Create(new { clientNoteId = Guid.NewGuid(), text = "Call Ann" });
+            using var sent = await host.Http.SendAsync(note);
+            Assert.Equal(HttpStatusCode.OK, sent.StatusCode);
+            var id = JsonDocument.Parse(await sent.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetGuid();
+            Assert.Contains("Call Ann", File.ReadAllText(Path.Combine(Core.ApplicationDataDirectory, "QuickThoughts", login.GetProperty("userId").GetGuid().ToString("N"), id.ToString("N"), "note.json")));
+        }
+        finally
+        {
+            await host.Services.GetRequiredService<VulcanShared.Services.AccountSwitchService>().SignOutAsync(ElectronWindowManager.LastFocusedWindowId);
+        }
     }
 
     [Fact]

@@ -70,13 +70,29 @@ public class PagesTests
     }
 
     [Fact]
-    public async Task SignInAndSignUpFormsAreShownAndRefusedByTheUnreachableServer()
+    public async Task TheSignInFormSignsANameInAndRefusesAnEmptyPasswordWhileSignUpIsRefused()
     {
         using var window = await ProgramWindow.OpenAsync();
+        var clientInfo = window.Services.GetRequiredService<VulcanShared.Model.VulcanClientInfo>();
         var login = window.Show("/login");
         login.Find("input[name=user]").Input("ann@example.com");
         login.Find("form").Submit();
-        Assert.Contains("can't be reached", login.Find(".login-form .error").TextContent);
+        Assert.Contains("password", login.Find(".login-form .error").TextContent);
+        Assert.False(clientInfo.IsLoggedIn);
+
+        login.Find("input[name=password]").Input("secret");
+        login.Find("form").Submit();
+        try
+        {
+            login.WaitForAssertion(() => Assert.EndsWith("/brains", Uri(login)));
+            Assert.Equal("ann@example.com", clientInfo.Account!.Username);
+            Assert.Equal(clientInfo.UserId, window.Services.GetRequiredService<DesktopSettings>().LastUserId);
+        }
+        finally
+        {
+            await window.Services.GetRequiredService<VulcanShared.Services.AccountSwitchService>().SignOutAsync(0);
+        }
+        Assert.Equal(Account.LOCAL_USER_ID, clientInfo.UserId);
 
         var signUp = window.Show("/signup");
         signUp.Find("form").Submit();

@@ -130,40 +130,34 @@ public class WindowsTests
     }
 
     [Fact]
-    public async Task TheLayoutIsSavedAndTheAccountsLayoutRestored()
+    public async Task EachAccountsLayoutIsSavedParkedWhenAnotherSignsInAndRestoredWhenItSignsInAgain()
     {
         var program = await Loaded.Value;
-        var brainId = await CreateBrainAsync(program, "Biology");
-        var thoughtId = Guid.NewGuid();
-        var settings = Get<DesktopSettings>(program);
-        var userId = Get<VulcanClientInfo>(program).UserId;
+        var accounts = Get<AccountSwitchService>(program);
+        var tabs = Get<ElectronWindowManager>(program).GetWindowTabManager(FirstWindow.Id);
         var before = Electron.WindowManager.BrowserWindows.Select(w => w.Id).ToHashSet();
-        var layoutHost = Get<IAccountLayoutHost>(program);
-        settings.LastUserId = userId; // as a sign-in records it
         try
         {
-            await using var window = await OpenWindowAsync($"/brain/{brainId}/{thoughtId}");
-            await window.Tabs.CreateBrainsTabAsync(true);
+            Assert.True((await accounts.SignInAsync("ann", "pw", FirstWindow.Id)).Success);
+            var ann = Get<VulcanClientInfo>(program).UserId;
+            var (brainId, thoughtId) = (await CreateBrainAsync(program, "Biology"), Guid.NewGuid());
+            await tabs.CreateTabFromRouteAsync($"/brain/{brainId}/{thoughtId}", true);
+            // Saved on a debounce once the tabs change, as ann's layout.
+            await WaitForAsync(() => Get<DesktopSettings>(program).GetPersistentApplicationState(ann)?.SelectMany(s => s.TabStates).FirstOrDefault(t => t.ActiveThoughtId == thoughtId));
 
-            // Saved on a debounce once the tabs change.
-            var saved = await WaitForAsync(() => ElectronPersistentApplicationState.LoadStoredWindowStates(Get<CoreConfiguration>(program))
-                .FirstOrDefault(s => s.TabStates.Count == 2 && s.TabStates[0].ActiveThoughtId == thoughtId));
-            Assert.Equal(brainId, saved.TabStates[0].BrainId);
-            Assert.True(saved.TabStates[1].IsBrainsListPageTab);
-            Assert.Equal(1, saved.SelectedTabIndex);
+            Assert.False((await accounts.SignInAsync("bob", "pw", FirstWindow.Id)).LayoutRestored);
+            Assert.DoesNotContain(tabs.Tabs, t => t.BrainId == brainId);
 
-            await layoutHost.ParkLayoutAsync(userId);
-            Assert.True(layoutHost.HasSavedLayout(userId));
-            await using var kept = await OpenWindowAsync("/brains");
-            Assert.True(await layoutHost.RestoreLayoutAsync(userId, kept.Id));
-            Assert.Contains(kept.Tabs.Tabs, t => t.TabState.ActiveThoughtId == thoughtId);
+            Assert.True((await accounts.SignInAsync("ann", "pw", FirstWindow.Id)).LayoutRestored);
+            Assert.Equal(ann, Get<VulcanClientInfo>(program).UserId);
+            Assert.Contains(tabs.Tabs, t => t.BrainId == brainId && t.TabState.ActiveThoughtId == thoughtId);
         }
         finally
         {
-            layoutHost.ResumeSaving();
-            settings.LastUserId = Guid.Empty;
+            await accounts.SignOutAsync(FirstWindow.Id);
             await CloseWindowsOpenedSince(before);
         }
+        Assert.DoesNotContain(tabs.Tabs, t => t.BrainId != Guid.Empty);
     }
 
     [Fact]

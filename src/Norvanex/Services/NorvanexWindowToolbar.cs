@@ -7,9 +7,10 @@ using VulcanShared.Services;
 namespace Norvanex.Services;
 
 /// <summary>
-/// The window's title-bar toolbar: the main menu button and the tab bar of the window's tabs (from the cascading
+/// The window's title-bar toolbar: the main menu button, the tab bar of the window's tabs (from the cascading
 /// WindowTabManager); a click activates a tab. Tabs past <see cref="MaxVisibleTabs"/> go behind the overflow button
-/// (the product's bar measures its width). The buttons tell the window's active tab, whose container shows the menus.
+/// (the product's bar measures its width), and the account button (its menu signs out) or, signed out, the sign-in
+/// button. The buttons tell the window's active tab, whose container shows the menus.
 /// </summary>
 public class NorvanexWindowToolbar : ComponentBase
 {
@@ -19,6 +20,7 @@ public class NorvanexWindowToolbar : ComponentBase
     [Parameter] public bool ShowTabs { get; set; }
     [Inject] private ICircuitMessageBus CircuitMessageBus { get; set; } = null!;
     [Inject] private ElectronCircuitContext CircuitContext { get; set; } = null!;
+    [Inject] private VulcanShared.Model.VulcanClientInfo ClientInfo { get; set; } = null!;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -39,15 +41,19 @@ public class NorvanexWindowToolbar : ComponentBase
             if (WindowTabManager.Tabs.Count > MaxVisibleTabs)
                 Button(builder, "tab-overflow", "»");
         }
+        if (ClientInfo.IsLoggedIn)
+            Button(builder, "account", ClientInfo.Account!.Username ?? "Account");
+        else
+            Button(builder, "login", "Sign In", "/login");
         builder.CloseElement();
     }
 
-    private void Button(RenderTreeBuilder builder, string action, string text)
+    private void Button(RenderTreeBuilder builder, string action, string text, string? payload = null)
     {
         builder.OpenElement(6, "button");
         builder.AddAttribute(7, "class", action);
         builder.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => CircuitMessageBus.Publish(
-            "toolbar-click:" + action, FormattableString.Invariant($"{{\"x\":{e.ClientX},\"y\":{e.ClientY}}}"), CircuitContext.WindowId, CircuitMessageSource.MainWindow)));
+            "toolbar-click:" + action, payload ?? FormattableString.Invariant($"{{\"x\":{e.ClientX},\"y\":{e.ClientY}}}"), CircuitContext.WindowId, CircuitMessageSource.MainWindow)));
         builder.AddContent(9, text);
         builder.CloseElement();
     }

@@ -20,13 +20,14 @@ public class VulcanCommandManager
     {
         ["MainMenu.BrainBox"] = im => new BrainBoxCommand(im),
         ["MainMenu.QuickThoughts"] = im => new QuickThoughtsCommand(im),
+        ["Account.LogOut"] = im => new LogOutCommand(im),
     };
 
     // Rows of each menu: a command id, "-" for a separator, "#Id" for a fragment the menu's host renders.
     private static readonly Dictionary<string, string[]> Menus = new()
     {
         ["MainToolbarMenu"] = new[] { "#UndoCustomRenderFragment", "#RedoCustomRenderFragment", "-", "MainMenu.BrainBox", "MainMenu.QuickThoughts", "-", "#RecentLocalFilesCustomRenderFragment" },
-        ["AccountMenu"] = new[] { "#AccountInfoCustomRenderFragment", "-", "#SwitchUsersCustomRenderFragment" },
+        ["AccountMenu"] = new[] { "#AccountInfoCustomRenderFragment", "-", "#SwitchUsersCustomRenderFragment", "-", "Account.LogOut" },
         ["TabContextMenu"] = new[] { "#SetBrainColorCustomRenderFragment" },
     };
 

@@ -1,26 +1,41 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using TheBrain.Sys.Logging;
+using VulcanShared.Model;
+using VulcanShared.Services;
 
 namespace VulcanShared.Pages;
 
 /// <summary>
-/// The sign-in (and password reset) form. Sign-in is checked by the account server, which can't be
-/// reached here, so every attempt is refused and the app stays with the local signed-out user.
+/// The sign-in (and password reset) form. The account server (a stand-in here, OfflineAccountServer) signs the
+/// name in; the window then shows the account's layout, or its brains list.
 /// </summary>
 public class LoginPage : ComponentBase, IPageContext
 {
-    private static readonly ILogger logger = LogManager.GetLogger("VulcanShared.Pages.LoginPage");
     private string _user = "", _password = "";
     private string? _error;
 
     [Parameter] public EventCallback<NavigateToBrainEventArgs> OnNavigateToBrain { get; set; }
     [Parameter] public Action<Guid>? OnSuccessfulLogin { get; set; }
+    [Inject] AccountSwitchService AccountSwitchService { get; set; } = null!;
+    [Inject] VulcanClientInfo ClientInfo { get; set; } = null!;
+    [Inject] ICircuitContext CircuitContext { get; set; } = null!;
+    [Inject] NavigationManager NavigationManager { get; set; } = null!;
 
-    private void SignIn()
+    private async Task SignIn()
     {
-        logger.Warn(LogMessage.Create($"Sign-in of '{_user}' refused: the account server can't be reached"));
-        _error = "Sign-in failed: the account server can't be reached.";
+        if (_user.Trim().Length == 0 || _password.Length == 0)
+        {
+            _error = "Enter your email or username and your password.";
+            return;
+        }
+        var (success, error, layoutRestored) = await AccountSwitchService.SignInAsync(_user, _password, CircuitContext.WindowId);
+        _error = success ? null : "Sign-in failed: " + error;
+        if (!success)
+            return;
+        OnSuccessfulLogin?.Invoke(ClientInfo.UserId);
+        // Without a stored layout the window goes on in this tab, to the account's brains list.
+        if (!layoutRestored)
+            NavigationManager.NavigateTo("/brains");
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)

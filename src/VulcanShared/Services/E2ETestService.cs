@@ -22,10 +22,12 @@ public class E2ETestService : IE2ETestService
     private readonly ShortUseBrainContextCache _brainContextCache;
     private readonly VulcanClientInfo _clientInfo;
     private readonly IAppStateManager _appStateManager;
+    private readonly AccountSwitchService _accountSwitchService;
 
     public E2ETestService(ICircuitMessageBus messageBus, BrainStore brainStore, ShortUseBrainContextCache brainContextCache,
-        VulcanClientInfo clientInfo, IAppStateManager appStateManager)
+        VulcanClientInfo clientInfo, IAppStateManager appStateManager, AccountSwitchService accountSwitchService)
     {
+        _accountSwitchService = accountSwitchService;
         _messageBus = messageBus;
         _brainStore = brainStore;
         _brainContextCache = brainContextCache;
@@ -39,9 +41,12 @@ public class E2ETestService : IE2ETestService
     public static void SignalError(ICircuitMessageBus messageBus, string correlationId, string error)
         => messageBus.Publish(ErrorMessage, JsonSerializer.Serialize(new { correlationId, error }), 0, CircuitMessageSource.Server);
 
-    // Signing in needs the account server, which this app cannot reach: the attempt is refused.
-    public Task<(bool Success, string? Error)> LoginAsync(string username, string password)
-        => Task.FromResult<(bool, string?)>((false, "The sign-in server cannot be reached."));
+    // Signs in as the sign-in page does; the window focused last keeps the account's layout.
+    public async Task<(bool Success, string? Error)> LoginAsync(string username, string password)
+    {
+        var (success, error, _) = await _accountSwitchService.SignInAsync(username, password, _appStateManager.GetAppState().ActiveWindowId);
+        return (success, error);
+    }
 
     public async Task<Guid> CreateBrainAsync(string name)
     {
