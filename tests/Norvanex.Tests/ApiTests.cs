@@ -299,7 +299,12 @@ public class ApiTests : IAsyncLifetime
 
         using (var shown = await host.Http.SendAsync(Quick(HttpMethod.Post, "show")))
             Assert.Equal(HttpStatusCode.NoContent, shown.StatusCode);
-        Assert.Contains(Electron.WindowManager.BrowserWindows, w => w is { IsClosed: false, IsVisible: true } && w.Url!.StartsWith($"{host.Http.BaseAddress}quick-capture/capture.html?token="));
+        var window = Assert.Single(Electron.WindowManager.BrowserWindows, w => w is { IsClosed: false, IsVisible: true } && w.Url!.StartsWith($"{host.Http.BaseAddress}quick-capture/capture.html?token="));
+        // Its page: the capture form, whose script calls these routes.
+        var form = await host.Http.GetStringAsync(window.Url);
+        Assert.Contains("<textarea id=\"text\"", form);
+        Assert.Contains("<input type=\"file\"", form);
+        Assert.Contains("api/", await host.Http.GetStringAsync(new Uri(new Uri(window.Url!), "capture.js")));
 
         // Files are held only for a signed-in account: signed out, the capture refuses them.
         var put = Quick(HttpMethod.Put, $"files/{Guid.NewGuid()}");
