@@ -327,7 +327,7 @@ public class ApiTests : IAsyncLifetime
         }
         finally
         {
-            await host.Services.GetRequiredService<VulcanShared.Services.AccountSwitchService>().SignOutAsync(ElectronWindowManager.LastFocusedWindowId);
+            await host.Services.GetRequiredService<VulcanShared.Services.AccountSwitchService>().SignOutAsync((await ElectronWindowManager.GetFocusedWindowAsync()).Id);
         }
     }
 

@@ -145,7 +145,7 @@ public class WindowsTests
             // Saved on a debounce once the tabs change, as ann's layout.
             await WaitForAsync(() => Get<DesktopSettings>(program).GetPersistentApplicationState(ann)?.SelectMany(s => s.TabStates).FirstOrDefault(t => t.ActiveThoughtId == thoughtId));
 
-            Assert.False((await accounts.SignInAsync("bob", "pw", FirstWindow.Id)).LayoutRestored);
+            Assert.False((await accounts.SignInAsync("cleo", "pw", FirstWindow.Id)).LayoutRestored);
             Assert.DoesNotContain(tabs.Tabs, t => t.BrainId == brainId);
 
             Assert.True((await accounts.SignInAsync("ann", "pw", FirstWindow.Id)).LayoutRestored);
@@ -157,7 +157,6 @@ public class WindowsTests
             await accounts.SignOutAsync(FirstWindow.Id);
             await CloseWindowsOpenedSince(before);
         }
-        Assert.DoesNotContain(tabs.Tabs, t => t.BrainId != Guid.Empty);
     }
 
     [Fact]

@@ -41,10 +41,11 @@ public class E2ETestService : IE2ETestService
     public static void SignalError(ICircuitMessageBus messageBus, string correlationId, string error)
         => messageBus.Publish(ErrorMessage, JsonSerializer.Serialize(new { correlationId, error }), 0, CircuitMessageSource.Server);
 
-    // Signs in as the sign-in page does; the window focused last keeps the account's layout.
+    // Signs in as the sign-in page does; the focused main window (else the first) keeps the account's layout.
     public async Task<(bool Success, string? Error)> LoginAsync(string username, string password)
     {
-        var (success, error, _) = await _accountSwitchService.SignInAsync(username, password, _appStateManager.GetAppState().ActiveWindowId);
+        var keptWindowId = (await Norvanex.Services.ElectronWindowManager.GetFocusedWindowAsync())?.Id ?? 0;
+        var (success, error, _) = await _accountSwitchService.SignInAsync(username, password, keptWindowId);
         return (success, error);
     }
 
