@@ -467,9 +467,15 @@ namespace Norvanex.Pages
                 
                 if (message.Source == CircuitMessageSource.E2E)
                 {
-                    // App Control acts in the focused window; a tab is closed by whichever window holds it.
-                    if (message.MessageType == "e2e:close-tab" || IsFocusedWindowActiveTab())
+                    // App Control acts in the focused brain window; a tab is closed by whichever window holds it.
+                    if (message.MessageType == "e2e:close-tab")
                         HandleE2EMessage(message);
+                    else
+                        InvokeAsync(async () =>
+                        {
+                            if ((await ElectronWindowManager.GetFocusedWindowAsync())?.Id == ((_windowTabManager as ElectronWindowTabManager)?.WindowId ?? _windowId))
+                                HandleE2EMessage(message);
+                        }).EnableExceptionLogging("NorvanexContainer.HandleE2EMessage");
                     return;
                 }
 

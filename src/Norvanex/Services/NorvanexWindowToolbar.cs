@@ -9,8 +9,8 @@ namespace Norvanex.Services;
 
 /// <summary>
 /// The window's title-bar toolbar: the main menu, back, forward, home and brains list buttons, the tab bar of the
-/// window's tabs (from the cascading WindowTabManager), the new tab and account buttons. A click activates a tab, a
-/// right click shows its context menu. Tabs past <see cref="MaxVisibleTabs"/> go behind the overflow button (the
+/// window's tabs (from the cascading WindowTabManager), the new tab and account buttons (its menu signs out), and
+/// signed out, the sign-in button. A click activates a tab, a right click shows its context menu. Tabs past <see cref="MaxVisibleTabs"/> go behind the overflow button (the
 /// product's bar measures its width). The buttons tell the window's active tab, whose container does their work.
 /// </summary>
 public class NorvanexWindowToolbar : ComponentBase
@@ -21,6 +21,7 @@ public class NorvanexWindowToolbar : ComponentBase
     [Parameter] public bool ShowTabs { get; set; }
     [Inject] private ICircuitMessageBus CircuitMessageBus { get; set; } = null!;
     [Inject] private ElectronCircuitContext CircuitContext { get; set; } = null!;
+    [Inject] private VulcanShared.Model.VulcanClientInfo ClientInfo { get; set; } = null!;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -49,7 +50,9 @@ public class NorvanexWindowToolbar : ComponentBase
                 Button(builder, "tab-overflow", "»");
         }
         Button(builder, "open-brains-tab", "+");
-        Button(builder, "account", "◉");
+        Button(builder, "account", ClientInfo.IsLoggedIn ? ClientInfo.Account!.Username ?? "Account" : "◉");
+        if (!ClientInfo.IsLoggedIn)
+            Button(builder, "login", "Sign In", "/login");
         builder.CloseElement();
     }
 

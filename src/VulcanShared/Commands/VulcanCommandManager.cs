@@ -23,13 +23,14 @@ public class VulcanCommandManager
         ["View.ShowBrainBox"] = im => new BrainBoxCommand(im),
         ["View.ShowQuickThoughts"] = im => new QuickThoughtsCommand(im),
         ["Account.ApiKeys"] = im => new ApiKeysCommand(im),
+        ["Account.LogOut"] = im => new LogOutCommand(im),
     };
 
     // Rows of each menu: a command id, "-" for a separator, "#Id" for a fragment the menu's host renders.
     private static readonly Dictionary<string, string[]> Menus = new()
     {
         ["MainToolbarMenu"] = new[] { "#UndoCustomRenderFragment", "#RedoCustomRenderFragment", "-", "MainMenu.BrainBox", "MainMenu.QuickThoughts", "-", "#RecentLocalFilesCustomRenderFragment" },
-        ["AccountMenu"] = new[] { "#AccountInfoCustomRenderFragment", "Account.ApiKeys", "-", "#SwitchUsersCustomRenderFragment" },
+        ["AccountMenu"] = new[] { "#AccountInfoCustomRenderFragment", "Account.ApiKeys", "-", "#SwitchUsersCustomRenderFragment", "-", "Account.LogOut" },
         ["TabContextMenu"] = new[] { "#SetBrainColorCustomRenderFragment" },
     };
 
