@@ -1,4 +1,5 @@
 // Stand-in for ElectronNET.API.App: the Electron app's lifetime, kept in memory.
+using System.Diagnostics;
 using ElectronNET.API.Entities;
 using Microsoft.Extensions.Hosting;
 
@@ -49,6 +50,16 @@ public class App
     }
 
     public void Relaunch() => RelaunchRequested = true;
+
+    /// <summary>Once the app has quit after <see cref="Relaunch"/>, starts the program again with the same command line, as Electron does.</summary>
+    internal void RelaunchIfRequested()
+    {
+        if (!RelaunchRequested) return;
+        var args = Environment.GetCommandLineArgs();
+        var info = new ProcessStartInfo(Environment.ProcessPath!);
+        foreach (var arg in Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? args : args.Skip(1)) info.ArgumentList.Add(arg);
+        Process.Start(info);
+    }
 
     public void AddRecentDocument(string path)
     {

@@ -33,6 +33,7 @@ public static class WebApplicationBuilderExtensions
         {
             Electron.App.Lifetime = lifetime;
             lifetime.ApplicationStarted.Register(() => _ = RunReadyAsync());
+            lifetime.ApplicationStopped.Register(Electron.App.RelaunchIfRequested);
             return Task.CompletedTask;
         }
 

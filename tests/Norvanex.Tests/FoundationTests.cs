@@ -51,6 +51,7 @@ public class StartupFoundationTests
         Assert.Equal(DevelopmentIsolation.BrainDataDirectory, config.BrainDataDirectory);
         Assert.Equal("WelreLio Dev", Electron.App.Name);
         Assert.IsType<IsolatedLocalFileAssociations>(program.Services.GetRequiredService<VulcanShared.Pages.ContentWindow.ILocalFileAssociations>());
+        Assert.Contains($"Set {DevelopmentIsolation.UseProductionDataVariable}=true to use the installed app's data.", await ProgramLog.ReadAsync());
 
         // The build's ports (web 8001, socket 8000) shifted by ten, and past any port in use: the program listens on its web port.
         var webPort = ElectronNET.ElectronNetRuntime.AspNetWebPort;

@@ -157,7 +157,7 @@ public class PagesTests
     {
         using var window = await ProgramWindow.OpenAsync();
         Assert.Contains("\"Platform\": \"Norvanex\"", window.Show("/app-state").Find("pre.app-state").TextContent);
-        Assert.Contains("Runtime", window.Show("/debug").Find("dl.debug-page").TextContent);
+        Assert.Contains("Version15.0.0.0", window.Show("/debug").Find("dl.debug-page").TextContent);
         Assert.NotNull(window.Show("/venus").Find(".venus-demo button.show-popover"));
         Assert.NotNull(window.Show("/close").Find("div.h-screen.w-screen"));
 

@@ -7,6 +7,8 @@ namespace VulcanShared.Pages;
 /// <summary>Debug facts of the running process: version, runtime, memory and uptime.</summary>
 public class DebugPage : ComponentBase
 {
+    [Inject] private TheBrain.Core.BackendPlatformInfo PlatformInfo { get; set; } = null!;
+
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         var process = Process.GetCurrentProcess();
@@ -14,7 +16,7 @@ public class DebugPage : ComponentBase
         builder.AddAttribute(1, "class", "debug-page p-4");
         foreach (var (name, value) in new[]
         {
-            ("Version", typeof(DebugPage).Assembly.GetName().Version?.ToString()),
+            ("Version", PlatformInfo.ApplicationVersion.ToString()),
             ("Runtime", System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription),
             ("OS", System.Runtime.InteropServices.RuntimeInformation.OSDescription),
             ("Working set", $"{process.WorkingSet64 / (1024 * 1024)} MB"),

@@ -7,7 +7,7 @@ namespace Norvanex.Services;
 
 public static class DevelopmentIsolation
 {
-    public const string UseProductionDataVariable = "WELRELIO_USE_PRODUCTION_DATA";
+    public const string UseProductionDataVariable = "THEBRAIN_USE_PRODUCTION_DATA";
     public const int PortOffset = 10;
 
     public static bool IsDevelopmentRun { get; } = ElectronNetRuntime.StartupMethod is StartupMethod.UnpackedElectronFirst or StartupMethod.UnpackedDotnetFirst;
