@@ -152,6 +152,30 @@ public class ApiTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AppControlActivatesAThoughtInTheTabThatHoldsItsBrain()
+    {
+        var key = host.LocalUserKey;
+        var (garden, roses) = await BrainWithThoughtAsync("Garden " + Guid.NewGuid());
+        var travel = (await BrainWithThoughtAsync("Travel " + Guid.NewGuid())).Brain;
+        First.Focus();
+        foreach (var brainId in new[] { garden, travel })
+        {
+            await ShowActiveTabAsync();
+            await host.SendJsonAsync(HttpMethod.Post, $"/api/app/brain/{brainId}/open", key);
+        }
+        await ShowActiveTabAsync();
+
+        // With Travel active, Garden's own tab is made active and shows the thought; Travel stays.
+        await host.SendJsonAsync(HttpMethod.Post, $"/api/app/brain/{garden}/thought/{roses}/activate", key);
+        var state = default(JsonElement);
+        await UntilAsync(() => (state = host.SendJsonAsync(HttpMethod.Get, "/api/app/state", key).Result).GetProperty("activeThoughtId").GetGuid() == roses);
+        Assert.EndsWith(" idea", state.GetProperty("activeThoughtName").GetString());
+        var tabs = state.GetProperty("tabs").EnumerateArray().ToList();
+        Assert.True(Assert.Single(tabs, t => t.GetProperty("brainId").GetGuid() == garden).GetProperty("isActive").GetBoolean());
+        Assert.Single(tabs, t => t.GetProperty("brainId").GetGuid() == travel);
+    }
+
+    [Fact]
     public async Task E2EApiKeepsBrainsThoughtsAndNotesBehindItsKey()
     {
         using var noKey = await host.Http.SendAsync(host.Request(HttpMethod.Post, "/api/e2e/brain", host.LocalUserKey, new { name = "x" }));
@@ -287,7 +311,8 @@ public class ApiTests : IAsyncLifetime
         var services = host.Services;
         var noWindows = new VulcanShared.Services.E2ETestService(new VulcanShared.Services.CircuitMessageBus(), services.GetRequiredService<TheBrain.Client.BrainStore>(),
             services.GetRequiredService<VulcanShared.Services.ShortUseBrainContextCache>(), services.GetRequiredService<VulcanShared.Model.VulcanClientInfo>(),
-            services.GetRequiredService<VulcanShared.IAppStateManager>(), services.GetRequiredService<VulcanShared.Services.AccountSwitchService>());
+            services.GetRequiredService<VulcanShared.IAppStateManager>(), services.GetRequiredService<VulcanShared.Services.AccountSwitchService>(),
+            services.GetRequiredService<ElectronWindowManager>());
         var brainId = await noWindows.CreateBrainAsync("Alone " + Guid.NewGuid());
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => noWindows.OpenBrainAsync(brainId));
         Assert.Contains("No window", error.Message);

@@ -151,6 +151,36 @@ public class ContainerTests
         window.Shell.WaitForAssertion(() => window.Shell.Find("button.open-brains-tab").Click());
         window.Shell.WaitForAssertion(() => Assert.True(Assert.Single(window.Tabs.Tabs, t => t.Id == window.Tabs.ActiveTabId).IsBrainsListPageTab));
         Assert.Equal(2, window.Tabs.Tabs.Count);
+
+        // A tab's close button closes that tab alone.
+        window.View(window.Tabs.GetActiveTab()!);
+        window.Shell.FindAll(".tab .close-tab")[0].Click();
+        window.Shell.WaitForAssertion(() => Assert.True(Assert.Single(window.Tabs.Tabs).IsBrainsListPageTab));
+    }
+
+    [Fact]
+    public async Task ALinkedThoughtBecomesActiveInItsTabAndBackAndForwardMoveThroughTheTabsHistory()
+    {
+        var store = (await StartedProgram.StartAsync()).Services.GetRequiredService<BrainStore>();
+        var brainId = await store.CreateBrainAsync(Account.LOCAL_USER_ID, "Linked " + Guid.NewGuid());
+        var brain = store.TryOpen(brainId, Account.LOCAL_USER_ID)!;
+        var childId = await brain.CreateThoughtAsync("Child", brain.Brain.HomeThoughtId, TheBrain.Core.Model.LinkRelation.Child);
+        using var window = await OpenedWindow.OpenAsync($"/brain/{brainId}");
+        var tab = window.View(window.Tabs.Tabs[0]);
+        string Shown() => tab.Find(".brain-page").GetAttribute("data-thought-id")!;
+        VulcanShared.Commands.CommandBase Command(string id) => tab.Services.GetRequiredService<VulcanShared.Commands.VulcanCommandManager>()
+            .GetCommandById(tab.Services.GetRequiredService<VulcanInteractionManager>(), id)!;
+
+        tab.WaitForAssertion(() => tab.Find("a.linked-thought").Click());
+        tab.WaitForAssertion(() => Assert.Equal(childId.ToString(), Shown()));
+        Assert.Equal(childId, Assert.Single(window.Tabs.Tabs).TabState.ActiveThoughtId);
+        Assert.Equal((true, false), (Command("Brain.NavigateBackward").CanExecute(), Command("Brain.NavigateForward").CanExecute()));
+
+        window.Shell.Find("button.back").Click();
+        tab.WaitForAssertion(() => Assert.Equal(brain.Brain.HomeThoughtId.ToString(), Shown()));
+        Assert.Equal((false, true), (Command("Brain.NavigateBackward").CanExecute(), Command("Brain.NavigateForward").CanExecute()));
+        window.Shell.Find("button.forward").Click();
+        tab.WaitForAssertion(() => Assert.Equal(childId.ToString(), Shown()));
     }
 
     [Fact]

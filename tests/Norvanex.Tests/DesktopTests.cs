@@ -365,6 +365,12 @@ public class DesktopTests
         page.HandleDeepLinkFromElectron($"brain://{brainId}/{thoughtId = Guid.NewGuid()}");
         await Until(() => navigation.Uri.EndsWith($"/brain/{brainId}/{thoughtId}"));
         Assert.Equal(tabs.Tabs.Single(t => t.BrainId == brainId).Id, tabs.ActiveTabId);
+        // So does a link to the brain alone; the next link still reaches that one tab.
+        await tabs.CreateBrainsTabAsync(activateTab: true);
+        page.HandleDeepLinkFromElectron($"brain://{brainId}");
+        page.HandleDeepLinkFromElectron($"brain://{brainId}/{thoughtId = Guid.NewGuid()}");
+        await Until(() => navigation.Uri.EndsWith($"/brain/{brainId}/{thoughtId}"));
+        Assert.Equal(tabs.Tabs.Single(t => t.BrainId == brainId).Id, tabs.ActiveTabId);
 
         // With no window at all (a copy of the program before its first window), the link waits for the first window's container.
         var app = new InstalledApp();

@@ -61,8 +61,8 @@ public class MenuTests
             bus.Publish(new CircuitMessage("menu-state-update",
                 """{"items":[{"id":"Brain.NavigateBackward","enabled":false},{"id":"Notes.Formatting.Bold","enabled":true,"checked":true}],"lists":{"PinnedThoughts":[{"id":"7","label":"Idea"}]}}""",
                 0, CircuitMessageSource.ContainerPage));
-            Assert.False(Await(["Go", "Back"], i => !i.Enabled).Enabled);
-            Assert.True(Find(Electron.Menu.ApplicationMenu, "Note", "Bold")!.Checked);
+            Assert.True(Await(["Note", "Bold"], i => i.Checked).Checked);
+            Assert.False(Find(Electron.Menu.ApplicationMenu, "Go", "Back")!.Enabled);
             var pin = Find(Electron.Menu.ApplicationMenu, "Go", "Pinned Thoughts", "Idea")!;
 
             // Opening a file lists it under Open Recent.

@@ -94,7 +94,7 @@ public class PagesTests
 
         view.WaitForAssertion(() => Assert.Equal(brainBox.Id.ToString(), view.Find(".brain-page").GetAttribute("data-brain-id")));
         Assert.Equal("BrainBox", view.Find(".brain-page h1").TextContent);
-        window.Shell.WaitForAssertion(() => Assert.Equal("BrainBox", window.Shell.Find(".window-toolbar .tab.active").TextContent));
+        window.Shell.WaitForAssertion(() => Assert.StartsWith("BrainBox", window.Shell.Find(".window-toolbar .tab.active").TextContent));
     }
 
     [Fact]

@@ -246,6 +246,34 @@ public class WindowsTests
     }
 
     [Fact]
+    public async Task AReopenedWindowsTabsComeBackEachWithItsName()
+    {
+        var program = await Loaded.Value;
+        var brainId = await CreateBrainAsync(program, "Zoology");
+        var userId = Get<VulcanClientInfo>(program).UserId;
+        // The window stored with its brain's tab active and a brains-list tab behind it.
+        var stored = new PersistentWindowState { X = 40, Y = 40, Width = 900, Height = 700,
+            TabStates = { new() { UserId = userId, BrainId = brainId }, new() { UserId = userId, IsBrainsListPageTab = true } } };
+        var settings = Get<DekuStateManager>(program).AppStateSettings;
+        var (kept, before) = (settings.PersistentApplicationState, Electron.WindowManager.BrowserWindows.Select(w => w.Id).ToHashSet());
+        settings.PersistentApplicationState = [stored];
+        try
+        {
+            await ElectronWindowManager.RestoreAccountWindowsAsync([stored], skipIndex: -1);
+            var window = Electron.WindowManager.BrowserWindows.Single(w => !before.Contains(w.Id));
+            new ProgramWindow(program).Show(PathOf(window.Url));
+            var tabs = await WaitForAsync(() => Get<ElectronWindowManager>(program).GetWindowTabManager(window.Id) is { Tabs.Count: 2 } t ? t : null);
+            Assert.Equal(brainId, tabs.GetActiveTab().BrainId);
+            Assert.Equal(Get<TheBrain.Sys.ILocalizer>(program)["Commands.Account.BrainsList"], tabs.Tabs.Single(t => t.IsBrainsListPageTab).BrainName);
+        }
+        finally
+        {
+            settings.PersistentApplicationState = kept;
+            await CloseWindowsOpenedSince(before);
+        }
+    }
+
+    [Fact]
     public async Task AWindowStoredOffEveryDisplayOpensOnThePrimaryDisplay()
     {
         await Loaded.Value;

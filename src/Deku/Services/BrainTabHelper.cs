@@ -60,7 +60,8 @@ public static class BrainTabHelper
         {
             UserId = userId,
             BrainId = brain?.Id ?? Guid.Empty,
-            BrainName = brain?.Name ?? "",
+            // No brain and no route of its own: a brains-list tab, named as one.
+            BrainName = brain?.Name ?? (customRoute == null ? CreateBrainsListTabInfo(userId, localizer).BrainName : ""),
             BrainIconSrc = brain == null ? "" : brainIconManager.GetBrainThumbnailPath(brain.Id, brain.AccessContext?.UserId ?? userId),
             IsRemoteBrain = brain?.BrainStatus == BrainStatus.Remote,
             ActiveThoughtId = activeThoughtId,

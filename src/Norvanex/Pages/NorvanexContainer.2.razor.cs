@@ -377,12 +377,13 @@ namespace Norvanex.Pages
                     }
 
                     var activeTab = _windowTabManager?.GetActiveTab();
-                    if (activeTab != null && activeTab.BrainId == brainId && thoughtId != Guid.Empty)
+                    if (activeTab != null && activeTab.BrainId == brainId)
                     {
                         logger.Debug(LogMessage.Create($"NorvanexContainer deep link - same brain, navigating to thought {thoughtId}"), 1952);
 
                         // Just navigate - BrainPage will handle selecting the specific thought
-                        NavigationManager.NavigateTo(uri);
+                        if (thoughtId != Guid.Empty)
+                            NavigationManager.NavigateTo(uri);
                         return;
                     }
                 }

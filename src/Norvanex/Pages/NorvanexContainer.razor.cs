@@ -310,7 +310,11 @@ namespace Norvanex.Pages
             CoreAppActions.OnNavigateToBrain = HandleNavigateToBrainAsync;
             CoreAppActions.OnActivateThought = async (brainId, thoughtId) =>
             {
-                NavigationManager.NavigateTo(Utils.GetBrainRoute(brainId, thoughtId));
+                // Another brain's tab keeps its brain: the thought opens in a tab of its own.
+                if (_windowTabManager?.GetActiveTab() is { } shown && shown.BrainId != brainId && shown.BrainId != Guid.Empty)
+                    await HandleNavigateToBrainAsync(new NavigateToBrainEventArgs { Route = Utils.GetBrainRoute(brainId, thoughtId) });
+                else
+                    NavigationManager.NavigateTo(Utils.GetBrainRoute(brainId, thoughtId));
             };
             CoreAppActions.OnOpenBrainLink = url =>
             {

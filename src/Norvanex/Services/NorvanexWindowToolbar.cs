@@ -9,7 +9,7 @@ namespace Norvanex.Services;
 
 /// <summary>
 /// The window's title-bar toolbar: the main menu, back, forward, home and brains list buttons, the tab bar of the
-/// window's tabs (from the cascading WindowTabManager), the new tab and account buttons (its menu signs out), and
+/// window's tabs (from the cascading WindowTabManager; each with its close button), the new tab and account buttons (its menu signs out), and
 /// signed out, the sign-in button. A click activates a tab, a right click shows its context menu. Tabs past <see cref="MaxVisibleTabs"/> go behind the overflow button (the
 /// product's bar measures its width). The buttons tell the window's active tab, whose container does their work.
 /// </summary>
@@ -44,6 +44,12 @@ public class NorvanexWindowToolbar : ComponentBase
                     Publish("tab-context-menu", JsonSerializer.Serialize(new { x = e.ClientX, y = e.ClientY, tabId = tab.Id }))));
                 builder.AddEventPreventDefaultAttribute(6, "oncontextmenu", true);
                 builder.AddContent(7, tab.BrainName);
+                builder.OpenElement(12, "button");
+                builder.AddAttribute(13, "class", "close-tab");
+                builder.AddAttribute(14, "onclick", EventCallback.Factory.Create(this, () => Publish("close-tab", tab.Id.ToString())));
+                builder.AddEventStopPropagationAttribute(15, "onclick", true);
+                builder.AddContent(16, "×");
+                builder.CloseElement();
                 builder.CloseElement();
             }
             if (WindowTabManager.Tabs.Count > MaxVisibleTabs)

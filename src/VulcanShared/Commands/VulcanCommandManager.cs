@@ -24,6 +24,8 @@ public class VulcanCommandManager
         ["View.ShowQuickThoughts"] = im => new QuickThoughtsCommand(im),
         ["Account.ApiKeys"] = im => new ApiKeysCommand(im),
         ["Account.LogOut"] = im => new LogOutCommand(im),
+        ["Brain.NavigateBackward"] = im => new NavigateHistoryCommand(im, forward: false),
+        ["Brain.NavigateForward"] = im => new NavigateHistoryCommand(im, forward: true),
     };
 
     // Rows of each menu: a command id, "-" for a separator, "#Id" for a fragment the menu's host renders.

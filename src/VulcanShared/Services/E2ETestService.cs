@@ -23,10 +23,13 @@ public class E2ETestService : IE2ETestService
     private readonly VulcanClientInfo _clientInfo;
     private readonly IAppStateManager _appStateManager;
     private readonly AccountSwitchService _accountSwitchService;
+    private readonly Norvanex.Services.ElectronWindowManager _windowManager;
 
     public E2ETestService(ICircuitMessageBus messageBus, BrainStore brainStore, ShortUseBrainContextCache brainContextCache,
-        VulcanClientInfo clientInfo, IAppStateManager appStateManager, AccountSwitchService accountSwitchService)
+        VulcanClientInfo clientInfo, IAppStateManager appStateManager, AccountSwitchService accountSwitchService,
+        Norvanex.Services.ElectronWindowManager windowManager)
     {
+        _windowManager = windowManager;
         _accountSwitchService = accountSwitchService;
         _messageBus = messageBus;
         _brainStore = brainStore;
@@ -104,6 +107,12 @@ public class E2ETestService : IE2ETestService
         var brain = await OpenAsync(brainId);
         if ((await brain.GetThoughtAsync(thoughtId, false)).Thought == null)
             throw new ArgumentException($"There is no thought {thoughtId} in this brain.");
+        // The brain's own tab acts, made active in whichever window holds it; with none, the focused window's tab opens the brain.
+        if (_windowManager.GetAllWindowTabManagers().Values.FirstOrDefault(m => m.FindTabWithBrain(brainId) != null) is { } holder)
+        {
+            ElectronNET.API.Electron.WindowManager.BrowserWindows.First(w => w.Id == holder.WindowId).Focus();
+            await holder.ActivateTabAsync(holder.FindTabWithBrain(brainId));
+        }
         await SendToWindowsAsync("e2e:activate-thought", new() { ["brainId"] = brainId, ["thoughtId"] = thoughtId });
     }
 

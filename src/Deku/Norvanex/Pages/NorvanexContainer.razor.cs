@@ -114,6 +114,11 @@ public partial class NorvanexContainer : VenusComponentBase, IDekuContainer, ICo
                     .EnableExceptionLogging("NorvanexContainer.ShowTabContextMenu");
                 break;
 
+            case "toolbar-click:close-tab":
+                InvokeAsync(() => CoreAppActions.CloseTabAsync(Guid.Parse(message.Payload!)))
+                    .EnableExceptionLogging("NorvanexContainer.HandleCloseTab");
+                break;
+
             case "toolbar-click:tab-overflow":
                 InvokeAsync(() => ShowTabOverflowMenuAsync(message.Payload))
                     .EnableExceptionLogging("NorvanexContainer.ShowTabOverflowMenu");

@@ -123,10 +123,9 @@ public class BrainPage : ComponentBase, IAsyncDisposable, IPageContext, IInterac
         builder.CloseElement();
         foreach (var linked in _thought?.LinkedThoughts ?? new())
         {
-            var route = Utils.GetBrainRoute(BrainId, linked.Id);
             builder.OpenElement(6, "a");
             builder.AddAttribute(7, "class", "linked-thought");
-            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create(this, () => OnNavigateToBrain.InvokeAsync(new NavigateToBrainEventArgs { Route = route })));
+            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create(this, () => AppActions.ActivateThoughtAsync(BrainId, linked.Id)));
             builder.AddContent(11, linked.Name);
             builder.CloseElement();
         }
