@@ -164,7 +164,7 @@ public class BrowserWindow
     public void SetClosable(bool closable) => Closable = closable;
     public void SetSkipTaskbar(bool skip) => SkipTaskbar = skip;
     public void SetVisibleOnAllWorkspaces(bool visible) => VisibleOnAllWorkspaces = visible;
-    public void SetTitle(string title) => Title = title;
+    public void SetTitle(string title) => Console.WriteLine($"window {Id} is titled {Title = title}");
 
     private void Blur()
     {

@@ -142,6 +142,23 @@ public class ContainerTests
     }
 
     [Fact]
+    public async Task AMenuOrAlertInATabBlocksTheWindowsToolbarUntilItCloses()
+    {
+        using var window = await OpenedWindow.OpenAsync("/brains");
+        var tab = window.View(window.Tabs.Tabs[0]);
+        window.Shell.WaitForAssertion(() => window.Shell.Find("button.main-menu").Click());
+        tab.WaitForAssertion(() => tab.Find(".popover"));
+        window.Shell.WaitForAssertion(() => window.Shell.Find("div.fixed.z-50.h-full").Click()); // a click on the toolbar closes the menu
+        tab.WaitForAssertion(() => Assert.Empty(tab.FindAll(".popover")));
+        window.Shell.WaitForAssertion(() => Assert.Empty(window.Shell.FindAll("div.fixed.z-50")));
+
+        tab.Services.GetRequiredService<Venus.VenusSession>().DisplayAlert("Brains upgraded", "Maintenance");
+        window.Shell.WaitForAssertion(() => Assert.Contains("height:", window.Shell.Find("div.fixed.z-50").GetAttribute("style")));
+        tab.WaitForAssertion(() => tab.Find(".alert-dialog button").Click());
+        window.Shell.WaitForAssertion(() => Assert.Empty(window.Shell.FindAll("div.fixed.z-50")));
+    }
+
+    [Fact]
     public async Task TheToolbarsButtonsRaiseTheActionsThatTheActiveTabDoes()
     {
         var brainId = await (await StartedProgram.StartAsync()).Services.GetRequiredService<BrainStore>().CreateBrainAsync(Account.LOCAL_USER_ID, "Toolbar " + Guid.NewGuid());
@@ -207,6 +224,7 @@ public class ContainerTests
             tab.WaitForAssertion(() => Assert.Equal("40", tab.Find(".maintenance-overlay progress").GetAttribute("value")));
             await manager.ShowMaintenanceCompleteAsync("Brains upgraded");
             tab.WaitForAssertion(() => Assert.Equal("Brains upgraded", tab.Find(".maintenance-message").TextContent));
+            tab.WaitForAssertion(() => tab.Find(".maintenance-overlay button.maintenance-exit")); // done: the overlay offers Exit
         }));
         await manager.ExitMaintenanceModeAsync();
 

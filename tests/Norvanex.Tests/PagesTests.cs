@@ -70,6 +70,34 @@ public class PagesTests
     }
 
     [Fact]
+    public async Task TheWindowsTitleNamesTheBrainOfItsActiveTab()
+    {
+        var name = "Titled " + Guid.NewGuid();
+        using var window = await OpenedWindow.OpenAsync($"/brain/{await NewBrainAsync(name)}");
+        window.Shell.WaitForAssertion(() => Assert.StartsWith(name, window.Window.Title));
+
+        await window.Tabs.CreateBrainsTabAsync(true);
+        window.Shell.WaitForAssertion(() => Assert.Equal(window.Tabs.GetActiveTab().BrainName, window.Window.Title));
+        window.Shell.FindAll(".window-toolbar .tab")[0].Click();
+        window.Shell.WaitForAssertion(() => Assert.StartsWith(name, window.Window.Title));
+    }
+
+    [Fact]
+    public async Task AnAgreementAcceptedAtAnOlderVersionIsToldOnTheLoadingPageThatAsksForItAgain()
+    {
+        using var window = await ProgramWindow.OpenAsync();
+        var page = window.Render<Norvanex.Pages.LoadingPage>();
+        var settings = window.Services.GetRequiredService<DesktopSettings>();
+        settings.EulaAcceptedVersion = 1;
+        var checks = window.Services.GetRequiredService<StartupChecksService>().PerformStartupChecksAsync();
+
+        page.WaitForAssertion(() => Assert.StartsWith("License agreement updated", page.Find(".notification").TextContent));
+        window.Services.GetRequiredService<HostedDialogService>().OpenDialogs.Single().Complete(true); // Accept
+        await checks;
+        Assert.Equal(VulcanShared.Model.EulaVersions.Current, settings.EulaAcceptedVersion);
+    }
+
+    [Fact]
     public async Task ATabsBrainIconIsTheBrainsThumbnailFromTheAssetServer()
     {
         var brainId = await NewBrainAsync("Iconic " + Guid.NewGuid());

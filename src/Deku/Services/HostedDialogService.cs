@@ -11,7 +11,13 @@ public class HostedDialogService
     private readonly List<HostedDialogRequest> _open = new();
     private readonly List<HostedDialogRequest> _inPage = new();
 
-    public HostedDialogService(IServiceProvider services) => _dialogWindows = (IDialogWindowService?)services.GetService(typeof(IDialogWindowService));
+    private readonly ICrossCircuitOverlayService? _overlays;
+
+    public HostedDialogService(IServiceProvider services)
+    {
+        _dialogWindows = (IDialogWindowService?)services.GetService(typeof(IDialogWindowService));
+        _overlays = (ICrossCircuitOverlayService?)services.GetService(typeof(ICrossCircuitOverlayService));
+    }
 
     /// <summary>The dialogs shown and not yet closed.</summary>
     public IReadOnlyList<HostedDialogRequest> OpenDialogs { get { lock (_open) return _open.ToList(); } }
@@ -29,6 +35,8 @@ public class HostedDialogService
     {
         var request = new HostedDialogRequest(typeof(T), spec ?? new HostedDialogSpec(), parameters);
         lock (_open) _open.Add(request);
+        var overlayId = "dialog-" + Guid.NewGuid();
+        _overlays?.NotifyOverlayShowing(overlayId, false); // the window's toolbar is blocked while the dialog is open
         try
         {
             if (_dialogWindows is not { IsEnabled: true } || await _dialogWindows.ShowAsync(request) == null)
@@ -43,6 +51,7 @@ public class HostedDialogService
             bool inPage;
             lock (_open) inPage = _open.Remove(request) && _inPage.Remove(request);
             if (inPage) InPageDialogsChanged?.Invoke();
+            _overlays?.NotifyOverlayHiding(overlayId);
         }
     }
 }

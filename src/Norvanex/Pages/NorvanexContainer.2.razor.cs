@@ -272,6 +272,7 @@ namespace Norvanex.Pages
                 _maintenanceMessage = message;
                 StateHasChanged();
             });
+            await CompleteMaintenanceLoadingAsync(message); // the overlay shows Exit
 
             await Task.Delay(1500);
         }

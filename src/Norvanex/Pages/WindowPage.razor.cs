@@ -271,6 +271,8 @@ namespace Norvanex.Pages
         {
             // Re-render when tabs change
             InvokeAsync(StateHasChanged);
+            // The window's title names the brain of its active tab
+            ElectronDekuBridge.UpdateTitleBar(_windowTabManager?.GetActiveTab()?.BrainName, _windowId);
         }
 
         private void OnTabActivated(object? sender, Guid tabId)

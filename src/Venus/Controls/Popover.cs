@@ -3,9 +3,10 @@ using Microsoft.AspNetCore.Components.Rendering;
 
 namespace Venus.Controls;
 
-/// <summary>A pop-up shown at a fixed point of the window; a click on its backdrop hides it.</summary>
-public class Popover : ComponentBase
+/// <summary>A pop-up shown at a fixed point of the window; a click on its backdrop (or on the window's toolbar, which it blocks) hides it.</summary>
+public class Popover : ComponentBase, IDisposable
 {
+    private readonly string _overlayId = "popover-" + Guid.NewGuid();
     private bool _isVisible;
     private double _left, _top;
     private bool _anchorRight;
@@ -13,7 +14,15 @@ public class Popover : ComponentBase
     [Parameter] public RenderFragment? ChildContent { get; set; }
     [Parameter] public EventCallback<bool> OnVisibilityChanged { get; set; }
 
+    [Inject] private VulcanShared.Services.ICrossCircuitOverlayService Overlays { get; set; } = null!;
+
     public bool IsVisible => _isVisible;
+
+    protected override void OnInitialized() => Overlays.OnToolbarOverlayClicked += OnToolbarOverlayClicked;
+
+    private void OnToolbarOverlayClicked(object? sender, string overlayId) { if (overlayId == _overlayId) Hide(); }
+
+    public void Dispose() => Overlays.OnToolbarOverlayClicked -= OnToolbarOverlayClicked;
 
     public Task Show(double left, double top, bool anchorRight = false)
     {
@@ -28,7 +37,10 @@ public class Popover : ComponentBase
         var changed = _isVisible != visible;
         _isVisible = visible;
         StateHasChanged();
-        if (changed) await OnVisibilityChanged.InvokeAsync(visible);
+        if (!changed) return;
+        if (visible) Overlays.NotifyOverlayShowing(_overlayId, true);
+        else Overlays.NotifyOverlayHiding(_overlayId);
+        await OnVisibilityChanged.InvokeAsync(visible);
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)

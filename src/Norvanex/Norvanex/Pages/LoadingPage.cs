@@ -47,6 +47,17 @@ namespace Norvanex.Pages
             builder.CloseComponent();
             builder.OpenComponent<AlertAndStatusDialog>(3);
             builder.CloseComponent();
+            // The client's notifications (an updated agreement's notice) while the page asks the user instead of the splash.
+            foreach (var notification in ShowSplash ? [] : ClientInfo.Notifications.ToArray())
+            {
+                builder.OpenElement(4, "div");
+                builder.AddAttribute(5, "class", "notification p-2");
+                builder.OpenElement(6, "strong");
+                builder.AddContent(7, notification.Title);
+                builder.CloseElement();
+                builder.AddContent(8, " " + notification.Description);
+                builder.CloseElement();
+            }
         }
 
         /// <summary>

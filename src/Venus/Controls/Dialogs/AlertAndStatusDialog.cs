@@ -7,10 +7,17 @@ namespace Venus.Controls.Dialogs;
 public class AlertAndStatusDialog : ComponentBase, IDisposable
 {
     [Inject] private VenusSession VenusSession { get; set; } = null!;
+    [Inject] private VulcanShared.Services.ICrossCircuitOverlayService Overlays { get; set; } = null!;
 
     protected override void OnInitialized() => VenusSession.AlertChanged += Refresh;
 
-    private void Refresh() => InvokeAsync(StateHasChanged);
+    /// <summary>Shows the alert, and blocks the window's toolbar while it is open.</summary>
+    private void Refresh()
+    {
+        if (VenusSession.HasAlertDialog) Overlays.NotifyOverlayShowing("alert", false);
+        else Overlays.NotifyOverlayHiding("alert");
+        InvokeAsync(StateHasChanged);
+    }
 
     public void Dispose() => VenusSession.AlertChanged -= Refresh;
 

@@ -53,11 +53,11 @@ namespace Norvanex.Services
 
         public Task ShowLicenseAgreementAsync(HostedDialogService hostedDialogs) => EulaContent.ShowViewerAsync(hostedDialogs);
 
-        public void UpdateTitleBar(string title)
+        public void UpdateTitleBar(string title, int windowId = 0)
         {
             if (!string.IsNullOrEmpty(title))
             {
-                var window = ElectronWindowManager.ValidBrowserWindows.FirstOrDefault();
+                var window = ElectronWindowManager.ValidBrowserWindows.FirstOrDefault(w => windowId == 0 || w.Id == windowId);
                 window?.SetTitle(title);
             }
         }
