@@ -132,27 +132,44 @@ public class WindowsTests
     }
 
     [Fact]
-    public async Task EachAccountsLayoutIsSavedParkedWhenAnotherSignsInAndRestoredWhenItSignsInAgain()
+    public async Task EachAccountsWindowsAndTabsAreParkedWhenAnotherSignsInAndComeBackWhenItSignsInAgain()
     {
         var program = await Loaded.Value;
         var accounts = Get<AccountSwitchService>(program);
         var tabs = Get<ElectronWindowManager>(program).GetWindowTabManager(FirstWindow.Id);
         var before = Electron.WindowManager.BrowserWindows.Select(w => w.Id).ToHashSet();
+        var local = await CreateBrainAsync(program, "Garden");
+        await tabs.CreateTabFromRouteAsync($"/brain/{local}", true);
         try
         {
             Assert.True((await accounts.SignInAsync("ann", "pw", FirstWindow.Id)).Success);
             var ann = Get<VulcanClientInfo>(program).UserId;
             var (brainId, thoughtId) = (await CreateBrainAsync(program, "Biology"), Guid.NewGuid());
             await tabs.CreateTabFromRouteAsync($"/brain/{brainId}/{thoughtId}", true);
-            // Saved on a debounce once the tabs change, as ann's layout.
-            await WaitForAsync(() => Get<DesktopSettings>(program).GetPersistentApplicationState(ann)?.SelectMany(s => s.TabStates).FirstOrDefault(t => t.ActiveThoughtId == thoughtId));
+            var other = await CreateBrainAsync(program, "Zoology");
+            await using (await OpenWindowAsync($"/brain/{other}"))
+            {
+                // Saved on a debounce once the tabs change, as ann's layout: both windows.
+                await WaitForAsync(() => Get<DesktopSettings>(program).GetPersistentApplicationState(ann) is { Count: 2 } s
+                    && s.SelectMany(w => w.TabStates).Any(t => t.ActiveThoughtId == thoughtId) ? s : null);
 
-            Assert.False((await accounts.SignInAsync("cleo", "pw", FirstWindow.Id)).LayoutRestored);
-            Assert.DoesNotContain(tabs.Tabs, t => t.BrainId == brainId);
+                Assert.False((await accounts.SignInAsync("cleo", "pw", FirstWindow.Id)).LayoutRestored);
+                Assert.DoesNotContain(tabs.Tabs, t => t.BrainId == brainId);
 
-            Assert.True((await accounts.SignInAsync("ann", "pw", FirstWindow.Id)).LayoutRestored);
-            Assert.Equal(ann, Get<VulcanClientInfo>(program).UserId);
-            Assert.Contains(tabs.Tabs, t => t.BrainId == brainId && t.TabState.ActiveThoughtId == thoughtId);
+                Assert.True((await accounts.SignInAsync("ann", "pw", FirstWindow.Id)).LayoutRestored);
+            }
+            // The kept window takes one of ann's windows, a window reopens with the other.
+            var reopened = Electron.WindowManager.BrowserWindows.Single(w => !before.Contains(w.Id) && !w.IsClosed && w.Url?.Contains("?windowId=") == true);
+            using var page = new ProgramWindow(program);
+            page.Show(PathOf(reopened.Url));
+            var reopenedTabs = Get<ElectronWindowManager>(program).GetWindowTabManager(reopened.Id);
+            await WaitForAsync(() => reopenedTabs.Tabs.Any(t => t.BrainId != Guid.Empty) ? reopenedTabs : null);
+            var all = tabs.Tabs.Concat(reopenedTabs.Tabs).ToList();
+            Assert.Contains(all, t => t.BrainId == brainId && t.TabState.ActiveThoughtId == thoughtId);
+            Assert.Contains(all, t => t.BrainId == other);
+
+            await accounts.SignOutAsync(FirstWindow.Id);
+            Assert.Contains(tabs.Tabs, t => t.BrainId == local);
         }
         finally
         {

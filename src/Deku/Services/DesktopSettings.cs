@@ -58,7 +58,7 @@ public class DesktopSettings : IDeviceSettings
     public int TabPoolSize { get => Get(12); set => Set(value); }
     public bool AllowOfflineAccess { get => Get(true); set => Set(value); }
 
-    public Guid LastUserId { get => Get(Guid.Empty); set => Set(value); }
+    public Guid LastUserId { get => Get(TheBrain.Client.Model.Account.LOCAL_USER_ID); set => Set(value); }
     /// <summary>The version of the licence agreement the user accepted through its dialog; 0 when none was.</summary>
     public int EulaAcceptedVersion { get => Get(0); set => Set(value); }
     public bool RememberQuickThoughtsWindowPlaces { get => Get(true); set => Set(value); }
@@ -66,10 +66,10 @@ public class DesktopSettings : IDeviceSettings
     public bool StandaloneContentWindowsWithoutBrainWindow { get => Get(false, WithoutBrainWindowKey); set => Set(value, WithoutBrainWindowKey); }
     private const string WithoutBrainWindowKey = "standalonecontentwindows.withoutbrainwindow";
 
-    /// <summary>The window and tab layout; it is kept as the last user's layout too, for per-account restore.</summary>
+    /// <summary>The last user's window and tab layout, kept under that user too, for per-account restore.</summary>
     public List<PersistentWindowState>? PersistentApplicationState
     {
-        get => Get<List<PersistentWindowState>?>(null);
+        get => GetPersistentApplicationState(LastUserId) ?? Get<List<PersistentWindowState>?>(null);
         set
         {
             Set(value);
