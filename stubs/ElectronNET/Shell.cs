@@ -1,4 +1,4 @@
-// Stand-in for ElectronNET.API.Shell: records what it is asked to open or trash and launches nothing.
+// Stand-in for ElectronNET.API.Shell: records (and prints) what it is asked to open or trash and launches nothing.
 namespace ElectronNET.API;
 
 public class Shell
@@ -21,6 +21,7 @@ public class Shell
     private Task<T> Record<T>(string verb, string target, T result)
     {
         lock (_opened) _opened.Add($"{verb} {target}");
+        Console.WriteLine($"shell {verb} {target}");
         return Task.FromResult(result);
     }
 }

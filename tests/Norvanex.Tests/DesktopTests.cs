@@ -150,6 +150,16 @@ public class DesktopTests
     }
 
     [Fact]
+    public async Task TheSplashPreviewOpensAWindowOnTheShippedSplashPage()
+    {
+        var program = await StartedProgram.StartAsync();
+        await program.Services.GetRequiredService<ElectronDekuBridge>().OpenSplashWindowAsync();
+        var splash = Electron.WindowManager.BrowserWindows.Single(w => w.Url?.EndsWith("/splash.html") == true);
+        Assert.Contains("WelreLio", File.ReadAllText(new Uri(splash.Url!).LocalPath));
+        splash.Close();
+    }
+
+    [Fact]
     public async Task TextImagesAndCustomFormatsRoundTripThroughTheClipboardService()
     {
         var clipboard = (await StartedProgram.StartAsync()).Services.GetRequiredService<IClipboardService>();

@@ -153,6 +153,26 @@ public class PagesTests
     }
 
     [Fact]
+    public async Task SignInWithTheBrowserSignsInTheCodeItsCallbackBringsBack()
+    {
+        using var window = await ProgramWindow.OpenAsync();
+        var clientInfo = window.Services.GetRequiredService<VulcanShared.Model.VulcanClientInfo>();
+        var login = window.Show("/login");
+        login.Find("button.browser-sign-in").Click();
+        var state = ElectronNET.API.Electron.Shell.Requests.Last().Split("state=")[1];
+        // The callback, as the window's page hands it on.
+        ExternalAuthProviderBase.HandleAuthCallback($"brain://auth0/callback?code=browser-user&state={state}");
+        try
+        {
+            login.WaitForAssertion(() => Assert.Equal("browser-user", clientInfo.Account?.Username));
+        }
+        finally
+        {
+            await window.Services.GetRequiredService<VulcanShared.Services.AccountSwitchService>().SignOutAsync(0);
+        }
+    }
+
+    [Fact]
     public async Task TheInternalPagesShowTheirStateAndTheBenchmarkRunsItsCanvasModule()
     {
         using var window = await ProgramWindow.OpenAsync();

@@ -1,6 +1,11 @@
+using Bunit;
 using ElectronNET.API;
 using Microsoft.Extensions.DependencyInjection;
 using Norvanex.Services;
+using TheBrain.Client;
+using TheBrain.Client.Model;
+using TheBrain.Core;
+using TheBrain.Core.Model;
 using VulcanShared.Services;
 using Xunit;
 
@@ -33,5 +38,37 @@ public class WebEmbedTests
         await window.Tabs.RemoveTabAsync(tab.Id);
         Assert.False(Electron.HostHook.Views.ContainsKey(native.Id));
         await view.DisposeComponentsAsync();
+    }
+
+    [Fact]
+    public async Task AnImportedThoughtShowsItsFileThroughADownloadTargetAndItsUrlAsAWebEmbed()
+    {
+        var program = await StartedProgram.StartAsync();
+        // A brain archive whose home thought holds a file and a URL.
+        var store = program.Services.GetRequiredService<BrainStore>();
+        var brain = store.TryOpen(await store.CreateBrainAsync(Account.LOCAL_USER_ID, "Attached"), Account.LOCAL_USER_ID)!;
+        var home = brain.Brain.HomeThoughtId;
+        await brain.AddAttachmentAsync(new Attachment { Id = Guid.NewGuid(), SourceId = home, Name = "plan.txt", Type = AttachmentType.File });
+        await brain.AddAttachmentAsync(new Attachment { Id = Guid.NewGuid(), SourceId = home, Name = "Page", Type = AttachmentType.Url, Location = "https://example.org/attached" });
+        var folder = Path.Combine(program.Services.GetRequiredService<CoreConfiguration>().BrainDataDirectory, Account.LOCAL_USER_ID.ToString(), brain.BrainId.ToString());
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, home.ToString())).FullName, "plan.txt"), "Plant tomatoes.");
+        var archive = Path.Combine(StartedProgram.Home, Guid.NewGuid() + ".brz");
+        System.IO.Compression.ZipFile.CreateFromDirectory(folder, archive);
+        await store.DeleteBrainAsync(Account.LOCAL_USER_ID, brain.BrainId); // the brains with attachments are the BrainBox's and this test's
+        var imported = (await program.SendJsonAsync(HttpMethod.Post, "/api/e2e/import", body: new { path = archive }, e2e: true)).GetProperty("brainId").GetGuid();
+        try
+        {
+            using var window = new ProgramWindow(program);
+            var page = window.Show($"/brain/{imported}");
+            using var shown = await program.Http.SendAsync(StartedProgram.FromElectron(page.WaitForElement(".attachment a").GetAttribute("href")!));
+            Assert.Equal("Plant tomatoes.", await shown.Content.ReadAsStringAsync());
+            using var saved = await program.Http.SendAsync(StartedProgram.FromElectron(page.Find(".attachment a.save").GetAttribute("href")!));
+            Assert.Equal("plan.txt", saved.Content.Headers.ContentDisposition!.FileName);
+            await WindowsTests.WaitForAsync(() => Electron.HostHook.Views.Values.FirstOrDefault(v => v.Url == "https://example.org/attached"));
+        }
+        finally
+        {
+            await store.DeleteBrainAsync(Account.LOCAL_USER_ID, imported);
+        }
     }
 }

@@ -8,6 +8,8 @@ namespace TheBrain.Client;
 /// Stand-in for the product's account server at sign-in: any non-empty user name and password sign in, as an account
 /// for that name whose user id is made from the name (the same name always has the same id). It checks no password
 /// and grants nothing more: licences, sync and thumbnails still answer as unreachable (OfflineServerLogicConnector).
+/// The code that sign-in with the browser brings back (IExternalAuthProvider) is taken as a user name is, with itself
+/// as the password (LoginPage): it signs in as the account of that name.
 /// </summary>
 public static class OfflineAccountServer
 {

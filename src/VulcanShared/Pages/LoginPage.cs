@@ -2,12 +2,14 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using VulcanShared.Model;
 using VulcanShared.Services;
+using VulcanShared.Services.ExternalAuth;
 
 namespace VulcanShared.Pages;
 
 /// <summary>
 /// The sign-in (and password reset) form. The account server (a stand-in here, OfflineAccountServer) signs the
-/// name in; the window then shows the account's layout, or its brains list.
+/// name in; the window then shows the account's layout, or its brains list. Sign-in with the browser signs in the code
+/// that the browser's sign-in hands back.
 /// </summary>
 public class LoginPage : ComponentBase, IPageContext
 {
@@ -20,6 +22,7 @@ public class LoginPage : ComponentBase, IPageContext
     [Inject] VulcanClientInfo ClientInfo { get; set; } = null!;
     [Inject] ICircuitContext CircuitContext { get; set; } = null!;
     [Inject] NavigationManager NavigationManager { get; set; } = null!;
+    [Inject] IExternalAuthProvider ExternalAuthProvider { get; set; } = null!;
 
     private async Task SignIn()
     {
@@ -38,6 +41,20 @@ public class LoginPage : ComponentBase, IPageContext
             NavigationManager.NavigateTo("/brains");
     }
 
+    private async Task SignInWithBrowser()
+    {
+        string? code;
+        try { code = await ExternalAuthProvider.SignInAsync(); }
+        catch (OperationCanceledException) { return; } // another sign-in with the browser took its place
+        if (code == null)
+        {
+            _error = "Sign-in with the browser did not finish.";
+            return;
+        }
+        (_user, _password) = (code, code);
+        await SignIn();
+    }
+
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenElement(0, "form");
@@ -54,6 +71,12 @@ public class LoginPage : ComponentBase, IPageContext
         builder.AddAttribute(10, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => _password = e.Value?.ToString() ?? ""));
         builder.CloseElement();
         builder.AddMarkupContent(11, "<button type=\"submit\" class=\"sign-in\">Sign in</button>");
+        builder.OpenElement(15, "button");
+        builder.AddAttribute(16, "type", "button");
+        builder.AddAttribute(17, "class", "browser-sign-in");
+        builder.AddAttribute(18, "onclick", EventCallback.Factory.Create(this, SignInWithBrowser));
+        builder.AddContent(19, "Sign in with your browser");
+        builder.CloseElement();
         if (_error != null)
         {
             builder.OpenElement(12, "div");

@@ -3,6 +3,8 @@ using Microsoft.AspNetCore.Components.Rendering;
 using TheBrain.Client;
 using TheBrain.Cloud.Core;
 using TheBrain.Core;
+using TheBrain.Core.FileSystem;
+using TheBrain.Core.Model;
 using TheBrain.Sys;
 using Venus;
 using VulcanShared.Control;
@@ -32,7 +34,8 @@ public enum NavigationType { Normal, Call }
 
 /// <summary>
 /// Stand-in for the brain view (the product's graph and note renderer): opens the brain and thought of its route
-/// from the brain store and shows the thought's name with its linked thoughts as links; keeps its navigation
+/// from the brain store and shows the thought's name with its linked thoughts as links, and its attachments (a file as
+/// links through a download target, a URL as a web embed); keeps its navigation
 /// state, registers with the brain page locator and runs work on the page's renderer.
 /// </summary>
 public class BrainPage : ComponentBase, IAsyncDisposable, IPageContext, IInteractionContext, IBrainTabContext
@@ -42,6 +45,9 @@ public class BrainPage : ComponentBase, IAsyncDisposable, IPageContext, IInterac
     [Inject] private BrainStore BrainStore { get; set; } = null!;
     [Inject] private BrainPageLocator Locator { get; set; } = null!;
     [Inject] private TabState TabState { get; set; } = null!;
+    [Inject] private FileDownloadManager FileDownloadManager { get; set; } = null!;
+    [Inject] private VulcanClientInfo ClientInfo { get; set; } = null!;
+    [Inject] private IWebEmbedRenderer WebEmbedRenderer { get; set; } = null!;
     /// <summary>The page circuit's app actions, for windows that act on this page.</summary>
     [Inject] public ICoreAppActions AppActions { get; set; } = null!;
 
@@ -59,6 +65,8 @@ public class BrainPage : ComponentBase, IAsyncDisposable, IPageContext, IInterac
     [Parameter] public Action<IInteractionContext>? OnPlexRenderComplete { get; set; }
 
     private ThoughtResult? _thought;
+    /// <summary>The thought's attachments, a file's with the id of its download target.</summary>
+    private List<(Attachment Attachment, Guid TempId)> _attachments = new();
 
     public Guid BrainId => Brain?.Id ?? (Guid.TryParse(BrainIdString, out var id) ? id : Guid.Empty);
     public ExtendedBrainInfo Brain { get; private set; }
@@ -101,6 +109,8 @@ public class BrainPage : ComponentBase, IAsyncDisposable, IPageContext, IInterac
             BrainContext!.ActivateThought(_thought.Thought.Id);
             (TabState.ActiveThoughtId, TabState.ThoughtName) = (_thought.Thought.Id, _thought.Thought.Name);
         }
+        _attachments = _thought?.Thought == null ? new() : (await BrainContext!.GetTopLevelAttachmentsAsync(_thought.Thought.Id, Attachment.EntityType.Thought, false)).Item!
+            .Select(a => (a, a.Type == AttachmentType.File ? FileDownloadManager.AddDownloadTarget(ClientInfo.ClientId, new DownloadTarget(null, a)) : Guid.Empty)).ToList();
     }
 
     protected override void OnAfterRender(bool firstRender)
@@ -128,6 +138,17 @@ public class BrainPage : ComponentBase, IAsyncDisposable, IPageContext, IInterac
             builder.AddAttribute(7, "class", "linked-thought");
             builder.AddAttribute(9, "onclick", EventCallback.Factory.Create(this, () => OnNavigateToBrain.InvokeAsync(new NavigateToBrainEventArgs { Route = route })));
             builder.AddContent(11, linked.Name);
+            builder.CloseElement();
+        }
+        foreach (var (attachment, tempId) in _attachments)
+        {
+            builder.OpenElement(20, "div");
+            builder.SetKey(attachment.Id);
+            builder.AddAttribute(21, "class", "attachment");
+            if (attachment.Type == AttachmentType.Url)
+                builder.AddContent(22, WebEmbedRenderer.Render(attachment.Location ?? attachment.Name, "web-embed", "height: 400px;"));
+            else
+                builder.AddMarkupContent(23, $"<a href=\"/file-display/{tempId}\">{System.Net.WebUtility.HtmlEncode(attachment.Name)}</a> <a class=\"save\" href=\"/file-download/{tempId}\">Save</a>");
             builder.CloseElement();
         }
         builder.CloseElement();
