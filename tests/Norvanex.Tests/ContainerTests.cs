@@ -173,6 +173,10 @@ public class ContainerTests
         window.View(window.Tabs.GetActiveTab()!);
         window.Shell.FindAll(".tab .close-tab")[0].Click();
         window.Shell.WaitForAssertion(() => Assert.True(Assert.Single(window.Tabs.Tabs).IsBrainsListPageTab));
+
+        // Sign In shows the sign-in page in a tab named as the login tab.
+        window.Shell.Find("button.login").Click();
+        window.Shell.WaitForAssertion(() => Assert.Equal("Sign In", Assert.Single(window.Tabs.Tabs).BrainName));
     }
 
     [Fact]

@@ -60,8 +60,9 @@ public static class BrainTabHelper
         {
             UserId = userId,
             BrainId = brain?.Id ?? Guid.Empty,
-            // No brain and no route of its own: a brains-list tab, named as one.
-            BrainName = brain?.Name ?? (customRoute == null ? CreateBrainsListTabInfo(userId, localizer).BrainName : ""),
+            // No brain and no route of its own: a brains-list tab, named as one; a sign-in tab is named as the login tab is.
+            BrainName = brain?.Name ?? (customRoute == null ? CreateBrainsListTabInfo(userId, localizer).BrainName
+                : customRoute.StartsWith("/login", StringComparison.OrdinalIgnoreCase) ? localizer?["Commands.Account.Login"] ?? "" : ""),
             BrainIconSrc = brain == null ? "" : brainIconManager.GetBrainThumbnailPath(brain.Id, brain.AccessContext?.UserId ?? userId),
             IsRemoteBrain = brain?.BrainStatus == BrainStatus.Remote,
             ActiveThoughtId = activeThoughtId,
