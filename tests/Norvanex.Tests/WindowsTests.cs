@@ -263,6 +263,25 @@ public class WindowsTests
     }
 
     [Fact]
+    public void AStartAfterASignInRestoresAndSavesTheLocalUsersLayout()
+    {
+        var config = new CoreConfiguration { ApplicationDataDirectory = Path.Combine(StartedProgram.Home, "restart-" + Guid.NewGuid()) };
+        PersistentWindowState Window(params Guid[] brainIds) => new() { TabStates = brainIds.Select(id => new PersistentTabState { BrainId = id }).ToList() };
+        var (garden, travel, alice) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        // The earlier run: the local user's tabs, then alice signed in with two windows.
+        var earlierRun = new DesktopSettings(config) { PersistentApplicationState = [Window(garden)] };
+        earlierRun.LastUserId = alice;
+        earlierRun.PersistentApplicationState = [Window(Guid.NewGuid()), Window(Guid.NewGuid())];
+
+        var restarted = new DesktopSettings(config);
+        Assert.Equal(garden, Assert.Single(ElectronPersistentApplicationState.LoadStoredWindowStates(config)).TabStates[0].BrainId);
+        restarted.PersistentApplicationState = [Window(garden, travel)];
+
+        Assert.Equal(travel, restarted.GetPersistentApplicationState(TheBrain.Client.Model.Account.LOCAL_USER_ID)![0].TabStates[1].BrainId);
+        Assert.Equal(2, restarted.GetPersistentApplicationState(alice)!.Count);
+    }
+
+    [Fact]
     public async Task AReopenedWindowsTabsComeBackEachWithItsName()
     {
         var program = await Loaded.Value;

@@ -58,7 +58,8 @@ public class DesktopSettings : IDeviceSettings
     public int TabPoolSize { get => Get(12); set => Set(value); }
     public bool AllowOfflineAccess { get => Get(true); set => Set(value); }
 
-    public Guid LastUserId { get => Get(TheBrain.Client.Model.Account.LOCAL_USER_ID); set => Set(value); }
+    /// <summary>The user whose layout is current; not kept over a restart, as every start runs as the local user (the account stand-in keeps no sign-in).</summary>
+    public Guid LastUserId { get; set; } = TheBrain.Client.Model.Account.LOCAL_USER_ID;
     /// <summary>The version of the licence agreement the user accepted through its dialog; 0 when none was.</summary>
     public int EulaAcceptedVersion { get => Get(0); set => Set(value); }
     public bool RememberQuickThoughtsWindowPlaces { get => Get(true); set => Set(value); }
@@ -81,10 +82,10 @@ public class DesktopSettings : IDeviceSettings
     public List<PersistentWindowState>? GetPersistentApplicationState(Guid userId) =>
         Get<List<PersistentWindowState>?>(null, nameof(PersistentApplicationState) + "." + userId);
 
-    /// <summary>Reads the stored layout through a setting reader, before the services are built.</summary>
+    /// <summary>Reads the stored layout of the local user, whom the start runs as, through a setting reader, before the services are built.</summary>
     public static List<PersistentWindowState>? LoadPersistentApplicationStateDirect(Func<string, string?> readSetting)
     {
-        var json = readSetting(nameof(PersistentApplicationState));
+        var json = readSetting(nameof(PersistentApplicationState) + "." + TheBrain.Client.Model.Account.LOCAL_USER_ID) ?? readSetting(nameof(PersistentApplicationState));
         return string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<List<PersistentWindowState>>(json);
     }
 
