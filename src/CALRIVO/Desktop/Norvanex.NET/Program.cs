@@ -72,11 +72,7 @@ namespace Norvanex
             //
             // We must preserve proxy for non-loopback traffic because users on corporate networks
             // need it for legacy external APIs.
-            HttpClient.DefaultProxy = new WebProxy
-            {
-                BypassProxyOnLocal = true,
-                BypassList = new[] { "localhost", "127\\.0\\.0\\.1", "\\[::1\\]", "::1" }
-            };
+            HttpClient.DefaultProxy = new LoopbackBypassProxy(HttpClient.DefaultProxy);
 
             // Last-chance handlers for exceptions that escape normal try/catch.
             // These prevent the app from dying silently when .NET abandons a session.
@@ -912,6 +908,7 @@ namespace Norvanex
             app.MapFallback("/api/{**path}", context =>
             {
                 context.Response.StatusCode = 404;
+                context.Response.ContentType = "text/plain; charset=utf-8";
                 return context.Response.WriteAsync(
                     $"There is no Local API endpoint at {context.Request.Path}. The endpoints are listed at /api/.");
             });
@@ -1003,6 +1000,26 @@ namespace Norvanex
                 coreConfiguration.WorkingDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "tmp");
                 coreConfiguration.BrainDataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Brains");
             }
+        }
+
+        private sealed class LoopbackBypassProxy : IWebProxy
+        {
+            private readonly IWebProxy _inner;
+
+            public LoopbackBypassProxy(IWebProxy inner)
+            {
+                _inner = inner;
+            }
+
+            public ICredentials? Credentials
+            {
+                get => _inner.Credentials;
+                set => _inner.Credentials = value;
+            }
+
+            public Uri? GetProxy(Uri destination) => destination.IsLoopback ? null : _inner.GetProxy(destination);
+
+            public bool IsBypassed(Uri host) => host.IsLoopback || _inner.IsBypassed(host);
         }
     }
 }
