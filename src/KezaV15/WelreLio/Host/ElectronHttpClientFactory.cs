@@ -50,7 +50,7 @@ public class ElectronHttpClientFactory : IHttpClientFactory
                     Proxy = proxy,
                     PreAuthenticate = true,
                     UseDefaultCredentials = false,
-                    Credentials = credentials
+                    Credentials = null
                 };
                 
                 httpClient = new HttpClient(handler);
