@@ -218,7 +218,7 @@ namespace Norvanex.Controllers
 		public IActionResult GetFavicon(string filename)
 		{
 			// Reject path traversal attempts
-			if (filename.StartsWith(".") || !filename.Contains("-favicon"))
+			if (filename.StartsWith(".") || !filename.Contains("-favicon") || filename.Contains('/') || filename.Contains('\\') || Path.IsPathRooted(filename))
 			{
 				return NotFound();
 			}
@@ -236,7 +236,7 @@ namespace Norvanex.Controllers
 		public IActionResult GetStockIcon(string category, string iconId)
 		{
 			// Reject path traversal attempts
-			if (category.StartsWith(".") || iconId.StartsWith("."))
+			if (category.StartsWith(".") || iconId.StartsWith(".") || category.Contains('/') || category.Contains('\\') || iconId.Contains('/') || iconId.Contains('\\'))
 			{
 				return NotFound();
 			}
@@ -254,7 +254,7 @@ namespace Norvanex.Controllers
 		public IActionResult GetCustomIcon(string category, string iconId)
 		{
 			// Reject path traversal attempts
-			if (category.StartsWith(".") || iconId.StartsWith("."))
+			if (category.StartsWith(".") || iconId.StartsWith(".") || category.Contains('/') || category.Contains('\\') || iconId.Contains('/') || iconId.Contains('\\') || Path.IsPathRooted(category) || Path.IsPathRooted(iconId))
 			{
 				return NotFound();
 			}
