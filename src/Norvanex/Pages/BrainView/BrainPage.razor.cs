@@ -101,6 +101,8 @@ public class BrainPage : VenusComponentBase, IAsyncDisposable
     {
         if (BrainIdString == null && NavigationManager.ToBaseRelativePath(NavigationManager.Uri).Split('?')[0] == "brainbox")
             _brainBoxId = await MetaBrainManager.GetMetaBrainIdAsync(ClientInfo.UserId);
+        else
+            _brainBoxId = null;
     }
 
     /// <inheritdoc />
