@@ -88,11 +88,17 @@ namespace Norvanex.Pages
                 var pending = paths;
                 BrainsListPageLocator.PerformActionAfterInitialization(page =>
                 {
+                    var toOpen = pending;
                     pending = null;
+                    if (toOpen != null)
+                        InteractionManager.GeneralBrainDialogs?.BrzFileUploadedAsync(toOpen).EnableExceptionLogging("NorvanexContainer.OpenBrzFiles");
                 });
                 BrainPageLocator.PerformActionAfterInitialization(page =>
                 {
+                    var toOpen = pending;
                     pending = null;
+                    if (toOpen != null)
+                        InteractionManager.GeneralBrainDialogs?.BrzFileUploadedAsync(toOpen).EnableExceptionLogging("NorvanexContainer.OpenBrzFiles");
                 });
             }
         }
