@@ -395,13 +395,20 @@ namespace Norvanex.Pages
             // First unregister from old window ID, then register with new window ID
             // This prevents the container from receiving duplicate deep link messages.
             DeepLinkCoordinator.UnregisterContainer(oldWindowId);
-            DeepLinkCoordinator.RegisterContainerAndGetPendingDeepLink(newWindowId);
+            var pendingDeepLink = DeepLinkCoordinator.RegisterContainerAndGetPendingDeepLink(newWindowId);
 
             if (WindowManager is ElectronWindowManager newEwm)
             {
                 _windowTabManager = newEwm.GetWindowTabManager(newWindowId);
             }
             SubscribeToWindowTabManagerForMenu();
+
+            // If a deep link is pending for the new window, deliver it now.
+            if (!string.IsNullOrEmpty(pendingDeepLink))
+            {
+                InvokeAsync(() => HandleDeepLinkViaMessageBus(pendingDeepLink))
+                    .EnableExceptionLogging("NorvanexContainer.PendingDeepLink");
+            }
         }
 
         /// <summary>
