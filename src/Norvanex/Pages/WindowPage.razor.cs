@@ -671,7 +671,11 @@ namespace Norvanex.Pages
 
                     if (WindowManager is ElectronWindowManager electronWindowManager)
                     {
+                        if (_windowTabManager != null) _windowTabManager.OnTabsChanged -= OnTabsChanged;
+                        if (_windowTabManager is ElectronWindowTabManager oldEtm) oldEtm.OnTabActivated -= OnTabActivated;
                         _windowTabManager = electronWindowManager.GetOrCreateWindowTabManager(_windowId, ServiceProvider);
+                        if (_windowTabManager != null) _windowTabManager.OnTabsChanged += OnTabsChanged;
+                        if (_windowTabManager is ElectronWindowTabManager newEtm) newEtm.OnTabActivated += OnTabActivated;
                     }
 
                     // Update circuit reference in state manager
