@@ -318,6 +318,7 @@ public class ElectronMenuService
             if (!_currentMenuState.TryGetValue(item.Id, out var current)
                 || current.Enabled != item.Enabled
                 || current.Checked != item.Checked
+                || current.Visible != item.Visible
                 || current.Title != item.Title)
             {
                 _currentMenuState[item.Id] = item;
