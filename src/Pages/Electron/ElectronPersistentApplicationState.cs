@@ -1187,7 +1187,8 @@ namespace Norvanex.Services
                     if (!string.IsNullOrEmpty(route))
                     {
                         ExtendedBrainInfo brain = null;
-                        if (tabState.BrainId != Guid.Empty)
+                        if (tabState.BrainId != Guid.Empty
+                            && IsTabOfUser(tabState, _serviceProvider.GetRequiredService<VulcanClientInfo>().UserId))
                         {
                             brain = await _serviceProvider.GetRequiredService<BrainProvider>()
                                 .TryGetBrainAsync(tabState.UserId, tabState.BrainId);
@@ -1223,7 +1224,8 @@ namespace Norvanex.Services
         private async Task UpdateTabFromPersistentStateAsync(IBrainTab tab, PersistentTabState tabState)
         {
             // If this is a brain tab, update brain info
-            if (tabState.BrainId != Guid.Empty)
+            if (tabState.BrainId != Guid.Empty
+                && IsTabOfUser(tabState, _serviceProvider.GetRequiredService<VulcanClientInfo>().UserId))
             {
                 if (tab is ElectronBrainTab electronTab)
                 {
@@ -1262,7 +1264,8 @@ namespace Norvanex.Services
         /// </summary>
         private string GetRouteForTabState(PersistentTabState tabState)
         {
-            if (tabState.IsBrainsListPageTab || tabState.BrainId == Guid.Empty)
+            if (tabState.IsBrainsListPageTab || tabState.BrainId == Guid.Empty
+                || !IsTabOfUser(tabState, _serviceProvider.GetRequiredService<VulcanClientInfo>().UserId))
             {
                 return "/brains";
             }
