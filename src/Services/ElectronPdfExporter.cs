@@ -724,9 +724,10 @@ namespace Norvanex.Services
 
                         while (letterIndex < letters.Count && markerIndex < markers.Count)
                         {
-                            var marker = markers[markerIndex];
-                            if (MatchesMarker(letters, letterIndex, marker.Token))
+                            var matchIndex = markers.FindIndex(markerIndex, m => MatchesMarker(letters, letterIndex, m.Token));
+                            if (matchIndex >= 0)
                             {
+                                var marker = markers[matchIndex];
                                 var contentIndex = FindNextContentLetterIndex(letters, letterIndex + marker.Token.Length);
                                 double top;
                                 if (contentIndex >= 0 && contentIndex < letters.Count)
@@ -746,7 +747,7 @@ namespace Norvanex.Services
                                 }
 
                                 letterIndex += marker.Token.Length;
-                                markerIndex++;
+                                markerIndex = matchIndex + 1;
                             }
                             else
                             {
