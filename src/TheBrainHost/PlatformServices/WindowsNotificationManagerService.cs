@@ -108,6 +108,7 @@ public class WindowsNotificationManagerService : Deku.Services.Platform.INotific
             {
                 futureEvents.RemoveAll(e => e.Id == calendarEvent.Id);
                 futureEvents.Add(calendarEvent);
+                displayedNotificationIds.Remove(calendarEvent.Id);
             }
         }
 
