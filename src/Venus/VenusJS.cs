@@ -18,10 +18,12 @@ public class VenusJS
     public ValueTask<T> DomUtilsInvokeAsync<T>(string name, params object?[] args) => _js.InvokeAsync<T>("venusDomUtils." + name, args);
 
     /// <summary>Runs the action once the current render has been sent to the page.</summary>
-    public void QueueActionOnNextRender(Func<Task> action) => _ = Task.Run(async () =>
+    public void QueueActionOnNextRender(Func<Task> action) => _ = RunOnNextRenderAsync(action);
+
+    private static async Task RunOnNextRenderAsync(Func<Task> action)
     {
         await Task.Yield();
         try { await action(); }
         catch (Exception ex) { logger.Error(LogMessage.Create("Queued render action failed", ex)); }
-    });
+    }
 }
