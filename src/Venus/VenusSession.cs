@@ -28,7 +28,7 @@ public class VenusSession
         bool allowHtml = false, bool ignoreIfAlreadyShowingAlert = false, object? owner = null)
     {
         if (ignoreIfAlreadyShowingAlert && HasAlertDialog) return;
-        logger.Info(LogMessage.Create($"Alert: {title}: {message}"));
+        logger.Info(LogMessage.Create($"Alert: {title}"));
         Alert = (title, message, buttons ?? new[] { "OK" }, actions);
         AlertChanged?.Invoke();
     }
