@@ -97,7 +97,8 @@ public class ElectronAppStateManager : IAppStateManager
             {
                 // Get active tab from the window tab manager
                 var activeTabId = Guid.Empty;
-                foreach (var windowId in persistentState.GetRegisteredWindowIds())
+                foreach (var windowId in persistentState.GetRegisteredWindowIds()
+                             .OrderBy(id => id == appState.ActiveWindowId ? 0 : 1))
                 {
                     var windowTabManager = persistentState.GetWindowTabManager(windowId);
                     if (windowTabManager != null)
