@@ -3,13 +3,11 @@ using System.Text.Json;
 namespace VulcanShared.QuickThoughts;
 
 /// <summary>
-/// The files added to quick notes, each in its own folder under the user's upload root (content and state.json),
+/// The files added to quick notes, each in its own folder under the user's upload root, its state in a .json file beside the folder,
 /// until the note is sent to the data source. A note composed for another account than the signed-in one is refused.
 /// </summary>
 public class QuickThoughtCaptureFiles(Func<Guid?> currentUser, Func<Guid, string> rootFor, IQuickThoughtsDataSource dataSource)
 {
-    private const string StateFile = "state.json";
-
     public async Task<QuickThoughtCaptureFileReply> AddAsync(Guid? composedFor, Guid fileId, Guid clientNoteId, string name, long length,
         string? contentType, Func<CancellationToken, Task<Stream>> open, bool owned)
     {
@@ -67,6 +65,7 @@ public class QuickThoughtCaptureFiles(Func<Guid?> currentUser, Func<Guid, string
         if (!Directory.Exists(folder))
             return new(StatusCodes.NotFound);
         Directory.Delete(folder, true);
+        File.Delete(StatePath(folder));
         return new(StatusCodes.NoContent);
     }
 
@@ -119,19 +118,25 @@ public class QuickThoughtCaptureFiles(Func<Guid?> currentUser, Func<Guid, string
             return new(StatusCodes.BadRequest, "The note is empty.");
         var id = await dataSource.AddNoteAsync(userId, request, files);
         foreach (var (_, path) in files)
+        {
             Directory.Delete(Path.GetDirectoryName(path)!, true);
+            File.Delete(StatePath(Path.GetDirectoryName(path)!));
+        }
         return new(StatusCodes.Ok, new { id });
     }
 
     internal static QuickThoughtCaptureFileState? ReadState(string folder)
     {
-        var path = Path.Combine(folder, StateFile);
+        var path = StatePath(folder);
         try { return File.Exists(path) ? JsonSerializer.Deserialize<QuickThoughtCaptureFileState>(File.ReadAllText(path)) : null; }
         catch (JsonException) { return null; }
     }
 
     private static void WriteState(string folder, QuickThoughtCaptureFileState state)
-        => File.WriteAllText(Path.Combine(folder, StateFile), JsonSerializer.Serialize(state));
+        => File.WriteAllText(StatePath(folder), JsonSerializer.Serialize(state));
+
+    /// <summary>Beside the folder, so that no file's name can take its place.</summary>
+    internal static string StatePath(string folder) => folder + ".json";
 
     private Guid? User(Guid? composedFor)
         => currentUser() is { } user && (composedFor == null || composedFor == user) ? user : null;

@@ -12,7 +12,7 @@ public class QuickThoughtUploadsHost
         Directory.CreateDirectory(folder);
         foreach (var upload in Directory.GetDirectories(folder))
             if (QuickThoughtCaptureFiles.ReadState(upload) is not { Kept: true } && Directory.GetLastWriteTimeUtc(upload) < DateTime.UtcNow - StaleAfter)
-                try { Directory.Delete(upload, true); } catch (IOException) { }
+                try { Directory.Delete(upload, true); File.Delete(QuickThoughtCaptureFiles.StatePath(upload)); } catch (IOException) { }
         return folder;
     }
 }
