@@ -15,6 +15,7 @@ public class ElectronDragFeedbackService : IDragFeedbackWrapper, IDisposable
     private readonly ElectronDekuBridge _dekuBridge;
     private bool _isActive;
     private bool _isDisposed;
+    private bool _stopRequested;
 
     public ElectronDragFeedbackService(ElectronDekuBridge dekuBridge)
     {
@@ -70,6 +71,8 @@ public class ElectronDragFeedbackService : IDragFeedbackWrapper, IDisposable
 
         if (_isActive)
             return;
+
+        _stopRequested = false;
         
         // Get the current title bar background color from CSS variable
         // This must be done client-side so CSS variable resolution happens correctly
@@ -86,6 +89,8 @@ public class ElectronDragFeedbackService : IDragFeedbackWrapper, IDisposable
         if (result?.Success == true)
         {
             _isActive = true;
+            if (_stopRequested || _isDisposed)
+                await StopDragFeedbackAsync();
         }
         else
         {
@@ -101,6 +106,8 @@ public class ElectronDragFeedbackService : IDragFeedbackWrapper, IDisposable
 
     public async Task StopDragFeedbackAsync()
     {
+        _stopRequested = true;
+
         if (!_isActive)
             return;
 
