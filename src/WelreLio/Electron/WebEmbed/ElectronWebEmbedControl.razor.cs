@@ -157,7 +157,7 @@ namespace Norvanex.WebEmbed
             await _mirageSemaphore.WaitAsync();
             try
             {
-                _mirageDepth--;
+                _mirageDepth = Math.Max(0, _mirageDepth - 1);
                 if (_mirageDepth <= 0)
                 {
                     _isShowingMirage = false;
