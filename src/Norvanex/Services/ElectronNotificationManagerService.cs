@@ -109,6 +109,11 @@ namespace Norvanex.Services
                 futureEvents.Add(calendarEvent);
             }
 
+            lock (displayedLock)
+            {
+                displayedNotificationIds.Remove(calendarEvent.Id);
+            }
+
             return true;
         }
 
