@@ -93,6 +93,7 @@ public class ApiTests : IAsyncLifetime
 
         using var unknown = await host.Http.SendAsync(host.Request(HttpMethod.Get, "/api/nothing-here", host.LocalUserKey));
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+        Assert.Equal("text/plain", unknown.Content.Headers.ContentType?.MediaType);
     }
 
     [Fact]
@@ -374,15 +375,19 @@ public class ApiTests : IAsyncLifetime
         var (user, home) = (Guid.NewGuid(), Directory.CreateTempSubdirectory("norvanex-capture-").FullName);
         var inbox = new VulcanShared.QuickThoughts.QuickThoughtsInbox(new TheBrain.Core.CoreConfiguration { ApplicationDataDirectory = home });
         var files = new VulcanShared.QuickThoughts.QuickThoughtCaptureFiles(() => user, u => Path.Combine(home, "uploads", u.ToString("N")), inbox);
-        var (fileId, noteId) = (Guid.NewGuid(), Guid.NewGuid());
+        var (fileId, noteId, named) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
         Assert.Equal(409, (await files.AddAsync(Guid.NewGuid(), fileId, noteId, "a note.txt", 5, null, _ => Task.FromResult<Stream>(new MemoryStream("hello"u8.ToArray())), true)).Status);
         Assert.Equal(200, (await files.AddAsync(null, fileId, noteId, "a note.txt", 5, null, _ => Task.FromResult<Stream>(new MemoryStream("hello"u8.ToArray())), true)).Status);
         Assert.Single((IEnumerable<object>)files.Status(null, [fileId, Guid.NewGuid()], check: true).Body!);
         Assert.Equal(404, (await files.SendNoteAsync(null, new(Guid.NewGuid(), "Idea", [fileId]))).Status);
 
-        var sent = await files.SendNoteAsync(null, new(noteId, "Idea", [fileId]));
+        // A file may have any name, that of the file its state is kept in too.
+        Assert.Equal(200, (await files.AddAsync(null, named, noteId, "state.json", 2, null, _ => Task.FromResult<Stream>(new MemoryStream("hi"u8.ToArray())), true)).Status);
+
+        var sent = await files.SendNoteAsync(null, new(noteId, "Idea", [fileId, named]));
         var id = (Guid)sent.Body!.GetType().GetProperty("id")!.GetValue(sent.Body)!;
         Assert.Equal("hello", File.ReadAllText(Path.Combine(inbox.Root, user.ToString("N"), id.ToString("N"), "a note.txt")));
+        Assert.Equal("hi", File.ReadAllText(Path.Combine(inbox.Root, user.ToString("N"), id.ToString("N"), "state.json")));
         Assert.Empty((IEnumerable<object>)files.Status(null, [fileId], check: false).Body!);
     }
 }

@@ -139,6 +139,8 @@ public class ContainerTests
         var brains = await window.Program.SendJsonAsync(HttpMethod.Get, "/api/brains", key);
         Assert.Equal(window.Program.Services.GetRequiredService<BrainStore>().ListBrains(Account.LOCAL_USER_ID).Select(b => b.Id),
             brains.EnumerateArray().Select(b => b.GetProperty("id").GetGuid()));
+        // The alert that shows the key leaves it out of the log.
+        Assert.DoesNotContain(key, await ProgramLog.ReadAsync());
     }
 
     [Fact]
