@@ -127,7 +127,7 @@ public class BackendTests
     [Fact]
     public async Task EvictionWaitsOutSuspendGivesAResumeGraceThenTerminatesTheStillDisconnected()
     {
-        // Nothing in the program makes or starts the eviction service (job 60): it runs here on the program's circuits and power monitor.
+        // Nothing in the program makes or starts the eviction service: it runs here on the program's circuits and power monitor.
         var program = await StartedProgram.StartAsync();
         var power = program.Services.GetRequiredService<ElectronPowerMonitorService>();
         using var eviction = new CircuitEvictionService(program.Services, power);

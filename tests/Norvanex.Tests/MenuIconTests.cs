@@ -12,7 +12,7 @@ public class MenuIconTests
         return (bitmap.Width, bitmap.Height, bitmap.Pixels.Count(p => p.Alpha > 0));
     }
 
-    // J37: the application menu, as the started program builds it, shows a command's glyph as a template PNG at 1x and 2x.
+    // The application menu, as the started program builds it, shows a command's glyph as a template PNG at 1x and 2x.
     [Fact]
     public async Task MenuCommandIconIsAGlyphTemplatePngAt1xAnd2x()
     {

@@ -70,7 +70,7 @@ public class PdfExportTests
         public void Report(NoteExportProgress value) => All.Add(value);
     }
 
-    // J53: the user picks a file; the printed pages get bookmarks, page numbers and the contents' page numbers.
+    // The user picks a file; the printed pages get bookmarks, page numbers and the contents' page numbers.
     [Fact]
     public async Task NotesExportToAPdfWithBookmarksPageNumbersAndContents()
     {
@@ -154,7 +154,7 @@ public class PdfExportTests
         return new { success = true, htmlFilePath = path };
     }
 
-    // J55: the Help Brain guide's note becomes a PDF with its title, contents page numbers, page breaks and
+    // The Help Brain guide's note becomes a PDF with its title, contents page numbers, page breaks and
     // bookmarks that nest by the chapters' own numbering.
     [Fact]
     public async Task HelpGuideNoteBecomesAPdfWithContentsAndBookmarks()
@@ -192,7 +192,7 @@ public class PdfExportTests
         Assert.Equal(("Writing", 2), (writing.Title, writing.PageNumber));
     }
 
-    // J54: File > Print lists the printers and hands the notes with the job's settings to the print-notes hook.
+    // File > Print lists the printers and hands the notes with the job's settings to the print-notes hook.
     [Fact]
     public async Task NotesPrintOnAChosenPrinterWithTheJobsSettings()
     {

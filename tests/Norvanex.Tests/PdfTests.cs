@@ -11,7 +11,7 @@ public class PdfTests
 {
     private static readonly string Scratch = Directory.CreateTempSubdirectory("norvanex-pdf-").FullName;
 
-    // J56: a web font the notes use, saved in the program's web-font cache, draws the exported PDF's page numbers.
+    // A web font the notes use, saved in the program's web-font cache, draws the exported PDF's page numbers.
     [Fact]
     public async Task ExportedPageNumbersUseTheCachedWebFont()
     {

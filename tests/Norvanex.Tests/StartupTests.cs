@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Norvanex.Tests;
 
-/// <summary>The backend's exit and stop (jobs 4 and 5) on backends of their own, joined as Program registers them,
+/// <summary>The backend's exit and stop on backends of their own, joined as Program registers them,
 /// as a test must not stop the shared program (its start: StartupRuleTests).</summary>
 public class StartupTests : IDisposable
 {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Norvanex.Tests;
 
-/// <summary>Circuit supervision (jobs 58, 59) in the started program.</summary>
+/// <summary>Circuit supervision in the started program.</summary>
 public class SupervisionTests
 {
     private static readonly BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
